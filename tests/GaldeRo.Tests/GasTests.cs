@@ -1,0 +1,9 @@
+using GaldeRo.Core;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    public class GasTests
+    {
+    }
+}
