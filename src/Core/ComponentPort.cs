@@ -119,8 +119,8 @@ namespace GaldeRo.Core
                 return false;
             }
             GasValidity validity = inlet.Validate(out string why);
-            // Only Usable passes; any other validity is reported with its reason and value.
-            if (validity != GasValidity.Usable)
+            // Only Valid passes; any other validity is reported with its reason and value.
+            if (validity != GasValidity.Valid)
             {
                 r.Success = false; r.FailureCode = "BAD_INLET";
                 r.FailureMessage = string.Format(Loc.T("{0} 的入口状态不能用：{1}（{2}）", "{0}: inlet state unusable — {1} ({2})"), ComponentId, why, validity);

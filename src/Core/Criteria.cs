@@ -339,7 +339,7 @@ namespace GaldeRo.Core
                     {
                         // 1e9 stands for no limit on variable nozzles. A null design is judged as
                         // fixed convergent.
-                        double nMax = (sd == null || sd.Nozzle == NozzleKind.FixedConvergent) ? tech.NozzleNprFixedMax : 1e9;
+                        double nMax = (sd == null || sd.Nozzle == NozzleKind.Converging) ? tech.NozzleNprFixedMax : 1e9;
                         rep.Add(new Finding("nozzle.npr", npr > nMax ? "WARN" : "OK", string.Format(Loc.T("核心喷管压比 {0:F2}", "Core nozzle pressure ratio {0:F2}"), npr), npr, nMax, "-", ""));
                     }
                 }

@@ -73,7 +73,7 @@ namespace GaldeRo.Core
             }
 
             // 固定收敛喷管没有可动段，矢量器无处可装
-            if (d.Nozzle == NozzleKind.FixedConvergent)
+            if (d.Nozzle == NozzleKind.Converging)
             {
                 o.Add(new Finding("nozzle.vector_conflict", "FAIL", Loc.T("矢量喷口配固定收敛喷管：收敛喷管没有可动段，偏不了。改成可变或收扩", "Vectoring with a fixed converging nozzle: there is no moving section to deflect. Switch to variable or converging-diverging"), 0, 0, "", ""));
                 return o;

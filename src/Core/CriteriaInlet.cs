@@ -231,7 +231,7 @@ namespace GaldeRo.Core
                 else
                 {
                     // 1e9 stands for no limit on variable and C-D nozzles.
-                    double nMax = design.Nozzle == NozzleKind.FixedConvergent ? tech.NozzleNprFixedMax : 1e9;
+                    double nMax = design.Nozzle == NozzleKind.Converging ? tech.NozzleNprFixedMax : 1e9;
                     string nsev = npr > nMax ? "WARN" : "OK";
                     var nmsg = string.Format(Loc.T("核心喷管压比 {0:F2}", "Core nozzle pressure ratio {0:F2}"), npr);
                     if (nsev == "WARN") nmsg += string.Format(Loc.T("（固定收敛喷管超过 {0:F0} 后欠膨胀损失明显，需要可变面积）", "(a fixed converging nozzle loses a lot past {0:F0}: it needs variable area)"), nMax);
@@ -277,7 +277,7 @@ namespace GaldeRo.Core
                     if (off != null && off.Ok && off.NozzleCapped)
                         o.Add(new Finding("nozzle.capacity", "WARN",
                             string.Format(Loc.T("满加力时排气喷管吃不下这么多流量（{0}）：求解器把进气量压到 {1:F1} kg/s 重解，这一点加力推力因此低于干态。真机靠液压把 A8 撑开 20~35%，固定收敛喷口做不到", "Full afterburner asks for more flow than the nozzle can pass ({0}): the solver re-ran with intake flow capped at {1:F1} kg/s, so this afterburner thrust sits below dry. A real engine opens A8 by 20-35% with hydraulics; a fixed converging nozzle cannot"),
-                            d.Nozzle == NozzleKind.FixedConvergent ? Loc.T("固定收敛", "fixed converging") : Loc.T("可变面积", "variable area"),
+                            d.Nozzle == NozzleKind.Converging ? Loc.T("固定收敛", "fixed converging") : Loc.T("可变面积", "variable area"),
                             off.MdotAir),
                             off.MdotAir, 0, "", ""));
                 }
@@ -285,7 +285,7 @@ namespace GaldeRo.Core
             }
             // Skipped when the backpressure WARN already fired, so the same throat limit is not
             // reported twice.
-            if (abOn && d.Nozzle == NozzleKind.FixedConvergent && v.Get("nozzle_backpressure") < 0.5)
+            if (abOn && d.Nozzle == NozzleKind.Converging && v.Get("nozzle_backpressure") < 0.5)
                 o.Add(new Finding("nozzle.ab_fixed", "WARN", Loc.T("加力配固定收敛喷管：干态没问题，加力段推力被喉道上限压着，通常应改成可变面积或收扩", "Afterburner on a fixed converging nozzle: fine dry, but the throat caps afterburner thrust; normally you switch to variable area or a converging-diverging nozzle"), 0, 0, "", ""));
             // Vectoring findings are added here, so Evaluate does not call CheckVectoring on its
             // own.
@@ -305,7 +305,7 @@ namespace GaldeRo.Core
             var o = new List<Finding>();
             if (d == null) return o;
             // A fixed nozzle gets one OK and skips the length bands.
-            if (d.Nozzle == NozzleKind.FixedConvergent)
+            if (d.Nozzle == NozzleKind.Converging)
             {
                 o.Add(new Finding("nozzle.petals", "OK", Loc.T("固定收敛喷管：没有花瓣", "Fixed converging nozzle: no petals"), 0, 0, "", ""));
                 return o;

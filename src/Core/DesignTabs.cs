@@ -86,6 +86,13 @@ namespace GaldeRo.Core
             return true;
         }
 
+        /// <summary>不经指纹比较直接记一步（状态由调用方给出）。</summary>
+        public void Push(T before)
+        {
+            _stack.Insert(0, _clone(before));
+            while (_stack.Count > Depth) _stack.RemoveAt(_stack.Count - 1);
+        }
+
         public T Pop()
         {
             if (_stack.Count == 0) return default(T);
@@ -107,6 +114,16 @@ namespace GaldeRo.Core
             return Has ? String.Format(Loc.T("撤销（还能退 {0} 步）","Undo ({0} step(s) left)"), Count) : Loc.T("撤销（没有可退的）", "Undo (nothing to undo)");
         }
         
+    }
+
+    /// <summary>向导装上初稿之前的设计，供向导窗口的撤销按钮退回。</summary>
+    public static class WizardUndo
+    {
+        static readonly DesignUndo _stack = new DesignUndo();
+        public static bool Has { get { return _stack.Has; } }
+        public static string Describe() { return _stack.Describe(); }
+        public static void Push(EngineDesignData before) { _stack.Push(before); }
+        public static EngineDesignData Pop() { return _stack.Pop(); }
     }
 
     /// <summary>把 ConfigNode 确定性地序列化成指纹。</summary>

@@ -80,10 +80,10 @@ namespace GaldeRo.Core
                 spool = Spool.Step(spool, floor, dt, tau, tau);
                 if (spool < floor) spool = floor;
                 // Within 0.01 of the floor the rotation counts as stopped, so the mode falls to
-                // Flameout or Cold.
+                // Flameout or NotIgnited.
                 bool discernible = spool > floor + 0.01;
 
-                r.Mode = discernible ? FlightMode.Windmilling : (ignited ? FlightMode.Flameout : FlightMode.Cold);
+                r.Mode = discernible ? FlightMode.Coasting : (ignited ? FlightMode.Flameout : FlightMode.NotIgnited);
                 r.Throttle = spool;
                 r.Spool = spool;
                 r.Bridge = StockBridge.Compute(0.0, 0.0, r.Command);

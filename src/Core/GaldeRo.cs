@@ -290,6 +290,93 @@ namespace GaldeRo.Core
     }
     #endregion
 
+    #region Grid factory
+
+    /// <summary>
+    /// 性能栅格的构建与缓存。每个节点就是一次实时解算（与 <see cref="RealtimeSampler"/> 同一映射），
+    /// 所以表和实时在节点上一致；缓存按设计内容（签名）+ 进气装配 + 加力分数取，克隆设计也能命中。
+    /// </summary>
+    public static class GridFactory
+    {
+        public static int CacheHits, CacheMisses;
+        private static readonly Dictionary<string, PerformanceGrid> Cache = new Dictionary<string, PerformanceGrid>();
+        private static readonly double[] DefThrottle = { 0.05, 0.2, 0.4, 0.6, 0.8, 0.9, 1.0 };
+        private static readonly double[] DefAlt = { 0, 2000, 4000, 6000, 8000, 11000, 15000 };
+        private static readonly double[] DefMach = { 0, 0.3, 0.6, 0.9, 1.1, 1.3, 1.6, 2.0 };
+
+        public static PerformanceGrid Build(EngineDesignData d, DesignConstants c, double[] throttles = null, double[] alts = null,
+                                            double[] machs = null, double abFrac = 0, IntakeInstall install = null)
+        {
+            var rt = new RealtimeSampler(d, c, 40, install);
+            return Fill(throttles ?? DefThrottle, alts ?? DefAlt, machs ?? DefMach, (t, a, m) => rt.Sample(t, a, m, abFrac));
+        }
+
+        public static PerformanceGrid BuildCoarse(EngineDesignData d, DesignConstants c)
+        {
+            return Build(d, c, new[] { 0.05, 0.4, 0.7, 1.0 }, new[] { 0.0, 4000, 8000, 12000 }, new[] { 0.0, 0.3, 0.6, 0.9, 1.3 });
+        }
+
+        public static PerformanceGrid BuildCached(EngineDesignData d, DesignConstants c, double abFrac = 0, IntakeInstall install = null)
+        {
+            return Cached(DesignSignature.Of(d) + "|" + (install != null ? install.Signature : "") + "|" + abFrac.ToString("R", CultureInfo.InvariantCulture),
+                () => Build(d, c, null, null, null, abFrac, install));
+        }
+
+        public static PerformanceGrid BuildSimpleCached(SimpleDesign sd, SimpleConstants c, double abFrac)
+        {
+            // 加力表用设计自己的加力油气比，干态表给 0
+            return Cached(DesignSignature.Of(sd) + "|" + abFrac.ToString("R", CultureInfo.InvariantCulture),
+                () => Fill(DefThrottle, DefAlt, DefMach, (t, a, m) =>
+                {
+                    var r = Simple.Solve(sd, a, m, t, abFrac > 0 ? -1.0 : 0.0, c);
+                    return new PerformanceGrid.Sample
+                    {
+                        Thrust = r.Ok ? r.NetThrust : 0, Sfc = r.Ok ? r.Sfc : 0, MassFlow = r.MdotAir, MdotCore = r.MdotCore,
+                        ThrustCore = r.ThrustCore, FuelFlow = r.FuelFlow, N1 = r.N1Pct, N2 = r.N2Pct, N3 = r.N3Pct,
+                        Egt = r.T5, T7 = r.T7, Valid = r.Ok && r.NetThrust > 0
+                    };
+                }));
+        }
+
+        public static void ClearCache() { Cache.Clear(); CacheHits = 0; CacheMisses = 0; }
+
+        private static PerformanceGrid Cached(string key, Func<PerformanceGrid> build)
+        {
+            PerformanceGrid g;
+            if (Cache.TryGetValue(key, out g)) { CacheHits++; return g; }
+            CacheMisses++;
+            g = build();
+            Cache[key] = g;
+            return g;
+        }
+
+        private static PerformanceGrid Fill(double[] throttles, double[] alts, double[] machs, Func<double, double, double, PerformanceGrid.Sample> solve)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var g = new PerformanceGrid { Throttle = (double[])throttles.Clone(), Alt = (double[])alts.Clone(), Mach = (double[])machs.Clone() };
+            int n = g.Nt * g.Na * g.Nm;
+            g.Thrust = new double[n]; g.Sfc = new double[n]; g.MassFlow = new double[n];
+            g.MdotCore = new double[n]; g.ThrustCore = new double[n]; g.FuelFlow = new double[n];
+            g.N1 = new double[n]; g.N2 = new double[n]; g.N3 = new double[n]; g.Egt = new double[n];
+            g.T7 = new double[n]; g.Valid = new bool[n];
+            for (int ti = 0; ti < g.Nt; ti++)
+                for (int ai = 0; ai < g.Na; ai++)
+                    for (int mi = 0; mi < g.Nm; mi++)
+                    {
+                        var s = solve(g.Throttle[ti], g.Alt[ai], g.Mach[mi]);
+                        int k = g.Index(ti, ai, mi);
+                        g.Thrust[k] = s.Thrust; g.Sfc[k] = s.Sfc; g.MassFlow[k] = s.MassFlow;
+                        g.MdotCore[k] = s.MdotCore; g.ThrustCore[k] = s.ThrustCore; g.FuelFlow[k] = s.FuelFlow;
+                        g.N1[k] = s.N1; g.N2[k] = s.N2; g.N3[k] = s.N3; g.Egt[k] = s.Egt;
+                        g.T7[k] = s.T7; g.Valid[k] = s.Valid;
+                    }
+            g.BuiltAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            g.BuildSeconds = sw.Elapsed.TotalSeconds;
+            return g;
+        }
+    }
+    #endregion
+
     #region PlumeMath
 
     public static class PlumeMath
@@ -603,6 +690,102 @@ namespace GaldeRo.Core
             });
 
             return list;
+        }
+    }
+    #endregion
+
+    #region Technology eras
+
+    /// <summary>
+    /// 技术年代表：每个年代一组材料、效率与气动上限。名字以年代开头（"1970s"），
+    /// <see cref="Get"/> 查不到给 null；<c>new TechLevel()</c> 按 1970s 取值。
+    /// </summary>
+    public class TechLevel
+    {
+        private static readonly string[] Names = { "1940s", "1950s", "1960s", "1970s", "1980s", "1990s", "2000s", "2010s" };
+        private static TechLevel[] _all;
+
+        public readonly string Name;
+        public readonly double Year;                       // 年代中点（1970s → 1975）
+        public readonly double T3Limit, T4Limit, EgtRatio;  // K；排气温上限 = EgtRatio × T4Limit
+        public readonly double FarLbo, FarRich;             // 主燃区油气比：贫油熄火线 / 富油线
+        public readonly double OverspeedLimit;              // 超转线（分数）
+        public readonly double MaxTipMachFan, MaxTipMachComp, MaxTipMachTurb;  // 叶尖马赫（按海平面声速）
+        public readonly double StallPhi, StallPhiFan, PhiHighFan, PhiHighComp, SurgeMarginReq;
+        public readonly double FanEtaPol, LpcEtaPol, HpcEtaPol, HptEtaPol, LptEtaPol;
+        public readonly double MechEfficiency, BurnerEta, BurnerDpRatio, NozzleEta, NozzleNprFixedMax;
+        public readonly double FanPsi, CompressorPsi, TurbinePsi, TurbStagePrMax;  // 载荷系数 cp·ΔT/U²；单级落压比上限
+        public readonly double ClearanceM, ClearanceRefFrac, ClearanceSens;         // 叶尖间隙 m、参考间隙/叶高、每单位间隙比的效率损失
+        public readonly double ReRef, ReExponent;                                   // 雷诺数修正
+
+        public TechLevel() : this(3) { }
+
+        private TechLevel(int i)
+        {
+            Name = Names[i];
+            Year = 1945 + 10 * i;
+            T3Limit = At(i, 620, 700, 780, 850, 900, 950, 990, 1040);
+            T4Limit = At(i, 1100, 1200, 1350, 1650, 1750, 1850, 1950, 2000);
+            EgtRatio = At(i, 0.88, 0.84, 0.80, 0.76, 0.73, 0.70, 0.68, 0.66);
+            FarLbo = At(i, 0.010, 0.009, 0.008, 0.007, 0.0065, 0.006, 0.0055, 0.005);
+            FarRich = At(i, 0.036, 0.038, 0.040, 0.044, 0.046, 0.048, 0.050, 0.052);
+            OverspeedLimit = At(i, 1.02, 1.03, 1.04, 1.05, 1.06, 1.07, 1.08, 1.09);
+            MaxTipMachFan = At(i, 1.10, 1.20, 1.30, 1.40, 1.45, 1.50, 1.55, 1.55);
+            MaxTipMachComp = At(i, 1.00, 1.15, 1.30, 1.40, 1.45, 1.50, 1.55, 1.60);
+            MaxTipMachTurb = At(i, 0.95, 1.05, 1.15, 1.25, 1.30, 1.35, 1.40, 1.45);
+            StallPhi = At(i, 0.38, 0.36, 0.34, 0.32, 0.31, 0.30, 0.29, 0.28);
+            StallPhiFan = At(i, 0.36, 0.34, 0.32, 0.30, 0.29, 0.28, 0.27, 0.26);
+            PhiHighFan = At(i, 0.70, 0.72, 0.74, 0.76, 0.78, 0.80, 0.80, 0.80);
+            PhiHighComp = At(i, 0.65, 0.67, 0.69, 0.71, 0.73, 0.75, 0.75, 0.75);
+            SurgeMarginReq = At(i, 0.25, 0.22, 0.20, 0.18, 0.16, 0.15, 0.14, 0.12);
+            FanEtaPol = At(i, 0.82, 0.84, 0.86, 0.88, 0.895, 0.905, 0.915, 0.925);
+            LpcEtaPol = At(i, 0.82, 0.84, 0.86, 0.88, 0.89, 0.90, 0.91, 0.92);
+            HpcEtaPol = At(i, 0.835, 0.855, 0.875, 0.90, 0.905, 0.91, 0.915, 0.92);
+            HptEtaPol = At(i, 0.83, 0.845, 0.86, 0.89, 0.90, 0.905, 0.91, 0.915);
+            LptEtaPol = At(i, 0.85, 0.865, 0.88, 0.905, 0.915, 0.92, 0.925, 0.93);
+            MechEfficiency = At(i, 0.97, 0.975, 0.98, 0.985, 0.99, 0.99, 0.995, 0.995);
+            BurnerEta = At(i, 0.96, 0.97, 0.98, 0.985, 0.99, 0.99, 0.995, 0.995);
+            BurnerDpRatio = At(i, 0.08, 0.07, 0.06, 0.05, 0.045, 0.04, 0.04, 0.035);
+            NozzleEta = At(i, 0.94, 0.95, 0.96, 0.97, 0.975, 0.98, 0.98, 0.985);
+            NozzleNprFixedMax = At(i, 3, 3, 3, 4, 4, 4, 5, 5);
+            FanPsi = At(i, 0.16, 0.18, 0.20, 0.22, 0.24, 0.26, 0.28, 0.30);
+            CompressorPsi = At(i, 0.14, 0.155, 0.17, 0.20, 0.22, 0.24, 0.26, 0.28);
+            TurbinePsi = At(i, 1.0, 1.05, 1.1, 1.2, 1.3, 1.4, 1.5, 1.6);
+            TurbStagePrMax = At(i, 1.9, 2.1, 2.3, 2.5, 2.8, 3.1, 3.4, 3.7);
+            ClearanceM = At(i, 0.0012, 0.0010, 0.0008, 0.0006, 0.0005, 0.0004, 0.00035, 0.0003);
+            ClearanceRefFrac = At(i, 0.020, 0.018, 0.016, 0.014, 0.012, 0.011, 0.010, 0.010);
+            ClearanceSens = At(i, 1.6, 1.6, 1.5, 1.5, 1.4, 1.4, 1.3, 1.3);
+            ReRef = At(i, 3e5, 3e5, 2.5e5, 2.5e5, 2e5, 2e5, 2e5, 2e5);
+            ReExponent = 0.2;
+        }
+
+        private static double At(int i, params double[] byEra) { return byEra[i]; }
+
+        /// <summary>按年代名取（不分大小写）；不认识的名字给 null。</summary>
+        public static TechLevel Get(string name)
+        {
+            if (_all == null)
+            {
+                var all = new TechLevel[Names.Length];
+                for (int i = 0; i < all.Length; i++) all[i] = new TechLevel(i);
+                _all = all;
+            }
+            foreach (var t in _all)
+                if (string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) return t;
+            return null;
+        }
+
+        /// <summary>
+        /// 这个年代普通轴对称进气道的总压恢复：亚声速 0.95~0.99，超声速按 1−k·(M−1)^1.35 折减
+        /// （k 随年代从 0.10 降到 0.07）；1970 年前的材料在 Ma2.6 以上扛不住进气总温，再往下掉。
+        /// </summary>
+        public double IntakeTpr(double mach)
+        {
+            double k = (Year - 1945.0) / 70.0;
+            double tpr = 0.95 + 0.04 * k;
+            if (mach > 1.0) tpr *= 1.0 - (0.10 - 0.03 * k) * Math.Pow(mach - 1.0, 1.35);
+            if (Year < 1970 && mach > 2.6) tpr *= 1.0 - 0.3 * (mach - 2.6);
+            return Math.Max(tpr, 0.05);
         }
     }
     #endregion

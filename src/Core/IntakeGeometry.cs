@@ -73,7 +73,7 @@ namespace GaldeRo.Core
             double lipR = sp.ResolvedLipRadius(phiC);
             // Example: a 1 m capture caps a non-fixed lip at 15 mm, and the 2 mm floor below still
             // applies.
-            if (sp.Kind != IntakeKind.Fixed) lipR = Math.Min(lipR, phiC * 0.015);
+            if (sp.Kind != IntakeKind.Axial) lipR = Math.Min(lipR, phiC * 0.015);
             s.LipRadius = Math.Max(lipR, 0.002);
 
             BuildDuct(s, sp);
@@ -110,7 +110,7 @@ namespace GaldeRo.Core
             s.YThroat = s.YFront - s.Length * ThroatFrac;
             s.YFace = s.YFront - s.Length;
             double lipR = sp.ResolvedLipRadius(phiC);
-            if (sp.Kind != IntakeKind.Fixed) lipR = Math.Min(lipR, phiC * 0.015);
+            if (sp.Kind != IntakeKind.Axial) lipR = Math.Min(lipR, phiC * 0.015);
             s.LipRadius = Math.Max(lipR, 0.002);
             // The cowl clears the lip by 1.2 lip radii but never drops below 98 % of the face
             // radius.
@@ -257,6 +257,28 @@ namespace GaldeRo.Core
             IntakeShape s = Of(d);
             return Math.PI * s.RThroat * s.RThroat;
         }
+    }
+
+    // IntakeGeometry.Of / OfPart 的结果：面积、半径、站位与三条轮廓线（y 轴向，r 半径）。
+    public sealed class IntakeShape
+    {
+        public IntakeKind Kind;
+        public double CaptureArea, ThroatArea, FaceArea;
+        public double RCapture, RThroat, RFace, LipRadius;
+        public double Length, YFront, YThroat, YFace;
+        public double RampAngleDeg, ConeTipShift;
+        public bool HasCenterBody, CaptureClamped;
+        public List<IntakePoint> Duct = new List<IntakePoint>();
+        public List<IntakePoint> Cowl = new List<IntakePoint>();
+        public List<IntakePoint> CenterBody = new List<IntakePoint>();
+    }
+
+    // 轮廓线上的一个站：轴向 Y、半径 R、站名。
+    public struct IntakePoint
+    {
+        public double Y, R;
+        public string Name;
+        public IntakePoint(double y, double r, string name) { Y = y; R = r; Name = name; }
     }
 
     // ── 装在零件上的进气（多件）──────────────────────────────

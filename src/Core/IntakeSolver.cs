@@ -80,7 +80,7 @@ namespace GaldeRo.Core
             // A design value of zero or less means the kind's default is used; either way the
             // result lands in [0.2, 1.0].
             if (spec != null && spec.FaceMachDesign > 0) return Math.Min(Math.Max(spec.FaceMachDesign, FaceMachMin), 1.0);
-            return Math.Min(Math.Max(IntakeSpec.DefaultFaceMach(spec != null ? spec.Kind : IntakeKind.Fixed), FaceMachMin), 1.0);
+            return Math.Min(Math.Max(IntakeSpec.DefaultFaceMach(spec != null ? spec.Kind : IntakeKind.Axial), FaceMachMin), 1.0);
         }
 
         /// <summary>兼容旧蓝图/试车界面：用已安装 IntakeSpec（或设计快照回退）求解任务点。</summary>
@@ -337,5 +337,233 @@ namespace GaldeRo.Core
             }
             return list;
         }
+    }
+
+    /// <summary>进气道规格（存档形式见 <see cref="IntakeSpecCodec"/>）。0 表示自动。</summary>
+    public class IntakeSpec
+    {
+        public IntakeKind Kind = IntakeKind.Axial;
+        public double CaptureDiameter, ThroatRatio, FaceMachDesign, BleedFrac, LipRadius, ConeTipShift, DuctBendDeg, AlphaDeg, BetaDeg;
+        public RecoveryModel Model = RecoveryModel.Empirical;
+        public bool VariableGeometry;
+        public IntakeProfile Shape;
+
+        public IntakeSpec Clone()
+        {
+            var c = (IntakeSpec)MemberwiseClone();
+            c.Shape = Shape != null ? Shape.Clone() : null;
+            return c;
+        }
+
+        /// <summary>填好自动项的副本；有型线时捕获直径、喉道比与弯曲由型线量出。</summary>
+        public IntakeSpec Resolved()
+        {
+            IntakeSpec r = Clone();
+            if (Intake.HasProfile(r))
+            {
+                r.CaptureDiameter = r.Shape.EquivalentCaptureDiameter;
+                r.ThroatRatio = r.Shape.ThroatRatio;
+                r.DuctBendDeg = r.Shape.BendDeg;
+            }
+            if (r.ThroatRatio <= 0) r.ThroatRatio = DefaultThroatRatio(r.Kind);
+            return r;
+        }
+
+        /// <summary>唇口半径：给定值优先，否则取捕获直径的 3%。</summary>
+        public double ResolvedLipRadius(double captureDiameter)
+        {
+            return LipRadius > 0 ? LipRadius : 0.03 * Math.Max(captureDiameter, 0.0);
+        }
+
+        public static double DefaultFaceMach(IntakeKind kind) { return 0.5; }
+
+        public static double DefaultThroatRatio(IntakeKind kind)
+        {
+            switch (kind)
+            {
+                case IntakeKind.Pitot: return 0.95;
+                case IntakeKind.Ramp: return 0.80;
+                case IntakeKind.Cone: return 0.85;
+                default: return 0.90;
+            }
+        }
+
+        public static string KindName(IntakeKind kind)
+        {
+            switch (kind)
+            {
+                case IntakeKind.Pitot: return Loc.T("皮托", "Pitot");
+                case IntakeKind.Ramp: return Loc.T("二维斜板", "2D ramp");
+                case IntakeKind.Cone: return Loc.T("锥体", "Cone");
+                default: return Loc.T("轴对称", "Axial");
+            }
+        }
+    }
+
+    /// <summary>非设计点用的进气道状态：总压恢复、是否可解、抽气后的流量系数。</summary>
+    public struct IntakeState
+    {
+        public double Tpr;
+        public bool Ok;
+        public double FlowFactor;
+    }
+
+    /// <summary>进气道模型：恢复、起动、面积与可调几何。</summary>
+    public static class Intake
+    {
+        public static bool HasProfile(IntakeSpec spec)
+        {
+            return spec != null && spec.Shape != null && spec.Shape.Sections != null && spec.Shape.Sections.Count >= 2;
+        }
+
+        /// <summary>
+        /// 总压恢复（不含弯折、横流与风道损失）。亚声速段按年代曲线；超声速：
+        /// 经验模型按型式（皮托正激波、斜板两道斜激波、锥体单道锥激波，再接正激波），
+        /// 激波模型按型线（或斜板角）的压缩，未起动按正激波。
+        /// </summary>
+        public static double Recovery(IntakeSpec spec, TechLevel tech, double mach, double designMach = double.NaN)
+        {
+            IntakeSpec s = spec ?? new IntakeSpec();
+            double sub = tech.IntakeTpr(Math.Min(mach, 1.0));
+            if (s.Model == RecoveryModel.Shock)
+            {
+                if (!Started(s, mach, designMach)) return sub * Shock.NormalShockPtRatio(mach);
+                return sub * Compress(mach, CompressionDeg(s, mach, designMach), HasProfile(s) ? s.Shape.CompressionStages : 1);
+            }
+            switch (s.Kind)
+            {
+                case IntakeKind.Pitot: return sub * Shock.NormalShockPtRatio(mach);
+                case IntakeKind.Ramp: return sub * Compress(mach, CompressionDeg(s, mach, designMach), 2);
+                case IntakeKind.Cone:
+                {
+                    double m2;
+                    double pt = Shock.ConeShockPtRatio(mach, CompressionDeg(s, mach, designMach), out m2);
+                    return sub * (pt > 0 ? pt * Shock.NormalShockPtRatio(m2) : Shock.NormalShockPtRatio(mach));
+                }
+                default: return tech.IntakeTpr(mach);
+            }
+        }
+
+        // 斜激波压缩后接正激波；脱体时按正激波。
+        static double Compress(double mach, double deg, int stages)
+        {
+            double mThroat, pt;
+            return Shock.CompressionsTotal(mach, deg, stages, out mThroat, out pt) ? pt : Shock.NormalShockPtRatio(mach);
+        }
+
+        // 压缩角：有型线取型线，否则按斜板角；没给设计马赫时按当前马赫配。
+        static double CompressionDeg(IntakeSpec s, double mach, double designMach)
+        {
+            if (HasProfile(s)) return s.Shape.CompressionDeg;
+            return RampHalfAngleDeg(s.Kind, designMach > 0 ? designMach : mach);
+        }
+
+        /// <summary>超声速时压缩角超过该马赫的 θmax 即未起动。</summary>
+        public static bool Started(IntakeSpec spec, double mach, double designMach)
+        {
+            if (!(mach > 1.0)) return true;
+            return CompressionDeg(spec ?? new IntakeSpec(), mach, designMach) <= Shock.MaxDeflectionDeg(mach);
+        }
+
+        /// <summary>斜板/锥半角 ≈ 8+5×(M设计−1)，夹在 6..20°；设计马赫非正按 0.9；皮托与轴对称没有压缩面。</summary>
+        public static double RampHalfAngleDeg(IntakeKind kind, double designMach)
+        {
+            if (kind != IntakeKind.Ramp && kind != IntakeKind.Cone) return 0.0;
+            double M = designMach > 0 ? designMach : 0.9;
+            return Math.Max(6.0, Math.Min(20.0, 8.0 + 5.0 * (M - 1.0)));
+        }
+
+        /// <summary>型式与设计马赫不相配时的告警，相配返回 null。</summary>
+        public static string Mismatch(EngineDesignData d, IntakeSpec spec)
+        {
+            IntakeKind kind = spec != null ? spec.Kind : IntakeKind.Axial;
+            double m = d != null ? d.DesignMach : 0.0;
+            double max = kind == IntakeKind.Pitot ? 1.5 : kind == IntakeKind.Axial ? 2.2 : 4.0;
+            if (m <= max) return null;
+            return string.Format(Loc.T("{0}进气道只适合 Ma {1:F1} 以下，设计马赫 {2:F2} 的正激波损失太大，换斜板或锥体",
+                "A {0} intake suits Ma {1:F1} and below; at design Mach {2:F2} the normal shock costs too much, use a ramp or a cone"),
+                IntakeSpec.KindName(kind), max, m);
+        }
+
+        static IntakeSpec SpecOf(EngineDesignData d)
+        {
+            return (d.Intake ?? new IntakeSpec()).Resolved();
+        }
+
+        /// <summary>捕获面积：给了捕获直径按 π/4·D²，否则由发动机面按喉道比放大。</summary>
+        public static double CaptureAreaOf(EngineDesignData d)
+        {
+            IntakeSpec s = SpecOf(d);
+            if (s.CaptureDiameter > 0) return Math.PI * 0.25 * s.CaptureDiameter * s.CaptureDiameter;
+            return d.EngineFaceArea() / Math.Min(Math.Max(s.ThroatRatio, 0.2), 1.2);
+        }
+
+        /// <summary>喉道面积：给了捕获直径按捕获 × 喉道比，否则等于发动机面（老口径）。</summary>
+        public static double ThroatAreaOf(EngineDesignData d)
+        {
+            IntakeSpec s = SpecOf(d);
+            if (s.CaptureDiameter > 0) return CaptureAreaOf(d) * Math.Min(Math.Max(s.ThroatRatio, 0.2), 1.2);
+            return d.EngineFaceArea();
+        }
+
+        public static double CaptureDiameterOf(EngineDesignData d)
+        {
+            return Math.Sqrt(4.0 * CaptureAreaOf(d) / Math.PI);
+        }
+
+        /// <summary>设计马赫：有型线时由压缩角按斜板角规则反推，否则取 fallback。</summary>
+        public static double DesignMachOf(IntakeSpec spec, double fallback = double.NaN)
+        {
+            if (HasProfile(spec)) return Math.Max(1.0 + (spec.Shape.CompressionDeg - 8.0) / 5.0, 0.0);
+            return fallback;
+        }
+
+        /// <summary>迎角与侧滑合成的来流偏角 [deg]。</summary>
+        public static double CrossflowDeg(double alphaDeg, double betaDeg)
+        {
+            return Math.Sqrt(alphaDeg * alphaDeg + betaDeg * betaDeg);
+        }
+
+        // 每度偏角的恢复损失：斜板最敏感。
+        static double IncidencePerDeg(IntakeKind kind)
+        {
+            return kind == IntakeKind.Ramp ? 0.004 : kind == IntakeKind.Cone ? 0.003 : kind == IntakeKind.Axial ? 0.002 : 0.0015;
+        }
+
+        public static double IncidenceLossFactor(IntakeKind kind, double crossDeg)
+        {
+            return Math.Max(0.7, 1.0 - IncidencePerDeg(kind) * Math.Max(crossDeg, 0.0));
+        }
+
+        /// <summary>偏角超过型式的容限（超声速时减半）时的告警，否则 null。</summary>
+        public static string IncidenceWarning(IntakeKind kind, double crossDeg, double mach)
+        {
+            double limit = 0.04 / IncidencePerDeg(kind) * (mach > 1.0 ? 0.5 : 1.0);
+            if (!(crossDeg > limit)) return null;
+            return string.Format(Loc.T("来流偏角 {0:F1}° 超过{1}进气道的 {2:F0}°：总压恢复掉 {3:P1}，出口畸变上升",
+                "Crossflow {0:F1} deg exceeds the {2:F0} deg a {1} intake tolerates: recovery drops {3:P1} and distortion rises"),
+                crossDeg, IntakeSpec.KindName(kind), limit, 1.0 - IncidenceLossFactor(kind, crossDeg));
+        }
+
+        /// <summary>可调几何的喉道系数：斜板/锥体装了机构时 M1.2 起线性收窄，M2.6 收到 0.82；其余恒为 1。</summary>
+        public static double ThroatFactor(IntakeSpec spec, double mach)
+        {
+            if (spec == null || !spec.VariableGeometry || (spec.Kind != IntakeKind.Ramp && spec.Kind != IntakeKind.Cone)) return 1.0;
+            double t = Math.Min(Math.Max((mach - 1.2) / (2.6 - 1.2), 0.0), 1.0);
+            return 1.0 - 0.18 * t;
+        }
+
+        /// <summary>非设计点进气道：恢复取求解器结果。设计点流量已扣过抽气，流量系数相对设计点为 1。</summary>
+        public static IntakeState Evaluate(EngineDesignData d, double mach, double faceMachOverride)
+        {
+            IntakeSolution sol = IntakeSolver.Solve(d, mach, faceMachOverride);
+            return new IntakeState { Tpr = sol.Tpr, Ok = sol.Ok, FlowFactor = 1.0 };
+        }
+
+        public static string KindNameOf(IntakeKind kind) { return IntakeSpec.KindName(kind); }
+
+        public static double VariableGeometryMassKg(double captureArea) { return 8.0 + 20.0 * Math.Max(captureArea, 0.0); }
+
+        public static double VariableGeometryCost(double captureArea) { return 600.0 + 1500.0 * Math.Max(captureArea, 0.0); }
     }
 }

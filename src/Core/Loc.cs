@@ -218,4 +218,22 @@ namespace GaldeRo.Core
             return string.Format("语言 {0}｜漏翻 {1} 句｜探测 {2}", Name(Current), Fallbacks, ProbeState);
         }
     }
+
+    /// <summary>
+    /// 提示表查询。表的键按类装载时的语言登记，所以先按原样找，再经 Canonical（英→中）与 EnglishOf（中→英）各找一次。
+    /// </summary>
+    public static class HintIndex
+    {
+        public static string Find(IDictionary<string, string> table, string label)
+        {
+            if (string.IsNullOrEmpty(label)) { return null; }
+            string hit;
+            if (table.TryGetValue(label, out hit)) { return hit; }
+            string zh = Loc.Canonical(label);
+            if (table.TryGetValue(zh, out hit)) { return hit; }
+            string en = Loc.EnglishOf(label);
+            if (en != null && table.TryGetValue(en, out hit)) { return hit; }
+            return null;
+        }
+    }
 }

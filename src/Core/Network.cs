@@ -500,7 +500,7 @@ namespace GaldeRo.Core
                     {
                         // A lit afterburner on a convergent nozzle only adds a warning; the solve
                         // still proceeds.
-                        if (d.Afterburner.Enabled && d.Nozzle == NozzleKind.Convergent)
+                        if (d.Afterburner.Enabled && d.Nozzle == NozzleKind.Converging)
                         {
                             res.Warnings.Add(Loc.T("配了加力却用固定收敛喷管：加力后落压比升到 5–6，欠膨胀损失会吃掉不少推力，真实加力机都用可变面积喷管",
                                                    "Afterburner with a fixed convergent nozzle: with the burner lit the pressure ratio climbs to 5-6, and underexpansion eats a good share of the thrust; real afterburning engines all use a variable-area nozzle"));

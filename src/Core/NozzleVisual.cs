@@ -219,4 +219,125 @@ namespace GaldeRo.Core
             return v;
         }
     }
+
+    public struct Vec3
+    {
+        public double X, Y, Z;
+
+        public Vec3(double x, double y, double z)
+        {
+            X = x; Y = y; Z = z;
+        }
+
+        public static Vec3 Zero
+        {
+            get { return new Vec3(0, 0, 0); }
+        }
+
+        public double Length
+        {
+            get { return Math.Sqrt(X * X + Y * Y + Z * Z); }
+        }
+
+        // A zero vector normalizes to Zero rather than NaN.
+        public Vec3 Normalized
+        {
+            get { double l = Length; return l > 1e-12 ? this * (1.0 / l) : Zero; }
+        }
+
+        public static double Dot(Vec3 a, Vec3 b)
+        {
+            return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+        }
+
+        public static Vec3 Cross(Vec3 a, Vec3 b)
+        {
+            return new Vec3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+        }
+
+        public static Vec3 operator +(Vec3 a, Vec3 b) { return new Vec3(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
+        public static Vec3 operator -(Vec3 a, Vec3 b) { return new Vec3(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
+        public static Vec3 operator *(Vec3 a, double k) { return new Vec3(a.X * k, a.Y * k, a.Z * k); }
+
+        public override string ToString()
+        {
+            return string.Format("({0:F3}, {1:F3}, {2:F3})", X, Y, Z);
+        }
+    }
+
+    /// <summary>
+    /// Nozzle deflection. Pitch leans the thrust along up and yaw along right, each signed so the
+    /// torque about the centre of mass turns the nose the commanded way (the sign follows whether
+    /// the nozzle sits aft or forward of the centre of mass); roll leans it tangentially about the
+    /// axis, which needs the nozzle off the centreline.
+    /// </summary>
+    public static class ThrustVector
+    {
+        public static Vec3 Direction(Vec3 axis, Vec3 arm, Vec3 right, Vec3 up, double pitch, double yaw, double maxDeg, out double angleDeg)
+        {
+            return Direction(axis, arm, right, up, pitch, yaw, 0.0, true, true, false, maxDeg, out angleDeg);
+        }
+
+        public static Vec3 Direction(Vec3 axis, Vec3 arm, Vec3 right, Vec3 up, double pitch, double yaw, double roll,
+            bool pitchOn, bool yawOn, bool rollOn, double maxDeg, out double angleDeg)
+        {
+            // Lateral basis: right across the axis, and up across both. When up lies along the axis
+            // the cross product stands in for it.
+            Vec3 e1 = (right - axis * Vec3.Dot(right, axis)).Normalized;
+            Vec3 e2 = Vec3.Cross(axis, e1);
+            if (Vec3.Dot(e2, up) < 0.0) e2 = e2 * -1.0;
+            double k = Vec3.Dot(arm, axis) > 0.0 ? -1.0 : 1.0;
+            Vec3 side = Vec3.Zero;
+            if (pitchOn) side = side - e2 * (k * pitch);
+            if (yawOn) side = side - e1 * (k * yaw);
+            if (rollOn) side = side + Vec3.Cross(axis, (arm - axis * Vec3.Dot(arm, axis)).Normalized) * roll;
+            // Example: full command at 15° gives 15° and an axial share of cos 15° = 0.966.
+            angleDeg = maxDeg * Math.Min(1.0, side.Length);
+            double rad = angleDeg * Math.PI / 180.0;
+            return axis * Math.Cos(rad) + side.Normalized * Math.Sin(rad);
+        }
+
+        /// <summary>Cosine between the torque of the thrust's sideways part about the centre of
+        /// mass and the commanded axis; 0 when either is zero.</summary>
+        public static double TorqueAlign(Vec3 arm, Vec3 axis, Vec3 thrustDir, Vec3 ctrlDir)
+        {
+            Vec3 side = thrustDir - axis * Vec3.Dot(thrustDir, axis);
+            return Vec3.Dot(Vec3.Cross(arm, side).Normalized, ctrlDir.Normalized);
+        }
+    }
+
+    /// <summary>
+    /// Pilot input per vectoring axis after a 4 % dead band (rescaled so the command stays
+    /// continuous) and a slew limit, so SAS jitter does not shake the petals.
+    /// </summary>
+    public class VectorCommand
+    {
+        public const double DeadBand = 0.04;
+        public const double SlewPerSec = 2.0;
+
+        public double Pitch { get; private set; }
+        public double Yaw { get; private set; }
+        public double Roll { get; private set; }
+
+        public void Step(float pitch, float yaw, float roll, double dt, bool pitchOn, bool yawOn, bool rollOn)
+        {
+            Pitch = Axis(Pitch, pitch, dt, pitchOn);
+            Yaw = Axis(Yaw, yaw, dt, yawOn);
+            Roll = Axis(Roll, roll, dt, rollOn);
+        }
+
+        public void Reset()
+        {
+            Pitch = 0; Yaw = 0; Roll = 0;
+        }
+
+        static double Axis(double current, double input, double dt, bool on)
+        {
+            if (!on) return 0.0;
+            double mag = Math.Abs(input);
+            double target = mag < DeadBand ? 0.0 : Math.Sign(input) * (mag - DeadBand) / (1.0 - DeadBand);
+            double step = SlewPerSec * dt;
+            return current + Math.Max(-step, Math.Min(step, target - current));
+        }
+    }
 }

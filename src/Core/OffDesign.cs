@@ -405,7 +405,7 @@ namespace GaldeRo.Core
             IntakeState st = Intake.Evaluate(d, mach, 0.0);
             bool partFed = install != null && install.Present;
             IntakeSolution part = partFed
-                ? install.ToSolution(alt, mach, d.EngineFaceArea(), d.EngineFaceMach())
+                ? install.ToSolution(alt, mach, d.EngineFaceArea(), d.EngineFaceMach(), double.NaN)
                 : null;
             // Only a valid installed intake replaces TPR. Otherwise partFed is cleared so the
             // throat check uses IntakeSolver.
@@ -739,7 +739,7 @@ namespace GaldeRo.Core
             // The same intake solution supplies TPR and the throat capacity when an installed part
             // is valid.
             IntakeSolution solSec = partFed ? part
-                : IntakeSolver.SolveAt(d.Intake, d, alt, mach, 0.0);
+                : IntakeSolver.SolveAt(d.Intake, d, alt, mach, 0.0, double.NaN);
             res.IntakeTpr = solSec.Tpr;
             res.IntakeCapacity = solSec.AvailableMassFlow;
             if (solSec.Valid && solSec.AvailableMassFlow > 0

@@ -139,4 +139,46 @@ namespace GaldeRo.Core
             return lo;
         }
     }
+
+    /// <summary>未点火/熄火时的风车状态：来流冲压带转的转速与迎风阻力。</summary>
+    public struct WindmillState
+    {
+        public bool Valid;
+        /// <summary>风车转速（0~1）：停车惯性掉到这里为止，再点火也从这里起。</summary>
+        public double SpoolStart;
+        public double DragN;
+        public double N2Pct;
+        public double Cd;
+    }
+
+    /// <summary>风车：冲压头（进气总压减静压）推着转子转，也按进气口面积挡风。</summary>
+    public static class Windmill
+    {
+        /// <summary>风车阻力系数，按进气口面积与冲压头计。</summary>
+        public const double DragCoef = 0.25;
+        /// <summary>冲压头折成的来流速度每一个海平面声速给多少转速。</summary>
+        public const double SpoolPerMach = 0.3;
+
+        public static WindmillState Compute(EngineDesignData d, double alt, double mach, double frontAreaM2)
+        {
+            double p, t;
+            Gas.Isa(alt, out p, out t);
+            double rho = p / (Gas.R * t);
+            // Ram head at the face; below static pressure (Mach 0, intake loss) there is no flow.
+            double head = Math.Max(0.0, Relight.FacePressureKPa(d, alt, mach) * 1000.0 - p);
+            double v = Math.Sqrt(2.0 * head / rho);
+            var w = new WindmillState();
+            w.Valid = true;
+            w.Cd = DragCoef;
+            w.DragN = DragCoef * head * frontAreaM2;
+            w.SpoolStart = Math.Min(1.0, SpoolPerMach * v / Gas.SoundSpeed(Gas.T0));
+            w.N2Pct = w.SpoolStart * 100.0;
+            return w;
+        }
+
+        public static double DragPercentOfMax(WindmillState w, double seaLevelThrustN)
+        {
+            return w.DragN / Math.Max(seaLevelThrustN, 1.0) * 100.0;
+        }
+    }
 }

@@ -75,8 +75,8 @@ namespace GaldeRo.Diagnostics
                 }
                 Log("  3 级离心判据：" + centWarn);
                 // 轴流和离心各画一份，比较分部件数。
-                int nAx = GaldeRoMeshBuilder.BuildComponents(ax, includeEngine: false).Count;
-                int nCf = GaldeRoMeshBuilder.BuildComponents(cf2, includeEngine: false).Count;
+                int nAx = GaldeRoMeshBuilder.BuildComponents(ax, false).Count;
+                int nCf = GaldeRoMeshBuilder.BuildComponents(cf2, false).Count;
                 Log(string.Format("  分部件数：轴流 {0} 个 → 离心 {1} 个（离心盘鼓出核心机一圈）", nAx, nCf));
             }
             catch (Exception e) { Log("压气机形式异常: " + e); }
@@ -124,8 +124,8 @@ namespace GaldeRo.Diagnostics
                 Log("  罐数太少判据：" + warnCans);
                 // 形状只改机匣段的隆起：分部件数两边对照，再列出机匣段半径系数。
                 {
-                    int m1 = GaldeRoMeshBuilder.BuildComponents(can, includeEngine: false).Count,
-                        m2 = GaldeRoMeshBuilder.BuildComponents(ann, includeEngine: false).Count;
+                    int m1 = GaldeRoMeshBuilder.BuildComponents(can, false).Count,
+                        m2 = GaldeRoMeshBuilder.BuildComponents(ann, false).Count;
                     Log(string.Format("  半径：罐式机匣段 {0:F2}×RCore，环形 {1:F2}×RCore（隆起在核心机轮廓里，部件数都是 {2}/{3} 不变）",
                         GaldeRoMeshBuilder.BurnerShellFactor(can), GaldeRoMeshBuilder.BurnerShellFactor(ann), m1, m2));
                 }

@@ -122,8 +122,8 @@ namespace GaldeRo.Diagnostics
                 double worstDev = 0;
                 for (int i = 0; i < pts.GetLength(0); i++)
                 {
-                    var a = grid.Sample(pts[i, 0], pts[i, 1], pts[i, 2]);
-                    var b = rt.Sample(pts[i, 0], pts[i, 1], pts[i, 2]);
+                    var a = grid.Sample(pts[i, 0], pts[i, 1], pts[i, 2], 0);
+                    var b = rt.Sample(pts[i, 0], pts[i, 1], pts[i, 2], 0);
                     // Relative deviation uses the grid value as reference, floored at 1 N so a
                     // zero-thrust point cannot divide by zero. Example: grid 50 kN and realtime 51
                     // kN give 2.00%.
@@ -146,7 +146,7 @@ namespace GaldeRo.Diagnostics
                     rt.Invalidate();
                     // Inputs shift every iteration, throttle 0.55 to 0.77, altitude 500 to 940 m
                     // and Mach 0.20 to 0.31, so each call solves a different point.
-                    rt.Sample(0.55 + 0.02 * i, 500 + 40 * i, 0.20 + 0.01 * i);
+                    rt.Sample(0.55 + 0.02 * i, 500 + 40 * i, 0.20 + 0.01 * i, 0);
                 }
                 sw.Stop();
                 // Mean time per call. Example: 0.2 ms per solve gives 12 ms per second at 60 calls
@@ -1179,7 +1179,7 @@ namespace GaldeRo.Diagnostics
                     if (kv.Value == null) continue;
                     okCnt++;
                     GaldeRo.Core.GasValidity val = kv.Value.Validate(out string why);
-                    if (val != GaldeRo.Core.GasValidity.Ok) { badCnt++; if (firstBad.Length == 0) firstBad = kv.Value.Label + "：" + why; }
+                    if (val != GaldeRo.Core.GasValidity.Valid) { badCnt++; if (firstBad.Length == 0) firstBad = kv.Value.Label + "：" + why; }
                 }
                 // A zero-flow bypass state at sea-level conditions, which must still validate as
                 // Ok.

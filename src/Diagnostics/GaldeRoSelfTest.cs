@@ -181,8 +181,8 @@ namespace GaldeRo.Diagnostics
                 // back afterwards.
                 string cur = p.GetValue(null, null) as string ?? "English";
                 p.SetValue(null, "English", null);
-                engine = KSP.Localization.Localizer.Format("#autoLOC_JF_engine_title");
-                intake = KSP.Localization.Localizer.Format("#autoLOC_JF_intake_title");
+                engine = global::KSP.Localization.Localizer.Format("#autoLOC_JF_engine_title");
+                intake = global::KSP.Localization.Localizer.Format("#autoLOC_JF_intake_title");
                 p.SetValue(null, cur, null);
                 return true;
             }

@@ -1,0 +1,71 @@
+using GaldeRo.Core;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    [Collection("GridFactory")]
+    public class GridFactoryTests
+    {
+        static readonly double[] Thr = { 0.3, 0.6, 1.0 }, Alt = { 0, 8000 }, Mach = { 0, 0.8 };
+
+        [Fact]
+        public void GridNodeEqualsRealtimeSolve()
+        {
+            var d = new EngineDesignData();
+            var c = OffDesign.DeriveDesignConstants(d);
+            var g = GridFactory.Build(d, c, Thr, Alt, Mach);
+            var rt = new RealtimeSampler(d, c, 40).Sample(0.6, 8000, 0.8, 0);
+            var node = g.Interp(0.6, 8000, 0.8);
+            Assert.True(rt.Valid && node.Valid);
+            Assert.Equal(rt.Thrust, node.Thrust, 6);
+            Assert.Equal(rt.FuelFlow, node.FuelFlow, 9);
+            Assert.Equal(rt.N1, node.N1, 6);
+        }
+
+        [Fact]
+        public void CacheKeysOnDesignContent()
+        {
+            GridFactory.ClearCache();
+            var d = new EngineDesignData();
+            var cold = GridFactory.BuildCached(d, OffDesign.DeriveDesignConstants(d));
+            for (int i = 0; i < 4; i++)
+            {
+                var same = d.Clone();
+                Assert.Same(cold, GridFactory.BuildCached(same, OffDesign.DeriveDesignConstants(same)));
+            }
+            Assert.Equal(1, GridFactory.CacheMisses);
+            Assert.Equal(4, GridFactory.CacheHits);
+            var big = d.Clone();
+            big.Fan.Diameter += 0.05;
+            var other = GridFactory.BuildCached(big, OffDesign.DeriveDesignConstants(big));
+            Assert.NotSame(cold, other);
+            Assert.NotEqual(cold.Interp(1, 0, 0).Thrust, other.Interp(1, 0, 0).Thrust);
+            GridFactory.ClearCache();
+            Assert.Equal(0, GridFactory.CacheHits + GridFactory.CacheMisses);
+        }
+
+        [Fact]
+        public void ThrustRisesWithThrottleAndWetIsNeverBelowDry()
+        {
+            var d = new EngineDesignData();
+            d.Afterburner.Enabled = true;
+            d.Afterburner.FuelRatio = 0.025;
+            d.Nozzle = NozzleKind.ConvergingDiverging;
+            var c = OffDesign.DeriveDesignConstants(d);
+            var dry = GridFactory.Build(d, c, Thr, Alt, Mach);
+            var wet = GridFactory.Build(d, c, Thr, Alt, Mach, 1.0);
+            for (int a = 0; a < Alt.Length; a++)
+                for (int m = 0; m < Mach.Length; m++)
+                {
+                    double full = dry.Thrust[dry.Index(Thr.Length - 1, a, m)];
+                    Assert.True(full > 0);
+                    for (int t = 0; t < Thr.Length; t++)
+                    {
+                        int k = dry.Index(t, a, m);
+                        Assert.True(full >= dry.Thrust[k]);
+                        Assert.True(wet.Thrust[k] >= dry.Thrust[k]);
+                    }
+                }
+        }
+    }
+}
