@@ -627,7 +627,7 @@ namespace GaldeRo
         private static int AddNozzleActuators(MeshAcc acc, Dims m, EngineDesignData d, bool flip)
         {
             if (!DetailSpec.Accessories(d.Detail)) return 0;
-            if (d.Nozzle == NozzleKind.Fixed) return 0;
+            if (d.Nozzle == NozzleKind.Converging) return 0;
             float rExit = NozzleExitR(m, d);
             float rEnd = rExit * 0.975f;
             float yEnd = m.YOut + m.L * 0.004f;
@@ -647,7 +647,7 @@ namespace GaldeRo
         internal static int ActuatorCount(EngineDesignData d)
         {
             if (!DetailSpec.Accessories(d.Detail)) return 0;
-            if (d.Nozzle == NozzleKind.Fixed) return 0;
+            if (d.Nozzle == NozzleKind.Converging) return 0;
             return 6;
         }
 
@@ -1733,7 +1733,7 @@ namespace GaldeRo
         public static float PlumeRadiusLimited(EngineDesignData d, bool ab, float openFrac)
         {
             float r = PlumeRadius(d, ab);
-            if (d == null || d.Nozzle == NozzleKind.Fixed) return r;
+            if (d == null || d.Nozzle == NozzleKind.Converging) return r;
             Dims m = Measure(d);
             if (!ab && m.HighBypass) return r;
             // Outside high-bypass dry running, the plume is scaled by the petal exit factor with a
@@ -1794,7 +1794,7 @@ namespace GaldeRo
         // 可调喷口花瓣：每片外皮、内皮、两条侧边和尾缘，可随矢量偏转。
         private static void AddNozzlePetals(MeshAcc acc, Dims m, EngineDesignData d, bool flip, float openFrac, float pitchDeg, float yawDeg)
         {
-            if (d.Nozzle == NozzleKind.Fixed) return;
+            if (d.Nozzle == NozzleKind.Converging) return;
             float rExit = NozzleExitR(m, d);
             float yHinge = m.YOut + m.L * 0.03f;
             float rHinge = rExit * 0.975f;
@@ -1928,7 +1928,7 @@ namespace GaldeRo
         public static void UpdatePetals(Part part, EngineDesignData d, float openFrac, float pitchDeg, float yawDeg)
         {
             if (part == null || d == null) return;
-            if (d.Nozzle == NozzleKind.Fixed) return;
+            if (d.Nozzle == NozzleKind.Converging) return;
             try
             {
                 Transform host = HostFor(part);

@@ -381,7 +381,7 @@ namespace GaldeRo.FX
         private static bool ApplyOffsets(PartModule mod, Vector3 s, Vector3 hazeS, bool zeroPosition)
         {
             bool result = false;
-            using (IEnumerator enumerator = FxList(mod).GetEnumerator())
+            IEnumerator enumerator = FxList(mod).GetEnumerator();
             {
                 while (enumerator.MoveNext())
                 {
@@ -735,7 +735,7 @@ namespace GaldeRo.FX
             }
 
             bool result = false;
-            using (IEnumerator enumerator = FxList(mod).GetEnumerator())
+            IEnumerator enumerator = FxList(mod).GetEnumerator();
             {
                 while (enumerator.MoveNext())
                 {
@@ -914,8 +914,8 @@ namespace GaldeRo.FX
         {
             try
             {
-                double num = GaldeRoMeshBuilder.PlumeRadiusLimited(d, wet: false, _openFrac);
-                double num2 = GaldeRoMeshBuilder.PlumeRadiusLimited(d, wet: true, _openFrac);
+                double num = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: false, _openFrac);
+                double num2 = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: true, _openFrac);
                 // Dry and wet radii fall back to each other. Only when both are 0.001 m or less is
                 // nothing changed.
                 if (num <= 0.001)
@@ -980,7 +980,7 @@ namespace GaldeRo.FX
         private void SyncScale(EngineDesignData d, double throttle, double abFrac)
         {
             // Fixed convergent nozzles never open, so after Sync their scale is left alone.
-            if (d == null || d.Nozzle == NozzleKind.ConvergentFixed)
+            if (d == null || d.Nozzle == NozzleKind.Converging)
             {
                 return;
             }
@@ -1000,7 +1000,7 @@ namespace GaldeRo.FX
                 throttle2 = moduleGaldeRoEngine.ConvertedSpeedNow;
             }
 
-            float num = (float)NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(d), throttle2, abFrac, d.Nozzle == NozzleKind.ConvergingDiverging, d.Nozzle != NozzleKind.ConvergentFixed, d.PetalLengthFrac);
+            float num = (float)NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(d), throttle2, abFrac, d.Nozzle == NozzleKind.ConvergingDiverging, d.Nozzle != NozzleKind.Converging, d.PetalLengthFrac);
             // Rescaling happens when the opening moved 0.02 or more, when the last scale failed,
             // or at least once a second regardless.
             bool flag = Time.time - _scaleTick > 1f;

@@ -518,7 +518,7 @@ namespace GaldeRo.KSP
                     readWindmill = step.Windmill.Valid && step.Windmill.DragN > 1 ? string.Format(GaldeRo.Core.Loc.T("{0:F2} kN（风车 N2 {1:F0}%）", "{0:F2} kN (windmilling, N2 {1:F0}%)"), step.Windmill.DragN / 1000.0, step.Windmill.N2Pct) : "";
                     ApplyStockBridge(_coastThrustKN, _coastFuelTps, step.Command);
                     UpdateSound(step.Spool, step.Spool, 0, false, alt);
-                    UpdatePlume(0, _coastThrustKN * 1000, step.Sample, 0);
+                    UpdatePlume(0, _coastThrustKN * 1000, step.Sample ?? new PerformanceGrid.Sample(), 0);
                     // The higher of N1 and N2 is shown, so a single-shaft engine with N2 at 0
                     // still shows its spool.
                     SetState(string.Format(GaldeRo.Core.Loc.T("{0}转速 {1:F0}%（在掉，掉到风车才停）｜油门推不回来了，要重新点火", "{0}spool {1:F0}% (decaying, stops at windmill) | throttle will not bring it back, relight required"), string.IsNullOrEmpty(_idleNote) ? GaldeRo.Core.Loc.T("停车惯性：", "coasting down: ") : _idleNote + "｜", Math.Max(readN2, readN1)));
@@ -560,7 +560,7 @@ namespace GaldeRo.KSP
                 string abTrText = AfterburnerTransient.Describe(_abState);
                 if (abRunning && _abState.Phase == AbPhase.Lighting) SetState(GaldeRo.Core.Loc.T("正常（", "OK (") + abTrText + "）");
                 else SetState(abRunning ? GaldeRo.Core.Loc.T("正常（加力）", "OK (afterburner)")
-                    : (abRequested && abNow.Status != FuelStatus.Ok ? GaldeRo.Core.Loc.T("加力点不着：", "afterburner will not light: ") + abNow.Note
+                    : (abRequested && !abNow.Lit ? GaldeRo.Core.Loc.T("加力点不着：", "afterburner will not light: ") + abNow.Note
                         : (_abState.Phase == AbPhase.Extinguishing ? GaldeRo.Core.Loc.T("正常（", "OK (") + abTrText + "）" : GaldeRo.Core.Loc.T("正常", "OK"))));
             }
             PerformanceGrid.Sample s = step.Sample;
@@ -662,7 +662,7 @@ namespace GaldeRo.KSP
             double maxThr1 = thrustN;
             if (s.Valid && Sampler != null)
             {
-                PerformanceGrid.Sample full = Sampler.Sample(1.0, alt, mach, s.AbFrac, s.AbAreaFrac);
+                PerformanceGrid.Sample full = Sampler.Sample(1.0, alt, mach, step.AbFrac, step.AbAreaFrac);
                 if (full.Valid && full.Thrust > 1) maxThr1 = full.Thrust;
             }
             maxThr1 = _lagMax.Step(maxThr1, dt, OutputTau);
@@ -717,7 +717,7 @@ namespace GaldeRo.KSP
             if (!UseSimple && DesignPoint != null)
                 try
                 {
-                    var tq = TorqueBalance.Build(Design, DesignPoint);
+                    var tq = TorqueBalance.Build(Design, DesignPoint, (Func<int, double>)null);
                     for (int ti = 0; ti < tq.Count; ti++) sb.AppendFormat(GaldeRo.Core.Loc.T("{0} 净转矩 {1:F0} N·m（涡轮 {2:F0} / 负载 {3:F0} kW）\n", "{0} net torque {1:F0} N·m (turbine {2:F0} / load {3:F0} kW)\n"), tq[ti].Name, tq[ti].NetTorque, tq[ti].TurbinePower / 1000.0, tq[ti].LoadPower / 1000.0);
                 }
                 catch (Exception e) { sb.AppendFormat(GaldeRo.Core.Loc.T("（逐轴转矩没算成：{0}）\n", "(per-shaft torque failed: {0})\n"), e.GetType().Name); }
@@ -725,7 +725,7 @@ namespace GaldeRo.KSP
                 try
                 {
                     var ch = DesignPoint.Chart;
-                    var wp = ch.WorkingPoint();
+                    var wp = ch.WorkingPoint(1.0);
                     sb.AppendFormat(GaldeRo.Core.Loc.T("压气机图 {0} 条转速线｜喘振裕度 {1:F1}%\n", "chart {0} speed lines | surge margin {1:F1}%\n"), ch.Lines.Count, ch.SurgeMargin(wp));
                     sb.AppendFormat(GaldeRo.Core.Loc.T("堵塞余量 {0:F1}%{1}\n", "choke margin {0:F1}%{1}\n"), ch.ChokeMargin(wp), ch.Choked(wp) ? GaldeRo.Core.Loc.T("（已越界）", " (past the line)") : "");
                     sb.AppendFormat(GaldeRo.Core.Loc.T("工作点 Wc {0:F1} kg/s｜π {1:F2}｜η {2:F2}\n", "operating point Wc {0:F1} kg/s | pi {1:F2} | eta {2:F2}\n"), wp.Wc, wp.Pr, wp.Eta);
@@ -1124,7 +1124,7 @@ namespace GaldeRo.KSP
             else if (UseRealtime)
             {
                 if (Consts == null || !Consts.Ok) return;
-                var rt = new GaldeRo.Core.RealtimeSampler(Design, Consts, intake: _install);
+                var rt = new GaldeRo.Core.RealtimeSampler(Design, Consts, install: _install);
                 rt.Hz = RealtimeHz;
                 // Realtime leaves Grid null, so every EnsureReady call rebuilds the sampler.
                 Sampler = rt; Grid = null; GridAb = null;
@@ -1408,12 +1408,12 @@ namespace GaldeRo.KSP
             if (vd == null) return;
             RefreshConvertedSpeed();
             // 喷口张角
-            double openNow = NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(vd), ConvertedSpeedNow, abFrac, vd.Nozzle == NozzleKind.ConvergingDiverging, vd.Nozzle != NozzleKind.Convergent, vd.PetalLengthFrac);
+            double openNow = NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(vd), ConvertedSpeedNow, abFrac, vd.Nozzle == NozzleKind.ConvergingDiverging, vd.Nozzle != NozzleKind.Converging, vd.PetalLengthFrac);
             float openFiltered = (float)_lagPetal.Step(openNow, dt, PetalTau);
             if (_petalOpen < 0) _petalOpen = openFiltered;
             // The gimbal limit is clamped to between 0 and 25 degrees.
             float maxDeg = (float)Math.Max(0, Math.Min(25, vd.GimbalMaxDeg));
-            bool active = vd.ThrustVectoring && vd.Nozzle != NozzleKind.Convergent && EngineIgnited && !flameout && vessel != null && maxDeg > 0.05f;
+            bool active = vd.ThrustVectoring && vd.Nozzle != NozzleKind.Converging && EngineIgnited && !flameout && vessel != null && maxDeg > 0.05f;
             float ctrlPitch = 0f, ctrlYaw = 0f, ctrlRoll = 0f;
             // When vectoring is inactive, zero stick input is fed in, so the command relaxes back
             // to centre.
@@ -1446,7 +1446,7 @@ namespace GaldeRo.KSP
             _vecYaw = (float)_lagVecY.Step(yvNow, dt, VectorTau);
             GaldeRoMeshBuilder.UpdatePetals(part, vd, _petalOpen, _vecPitch, _vecYaw);
             if (!vd.ThrustVectoring) { readVector = GaldeRo.Core.Loc.T("固定", "fixed"); }
-            else if (vd.Nozzle == NozzleKind.Convergent) { readVector = GaldeRo.Core.Loc.T("收敛喷管不可偏", "converging nozzle cannot vector"); }
+            else if (vd.Nozzle == NozzleKind.Converging) { readVector = GaldeRo.Core.Loc.T("收敛喷管不可偏", "converging nozzle cannot vector"); }
             else if (!vd.VectorPitch && !vd.VectorYaw && !vd.VectorRoll) { readVector = GaldeRo.Core.Loc.T("三轴都关", "all three axes off"); }
             else if (!active) { readVector = GaldeRo.Core.Loc.T("待机", "idle"); }
             else

@@ -1223,7 +1223,7 @@ namespace GaldeRo.UI
             }
             else
                 GUILayout.Label(Loc.T("关闭自动点亮：只能靠飞行中的「加力」按钮开，全开全关。", "Auto-light off: only the in-flight 'Afterburner' button lights it, all or nothing."));
-            if (_edit.Nozzle == NozzleKind.fixedConvergent)
+            if (_edit.Nozzle == NozzleKind.Converging)
                 GUILayout.Label(Loc.T("<color=#ffcc44>加力机的喷管会被气流卡住——建议改成可变面积或收扩喷管。</color>",
                     "<color=#ffcc44>An afterburning engine will choke its own nozzle — switch to a variable-area or convergent-divergent nozzle.</color>"));
         }
@@ -1297,11 +1297,11 @@ namespace GaldeRo.UI
             GUILayout.BeginHorizontal();
             bool tv = GUILayout.Toggle(_edit.ThrustVectoring, Loc.T(" 矢量喷口", " Vector nozzle"), GUILayout.Width(110f));
             if (tv != _edit.ThrustVectoring) _edit.ThrustVectoring = tv;
-            GUILayout.Label(_edit.Nozzle == NozzleKind.fixedConvergent
+            GUILayout.Label(_edit.Nozzle == NozzleKind.Converging
                 ? Loc.T("<color=#ffcc44>收敛喷管没有可动段，偏不了</color>", "<color=#ffcc44>A convergent nozzle has no moving section — it cannot vector</color>")
                 : Loc.T("跟着飞控的俯仰/偏航指令偏", "Follows the flight computer's pitch/yaw commands"), GUILayout.ExpandWidth(false));
             GUILayout.EndHorizontal();
-            if (_edit.ThrustVectoring && _edit.Nozzle != NozzleKind.fixedConvergent)
+            if (_edit.ThrustVectoring && _edit.Nozzle != NozzleKind.Converging)
             {
                 Slider(Loc.T("最大偏转角", "Maximum deflection"), ref _edit.GimbalMaxDeg, 0.0f, 25.0f, "F0", " °");
                 GUILayout.BeginHorizontal();
@@ -1801,6 +1801,7 @@ namespace GaldeRo.UI
                 if (OptionButton(cur == names[i], names[i], GUILayout.Width(54f)) && cur != names[i])
                 {
                     cur = names[i];
+                    _edit.TechName = cur;
                     Recompute();
                 }
             }

@@ -508,14 +508,19 @@ namespace GaldeRo.UI
         /// <summary>把当前设计连同出口直径一起写进这架上同款型号的每一件进气道。</summary>
         private void ApplyToSameModel()
         {
-            if (_target == null || _target.part == null || _target.part.vessel == null)
+            if (_target == null || _target.part == null)
             {
                 return;
             }
             // Matches by part name, so every intake of this model is included, the target among
             // them. Each one gets its own clone of the spec, plus the target's exit diameter, tech
-            // and length.
-            var parts = _target.part.vessel.parts;
+            // and length. Editor parts have no vessel, so the editor's ship is walked there.
+            var parts = EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts
+                : _target.part.vessel != null ? _target.part.vessel.parts : null;
+            if (parts == null)
+            {
+                return;
+            }
             for (int i = 0; i < parts.Count; i++)
             {
                 var m = parts[i].FindModuleImplementing<ModuleGaldeRoIntake>();

@@ -1,0 +1,125 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using GaldeRo.Core;
+using GaldeRo.KSP;
+using UnityEngine;
+using Waterfall;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    [Collection("Game")]
+    public class ModuleTests
+    {
+        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
+
+        // Parts made from their PART configs by the stand-in's PartLoader, placed and started as the game does.
+        static ModuleGaldeRoEngine Engine(GameScenes scene, bool intake = true)
+        {
+            KSPUtil.ApplicationRootPath = Root();
+            EngineLoop.DestroySceneObjects();
+            HighLogic.LoadedScene = scene;
+            var v = new GameObject("vessel").AddComponent<Vessel>();
+            v.situation = Vessel.Situations.FLYING;
+            v.parts.Add(PartLoader.BuildPart(PartLoader.getPartInfoByName("GaldeRoEngine")));
+            if (intake) v.parts.Add(PartLoader.BuildPart(PartLoader.getPartInfoByName("GaldeRoIntake")));
+            v.rootPart = v.parts[0];
+            if (scene == GameScenes.EDITOR) new GameObject("editor").AddComponent<EditorLogic>().ship.parts.AddRange(v.parts);
+            else foreach (Part p in v.parts) p.vessel = v;
+            foreach (Part p in v.parts) p.StartModules(scene == GameScenes.EDITOR ? PartModule.StartState.Editor : PartModule.StartState.Flying);
+            var e = v.rootPart.FindModuleImplementing<ModuleGaldeRoEngine>();
+            e.Activate();
+            v.ctrlState.mainThrottle = 1;
+            return e;
+        }
+
+        static float Run(ModuleGaldeRoEngine e, float throttle, int frames = 200)
+        {
+            e.vessel.ctrlState.mainThrottle = throttle;
+            for (int i = 0; i < frames; i++) EngineLoop.Frame();
+            return e.finalThrust;
+        }
+
+        [Fact]
+        public void FlightThrustAndReadoutsFollowThrottle()
+        {
+            var e = Engine(GameScenes.FLIGHT);
+            float full = Run(e, 1);
+            Assert.True(full > 0 && e.readFuelFlow > 0 && e.readN1 > 0 && e.readEgt > 0, $"{full} kN {e.readFuelFlow} kg/s N1 {e.readN1} EGT {e.readEgt}");
+            Assert.Equal(full, e.readThrust, 1);
+            Assert.True(Vector3.Dot(e.part.force, e.part.transform.up) > 0.9f * full);
+            Assert.True(Run(e, 0) < full);
+        }
+
+        [Fact]
+        public void AfterburnerEventCyclesModeAndLitAfterburnerRaisesThrust()
+        {
+            var e = Engine(GameScenes.FLIGHT);
+            EngineDesignData d = e.Design.Clone();
+            d.Afterburner.Enabled = true;
+            d.Afterburner.AutoLight = false;
+            e.ApplyDesign(d);
+            float dry = Run(e, 1);
+            BaseEvent ev = e.Events["ToggleAfterburnerEvent"];
+            System.Console.WriteLine($"DBG before {e.abAuto} {e.afterburnerLit} {e.readAbMode} {e.HasAfterburner()}");
+            ev.Invoke();
+            System.Console.WriteLine($"DBG after {e.abAuto} {e.afterburnerLit} {e.readAbMode}");
+            Assert.True(e.abAuto && !e.afterburnerLit);
+            ev.Invoke();
+            Assert.True(e.afterburnerLit);
+            Assert.True(Run(e, 1) > dry * 1.05f, $"dry {dry} kN, lit {e.finalThrust} kN");
+        }
+
+        [Fact]
+        public void ShutDownEngineCoastsDown()
+        {
+            var e = Engine(GameScenes.FLIGHT);
+            Run(e, 1);
+            float n1 = e.readN1;
+            e.Shutdown();
+            Run(e, 1, 30);
+            e.UpdateThrottle();
+            Assert.True(e.readN1 < n1 && e.readN1 > 0, $"N1 {n1} -> {e.readN1}");
+            Assert.Contains(Loc.T("停车惯性：", "coasting down: "), e.readState);
+        }
+
+        [Fact]
+        public void EngineWithoutIntakeDoesNotLight()
+        {
+            var e = Engine(GameScenes.FLIGHT, intake: false);
+            Assert.Equal(0f, Run(e, 1));
+            Assert.Equal(Loc.T("缺进气道（不吸气，点不着）", "no intake (no airflow, will not light)"), e.readState);
+        }
+
+        [Fact]
+        public void EditorMassAndCostFollowFanSize()
+        {
+            var e = Engine(GameScenes.EDITOR);
+            Part p = e.part;
+            float mass = p.GetModuleMass(p.prefabMass), cost = p.GetModuleCosts(p.partInfo.cost);
+            EngineDesignData d = e.Design.Clone();
+            d.Fan.Diameter *= 1.3;
+            e.ApplyDesign(d);
+            Assert.True(p.GetModuleMass(p.prefabMass) > mass && p.GetModuleCosts(p.partInfo.cost) > cost);
+        }
+
+        [Fact]
+        public void MeshBuilderGivesPartBodyAndThrustTransform()
+        {
+            Part p = Engine(GameScenes.EDITOR).part;
+            Assert.NotEmpty(p.FindModelTransform("GaldeRoBody").GetComponent<MeshFilter>().sharedMesh.vertices);
+            Assert.NotNull(p.FindModelTransform("GaldeRoThrust"));
+        }
+
+        [Fact]
+        public void PlumeModulesAreFoundAndThrottleDriven()
+        {
+            var e = Engine(GameScenes.FLIGHT);
+            Run(e, 1);
+            Assert.True(e.PlumeVisible);
+            foreach (var m in e.part.Modules.OfType<ModuleWaterfallFX>()) System.Console.WriteLine($"DBG {m.moduleID} {m.FX.Count} {string.Join(",", m.Controllers.Select(c => c.name + "=" + c.values[0] + c.overridden))}");
+            Assert.Contains(e.part.Modules.OfType<ModuleWaterfallFX>(), m => m.Controllers.Single(c => c.name == "throttle").values[0] > 0);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using GaldeRo.Core;
+using GaldeRo.FX;
+using UnityEngine;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    public class SoundAttachTests
+    {
+        static string Root()
+        {
+            string d = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "GameData", "GaldeRo", "Sounds"))) d = Path.GetDirectoryName(d.TrimEnd('/', '\\'));
+            return d + Path.DirectorySeparatorChar;
+        }
+
+        [Fact]
+        public void AttachedSourcesFollowSpoolThenDetach()
+        {
+            KSPUtil.ApplicationRootPath = Root();
+            var part = new GameObject("engine").AddComponent<Part>();
+            var snd = new GaldeRoSound();
+            snd.Attach(part, new EngineDesignData());
+            AudioSource[] src = part.GetComponents<AudioSource>();
+            Assert.True(snd.Attached);
+            Assert.Equal(9, src.Length);
+            Assert.All(src, s => Assert.True(s.isPlaying && s.loop && s.clip != null));
+
+            AudioSource whine = src[GaldeRoSound.IndexOf("whine")];
+            snd.Update(0.3, 0.3, 0, true, 0);
+            float vLow = whine.volume, pLow = whine.pitch;
+            snd.Update(1, 1, 0, true, 0);
+            Assert.True(whine.volume > vLow && whine.pitch > pLow);
+
+            snd.Detach();
+            EngineLoop.Frame();
+            Assert.Empty(part.GetComponents<AudioSource>());
+            Assert.False(snd.Attached);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using GaldeRo.KSP;
+using UnityEngine;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    public class StartTests
+    {
+        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
+
+        [Fact]
+        public void LaunchedEngineThrustFollowsThrottle()
+        {
+            KSPUtil.ApplicationRootPath = Root();
+            FlightDriver.StartWithNewLaunch(Root() + "Ships/VAB/GaldeRoTest.craft", "", "LaunchPad", null);
+            var engine = FlightGlobals.ActiveVessel.parts.Select(p => p.FindModuleImplementing<ModuleGaldeRoEngine>()).Single(e => e != null);
+            engine.Activate();
+            float Run(float throttle)
+            {
+                FlightInputHandler.state.mainThrottle = throttle;
+                for (int i = 0; i < 300; i++) EngineLoop.Frame();
+                return engine.finalThrust;
+            }
+            float full = Run(1f), low = Run(0.3f);
+            Assert.True(full > 0f && low > 0f && low < full, $"full {full} kN, 0.3 throttle {low} kN");
+        }
+    }
+}
