@@ -104,7 +104,7 @@ namespace GaldeRo.Core
             }
             r.Far = EffectiveFar(d.Afterburner);
             double ta, pa;
-            Gas.Isa(alt, out ta, out pa);
+            Gas.Isa(alt, out pa, out ta);
             // The ram rise is the isentropic total-to-static ratio for gamma 1.4, (1 + 0.2
             // M²)^3.5. pa is in Pa, and dividing by 1000 gives kPa. Example: pa = 101325 at Mach 1
             // gives 101325 × 2 × 1.893 / 1000 ≈ 383.6 kPa.

@@ -1,5 +1,5 @@
-using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using GaldeRo.Core;
 using GaldeRo.FX;
 using UnityEngine;
@@ -9,12 +9,7 @@ namespace GaldeRo.Tests
 {
     public class SoundAttachTests
     {
-        static string Root()
-        {
-            string d = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(d, "GameData", "GaldeRo", "Sounds"))) d = Path.GetDirectoryName(d.TrimEnd('/', '\\'));
-            return d + Path.DirectorySeparatorChar;
-        }
+        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
 
         [Fact]
         public void AttachedSourcesFollowSpoolThenDetach()
@@ -23,7 +18,7 @@ namespace GaldeRo.Tests
             var part = new GameObject("engine").AddComponent<Part>();
             var snd = new GaldeRoSound();
             snd.Attach(part, new EngineDesignData());
-            AudioSource[] src = part.GetComponents<AudioSource>();
+            AudioSource[] src = part.GetComponentsInChildren<AudioSource>();
             Assert.True(snd.Attached);
             Assert.Equal(9, src.Length);
             Assert.All(src, s => Assert.True(s.isPlaying && s.loop && s.clip != null));
@@ -36,7 +31,7 @@ namespace GaldeRo.Tests
 
             snd.Detach();
             EngineLoop.Frame();
-            Assert.Empty(part.GetComponents<AudioSource>());
+            Assert.Empty(part.GetComponentsInChildren<AudioSource>());
             Assert.False(snd.Attached);
         }
     }

@@ -1,0 +1,19 @@
+using GaldeRo.KSP;
+using UnityEngine;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    [Collection("Game")]
+    public class HeatmapWindowTests
+    {
+        [Fact]
+        public void MapFinishesOverFrames()
+        {
+            Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
+            Ui.Click("Performance grid", "Heat map (window)");
+            for (int i = 0; i < 13; i++) EngineLoop.Frame();
+            Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("Max ") && l.Contains("valid cells"));
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using Xunit;
+
+namespace GaldeRo.Tests
+{
+    [Collection("Game")]
+    public class SelfTestTests
+    {
+        static string Repo([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../.."));
+
+        [Fact]
+        public void MainMenuSelfTestRunsToItsEndLine()
+        {
+            // A root of its own, so runs of the example beside it don't share the log.
+            string root = Directory.CreateTempSubdirectory("galdero").FullName + "/";
+            foreach (string f in Directory.GetFiles(Path.Combine(Repo(), "GameData"), "*.*", SearchOption.AllDirectories))
+            {
+                string to = root + Path.GetRelativePath(Repo(), f);
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            KSPUtil.ApplicationRootPath = root;
+            string log = root + "GameData/GaldeRo/selftest.log", text = "";
+            HighLogic.LoadScene(GameScenes.MAINMENU);
+            // The end line itself: the header also names "==== 自检结束 ====" in its text.
+            const string end = "  ==== 自检结束 ====\r\n";
+            for (int f = 0; f < 2000 && !text.Contains(end); f++)
+            {
+                EngineLoop.Frame();
+                if (File.Exists(log)) text = File.ReadAllText(log);
+            }
+            Directory.Delete(root, true);
+            Assert.Contains(end, text);
+            Assert.DoesNotMatch("异常[:：]|抛", text);
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using GaldeRo.Core;
+using UnityEngine;
+
+namespace GaldeRo.Tests
+{
+    // The editor with the test craft, and the player's clicks through the screen stand-in.
+    static class Ui
+    {
+        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
+
+        public static T Editor<T>() where T : class
+        {
+            KSPUtil.ApplicationRootPath = Root();
+            Loc.Current = Lang.English;
+            HighLogic.LoadScene(GameScenes.EDITOR);
+            EditorLogic.fetch.ship = ShipConstruction.LoadShip(Root() + "Ships/VAB/GaldeRoTest.craft");
+            EngineLoop.Frame();
+            return EditorLogic.fetch.ship.parts.Select(p => p.FindModuleImplementing<T>()).First(m => m != null);
+        }
+
+        public static void Click(params string[] captions)
+        {
+            foreach (string c in captions) ScreenTrace.QueueClick(c);
+            EngineLoop.Frame();
+        }
+
+        public static string After(string label) => ScreenTrace.Lines[ScreenTrace.Lines.IndexOf(label) + 1];
+    }
+}
