@@ -570,10 +570,10 @@ namespace GaldeRo.KSP
 
             // 超温：T4 超过设计极限累计损伤
             var dt4 = Design != null && Design.Tech != null ? Design.Tech.T4Limit : 1200.0;
-            // Fuel-air ratio. FuelTps is in t/s, so ×1000 gives kg/s, then divide by air kg/s.
+            // Fuel-air ratio. FuelTps is in t/s, so ×1000 gives kg/s, then divide by core air kg/s.
             // Example: 0.0015 t/s into 75 kg/s of air gives 0.02. No airflow gives 0, which never
             // trips the lean check.
-            var fuelRate = s.MassFlow > 1e-6 ? (step.FuelTps * 1000) / s.MassFlow : 0; // kg/kg
+            var fuelRate = s.MdotCore > 1e-6 ? (step.FuelTps * 1000) / s.MdotCore : 0; // kg/kg
             double dVTd4 = 0;
             // geeForce is read inside a guard so a missing vessel state cannot stop the frame.
             try { dVTd4 = vessel != null ? vessel.geeForce : 0; }
