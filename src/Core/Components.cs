@@ -455,7 +455,7 @@ namespace GaldeRo.Core
             {
                 r.Fail(string.Format(prBound
                     ? Loc.T("{0} 级数不足（单级落压比已顶到 {2:F2} 的极限）：需要 ΔT={1:F1}K，{3} 级只能提供 {4:F1}K——要更多功得加级", "{0} has too few stages (a single stage is already at the {2:F2} pressure limit): needs dT={1:F1} K, {3} stage(s) give only {4:F1} K - add a stage for more work")
-                    : Loc.T("{0} 级数不足：需要 ΔT={1:F1}K，{2} 级只能提供 {3:F1}K", "{0} has too few stages: needs dT={1:F1} K, {2} stage(s) give only {3:F1} K"),
+                    : Loc.T("{0} 级数不足：需要 ΔT={1:F1}K，{3} 级只能提供 {4:F1}K", "{0} has too few stages: needs dT={1:F1} K, {3} stage(s) give only {4:F1} K"),
                     _name, dTNeed, t.TurbStagePrMax, _spec.Stages, cap));
                 // The 2% margin tolerates a small overshoot. After the failure, the drop is capped
                 // at capacity so an outlet state is still produced.

@@ -97,7 +97,7 @@ public class BaseField
     {
         this.info = info;
         name = info.Name;
-        guiName = string.IsNullOrEmpty(a.guiName) ? info.Name : a.guiName;
+        guiName = string.IsNullOrEmpty(a.guiName) ? info.Name : KSP.Localization.Localizer.Format(a.guiName);
         guiUnits = a.guiUnits; guiFormat = a.guiFormat;
         guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor; isPersistant = a.isPersistant;
     }
@@ -164,7 +164,7 @@ public class BaseEvent
     public BaseEvent(string name, KSPEvent a, Action invoke)
     {
         this.name = name; this.invoke = invoke;
-        guiName = string.IsNullOrEmpty(a.guiName) ? name : a.guiName;
+        guiName = string.IsNullOrEmpty(a.guiName) ? name : KSP.Localization.Localizer.Format(a.guiName);
         active = a.active; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor;
     }
 

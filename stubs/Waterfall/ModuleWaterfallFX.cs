@@ -54,10 +54,11 @@ namespace Waterfall
     public class WaterfallController
     {
         public string name;
-        public bool overridden;
+        bool _overridden;
+        float overrideValue { get; set; }
         public float[] values = new float[1];
 
-        public void SetOverride(bool on) { overridden = on; }
-        public void Set(float value) { values[0] = value; }
+        public void SetOverride(bool on) { _overridden = on; }
+        public void Set(float value) { overrideValue = value; values[0] = value; }
     }
 }

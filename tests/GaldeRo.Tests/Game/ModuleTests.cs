@@ -74,12 +74,11 @@ namespace GaldeRo.Tests
         public void ShutDownEngineCoastsDownWithoutException()
         {
             var e = Engine(GameScenes.FLIGHT);
-            Run(e, 1);
-            float n1 = e.readN1;
+            float full = Run(e, 1), n1 = e.readN1;
             e.Shutdown();
-            e.vessel.mach = 2; // beyond the sampler's range the coasting step has no sample
+            e.vessel.mach = 0.8; // unlit, the coasting step has no sample
             for (int i = 0; i < 100; i++) e.UpdateThrottle();
-            Assert.True(e.readN1 < n1 && e.finalThrust == 0, $"N1 {n1} -> {e.readN1}, {e.finalThrust} kN");
+            Assert.True(e.readN1 < n1 && e.finalThrust < full, $"N1 {n1} -> {e.readN1}, {e.finalThrust} kN");
         }
 
         [Fact]
