@@ -111,5 +111,8 @@ void Show()
             foreach (BaseEvent e in m.Events)
                 if (e.active && (flight ? e.guiActive : e.guiActiveEditor)) Console.WriteLine($"  [{Localizer.Format(e.guiName)}]");
         }
+        // What the player hears: each playing sound layer's clip, volume and pitch.
+        var heard = p.GetComponentsInChildren<AudioSource>().Where(a => a.isPlaying).Select(a => $"{a.clip.name} {a.volume:F2}@{a.pitch:F2}");
+        if (heard.Any()) Console.WriteLine("  sound: " + string.Join(" | ", heard));
     }
 }
