@@ -173,10 +173,9 @@ namespace GaldeRo.Core
             // HasCenterBody false.
             if (sp.Kind != IntakeKind.Cone && sp.Kind != IntakeKind.Ramp) return;
             // 推荐角：≈(8+5×(M设计-1)) 度，夹在 6°..20° 之间；设计马赫非正时按 0.9 算。
-            double M = designMach > 0 ? designMach : 0.9;
             // Example: M 2 gives 13 degrees, the 0.9 fallback gives 7.5, and M 3.4 or more hits
             // the 20-degree cap.
-            double halfAngle = Math.Max(6.0, Math.Min(20.0, 8.0 + 5.0 * (M - 1.0)));
+            double halfAngle = Intake.RampHalfAngleDeg(sp.Kind, designMach);
             s.RampAngleDeg = halfAngle;
             s.HasCenterBody = true;
             double bodyLen = Math.Max(s.Length * 0.55, 0.05);

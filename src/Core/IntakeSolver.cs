@@ -493,16 +493,25 @@ namespace GaldeRo.Core
         /// <summary>捕获面积：给了捕获直径按 π/4·D²，否则由发动机面按喉道比放大。</summary>
         public static double CaptureAreaOf(EngineDesignData d)
         {
-            IntakeSpec s = SpecOf(d);
+            return CaptureAreaOf(d, SpecOf(d));
+        }
+
+        static double CaptureAreaOf(EngineDesignData d, IntakeSpec s)
+        {
             if (s.CaptureDiameter > 0) return Math.PI * 0.25 * s.CaptureDiameter * s.CaptureDiameter;
-            return d.EngineFaceArea() / Math.Min(Math.Max(s.ThroatRatio, 0.2), 1.2);
+            return d.EngineFaceArea() / ThroatRatioOf(s);
+        }
+
+        static double ThroatRatioOf(IntakeSpec s)
+        {
+            return Math.Min(Math.Max(s.ThroatRatio, 0.2), 1.2);
         }
 
         /// <summary>喉道面积：给了捕获直径按捕获 × 喉道比，否则等于发动机面（老口径）。</summary>
         public static double ThroatAreaOf(EngineDesignData d)
         {
             IntakeSpec s = SpecOf(d);
-            if (s.CaptureDiameter > 0) return CaptureAreaOf(d) * Math.Min(Math.Max(s.ThroatRatio, 0.2), 1.2);
+            if (s.CaptureDiameter > 0) return CaptureAreaOf(d, s) * ThroatRatioOf(s);
             return d.EngineFaceArea();
         }
 

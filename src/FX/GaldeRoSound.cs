@@ -120,7 +120,7 @@ namespace GaldeRo.FX
             _voice = VoiceOf(d);
             TechLevel t = d.Tech;
             _designTip = d.HasFan ? t.MaxTipMachFan : t.MaxTipMachComp;
-            _duck = !d.ForceOwnBaseSound && RseActive(part) ? RseDuck : 1f;
+            _duck = DuckOf(part, d);
             var missing = new List<string>();
             int n = 0;
             for (int i = 0; i < SpecCount; i++)
@@ -233,7 +233,13 @@ namespace GaldeRo.FX
         {
             if (!d.Afterburner.Enabled) return Loc.T("没有加力：加力两层一直静音", "no afterburner: both afterburner layers stay silent");
             return string.Format(Loc.T("加力两层（ab_roar、ab_rumble）我们放，音量 ×{0:F2}", "afterburner layers (ab_roar, ab_rumble) are ours, volume ×{0:F2}"),
-                RseActive(part) && !d.ForceOwnBaseSound ? RseDuck : 1f);
+                DuckOf(part, d));
+        }
+
+        // RSE 在放声且设计没要求自己放底噪时退到 RseDuck。
+        static float DuckOf(Part part, EngineDesignData d)
+        {
+            return !d.ForceOwnBaseSound && RseActive(part) ? RseDuck : 1f;
         }
     }
 }
