@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using GaldeRo.Core;
 using GaldeRo.KSP;
 using UnityEngine;
@@ -12,12 +10,10 @@ namespace GaldeRo.Tests
     [Collection("Game")]
     public class ModuleTests
     {
-        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
-
         // Parts made from their PART configs by the stand-in's PartLoader, placed and started as the game does.
         static ModuleGaldeRoEngine Engine(GameScenes scene, bool intake = true)
         {
-            KSPUtil.ApplicationRootPath = Root();
+            KSPUtil.ApplicationRootPath = Ui.Root();
             EngineLoop.DestroySceneObjects();
             HighLogic.LoadedScene = scene;
             var v = new GameObject("vessel").AddComponent<Vessel>();

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -8,16 +7,14 @@ namespace GaldeRo.Tests
     [Collection("Game")]
     public class SelfTestTests
     {
-        static string Repo([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../.."));
-
         [Fact]
         public void MainMenuSelfTestRunsToItsEndLine()
         {
             // A root of its own, so runs of the example beside it don't share the log.
             string root = Directory.CreateTempSubdirectory("galdero").FullName + "/";
-            foreach (string f in Directory.GetFiles(Path.Combine(Repo(), "GameData"), "*.*", SearchOption.AllDirectories))
+            foreach (string f in Directory.GetFiles(Path.Combine(Ui.Root(), "GameData"), "*.*", SearchOption.AllDirectories))
             {
-                string to = root + Path.GetRelativePath(Repo(), f);
+                string to = root + Path.GetRelativePath(Ui.Root(), f);
                 Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(f, to);
             }

@@ -1,5 +1,3 @@
-using System.IO;
-using System.Runtime.CompilerServices;
 using GaldeRo.Core;
 using GaldeRo.FX;
 using UnityEngine;
@@ -9,12 +7,10 @@ namespace GaldeRo.Tests
 {
     public class SoundAttachTests
     {
-        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
-
         [Fact]
         public void AttachedSourcesFollowSpoolThenDetach()
         {
-            KSPUtil.ApplicationRootPath = Root();
+            KSPUtil.ApplicationRootPath = Ui.Root();
             var part = new GameObject("engine").AddComponent<Part>();
             var snd = new GaldeRoSound();
             snd.Attach(part, new EngineDesignData());

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using GaldeRo.KSP;
 using UnityEngine;
 using Xunit;
@@ -9,13 +7,11 @@ namespace GaldeRo.Tests
 {
     public class StartTests
     {
-        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
-
         [Fact]
         public void LaunchedEngineThrustFollowsThrottle()
         {
-            KSPUtil.ApplicationRootPath = Root();
-            FlightDriver.StartWithNewLaunch(Root() + "Ships/VAB/GaldeRoTest.craft", "", "LaunchPad", null);
+            KSPUtil.ApplicationRootPath = Ui.Root();
+            FlightDriver.StartWithNewLaunch(Ui.Root() + "Ships/VAB/GaldeRoTest.craft", "", "LaunchPad", null);
             var engine = FlightGlobals.ActiveVessel.parts.Select(p => p.FindModuleImplementing<ModuleGaldeRoEngine>()).Single(e => e != null);
             engine.Activate();
             float Run(float throttle)

@@ -9,7 +9,8 @@ namespace GaldeRo.Tests
     // The editor with the test craft, and the player's clicks through the screen stand-in.
     static class Ui
     {
-        static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
+        // The repo root (the game folder), ending in a separator.
+        public static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
 
         public static T Editor<T>() where T : class
         {
