@@ -176,6 +176,7 @@ namespace GaldeRo.Core
                 if (headroom < 1.0) rate *= headroom > 0 ? headroom : 0.0;
             }
             // Ease the ramp toward the N1 limit so the actuator does not slam into it.
+            if (want > 0)
             {
                 // Within 4 points of the N1 limit the rate scales down linearly. With limit 100
                 // and N1 98, the rate is halved; at or past the limit it is 0.

@@ -935,6 +935,7 @@ namespace GaldeRo.FX
 
                 ScaleR = PlumeScale(num);
                 ScaleRWet = PlumeScale(num2);
+                ScaleL = num * 25 * ScaleR;
                 if (ScaleR <= 0.0)
                 {
                     return;

@@ -628,7 +628,7 @@ namespace GaldeRo.KSP
             readDefect = Defects.Describe(_risk, _defect);
             readFaultBook = _defect.Book != null && _defect.Book.Count > 0 ? _defect.Book.Describe(4) + (readDefectDedup.Length > 0 ? "｜" + readDefectDedup : "") : "";
             readDamage = (float)(_defect.Damage * 100);
-            if (_defect.State != GaldeRo.Core.Loc.T("正常", "OK")) SetState(_defect.State);
+            if (_defect.State != GaldeRo.Core.Loc.T("正常", "normal")) SetState(_defect.State);
             // 喘振：_lastThrottleSurge 记的是上一帧喘振判据用的油门读值；先求油门变化率，再更新它
             double throttleRate = _lastThrottleSurge < 0 ? 0 : GaldeRo.Core.Surge.Rate(_lastThrottleSurge, th, dt);
             _lastThrottleSurge = th;
@@ -1002,7 +1002,7 @@ namespace GaldeRo.KSP
             if (_waterfall != null && _waterfall.Attached)
             {
                 bool burning = EngineIgnited && !flameout && thrustN > 1;
-                _waterfall.SetPlumeLayers(HasAfterburner(), burning && throttle > 0.04);
+                _waterfall.SetPlumeLayers(burning && throttle > 0.04, burning);
                 AfterburnerPlumeTick(abFrac, throttle, s.T7);
                 // Surge phase is normalised by 0.22 s, so a phase of 0.11 gives 0.5.
                 double durSec = System.Math.Max(0.05, 0.22);
@@ -1410,7 +1410,7 @@ namespace GaldeRo.KSP
             // 喷口张角
             double openNow = NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(vd), ConvertedSpeedNow, abFrac, vd.Nozzle == NozzleKind.ConvergingDiverging, vd.Nozzle != NozzleKind.Converging, vd.PetalLengthFrac);
             float openFiltered = (float)_lagPetal.Step(openNow, dt, PetalTau);
-            if (_petalOpen < 0) _petalOpen = openFiltered;
+            _petalOpen = openFiltered;
             // The gimbal limit is clamped to between 0 and 25 degrees.
             float maxDeg = (float)Math.Max(0, Math.Min(25, vd.GimbalMaxDeg));
             bool active = vd.ThrustVectoring && vd.Nozzle != NozzleKind.Converging && EngineIgnited && !flameout && vessel != null && maxDeg > 0.05f;

@@ -40,11 +40,13 @@ namespace GaldeRo.Tests
         public void FlightThrustAndReadoutsFollowThrottle()
         {
             var e = Engine(GameScenes.FLIGHT);
-            float full = Run(e, 1);
-            Assert.True(full > 0 && e.readFuelFlow > 0 && e.readN1 > 0 && e.readEgt > 0, $"{full} kN {e.readFuelFlow} kg/s N1 {e.readN1} EGT {e.readEgt}");
-            Assert.Equal(full, e.readThrust, 1);
+            // Long enough for N1 to reach the governor's limit; the throttle must still come back from there.
+            float full = Run(e, 1, 1500);
+            Assert.True(full > 0 && e.readFuelFlow > 0 && e.readN1 > 98 && e.readEgt > 0, $"{full} kN {e.readFuelFlow} kg/s N1 {e.readN1} EGT {e.readEgt}");
+            Assert.Equal(full, e.readThrust, 0.1f);
             Assert.True(Vector3.Dot(e.part.force, e.part.transform.up) > 0.9f * full);
-            Assert.True(Run(e, 0) < full);
+            float part = Run(e, 0.3f);
+            Assert.True(part < full && Run(e, 0) < part, $"full {full} kN, 0.3 {part} kN, 0 {e.finalThrust} kN");
         }
 
         [Fact]
@@ -58,12 +60,17 @@ namespace GaldeRo.Tests
             d.Nozzle = NozzleKind.ConvergingDiverging;
             e.ApplyDesign(d);
             float dry = Run(e, 1);
+            var petals = e.part.FindModelTransform(GaldeRoMeshBuilder.PetalsName).GetComponent<GaldeRoMeshBuilder.PetalState>();
+            float dryOpen = petals.Open;
             BaseEvent ev = e.Events["ToggleAfterburnerEvent"];
             ev.Invoke();
             Assert.True(e.abAuto && !e.afterburnerLit);
             ev.Invoke();
             Assert.True(e.afterburnerLit);
             Assert.True(Run(e, 1) > dry * 1.05f, $"dry {dry} kN, lit {e.finalThrust} kN");
+            // The state line and the nozzle petals follow the lit afterburner.
+            Assert.Equal("OK (afterburner)", e.readState);
+            Assert.True(petals.Open > dryOpen + 0.01f, $"petals open {dryOpen} dry, {petals.Open} lit");
         }
 
         [Fact]
@@ -111,7 +118,19 @@ namespace GaldeRo.Tests
             var e = Engine(GameScenes.FLIGHT);
             Run(e, 1);
             Assert.True(e.PlumeVisible);
-            Assert.Contains(e.part.Modules.OfType<ModuleWaterfallFX>(), m => m.Controllers.Single(c => c.name == "throttle").values[0] > 0);
+            var plumes = e.part.Modules.OfType<ModuleWaterfallFX>().ToList();
+            Assert.Contains(plumes, m => m.Controllers.Single(c => c.name == "throttle").values[0] > 0);
+            // The dry engine's plume shows while it burns, hides after shutdown, and its length follows the nozzle.
+            Assert.Contains(plumes, m => m.FX.All(f => f.enabled));
+            string length = e.readPlume.Split(' ')[0];
+            Assert.True(float.Parse(length, System.Globalization.CultureInfo.InvariantCulture) > 0, e.readPlume);
+            e.Shutdown();
+            Run(e, 0, 20);
+            Assert.DoesNotContain(plumes, m => m.FX.Any(f => f.enabled));
+            EngineDesignData d = e.Design.Clone();
+            d.Fan.Diameter *= 1.3;
+            e.ApplyDesign(d);
+            Assert.NotEqual(length, e.readPlume.Split(' ')[0]);
         }
     }
 }
