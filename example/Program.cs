@@ -65,6 +65,15 @@ for (int k = 1; k < argv.Count; k++)
         case "click": ScreenTrace.QueueClick(argv[++k]); break;
         case "slide": ScreenTrace.QueueSlide(argv[++k], float.Parse(argv[++k], inv)); break;
         case "type": ScreenTrace.QueueType(argv[++k], argv[++k]); break;
+        case "key":
+            string[] chord = argv[++k].Split('+');
+            ScreenTrace.QueueKey((KeyCode)Enum.Parse(typeof(KeyCode), chord[^1], true), chord.Contains("ctrl", StringComparer.OrdinalIgnoreCase));
+            break;
+        case "hover":
+            // Two numbers are a window point; anything else is a caption.
+            if (k + 2 < argv.Count && float.TryParse(argv[k + 1], NumberStyles.Float, inv, out float hx) && float.TryParse(argv[k + 2], NumberStyles.Float, inv, out float hy)) { ScreenTrace.QueueHover(hx, hy); k += 2; }
+            else ScreenTrace.QueueHover(argv[++k]);
+            break;
         case "throttle": FlightInputHandler.state.mainThrottle = float.Parse(argv[++k], inv); break;
         case "alt": Flying().altitude = double.Parse(argv[++k], inv); break;
         case "mach": Flying().mach = double.Parse(argv[++k], inv); break;

@@ -13,7 +13,7 @@ namespace UnityEngine
         public KeyCode keyCode;
         public bool control, command, shift;
         public int button;
-        // The pointer rests off every window, so no area is hovered or dragged.
+        // The pointer rests off every window unless the player has queued a hover at a point.
         public Vector2 mousePosition = new Vector2(-1f, -1f);
 
         public void Use() { type = EventType.Used; }

@@ -24,7 +24,7 @@ namespace UnityEngine
         public static GUISkin skin { get => _skin; set => _skin = value ?? defaultSkin; }
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static string tooltip => "";
+        public static string tooltip { get; internal set; } = "";
 
         public static void Label(Rect position, string text) { ScreenTrace.Label(text); }
         public static void Box(Rect position, string text) { if (!string.IsNullOrEmpty(text)) ScreenTrace.Write(text); }
@@ -52,7 +52,7 @@ namespace UnityEngine
         }
 
         public static void Label(string text, params GUILayoutOption[] options) { ScreenTrace.Label(text); }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { ScreenTrace.Label(content.text); }
+        public static void Label(GUIContent content, params GUILayoutOption[] options) { ScreenTrace.Label(content); }
 
         public static bool Button(string text, params GUILayoutOption[] options)
         {

@@ -1,5 +1,6 @@
 // Stand-in for the game engine's screen: what each frame's OnGUI draws is written here as text, and the
-// player's queued clicks and values are handed to the controls drawn under their caption or label.
+// player's queued clicks and values are handed to the controls drawn under their caption or label; a queued
+// hover rests the pointer on a caption or a window point for one frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -15,18 +16,31 @@ namespace UnityEngine
         static readonly List<KeyValuePair<string, string>> types = new List<KeyValuePair<string, string>>();
         static readonly Queue<Event> keys = new Queue<Event>();
         static string lastLabel = "";
+        static string hover, hovered;
+        static Vector2? point;
 
         public static void BeginFrame()
         {
             Lines.Clear();
             lastLabel = "";
             Event.current = keys.Count > 0 ? keys.Dequeue() : new Event();
+            if (point.HasValue) Event.current.mousePosition = point.Value;
+            point = null;
+            hovered = hover;
+            hover = null;
+            GUI.tooltip = "";
         }
 
         public static void EndFrame() { }
         public static void QueueClick(string caption) { clicks.Add(caption); }
         public static void QueueSlide(string label, float value) { slides.Add(new KeyValuePair<string, float>(label, value)); }
         public static void QueueType(string label, string text) { types.Add(new KeyValuePair<string, string>(label, text)); }
+
+        /// <summary>The pointer rests, for the next frame, on the control whose caption contains this text.</summary>
+        public static void QueueHover(string caption) { hover = caption; }
+
+        /// <summary>The pointer rests, for the next frame, at this window point.</summary>
+        public static void QueueHover(float x, float y) { point = new Vector2(x, y); }
 
         /// <summary>A key pressed at the start of the next frame, e.g. QueueKey(KeyCode.Z, true) for Ctrl+Z.</summary>
         public static void QueueKey(KeyCode key, bool control)
@@ -40,6 +54,15 @@ namespace UnityEngine
         {
             Lines.Add(text);
             lastLabel = text ?? "";
+        }
+
+        // The hovered control's tip is the frame's tooltip.
+        internal static void Label(GUIContent content)
+        {
+            Label(content.text);
+            if (hovered == null || content.text == null || !content.text.Contains(hovered)) return;
+            hovered = null;
+            GUI.tooltip = content.tooltip;
         }
 
         // The control's press ends in a release, which is the event the rest of the pass sees.

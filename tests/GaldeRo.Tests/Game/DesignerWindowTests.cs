@@ -1,4 +1,6 @@
+using System.IO;
 using GaldeRo.KSP;
+using GaldeRo.UI;
 using UnityEngine;
 using Xunit;
 
@@ -29,6 +31,40 @@ namespace GaldeRo.Tests
             Ui.Click("General", "1940s");
             Ui.Click("Readout");
             Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Thrust")));
+        }
+
+        [Fact]
+        public void HoverOnHintedLabelShowsItsHint()
+        {
+            Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
+            ScreenTrace.QueueHover("Design Mach");
+            EngineLoop.Frame();
+            Assert.Contains(GaldeRoDesignerWindow.HintOfPublic("Design Mach"), ScreenTrace.Lines);
+        }
+
+        [Fact]
+        public void MyDesignsSavesADesignAndLoadsItBack()
+        {
+            var engine = Ui.Editor<ModuleGaldeRoEngine>();
+            string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()) + Path.DirectorySeparatorChar;
+            KSPUtil.ApplicationRootPath = temp;
+            try
+            {
+                engine.Events["OpenDesigner"].Invoke();
+                ScreenTrace.QueueSlide("Design Mach", 0.8f);
+                EngineLoop.Frame();
+                Ui.Click("Save current as");
+                ScreenTrace.QueueType("Name", "Other");
+                ScreenTrace.QueueSlide("Design Mach", 0.3f);
+                EngineLoop.Frame();
+                Ui.Click("JF-1");
+                Assert.Equal("0.80", Ui.After("Design Mach"));
+            }
+            finally
+            {
+                KSPUtil.ApplicationRootPath = Ui.Root();
+                if (Directory.Exists(temp)) Directory.Delete(temp, true);
+            }
         }
     }
 }

@@ -15,5 +15,16 @@ namespace GaldeRo.Tests
             for (int i = 0; i < 13; i++) EngineLoop.Frame();
             Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("Max ") && l.Contains("valid cells"));
         }
+
+        [Fact]
+        public void HoverOnMapReadsThatCell()
+        {
+            Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
+            Ui.Click("Performance grid", "Heat map (window)");
+            for (int i = 0; i < 13; i++) EngineLoop.Frame();
+            ScreenTrace.QueueHover(300f, 200f);
+            EngineLoop.Frame();
+            Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("Thrust ") && l.EndsWith("\n13.6 km / Ma 1.16"));
+        }
     }
 }
