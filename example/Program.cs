@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using KSP.Localization;
 using UnityEngine;
 
@@ -26,7 +27,7 @@ List<Part> parts = new List<Part>();
 switch (command)
 {
     case "selftest":
-        if (auto) File.WriteAllText(dir + "autotest.marker", "");
+        if (auto) { File.WriteAllText(dir + "autotest.marker", ""); File.Delete(dir + "flight.log"); }
         File.Delete(dir + "selftest.log");
         HighLogic.LoadScene(GameScenes.MAINMENU);
         for (int f = 0; f < 20000 && !(File.Exists(dir + "selftest.log") && File.ReadLines(dir + "selftest.log").Any(l => l.EndsWith("==== 自检结束 ===="))); f++) EngineLoop.Frame();
@@ -42,17 +43,14 @@ switch (command)
         parts = EditorLogic.fetch.ship.parts;
         break;
     case "flight":
-        FlightDriver.StartWithNewLaunch(craft, "", "LaunchPad", null);
-        parts = FlightGlobals.ActiveVessel.parts;
-        // Staging: the player lights the engines.
-        foreach (Part p in parts) foreach (PartModule m in p.Modules) if (m is ModuleEngines e) e.Activate();
+        Launch(craft);
         break;
     default:
         Console.WriteLine("usage: selftest [--autotest] | editor [steps…] | flight [steps…]  [--root DIR]");
         return;
 }
 EngineLoop.Frame();
-Show();
+Show(command == "editor");
 
 for (int k = 1; k < argv.Count; k++)
 {
@@ -66,6 +64,15 @@ for (int k = 1; k < argv.Count; k++)
         case "slide": ScreenTrace.QueueSlide(argv[++k], float.Parse(argv[++k], inv)); break;
         case "type": ScreenTrace.QueueType(argv[++k], argv[++k]); break;
         case "throttle": FlightInputHandler.state.mainThrottle = float.Parse(argv[++k], inv); break;
+        case "pitch": FlightInputHandler.state.pitch = float.Parse(argv[++k], inv); break;
+        case "yaw": FlightInputHandler.state.yaw = float.Parse(argv[++k], inv); break;
+        case "roll": FlightInputHandler.state.roll = float.Parse(argv[++k], inv); break;
+        case "launch":
+            // The editor's Launch button: the ship saved as a craft, then flown.
+            string launched = KSPUtil.ApplicationRootPath + "Ships/VAB/GaldeRoLaunch.craft";
+            EditorLogic.fetch.ship.SaveShip().Save(launched);
+            Launch(launched);
+            break;
         case "alt": Flying().altitude = double.Parse(argv[++k], inv); break;
         case "mach": Flying().mach = double.Parse(argv[++k], inv); break;
         case "frames": for (int n = int.Parse(argv[++k]); n > 0; n--) EngineLoop.Frame(); break;
@@ -74,7 +81,15 @@ for (int k = 1; k < argv.Count; k++)
     }
     Console.WriteLine("> " + string.Join(" ", argv.Skip(from).Take(k + 1 - from)));
     EngineLoop.Frame();
-    if (s == "event" || s == "action" || s == "frames") Show();
+    if (s == "event" || s == "action" || s == "frames" || s == "launch") Show();
+}
+
+// A flight of the craft on the pad, staged: the player lights the engines.
+void Launch(string path)
+{
+    FlightDriver.StartWithNewLaunch(path, "", "LaunchPad", null);
+    parts = FlightGlobals.ActiveVessel.parts;
+    foreach (Part p in parts) foreach (PartModule m in p.Modules) if (m is ModuleEngines e) e.Activate();
 }
 
 PartModule ModuleOf(string part, string member)
@@ -91,8 +106,8 @@ Vessel Flying()
 }
 
 // The part action window of each part: shown fields (name through the localizer, value with its format and
-// units) and buttons, with the part's mass and cost.
-void Show()
+// units) and buttons, with the part's mass and cost; with info, the part list's info of each module (GetInfo).
+void Show(bool info = false)
 {
     bool flight = HighLogic.LoadedSceneIsFlight;
     foreach (Part p in parts)
@@ -101,6 +116,7 @@ void Show()
         Console.WriteLine($"[{Localizer.Format(p.partInfo.title)}]  mass {p.prefabMass + p.GetModuleMass(p.prefabMass):F3} t  cost {cost:N0}");
         foreach (PartModule m in p.Modules)
         {
+            if (info) foreach (string l in Regex.Replace(m.GetInfo(), "<[^>]*>", "").Split('\n', StringSplitOptions.RemoveEmptyEntries)) Console.WriteLine("  | " + l);
             foreach (BaseField f in m.Fields)
             {
                 if (!(flight ? f.guiActive : f.guiActiveEditor)) continue;

@@ -44,8 +44,6 @@ public class ConfigNode
         return true;
     }
 
-    public void AddValue(string name, object value) { values.Add(new Value(name, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture))); }
-
     public bool SetValue(string name, string value, bool createIfNotFound = false)
     {
         foreach (Value v in values)
@@ -70,8 +68,6 @@ public class ConfigNode
 
     public ConfigNode[] GetNodes() { return nodes.ToArray(); }
 
-    public bool HasNode(string name) { return GetNode(name) != null; }
-
     public ConfigNode AddNode(string name)
     {
         var n = new ConfigNode(name);
@@ -86,8 +82,6 @@ public class ConfigNode
     }
 
     public void RemoveNodes(string name) { nodes.RemoveAll(n => n.name == name); }
-
-    public void RemoveValues(string name) { values.RemoveAll(v => v.name == name); }
 
     public void CopyTo(ConfigNode target)
     {

@@ -9,12 +9,6 @@ using UnityEngine;
 
 public class ModuleEngines : PartModule
 {
-    public class Propellant
-    {
-        public string name;
-        public float ratio;
-    }
-
     [KSPField] public float maxThrust, minThrust;
     [KSPField] public float maxFuelFlow, minFuelFlow, multFlow = 1, multIsp = 1, g = 9.80665f;
     [KSPField] public bool atmChangeFlow, useAtmCurve, useAtmCurveIsp, useThrottleIspCurve;
@@ -32,7 +26,6 @@ public class ModuleEngines : PartModule
     [KSPField(isPersistant = true)] public bool flameout;
     public float throttleSetting, requestedThrottle, resultingThrust, requestedMassFlow;
     public FloatCurve atmosphereCurve = new FloatCurve();
-    public List<Propellant> propellants = new List<Propellant>();
     public List<Transform> thrustTransforms = new List<Transform>();
     public List<float> thrustTransformMultipliers = new List<float>();
 
@@ -41,8 +34,6 @@ public class ModuleEngines : PartModule
         base.OnLoad(node);
         ConfigNode curve = node.GetNode("atmosphereCurve");
         if (curve != null) { atmosphereCurve = new FloatCurve(); atmosphereCurve.Load(curve); }
-        foreach (ConfigNode pn in node.GetNodes("PROPELLANT"))
-            propellants.Add(new Propellant { name = pn.GetValue("name"), ratio = float.Parse(pn.GetValue("ratio") ?? "1", CultureInfo.InvariantCulture) });
     }
 
     public override void OnStart(StartState state)

@@ -27,7 +27,6 @@ public class PartModule : MonoBehaviour
         Fields = new BaseFieldList(this);
         Events = new BaseEventList(this);
         Actions = new BaseActionList(this);
-        OnAwake();
     }
 
     /// <summary>The game's load: KSPField values from the MODULE node, then OnLoad(node).</summary>
@@ -45,7 +44,6 @@ public class PartModule : MonoBehaviour
         OnSave(node);
     }
 
-    public virtual void OnAwake() { }
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
     public virtual void OnStart(StartState state) { }

@@ -7,8 +7,9 @@ using UnityEngine;
 
 public static class ShipConstruction
 {
-    /// <summary>A .craft is a ConfigNode of PART nodes (`part = NAME_ID`, `pos`): each part is built from its
-    /// config as PartLoader does and placed; in the editor it is started there. Null when a part is unknown.</summary>
+    /// <summary>A .craft is a ConfigNode of PART nodes (`part = NAME_ID`, `pos`, MODULE nodes): each part is built
+    /// from its config as PartLoader does, each craft MODULE is loaded into the part's module of that name (persistent
+    /// fields, then OnLoad), and the part is placed; in the editor it is started there. Null when a part is unknown.</summary>
     public static ShipConstruct LoadShip(string path)
     {
         ConfigNode craft = ConfigNode.Load(path);
@@ -20,6 +21,7 @@ public static class ShipConstruction
             AvailablePart ap = PartLoader.getPartInfoByName(id.Contains("_") ? id.Substring(0, id.LastIndexOf('_')) : id);
             if (ap == null) return null;
             Part p = PartLoader.BuildPart(ap);
+            foreach (ConfigNode mn in pn.GetNodes("MODULE")) p.Modules.Find(m => m.moduleName == mn.GetValue("name"))?.Load(mn);
             float[] pos = (pn.GetValue("pos") ?? "0,0,0").Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
             p.transform.position = new Vector3(pos[0], pos[1], pos[2]);
             ship.parts.Add(p);

@@ -10,14 +10,7 @@ namespace GaldeRo.Tests
         [Fact]
         public void MainMenuSelfTestRunsToItsEndLine()
         {
-            // A root of its own, so runs of the example beside it don't share the log.
-            string root = Directory.CreateTempSubdirectory("galdero").FullName + "/";
-            foreach (string f in Directory.GetFiles(Path.Combine(Ui.Root(), "GameData"), "*.*", SearchOption.AllDirectories))
-            {
-                string to = root + Path.GetRelativePath(Ui.Root(), f);
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            string root = Ui.CopyRoot("GameData");
             KSPUtil.ApplicationRootPath = root;
             string log = root + "GameData/GaldeRo/selftest.log", text = "";
             HighLogic.LoadScene(GameScenes.MAINMENU);

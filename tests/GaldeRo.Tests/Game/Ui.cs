@@ -12,6 +12,19 @@ namespace GaldeRo.Tests
         // The repo root (the game folder), ending in a separator.
         public static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "../../..")) + Path.DirectorySeparatorChar;
 
+        // A game folder of its own holding copies of the repo's DIRS, so runs of the example beside it don't share logs.
+        public static string CopyRoot(params string[] dirs)
+        {
+            string root = Directory.CreateTempSubdirectory("galdero").FullName + "/";
+            foreach (string f in dirs.SelectMany(d => Directory.GetFiles(Root() + d, "*.*", SearchOption.AllDirectories)))
+            {
+                string to = root + Path.GetRelativePath(Root(), f);
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            return root;
+        }
+
         public static T Editor<T>() where T : class
         {
             KSPUtil.ApplicationRootPath = Root();
