@@ -38,11 +38,13 @@ switch (command)
         if (auto && File.Exists(dir + "flight.log")) Console.WriteLine(File.ReadAllText(dir + "flight.log"));
         return;
     case "editor":
+        MainMenu();
         HighLogic.LoadScene(GameScenes.EDITOR);
         EditorLogic.fetch.ship = ShipConstruction.LoadShip(craft);
         parts = EditorLogic.fetch.ship.parts;
         break;
     case "flight":
+        MainMenu();
         Launch(craft);
         break;
     default:
@@ -91,6 +93,14 @@ for (int k = 1; k < argv.Count; k++)
     Console.WriteLine("> " + string.Join(" ", argv.Skip(from).Take(k + 1 - from)));
     EngineLoop.Frame();
     if (s == "event" || s == "action" || s == "frames" || s == "launch") Show();
+}
+
+// The game boots into the main menu, whose addons run their first frames before the player goes on.
+void MainMenu()
+{
+    HighLogic.LoadScene(GameScenes.MAINMENU);
+    EngineLoop.Frame();
+    EngineLoop.Frame();
 }
 
 // A flight of the craft on the pad, staged: the player lights the engines.
