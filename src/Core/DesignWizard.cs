@@ -342,7 +342,7 @@ namespace GaldeRo.Core
                 string e = res.Errors[i];
                 if (e == null) continue;
                 // Applies only to designs with a fan and a pressure ratio below 1.85.
-                if (e.Contains(Loc.T("排气速度比来流还慢", "Exhaust is slower than the incoming air")) && d.HasFan && !(d.Fan.PressureRatio >= 1.85))
+                if (e.Contains(Loc.T("排气速度比来流还慢", "the exhaust is slower than the incoming stream")) && d.HasFan && !(d.Fan.PressureRatio >= 1.85))
                 {
                     double before = d.Fan.PressureRatio;
                     // Step +0.05 clamped to [1.12, 1.85]: 1.60 becomes 1.65, 1.83 becomes 1.85,

@@ -791,8 +791,8 @@ namespace GaldeRo.KSP
             _idleStarved = false;
             DesignPoint = GaldeRo.Core.Cycle.SolveDesignPoint(Design);
             Consts = GaldeRo.Core.OffDesign.DeriveDesignConstants(Design);
-            if (rebuildGrid) RebuildGrid();
             LastReport = EvaluateReport();
+            if (rebuildGrid) RebuildGrid();
             abAuto = Design.Afterburner.AutoLight && HasAfterburner();
             if (!HasAfterburner()) afterburnerLit = false;
             RefreshAbButton();
@@ -1237,8 +1237,8 @@ namespace GaldeRo.KSP
         public double DpFuelFlow() { return UseSimple ? (SimplePoint != null ? SimplePoint.FuelFlow : 0) : (DesignPoint != null ? DesignPoint.FuelFlow : 0); }
         public double DpT5() { return UseSimple ? (SimplePoint != null ? SimplePoint.T5 : 0) : (DesignPoint != null ? DesignPoint.T5 : 0); }
         public double DpT7() { return UseSimple ? (SimplePoint != null ? SimplePoint.T7 : 0) : (DesignPoint != null ? DesignPoint.T7 : 0); }
-        public double DpN1() { return UseSimple ? (SimplePoint != null ? SimplePoint.N1Pct : 0) : Spool("N1"); }
-        public double DpN2() { return UseSimple ? (SimplePoint != null ? SimplePoint.N2Pct : 0) : Spool("N2"); }
+        public double DpN1() { return UseSimple ? (SimplePoint != null ? SimplePoint.N1Pct : 0) : Spool("N1%"); }
+        public double DpN2() { return UseSimple ? (SimplePoint != null ? SimplePoint.N2Pct : 0) : Spool("N2%"); }
         public string FirstError() {
             if (UseSimple) { if (SimplePoint == null) return GaldeRo.Core.Loc.T("设计点没算出来", "design point not solved"); if (SimplePoint.Errors.Count > 0) return SimplePoint.Errors[0]; }
             else { if (DesignPoint == null) return GaldeRo.Core.Loc.T("设计点没算出来", "design point not solved"); if (DesignPoint.Errors.Count > 0) return DesignPoint.Errors[0]; }

@@ -320,11 +320,14 @@ namespace GaldeRo.KSP
         /// <summary>How many GaldeRo engines run on air supplied by this intake part (distance-gated).</summary>
         public static int EnginesFedBy(Part intakePart, double maxDistance = double.PositiveInfinity)
         {
-            if (intakePart == null || intakePart.vessel == null) return 0;
+            if (intakePart == null) return 0;
             int n = 0;
             double maxSqr = maxDistance * maxDistance;
             bool unlimited = double.IsInfinity(maxDistance);
-            List<Part> parts = intakePart.vessel.parts;
+            // Editor parts have no vessel, so the editor's ship is walked there.
+            List<Part> parts = EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts
+                : intakePart.vessel != null ? intakePart.vessel.parts : null;
+            if (parts == null) return 0;
             for (int i = 0; i < parts.Count; i++)
             {
                 Part p = parts[i];

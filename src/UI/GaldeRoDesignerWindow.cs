@@ -962,11 +962,11 @@ namespace GaldeRo.UI
             // A turbojet stops here, so fan values in the draft are kept but cannot be edited.
             if (_edit.Kind == EngineKind.Turbojet) { GUILayout.Label(Loc.T("涡喷没有风扇。要在总体页改成涡扇。", "A turbojet has no fan. Switch to turbofan on the General page.")); return; }
             Slider(Loc.T("风扇直径", "Fan diameter"), ref _edit.Fan.Diameter, 0.2f, 3.0f, "F2", " m");
-            _edit.Fan.Stages = (int)SliderI(Loc.T("叶片级数", "Blade stages"), _edit.Fan.Stages, 1, 4);
+            SliderI(Loc.T("叶片级数", "Blade stages"), ref _edit.Fan.Stages, 1, 4);
             Slider(Loc.T("轮毂/叶尖比", "Hub/tip ratio"), ref _edit.Fan.HubTipRatio, 0.20f, 0.75f, "F2", "");
             Slider(Loc.T("风扇压比（0=自动）", "Fan PR (0 = auto)"), ref _edit.Fan.PressureRatio, 0.0f, 3.0f, "F2", "");
-            _edit.Fan.Shaft = (int)SliderI(Loc.T("挂在第几轴", "Shaft"), _edit.Fan.Shaft, 1, _edit.ShaftCount);
-            _edit.Fan.BladeCount = (int)SliderI(Loc.T("叶片数（0=按直径自动）", "Blade count (0 = from diameter)"), _edit.Fan.BladeCount, 0, 48);
+            SliderI(Loc.T("挂在第几轴", "Shaft"), ref _edit.Fan.Shaft, 1, _edit.ShaftCount);
+            SliderI(Loc.T("叶片数（0=按直径自动）", "Blade count (0 = from diameter)"), ref _edit.Fan.BladeCount, 0, 48);
             GUILayout.Space(3f);
             Slider(Loc.T("减速齿轮比（1=直驱）", "Gear ratio (1 = direct)"), ref _edit.Fan.GearRatio, 1.0f, 4.0f, "F2", "");
             // Tolerance against float error on the slider, so a ratio dragged back near 1 counts
@@ -1011,11 +1011,11 @@ namespace GaldeRo.UI
         {
             GUILayout.Label(title);
             Selector(Loc.T("  形式", "  Form"), ref c.Kind, CompressorKindNames);
-            c.Stages = (int)SliderI(Loc.T("  级数", "  Stages"), c.Stages, 0, 16);
+            SliderI(Loc.T("  级数", "  Stages"), ref c.Stages, 0, 16);
             Slider(Loc.T("  叶尖直径", "  Tip diameter"), ref c.TipDiameter, 0.1f, 1.6f, "F2", " m");
             Slider(Loc.T("  轮毂/叶尖比", "  Hub/tip ratio"), ref c.HubTipRatio, 0.30f, 0.92f, "F2", "");
             Slider(Loc.T("  载荷系数 ×", "  Loading factor ×"), ref c.PsiScale, 0.30f, 1.60f, "F2", "");
-            c.Shaft = (int)SliderI(Loc.T("  挂在第几轴", "  Shaft"), c.Shaft, 1, _edit.ShaftCount);
+            SliderI(Loc.T("  挂在第几轴", "  Shaft"), ref c.Shaft, 1, _edit.ShaftCount);
             // 怠速会喘振——只有可调静子、轴流、至少 4 级的机器有作动机构与足够的级去换一个真的能转动的重排。
             const int VigvMinStages = 4;
             // The stage and kind limits are checked against the setting before this frame's
@@ -1115,11 +1115,11 @@ namespace GaldeRo.UI
         private void DrawTurb(string title, TurbineSpec t)
         {
             GUILayout.Label(title);
-            t.Stages = (int)SliderI(Loc.T("  级数", "  Stages"), t.Stages, 0, 8);
+            SliderI(Loc.T("  级数", "  Stages"), ref t.Stages, 0, 8);
             Slider(Loc.T("  叶尖直径", "  Tip diameter"), ref t.TipDiameter, 0.1f, 1.6f, "F2", " m");
             Slider(Loc.T("  轮毂/叶尖比", "  Hub/tip ratio"), ref t.HubTipRatio, 0.45f, 0.92f, "F2", "");
             Slider(Loc.T("  载荷系数 ×", "  Loading factor ×"), ref t.PsiScale, 0.30f, 1.60f, "F2", "");
-            t.Shaft = (int)SliderI(Loc.T("  驱动第几轴", "  Drives shaft"), t.Shaft, 1, _edit.ShaftCount);
+            SliderI(Loc.T("  驱动第几轴", "  Drives shaft"), ref t.Shaft, 1, _edit.ShaftCount);
             DrawTurbStages(t);
         }
 
@@ -1174,7 +1174,7 @@ namespace GaldeRo.UI
             Slider(Loc.T("总压损失 ΔP/P（-1=按型查表）", "Pressure loss ΔP/P (-1=tbl)"), ref _edit.Burner.DpRatio, -1.0f, 0.15f, "F3", "");
             Slider(Loc.T("燃烧效率（-1=按型查表）", "Combustion eff. (-1 = table)"), ref _edit.Burner.EtaComb, -1f, 1.0f, "F3", "");
             Slider(Loc.T("火焰筒长径比 L/H（0=按型）", "Liner L/H (0 = from type)"), ref _edit.Burner.LinerLd, 0.0f, 6.0f, "F2", "");
-            _edit.Burner.CanCount = (int)SliderI(Loc.T("罐数（0=按型，环形无罐）", "Cans (0 = from type; annular has none)"), _edit.Burner.CanCount, 0, 20);
+            SliderI(Loc.T("罐数（0=按型，环形无罐）", "Cans (0 = from type; annular has none)"), ref _edit.Burner.CanCount, 0, 20);
             Cycle.BurnerPerf bp = Cycle.BurnerPerformance(_edit.Burner);
             // Sigma is the pressure kept, so 1 - Sigma is the loss. For example, Sigma 0.955 shows
             // ΔP/P = 0.045.
@@ -1829,7 +1829,7 @@ namespace GaldeRo.UI
             return false;
         }
 
-        private float SliderI(string label, int value, int min, int max)
+        private bool SliderI(string label, ref int value, int min, int max)
         {
             GUILayout.BeginHorizontal();
             GUILayout.Label(H(label), GUILayout.Width(190f));
@@ -1839,8 +1839,8 @@ namespace GaldeRo.UI
             int v = Mathf.RoundToInt(GUILayout.HorizontalSlider(value, min, max, GUILayout.Width(140f)));
             GUILayout.Label(v.ToString(), GUILayout.Width(48f));
             GUILayout.EndHorizontal();
-            if (v != value) { Recompute(); return v; }
-            return value;
+            if (v != value) { value = v; Recompute(); return true; }
+            return false;
         }
 
         private bool Selector<T>(string label, ref T value, string[] names) where T : struct, IConvertible

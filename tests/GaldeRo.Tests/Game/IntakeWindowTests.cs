@@ -20,5 +20,14 @@ namespace GaldeRo.Tests
             Assert.Equal(0.1, intake.Spec.BleedFrac, 6);
             Assert.Equal(0.1, second.FindModuleImplementing<ModuleGaldeRoIntake>().Spec.BleedFrac, 6);
         }
+
+        [Fact]
+        public void ReadoutsCountEngineOnEditorCraft()
+        {
+            Ui.Editor<ModuleGaldeRoIntake>().Events["OpenDesigner"].Invoke();
+            Ui.Click("Readouts");
+            EngineLoop.Frame();
+            Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("  Feeding 1 engine"));
+        }
     }
 }

@@ -113,5 +113,11 @@ namespace GaldeRo.Tests
             Assert.True(e.PlumeVisible);
             Assert.Contains(e.part.Modules.OfType<ModuleWaterfallFX>(), m => m.Controllers.Single(c => c.name == "throttle").values[0] > 0);
         }
+
+        [Fact]
+        public void PartInfoShowsSpoolSpeedsInPercent()
+        {
+            Assert.Contains("N1 100%　N2 100%", Engine(GameScenes.EDITOR).GetInfo());
+        }
     }
 }
