@@ -132,5 +132,11 @@ namespace GaldeRo.Tests
             e.ApplyDesign(d);
             Assert.NotEqual(length, e.readPlume.Split(' ')[0]);
         }
+
+        [Fact]
+        public void PartInfoShowsSpoolSpeedsInPercent()
+        {
+            Assert.Contains("N1 100%　N2 100%", Engine(GameScenes.EDITOR).GetInfo());
+        }
     }
 }
