@@ -1373,9 +1373,9 @@ namespace GaldeRo.UI
             if (_edit.Afterburner.Enabled) Row("T7", _preview.T7, "K", "F0");
             Row("P3", _preview.P3 / 1000.0, "kPa", "F1");
             GUILayout.Space(3f);
-            // One row per entry in the spool dictionary, in the dictionary's own order.
+            // One row per entry in the spool dictionary, in the dictionary's own order: rpm, then the "%" entries.
             foreach (System.Collections.Generic.KeyValuePair<string, double> kv in _preview.Spool)
-                Row(kv.Key, kv.Value, "%", "F1");
+                Row(kv.Key, kv.Value, kv.Key.EndsWith("%") ? "%" : "rpm", "F1");
             GUILayout.Label(_preview.SelfSustaining ? Loc.T("自持：是", "Self-sustaining: yes") : Loc.T("<color=#ff6666>自持：否</color>", "<color=#ff6666>Self-sustaining: no</color>"));
             Row(Loc.T("压气机功", "Compressor power"), _preview.WComp / 1.0e6, "MW", "F2");
             Row(Loc.T("风扇功", "Fan power"), _preview.WFan / 1.0e6, "MW", "F2");

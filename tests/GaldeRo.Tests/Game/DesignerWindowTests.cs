@@ -28,6 +28,9 @@ namespace GaldeRo.Tests
             Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
             Ui.Click("Readout");
             string before = ScreenTrace.Lines.Find(l => l.StartsWith("Thrust"));
+            // The spool rows: shaft speeds in rpm, then each in percent of its design speed.
+            Assert.Matches(@"^N1 +\d+\.\d rpm$", ScreenTrace.Lines.Find(l => l.StartsWith("N1 ")));
+            Assert.Matches(@"^N1% +100\.0 %$", ScreenTrace.Lines.Find(l => l.StartsWith("N1%")));
             Ui.Click("General", "1940s");
             Ui.Click("Readout");
             Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Thrust")));
