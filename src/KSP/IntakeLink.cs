@@ -317,6 +317,14 @@ namespace GaldeRo.KSP
             return sb.ToString();
         }
 
+        /// <summary>The parts of the craft this part is on. Editor parts have no vessel, so the editor's ship
+        /// is walked there; null with neither.</summary>
+        public static List<Part> CraftParts(Part part)
+        {
+            return EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts
+                : part.vessel != null ? part.vessel.parts : null;
+        }
+
         /// <summary>How many GaldeRo engines run on air supplied by this intake part (distance-gated).</summary>
         public static int EnginesFedBy(Part intakePart, double maxDistance = double.PositiveInfinity)
         {
@@ -324,9 +332,7 @@ namespace GaldeRo.KSP
             int n = 0;
             double maxSqr = maxDistance * maxDistance;
             bool unlimited = double.IsInfinity(maxDistance);
-            // Editor parts have no vessel, so the editor's ship is walked there.
-            List<Part> parts = EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts
-                : intakePart.vessel != null ? intakePart.vessel.parts : null;
+            List<Part> parts = CraftParts(intakePart);
             if (parts == null) return 0;
             for (int i = 0; i < parts.Count; i++)
             {

@@ -514,9 +514,8 @@ namespace GaldeRo.UI
             }
             // Matches by part name, so every intake of this model is included, the target among
             // them. Each one gets its own clone of the spec, plus the target's exit diameter, tech
-            // and length. Editor parts have no vessel, so the editor's ship is walked there.
-            var parts = EditorLogic.fetch != null && EditorLogic.fetch.ship != null ? EditorLogic.fetch.ship.parts
-                : _target.part.vessel != null ? _target.part.vessel.parts : null;
+            // and length.
+            var parts = IntakeLink.CraftParts(_target.part);
             if (parts == null)
             {
                 return;
