@@ -171,9 +171,9 @@ namespace GaldeRo.Core
                 // The band is 6% of the limit, at least 1. With limit 1500 and margin 0.995 the
                 // threshold is 1492.5 and the band 90; T4 = 1447.5 gives headroom 0.5 and halves
                 // the rate. At or above the threshold the rate is 0, so the slew holds the
-                // previous command in either direction.
+                // previous command against increases; decreases keep the full rate.
                 double headroom = (t4Limit * tempMargin - t4) / Math.Max(1.0, t4Limit * 0.06);
-                if (headroom < 1.0) rate *= headroom > 0 ? headroom : 0.0;
+                if (want > 0 && headroom < 1.0) rate *= headroom > 0 ? headroom : 0.0;
             }
             // Ease the ramp toward the N1 limit so the actuator does not slam into it.
             if (want > 0)
