@@ -53,6 +53,15 @@ namespace GaldeRo.Core
                 seen.Add(o);
             }
 
+            var items = o as System.Collections.IEnumerable;
+            if (items != null)
+            {
+                sb.Append(t.Name).Append('[');
+                foreach (var item in items) Walk(item, sb, seen);
+                sb.Append(']');
+                return;
+            }
+
             sb.Append(t.Name).Append('{');
             var fs = t.GetFields(BindingFlags.Public | BindingFlags.Instance);
             // 按字段名排序——GetFields 的次序在不同运行时不是合同。

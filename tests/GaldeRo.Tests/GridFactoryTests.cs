@@ -67,5 +67,19 @@ namespace GaldeRo.Tests
                     }
                 }
         }
+
+        [Fact]
+        public void CacheKeyTellsPerStageTipsApart()
+        {
+            GridFactory.ClearCache();
+            var d = new EngineDesignData();
+            var even = GridFactory.BuildCached(d, OffDesign.DeriveDesignConstants(d));
+            var tapered = d.Clone();
+            tapered.Hpc.SyncStages();
+            for (int i = 0; i < tapered.Hpc.Stages; i++) tapered.Hpc.StageTip[i] = tapered.Hpc.TipDiameter * (1.0 - 0.04 * i);
+            var other = GridFactory.BuildCached(tapered, OffDesign.DeriveDesignConstants(tapered));
+            Assert.NotEqual(even.Interp(1, 0, 0).Thrust, other.Interp(1, 0, 0).Thrust);
+            GridFactory.ClearCache();
+        }
     }
 }
