@@ -50,7 +50,14 @@ namespace GaldeRo.Core
                 double f = Math.Min(ab.FuelRatio, 0.045);
                 double q = f * 43.0e6 * eta;
                 t7 = t6 + q / Gas.Cp(t6, 0) / Math.Max(1.0 + f, 1e-6);
-                t7 = Math.Min(t7, Cycle.AbMaxTemp(tech));
+                double tCap = Cycle.AbMaxTemp(tech);
+                if (t7 > tCap)
+                {
+                    // When the cap applies, the ratio is reduced to the value that reaches the capped temperature.
+                    double dTc = tCap - t6, cp6 = Gas.Cp(t6, 0);
+                    f = dTc > 0 ? cp6 * dTc / (43.0e6 * eta - cp6 * dTc) : 0;
+                    t7 = tCap;
+                }
                 far = f;
             }
             else if (ab.ExitTemp > t6)

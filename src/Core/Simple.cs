@@ -484,6 +484,8 @@ namespace GaldeRo.Core
                     // 上加力温升：油气比 farAb 按低热值 43 MJ/kg、燃烧效率 0.9
                     double dtMax = farAb * 43e6 * 0.9 / Gas.Cp(t5, 0.0) / (1.0 + farAb);
                     t7 = Math.Min(t5 + dtMax, cap);
+                    // Past the cap, the ratio is cut to the one that reaches the capped temperature.
+                    if (t5 + dtMax > cap) farAb = Math.Max((cap - t5) * Gas.Cp(t5, 0.0) / (38.7e6 - (cap - t5) * Gas.Cp(t5, 0.0)), 0.0);
                 }
                 else
                 {

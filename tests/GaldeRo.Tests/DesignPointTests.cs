@@ -13,5 +13,19 @@ namespace GaldeRo.Tests
             Assert.True(r.Thrust > 0 && !double.IsInfinity(r.Thrust));
             Assert.True(r.Sfc > 0 && !double.IsInfinity(r.Sfc));
         }
+
+        [Fact]
+        public void AfterburnerPastItsTemperatureCapBurnsNoMoreFuel()
+        {
+            var d = new EngineDesignData();
+            d.Afterburner.Enabled = true;
+            d.Afterburner.FuelRatio = 0.040;
+            var lean = Cycle.SolveDesignPoint(d);
+            d.Afterburner.FuelRatio = 0.045;
+            var rich = Cycle.SolveDesignPoint(d);
+            Assert.Equal(Cycle.AbMaxTemp(d.Tech), rich.T7, 6);
+            Assert.Equal(lean.FarAb, rich.FarAb, 9);
+            Assert.Equal(lean.FuelFlow, rich.FuelFlow, 9);
+        }
     }
 }
