@@ -109,7 +109,7 @@ namespace GaldeRo.Core
 
         /// <summary>
         /// Zero work when there is no pressure rise. With γ 1.4 and etaPol 0.9 the exponent is
-        /// 0.2571.
+        /// 0.3175.
         /// </summary>
         public static double FanWorkPerKg(double t2, double fpr, double etaPol, double gamma, double cp)
         {
@@ -117,7 +117,7 @@ namespace GaldeRo.Core
             {
                 return 0.0;
             }
-            double n = (gamma - 1.0) / gamma * etaPol;
+            double n = (gamma - 1.0) / (gamma * etaPol);
             return cp * t2 * (Math.Pow(fpr, n) - 1.0);
         }
     }
