@@ -88,7 +88,9 @@ namespace GaldeRo.Core
         {
             if (!Valid || double.IsNaN(fuelKgPerSec)) return 0.0;
             // Fuel below the lowest point returns 0, not LoSpool.
-            if (fuelKgPerSec < Fuel[0]) return 0.0;
+            double lo = double.NaN;
+            for (int k = 0; k < Points && double.IsNaN(lo); k++) lo = Fuel[k];
+            if (fuelKgPerSec < lo) return 0.0;
             // 高于最大点返回最大点
 
             for (int i = 0; i < Points - 1; i++)
