@@ -410,7 +410,7 @@ namespace GaldeRo.Core
                    // Model 和截面形状也进签名：只改它们时不能复用上一份结果。
                    .Append('/').Append(sp.Model).Append('/').Append(IntakeSpecCodec.ProfileToString(sp.Shape))
                    // 马赫上限与 massFlow 曲线签名：换了数值就得换签名。
-                   .Append('/').Append(one.MaxMach.ToString("R"))
+                   .Append('/').Append(one.MaxMach.ToString("R")).Append('/').Append(one.Length.ToString("R"))
                    .Append('/').Append(one.SupplyStamp ?? "").Append(';');
             }
             inst._signature = sig.ToString();
@@ -465,7 +465,7 @@ namespace GaldeRo.Core
                 if (sup < 0.9999)
                 {
                     sp = u.Spec.Clone();
-                    if (sp.CaptureDiameter > 0) sp.CaptureDiameter *= Math.Sqrt(sup); else sp.ThroatRatio = Math.Max(0.2, Math.Min(1.2, sp.ThroatRatio * sup));
+                    if (sp.CaptureDiameter > 0) sp.CaptureDiameter *= Math.Sqrt(sup); else sp.ThroatRatio = Math.Max(0.2, Math.Min(1.2, (sp.ThroatRatio > 0 ? sp.ThroatRatio : IntakeSpec.DefaultThroatRatio(sp.Kind)) * sup));
                 }
                 IntakeSolution one = IntakeSolver.SolvePart(sp, u.FaceDiameter, _tech, alt, mach, 0, double.NaN, u.Length);
                 if (one == null || !one.Valid) continue;

@@ -81,5 +81,23 @@ namespace GaldeRo.Tests
             Assert.NotEqual(even.Interp(1, 0, 0).Thrust, other.Interp(1, 0, 0).Thrust);
             GridFactory.ClearCache();
         }
+
+        [Fact]
+        public void CacheKeyTellsIntakeLengthsApart()
+        {
+            GridFactory.ClearCache();
+            var d = new EngineDesignData();
+            var c = OffDesign.DeriveDesignConstants(d);
+            var shortDuct = GridFactory.BuildCached(d, c, 0, Fitted(d, 1.0));
+            var longDuct = GridFactory.BuildCached(d, c, 0, Fitted(d, 4.0));
+            Assert.NotEqual(shortDuct.Interp(1, 0, 0.8).Thrust, longDuct.Interp(1, 0, 0.8).Thrust);
+            GridFactory.ClearCache();
+        }
+
+        static IntakeInstall Fitted(EngineDesignData d, double length)
+        {
+            var unit = new IntakeUnit(new IntakeSpec(), d.InletDiameter, "A", 0, length);
+            return IntakeInstall.Aggregate(new[] { unit }, d.Tech, 0, 0);
+        }
     }
 }
