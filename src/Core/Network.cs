@@ -570,10 +570,10 @@ namespace GaldeRo.Core
             if (bypass != null && sol.Path.Find("BYPASS_NOZZLE") != null)
             {
                 NozzleComponent bypassNozzle = new NozzleComponent(true);
-                // The bypass nozzle inlet is rebuilt from ambient pressure times fan pressure
+                // The bypass nozzle inlet is rebuilt from freestream total pressure times fan pressure
                 // ratio times intake recovery, at fan exit temperature T2. Only the mass flow
                 // comes from the splitter's bypass stream.
-                GasState bypassIn = GasState.FromTotal(61, pAmb * res.Fpr * Intake.Recovery(d.Intake, tech, flightMach), res.T2, bypass.MassFlow, FlowRole.Bypass, 0.0);
+                GasState bypassIn = GasState.FromTotal(61, pt0 * res.Fpr * Intake.Recovery(d.Intake, tech, flightMach), res.T2, bypass.MassFlow, FlowRole.Bypass, 0.0);
                 double bpA, bpB;
                 DuctLoss.Bypass(d, out bpA, out bpB);
                 res.DuctBypassLoss = DuctLoss.Apply(bypassIn, bpA, bpB);

@@ -27,5 +27,12 @@ namespace GaldeRo.Tests
             Assert.Equal(lean.FarAb, rich.FarAb, 9);
             Assert.Equal(lean.FuelFlow, rich.FuelFlow, 9);
         }
+
+        [Fact]
+        public void BypassStreamKeepsTheRamRiseInFlight()
+        {
+            var sol = EngineNetwork.SolveDesign(new EngineDesignData { DesignMach = 0.85, DesignAlt = 11000 });
+            Assert.True(sol.StationTable[62].TotalPressure > 0.9 * sol.StationTable[2].TotalPressure);
+        }
     }
 }
