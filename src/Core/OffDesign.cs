@@ -935,7 +935,7 @@ namespace GaldeRo.Core
                 if (flowScale < 0.5) flowScale = 0.5;
                 var capped = Solve(d, alt, mach, throttle, abFrac, consts, maxIter,
                                    t4Override, abFuelRatio,
-                                   flowCapScale * flowScale, capPasses + 1, null, a8Frac);
+                                   flowCapScale * flowScale, capPasses + 1, install, a8Frac);
                 capped.NozzleCapped = true;
                 capped.Warnings.Insert(0, string.Format(
                     Loc.T("排气喷管限流：要过 {0:F1} kg/s，喉道 {1:F4} m² 在 p5={2:F0} kPa、T7={3:F0} K 下只能过 {4:F1} kg/s，进气量压到 {5:P0} 重解",

@@ -46,5 +46,20 @@ namespace GaldeRo.Tests
             Assert.Equal(0.86, back.ThroatRatio);
             Assert.Equal(4, back.Shape.Sections.Count);
         }
+
+        [Fact]
+        public void NozzleCappedResolveKeepsTheFittedIntake()
+        {
+            var d = new EngineDesignData { Nozzle = NozzleKind.Converging };
+            d.Afterburner.Enabled = true;
+            d.Afterburner.ExitTemp = 2000;
+            d.Afterburner.FuelRatio = 0.030;
+            var dry = d.Clone();
+            dry.Afterburner.Enabled = false;
+            var install = IntakeInstall.Aggregate(new[] { new IntakeUnit(new IntakeSpec(), d.EngineFaceDiameter(), "a") }, d.Tech, 0, 0);
+            var r = OffDesign.Solve(d, 0, 0, 1.0, 0, OffDesign.DeriveDesignConstants(dry), 40, -1, 0.03, 1.0, 0, install, -1);
+            Assert.True(r.Ok && r.NozzleCapped);
+            Assert.True(r.IntakeFromPart);
+        }
     }
 }
