@@ -254,13 +254,13 @@ namespace GaldeRo.Core
                         massOnShaft += mass;
                     };
 
-                // 风扇带减速箱时，风扇的力臂系数乘以减速比，齿轮箱自身惯量另加一份。
+                // 风扇带减速箱时，风扇的力臂系数除以减速比，齿轮箱自身惯量另加一份。
                 double gearRatio = d.HasFan && d.Fan.GearRatio > 1.0 ? d.Fan.GearRatio : 1.0;
                 if (d.HasFan && d.Fan.Shaft == id)
                 {
-                    // Because the arm factor carries the gear ratio, the fan term grows with its
-                    // square. Ratio 3 gives 9 times the direct-drive value.
-                    addRotor("FAN", rFan, 0.45 * gearRatio);
+                    // Because the arm factor is divided by the gear ratio, the fan term shrinks with
+                    // its square. Ratio 3 gives one ninth of the direct-drive value.
+                    addRotor("FAN", rFan, 0.45 / gearRatio);
                     def.Rotors.Add(gearRatio > 1.0001 ? "风扇（齿轮减速）" : "风扇");
                 }
                 if (d.HasFan && d.Fan.Shaft == id)
