@@ -93,7 +93,14 @@ namespace GaldeRo.Core
             double deflMax = Math.Min(deflectionDeg, 89.0);
             if (deflMax > thetaMax) return false;
             double lo = Math.Asin(1.0 / m1) + 1e-6;
-            double hi = Math.PI * 0.5 - 1e-6;
+            // The upper bound is the wave angle of maximum deflection, keeping the search on the weak branch.
+            double pLo = lo, pHi = Math.PI * 0.5 - 1e-6;
+            for (int i = 0; i < 200; i++)
+            {
+                double pm = 0.5 * (pLo + pHi);
+                if (DeflectionForWaveAngle(m1, pm + 1e-4, gamma) >= DeflectionForWaveAngle(m1, pm, gamma)) pLo = pm; else pHi = pm;
+            }
+            double hi = Math.Min(pHi + 1e-4, Math.PI * 0.5 - 1e-6);
             double target = deflMax;
             for (int i = 0; i < 120; i++)
             {

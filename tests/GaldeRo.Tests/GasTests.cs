@@ -29,5 +29,12 @@ namespace GaldeRo.Tests
             Assert.Equal(Gas.P0, pe);
             Assert.Equal(10 * ve, f, 6);
         }
+
+        [Fact]
+        public void ObliqueShockNearMaxDeflectionTakesTheWeakWave()
+        {
+            Assert.True(Shock.ObliqueShock(1.1, 1.5, out double beta, out _, out _));
+            Assert.InRange(beta, 70.0, 76.3);
+        }
     }
 }
