@@ -630,13 +630,14 @@ namespace GaldeRo.Core
 
             // A negative argument means using the design's own afterburner ratio.
             double ab = abFuelRatio >= 0.0 ? abFuelRatio : sd.AbFuelRatio;
+            bool abOn = ab > 0.0 || (abFuelRatio < 0.0 && sd.TExhaust > 0.0);
             double abScale;
             // Example: AbThrottle 0.85 at throttle 0.925 gives 0.5. With AbThrottle at 1 or more,
             // any positive ratio lights the full afterburner.
-            if (ab > 0.0 && sd.AbThrottle < 1.0)
+            if (abOn && sd.AbThrottle < 1.0)
                 abScale = Clamp((thrtl - sd.AbThrottle) / (1.0 - sd.AbThrottle), 0.0, 1.0);
             else
-                abScale = ab > 0.0 ? 1.0 : 0.0;
+                abScale = abOn ? 1.0 : 0.0;
 
             // 临时把 AbFuelRatio 覆盖上（Cycle 从 sd 读取它）
             double saved = sd.AbFuelRatio;

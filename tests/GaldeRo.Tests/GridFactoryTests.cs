@@ -99,5 +99,15 @@ namespace GaldeRo.Tests
             var unit = new IntakeUnit(new IntakeSpec(), d.InletDiameter, "A", 0, length);
             return IntakeInstall.Aggregate(new[] { unit }, d.Tech, 0, 0);
         }
+
+        [Fact]
+        public void SimpleWetTableLightsOnExhaustTemperatureAlone()
+        {
+            var sd = new SimpleDesign { TExhaust = 1900 };
+            var c = Simple.DesignConstants(sd);
+            var dry = GridFactory.BuildSimpleCached(sd, c, 0).Interp(1, 0, 0);
+            var wet = GridFactory.BuildSimpleCached(sd, c, 1).Interp(1, 0, 0);
+            Assert.True(wet.T7 > dry.T7 + 100 && wet.Thrust > dry.Thrust, $"{dry.T7} {wet.T7}");
+        }
     }
 }
