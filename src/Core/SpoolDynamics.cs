@@ -115,7 +115,7 @@ namespace GaldeRo.Core
                 f = law.Step(f, to, 1.0 / 60.0);
                 // The returned time includes the step just taken, and 0.001 is the arrival
                 // tolerance.
-                if (f >= to - 0.001) return t + 1.0 / 60.0;
+                if (to >= from ? f >= to - 0.001 : f <= to + 0.001) return t + 1.0 / 60.0;
                 // 超过 1 秒仍原地不动，判定追不上
                 if (Math.Abs(f - from) < 1e-9 && t > 1.0) return double.NaN;
             }
