@@ -44,11 +44,11 @@ namespace GaldeRo.Diagnostics
             _next = Time.time + Interval;
         }
 
-        // 自动台架用的油门时间表（秒，按 Time.time）
+        // 自动台架用的油门时间表（秒，按 Time.timeSinceLevelLoad）
         // 3 点火  22 推力 50%  30 关油门  45 关机
         private bool _activated;
         /// <summary>
-        /// t is Time.time, counted from application start. Before 22 s the throttle is always 1,
+        /// t is Time.timeSinceLevelLoad, counted from the flight scene load. Before 22 s the throttle is always 1,
         /// and before 3 s the engine is not yet activated. Past 45 s, Shutdown is retried on every
         /// tick while the engine stays ignited.
         /// </summary>
@@ -151,7 +151,7 @@ namespace GaldeRo.Diagnostics
                 {
                     // Only the first engine found drives the script, but mainThrottle applies to
                     // the whole vessel.
-                    float thr = ScriptedThrottle(Time.time, _found[0]);
+                    float thr = ScriptedThrottle(Time.timeSinceLevelLoad, _found[0]);
                     try { FlightInputHandler.state.mainThrottle = thr; } catch { }
                 }
 

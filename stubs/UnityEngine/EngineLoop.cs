@@ -25,6 +25,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.time += Time.deltaTime;
+            Time.timeSinceLevelLoad += Time.deltaTime;
             Time.unscaledTime += Time.deltaTime;
             foreach (MonoBehaviour b in behaviours.ToArray())
                 if (!b.started && b.enabled && b)
@@ -44,6 +45,7 @@ namespace UnityEngine
 
         public static void DestroySceneObjects()
         {
+            Time.timeSinceLevelLoad = 0;
             foreach (GameObject g in gameObjects.ToArray())
                 if (g.transform.parent == null && !g.keepOnLoad) MarkDestroy(g);
             FlushDestroyed();
