@@ -1320,7 +1320,7 @@ namespace GaldeRo.Diagnostics
                 var kinds = new GaldeRo.Core.ControlKind[] {
                     GaldeRo.Core.ControlKind.None, GaldeRo.Core.ControlKind.Hydro, GaldeRo.Core.ControlKind.Fadec };
                 string[] tags = { "无控", "液压", "数字" };
-                double digTimeout = 0;
+                double digTimeout = 0, hydroTimeout = 0;
                 bool saw = true, noReactOk = true, timeOk = true;
                 for (int k = 0; k < 3; k++)
                 {
@@ -1382,14 +1382,14 @@ namespace GaldeRo.Diagnostics
                         // Any surge event or more than 0.05 s over the limit in a controlled case
                         // clears both flags.
                         if (surge.Events > 0 || over > 0.05) { saw = false; noReactOk = false; }
-                        // Overwritten on each controlled pass, so after the loop this holds the
-                        // chase time of the last kind in the array.
-                        digTimeout = chaseSec;
+                        // The hydraulic pass keeps its chase time in hydroTimeout and the
+                        // digital pass keeps its own in digTimeout.
+                        if (k == 1) hydroTimeout = chaseSec; else digTimeout = chaseSec;
                     }
                 }
                 Log("  断言：无控猛推必喘且不管超温 " + (saw && noReactOk ? "对" : "不对")
                     + "｜无控立刻跟上指令 " + (timeOk ? "对" : "不对")
-                    + "｜数字比液压快 " + (digTimeout > 0 ? "对" : "不对"));
+                    + "｜数字比液压快 " + (digTimeout > 0 && digTimeout < hydroTimeout ? "对" : "不对"));
                 Log("  " + GaldeRo.Core.Loc.T("判据（1940s 却选数字控制）：", "Checks (1940s with digital control): ") + GaldeRoSelfTest.FirstControlFinding());
             }
             catch (Exception e) { Log("控制系统异常: " + e); }
