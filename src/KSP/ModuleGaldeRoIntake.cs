@@ -57,9 +57,6 @@ namespace GaldeRo.KSP
             base.OnStart(state);
             if (Spec == null) Spec = new IntakeSpec();
             RefreshMesh();
-            // The stamp is taken after the first mesh build, so the next check does not rebuild
-            // the same shape.
-            _stamp = CurrentStamp();
         }
 
         private RefreshStamp CurrentStamp()
@@ -113,8 +110,12 @@ namespace GaldeRo.KSP
         public override void OnFixedUpdate()
         {
             UpdateFlightAngles();
+        }
+
+        private void Update()
+        {
             if (!HighLogic.LoadedSceneIsEditor) return;
-            // The stamp check runs on every 15th fixed update in the editor, and the counter
+            // The stamp check runs on every 15th frame in the editor, and the counter
             // resets only when it fires.
             if (++_stampAge < 15) return; _stampAge = 0;
             RefreshIfNeeded(false);
@@ -133,6 +134,9 @@ namespace GaldeRo.KSP
         {
             if (part == null) return;
             GaldeRoMeshBuilder.RefreshIntakeMesh(part, Spec, FaceDiameter, length);
+            // The stamp is taken after each mesh build, so the next check does not rebuild
+            // the same shape.
+            _stamp = CurrentStamp();
         }
 
         /// <summary>部件几何 = 设计器轮廓（推荐：表面积/阻力走这里）。</summary>
