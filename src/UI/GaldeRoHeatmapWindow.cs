@@ -205,6 +205,19 @@ namespace GaldeRo.UI
 				_note = Loc.T("这张图一个格都没算出来：设计点不成立或这个油门烧不出推力。", "Not a single cell came out: the design point does not hold, or this throttle makes no thrust.");
 				// With no valid cell the build is still marked complete, so Update stops retrying.
 				_done = 4032;
+				_lo = 0.0;
+				_hi = 0.0;
+				if (_tex != null)
+				{
+					for (int i = 0; i < 56; i++)
+					{
+						for (int j = 0; j < 72; j++)
+						{
+							_tex.SetPixel(j, i, new Color32(48, 30, 30, byte.MaxValue));
+						}
+					}
+					_tex.Apply();
+				}
 				_stats = string.Format(Loc.T("有效格 0/{0}：这台设计在这个油门下整片都烧不出推力。", "Valid cells 0/{0}: this design makes no thrust anywhere at this throttle."), 4032);
 				Debug.Log("[GaldeRo] 热力图：" + _stats);
 				return;

@@ -26,5 +26,19 @@ namespace GaldeRo.Tests
             EngineLoop.Frame();
             Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("Thrust ") && l.EndsWith("\n13.6 km / Ma 1.16"));
         }
+
+        [Fact]
+        public void MapWithNoThrustDropsOldScale()
+        {
+            Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
+            Ui.Click("Performance grid", "Heat map (window)");
+            for (int i = 0; i < 13; i++) EngineLoop.Frame();
+            Ui.Click("Burner");
+            ScreenTrace.QueueSlide("Exit temperature T4", 700f);
+            EngineLoop.Frame();
+            Ui.Click("Performance grid", "Heat map (window)");
+            for (int i = 0; i < 13; i++) EngineLoop.Frame();
+            Assert.Contains("0 kN (blue) -> 0.0 kN (red)", ScreenTrace.Lines);
+        }
     }
 }
