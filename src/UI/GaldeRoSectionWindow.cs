@@ -290,7 +290,10 @@ namespace GaldeRo.UI
                     _buf.Clear();
                     Changed();
                 }
-                GUILayout.Label(string.Format(Loc.T("{0} 个顶点", "{0} points"), sec.Polygon.Count));
+                if (sec.Polygon != null)
+                {
+                    GUILayout.Label(string.Format(Loc.T("{0} 个顶点", "{0} points"), sec.Polygon.Count));
+                }
             }
             GUILayout.EndHorizontal();
 
@@ -502,7 +505,7 @@ namespace GaldeRo.UI
             GUILayout.Label(label);
             if (!_buf.TryGetValue(key, out string text))
             {
-                text = value.ToString("F3");
+                text = value.ToString("F3", CultureInfo.InvariantCulture);
             }
             Color prev = GUI.color;
             if (_buf.ContainsKey(key))

@@ -17,5 +17,14 @@ namespace GaldeRo.Tests
             EngineLoop.Frame();
             Assert.True(intake.Spec.Shape.Sections[0].HasPolygon);
         }
+
+        [Fact]
+        public void ToParametricFinishesTheWindow()
+        {
+            Ui.Editor<ModuleGaldeRoIntake>().Events["OpenDesigner"].Invoke();
+            Ui.Click("Edit outline of section", "Diamond");
+            Ui.Click("To parametric");
+            Assert.Contains(ScreenTrace.Lines, l => l.StartsWith("  Area "));
+        }
     }
 }
