@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using GaldeRo.Core;
 using GaldeRo.KSP;
@@ -28,6 +29,8 @@ namespace GaldeRo.UI
 
         private Rect _rect = new Rect(280f, 110f, 560f, 620f);
         private static GaldeRoWizardWindow _instance;
+        // The engine each undo step belongs to, kept in the same order as WizardUndo.
+        private static readonly Stack<ModuleGaldeRoEngine> UndoTargets = new Stack<ModuleGaldeRoEngine>();
 
         private ModuleGaldeRoEngine _target;
         private Vector2 _scroll;
@@ -352,6 +355,7 @@ namespace GaldeRo.UI
             // The draft becomes the working design, an undo step is recorded first, and the
             // designer opens on top of it so the user edits where they always edit.
             WizardUndo.Push(_target.Design);
+            UndoTargets.Push(_target);
             // A clone is installed rather than the draft object itself, so the installed design
             // and _result.Design are separate references.
             var installed = _result.Design.Clone();
@@ -384,7 +388,13 @@ namespace GaldeRo.UI
             // A null pop means the stack is empty, and then the engine's design is left untouched.
             var before = WizardUndo.Pop();
             if (before == null) { _status = Loc.T("没有可撤销的步骤", "nothing to undo"); return; }
-            _target.ApplyDesign(before, true);
+            var owner = UndoTargets.Count > 0 ? UndoTargets.Pop() : _target;
+            if (owner == null || owner.part == null)
+            {
+                _status = Loc.T("那台发动机已经不在了", "the engine for that step is gone");
+                return;
+            }
+            owner.ApplyDesign(before, true);
             _status = Loc.T("已退回向导改动之前的样子", "reverted to the design as it was before the wizard");
         }
 
