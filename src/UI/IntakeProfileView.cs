@@ -47,6 +47,16 @@ namespace GaldeRo.UI
             if (changed)
                 MarkDirty();
 
+            // Keeps the texture the same size as the rect, so drawing and hit testing share one mapping.
+            // Only the repaint pass counts: the layout pass hands a 1×1 placeholder rect.
+            int rw = Math.Max(1, Mathf.RoundToInt(rect.width)), rh = Math.Max(1, Mathf.RoundToInt(rect.height));
+            if ((rw != _tw || rh != _th) && Event.current != null && Event.current.type == EventType.Repaint)
+            {
+                _tw = rw; _th = rh;
+                if (_tex != null) UnityEngine.Object.Destroy(_tex);
+                _tex = null;
+            }
+
             // Redraws when marked dirty, when another profile instance is passed in, or when no
             // texture exists yet.
             if (_dirty || !ReferenceEquals(_last, p) || _tex == null)
@@ -97,8 +107,8 @@ namespace GaldeRo.UI
         public bool TopView = false;
 
         /// <summary>
-        /// Top view flips the lateral sign. Map, Unmap and the size drag all use it, so they must
-        /// change together.
+        /// Top view flips the lateral sign. Map and Unmap both use it, so they must change
+        /// together.
         /// </summary>
         private double SideSign { get { return TopView ? -1.0 : 1.0; } }
 
@@ -397,8 +407,7 @@ namespace GaldeRo.UI
                 else if (Drag == 5 || Drag == 6)
                 {
                     // 拖上/下边时，截面尺寸按 2·ΔY 变化
-                    double dHeight = 2.0 * (qY - _pressY) * fine * ((Drag == 5) ? 1.0 : -1.0)
-                                     * SideSign;
+                    double dHeight = 2.0 * (qY - _pressY) * fine * ((Drag == 5) ? 1.0 : -1.0);
                     // Example: moving an edge 0.1 away from the centre adds 0.2. On a connector
                     // both sections get the same delta on their own press-time sizes.
                     SetSize(selA, _initHa + dHeight);
@@ -443,7 +452,7 @@ namespace GaldeRo.UI
         {
             if (_tex == null)
             {
-                // The texture is fixed at _tw×_th and GUI.DrawTexture stretches it to the rect.
+                // The texture is _tw×_th, which Draw keeps equal to the rect size.
                 // Hit tests map into the rect itself.
                 _tex = new Texture2D(_tw, _th, TextureFormat.ARGB32, false);
                 _tex.filterMode = FilterMode.Bilinear;
