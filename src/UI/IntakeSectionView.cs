@@ -161,6 +161,8 @@ namespace GaldeRo.UI
                 else if (Vector2.Distance(me, new Vector2(hupx, hupy)) < 10f) Drag = 2;
                 else if (Vector2.Distance(me, new Vector2(hcx, hcy)) < 10f) Drag = 3;
                 else Drag = 0;
+                // A press on no handle starts no drag, and no release would unfreeze the box.
+                _frozen = Drag != 0;
                 ev.Use();
                 return false;
             }
@@ -240,7 +242,7 @@ namespace GaldeRo.UI
                 _tex = new Texture2D(_tw, _th, TextureFormat.RGBA32, false);
                 _tex.filterMode = FilterMode.Bilinear;
             }
-            ComputeBox(s);
+            if (!_frozen) ComputeBox(s);
 
             var bg = new Color32(22, 26, 32, 255);
             var fill = new Color32(40, 66, 86, 255);
