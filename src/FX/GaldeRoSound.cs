@@ -17,16 +17,16 @@ namespace GaldeRo.FX
             public float NozzleR, Pitch, Roar, Fan, Whine;
         }
 
-        private static readonly string[] Ids = new string[9] { "idle", "big180", "res250", "fan", "whine", "hiss", "rumble", "ab_roar", "ab_rumble" };
+        private static readonly string[] Ids = new string[SpecCount] { "idle", "big180", "res250", "fan", "whine", "hiss", "rumble", "ab_roar", "ab_rumble" };
         // 要燃烧才有的层：没在烧（滑行、风车）时静音，机械声照响。
-        private static readonly bool[] Burns = new bool[9] { false, true, false, false, false, true, true, true, true };
+        private static readonly bool[] Burns = new bool[SpecCount] { false, true, false, false, false, true, true, true, true };
         public const int SpecCount = 9;
         public const float RseDuck = 0.35f;
         const string RseModule = "RSE_Engines";
 
         public bool Attached;
         public string Status = "";
-        private readonly AudioSource[] _src = new AudioSource[9];
+        private readonly AudioSource[] _src = new AudioSource[SpecCount];
         private EngineDesignData _design;
         private Voice _voice;
         private double _designTip;
