@@ -16,8 +16,8 @@ namespace GaldeRo.FX
     public sealed class GaldeRoWaterfall
     {
         /// <summary>
-        /// ClassifyHot, Classify and PlumeScale use these numbers as literals, so editing a
-        /// constant alone does not move any threshold.
+        /// Plume class thresholds and scale factors, read by ClassifyHot, Classify, PlumeScale,
+        /// ApplyScale and DryLevel, so editing a constant moves that threshold or factor.
         /// </summary>
         public const double JetWarmCut = 1850.0;
         public const double JetHotCut = 2000.0;
@@ -51,10 +51,10 @@ namespace GaldeRo.FX
         /// Both tables are indexed by the PlumeClass integer value and must keep the same order:
         /// three dry classes at 0–2, then six wet classes. IsWetClass depends on that split.
         /// </summary>
-        private static readonly string[] ModuleIds = new string[9] { "galdero_dry_low", "galdero_dry_high", "galdero_dry_old", "galdero_wet_jet_warm", "galdero_wet_jet_mid", "galdero_wet_jet_hot", "galdero_wet_fan_warm", "galdero_wet_fan_mid", "galdero_wet_fan_hot" };
-        private static readonly string[] TemplateNames = new string[9] { "GaldeRo-Dry-LowBypass", "GaldeRo-Dry-HighBypass", "GaldeRo-Dry-OldJet", "GaldeRo-Wet-Jet-Warm", "GaldeRo-Wet-Jet-Mid", "GaldeRo-Wet-Jet-Hot", "GaldeRo-Wet-Fan-Warm", "GaldeRo-Wet-Fan-Mid", "GaldeRo-Wet-Fan-Hot" };
-        private readonly PartModule[] _mods = new PartModule[9];
-        private readonly object[] _throttleCtrl = new object[9];
+        private static readonly string[] ModuleIds = new string[ClassCount] { "galdero_dry_low", "galdero_dry_high", "galdero_dry_old", "galdero_wet_jet_warm", "galdero_wet_jet_mid", "galdero_wet_jet_hot", "galdero_wet_fan_warm", "galdero_wet_fan_mid", "galdero_wet_fan_hot" };
+        private static readonly string[] TemplateNames = new string[ClassCount] { "GaldeRo-Dry-LowBypass", "GaldeRo-Dry-HighBypass", "GaldeRo-Dry-OldJet", "GaldeRo-Wet-Jet-Warm", "GaldeRo-Wet-Jet-Mid", "GaldeRo-Wet-Jet-Hot", "GaldeRo-Wet-Fan-Warm", "GaldeRo-Wet-Fan-Mid", "GaldeRo-Wet-Fan-Hot" };
+        private readonly PartModule[] _mods = new PartModule[ClassCount];
+        private readonly object[] _throttleCtrl = new object[ClassCount];
         private bool _scaleApplied;
         private float _scaleTick;
         private float _openFrac = 1f;
@@ -71,10 +71,10 @@ namespace GaldeRo.FX
         private int _pushState = -1;
         private bool _wetOn = true;
         private bool _allowWet = true;
-        private readonly bool[] _wantOn = new bool[9];
-        private readonly bool[] _isOn = new bool[9];
-        private readonly bool[] _known = new bool[9];
-        private readonly bool[] _darkPushed = new bool[9];
+        private readonly bool[] _wantOn = new bool[ClassCount];
+        private readonly bool[] _isOn = new bool[ClassCount];
+        private readonly bool[] _known = new bool[ClassCount];
+        private readonly bool[] _darkPushed = new bool[ClassCount];
         private bool _enableLogged;
         private bool _hasAb = true;
         private bool _plumeShown = true;
@@ -103,15 +103,15 @@ namespace GaldeRo.FX
             // The scale is proportional to the nozzle radius against the 0.35 m reference: a 0.35
             // m nozzle gives 0.84 and a 0.5 m nozzle gives 1.2. Results are held within 0.12–1.6,
             // so radii of about 0.667 m or more all give 1.6.
-            double num = nozzleRadius * 0.84 / 0.35;
-            if (num < 0.12)
+            double num = nozzleRadius * PlumeRadiusFactor / RefNozzleRadius;
+            if (num < MinScale)
             {
-                num = 0.12;
+                num = MinScale;
             }
 
-            if (num > 1.6)
+            if (num > MaxScale)
             {
-                num = 1.6;
+                num = MaxScale;
             }
 
             return num;
@@ -120,7 +120,7 @@ namespace GaldeRo.FX
         public static string ModuleIdOf(PlumeClass c)
         {
             int num = (int)c;
-            if (num < 0 || num >= 9)
+            if (num < 0 || num >= ClassCount)
             {
                 // An out-of-range class falls back to entry 0, the low-bypass dry module.
                 return ModuleIds[0];
@@ -132,7 +132,7 @@ namespace GaldeRo.FX
         public static string TemplateOf(PlumeClass c)
         {
             int num = (int)c;
-            if (num < 0 || num >= 9)
+            if (num < 0 || num >= ClassCount)
             {
                 return TemplateNames[0];
             }
@@ -179,21 +179,21 @@ namespace GaldeRo.FX
         {
             if (turbojet)
             {
-                if (t7 < 1850.0)
+                if (t7 < JetWarmCut)
                 {
                     return PlumeClass.WetJetWarm;
                 }
-                if (t7 < 2000.0)
+                if (t7 < JetHotCut)
                 {
                     return PlumeClass.WetJetMid;
                 }
                 return PlumeClass.WetJetHot;
             }
-            if (t7 < 1900.0)
+            if (t7 < FanWarmCut)
             {
                 return PlumeClass.WetFanWarm;
             }
-            if (t7 < 2050.0)
+            if (t7 < FanHotCut)
             {
                 return PlumeClass.WetFanMid;
             }
@@ -222,21 +222,21 @@ namespace GaldeRo.FX
 
                 if (flag)
                 {
-                    if (val < 1850.0)
+                    if (val < JetWarmCut)
                     {
                         return PlumeClass.WetJetWarm;
                     }
-                    if (val < 2000.0)
+                    if (val < JetHotCut)
                     {
                         return PlumeClass.WetJetMid;
                     }
                     return PlumeClass.WetJetHot;
                 }
-                if (val < 1900.0)
+                if (val < FanWarmCut)
                 {
                     return PlumeClass.WetFanWarm;
                 }
-                if (val < 2050.0)
+                if (val < FanHotCut)
                 {
                     return PlumeClass.WetFanMid;
                 }
@@ -244,7 +244,7 @@ namespace GaldeRo.FX
             }
             if (flag)
             {
-                if (EraYear(d) <= 1958)
+                if (EraYear(d) <= OldJetEraCut)
                 {
                     return PlumeClass.DryOld;
                 }
@@ -261,7 +261,7 @@ namespace GaldeRo.FX
 
             // The negated test sends a NaN bypass ratio, or a failed read left at 0, to DryLow.
             // Only a ratio strictly above 2.5 picks the high-bypass plume.
-            if (!(num > 2.5))
+            if (!(num > HighBypassCut))
             {
                 return PlumeClass.DryLow;
             }
@@ -842,7 +842,7 @@ namespace GaldeRo.FX
             if (!_routed)
             {
                 int num = 0;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < ClassCount; i++)
                 {
                     _mods[i] = FindModule(part, ModuleIds[i]);
                     if (_mods[i] != null)
@@ -944,18 +944,18 @@ namespace GaldeRo.FX
                 // Haze follows the core nozzle exit at 85 %, normalised by each template's
                 // authored haze radius. Example: a 0.5 m exit gives 0.425 m, so wet modules get
                 // 0.425 / 0.6 ≈ 0.71 and dry modules 0.425 / 0.7 ≈ 0.61.
-                double num3 = GaldeRoMeshBuilder.NozzleExitRadius(d) * 0.85;
+                double num3 = GaldeRoMeshBuilder.NozzleExitRadius(d) * HazeRadiusFactor;
                 HazeRadius = num3;
                 // HazeScale reports the wet-template normalisation only.
-                double num4 = ((num3 > 0.001) ? (num3 / 0.6) : ScaleR);
+                double num4 = ((num3 > 0.001) ? (num3 / WetHazeAuthoredR) : ScaleR);
                 HazeScale = num4;
                 bool flag = false;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < ClassCount; i++)
                 {
                     if (!(_mods[i] == null))
                     {
                         double num5 = (IsWetClass((PlumeClass)i) ? ScaleRWet : ScaleR);
-                        double num6 = (IsWetClass((PlumeClass)i) ? 0.6 : 0.7);
+                        double num6 = (IsWetClass((PlumeClass)i) ? WetHazeAuthoredR : DryHazeAuthoredR);
                         double num7 = ((num3 > 0.001) ? (num3 / num6) : num5);
                         flag |= ApplyOffsets(_mods[i], new Vector3((float)num5, (float)num5, (float)num5), new Vector3((float)num7, (float)num7, (float)num7), zeroPosition: false);
                     }
@@ -970,7 +970,7 @@ namespace GaldeRo.FX
                     _scaleOpen = _openFrac;
                 }
 
-                Note = string.Format("干喷口 {0:F2} m / 加力出口 {1:F2} m｜模板缩放 {2:F2} / {3:F2}｜热浪半径 {4:F2} m（按核心喷口×{5:F2}，干/湿各按自己模板的 {6:F2}/{7:F2} 归一）", num, num2, ScaleR, ScaleRWet, num3, 0.85, 0.7, 0.6);
+                Note = string.Format("干喷口 {0:F2} m / 加力出口 {1:F2} m｜模板缩放 {2:F2} / {3:F2}｜热浪半径 {4:F2} m（按核心喷口×{5:F2}，干/湿各按自己模板的 {6:F2}/{7:F2} 归一）", num, num2, ScaleR, ScaleRWet, num3, HazeRadiusFactor, DryHazeAuthoredR, WetHazeAuthoredR);
             }
             catch (Exception ex)
             {
@@ -1021,7 +1021,7 @@ namespace GaldeRo.FX
 
         private void EnableOnly(PlumeClass dry, PlumeClass wet)
         {
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < ClassCount; i++)
             {
                 // The wet class is wanted only while afterburning is allowed. Clearing _known
                 // forces EnsureEnabled to resend every module's state, and clearing _darkPushed
@@ -1035,7 +1035,7 @@ namespace GaldeRo.FX
         private bool EnsureEnabled()
         {
             bool result = false;
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < ClassCount; i++)
             {
                 PartModule partModule = _mods[i];
                 // Modules are re-sent when their state is unknown or differs from the wanted one.
@@ -1095,7 +1095,7 @@ namespace GaldeRo.FX
             if (Time.time - _darkTick > 0.5f)
             {
                 _darkTick = Time.time;
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < ClassCount; i++)
                 {
                     if (!_wantOn[i] && !(_mods[i] == null) && !_darkPushed[i] && PushLevel(_mods[i], (PlumeClass)i, 0.0))
                     {
@@ -1474,7 +1474,7 @@ namespace GaldeRo.FX
 
             // Afterburning fades the dry plume to 15 % of throttle at full afterburner. Example:
             // throttle 0.8 with afterburner 0.5 gives 0.8 × (1 − 0.425) = 0.46.
-            return throttle * (1.0 - 0.85 * abFrac);
+            return throttle * (1.0 - DryFadeWithAb * abFrac);
         }
 
         public static double HazeLevel(double throttle)
