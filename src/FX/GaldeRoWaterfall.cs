@@ -326,7 +326,7 @@ namespace GaldeRo.FX
                     AssemblyLoader.LoadedAssembly loadedAssembly = AssemblyLoader.loadedAssemblies[i];
                     // The first answer is cached for the process lifetime, including a negative
                     // one, so an assembly loaded after the first call is not seen.
-                    if (loadedAssembly != null && !(loadedAssembly.assembly == null) && loadedAssembly.assembly.GetName().Name == "Waterfall")
+                    if (loadedAssembly != null && loadedAssembly.assembly != null && loadedAssembly.assembly.GetName().Name == "Waterfall")
                     {
                         _available = true;
                         break;
@@ -356,7 +356,7 @@ namespace GaldeRo.FX
                     // Only ModuleWaterfallFX modules are considered, and the first one whose
                     // moduleID equals the id wins. A null moduleID value throws, which the catch
                     // turns into "not found".
-                    if (!(partModule == null) && !(partModule.moduleName != "ModuleWaterfallFX"))
+                    if (partModule != null && partModule.moduleName == "ModuleWaterfallFX")
                     {
                         BaseField field = partModule.Fields["moduleID"];
                         if (((field != null) ? field.GetValue(partModule).ToString() : "") == moduleId)
@@ -952,7 +952,7 @@ namespace GaldeRo.FX
                 bool flag = false;
                 for (int i = 0; i < ClassCount; i++)
                 {
-                    if (!(_mods[i] == null))
+                    if (_mods[i] != null)
                     {
                         double num5 = (IsWetClass((PlumeClass)i) ? ScaleRWet : ScaleR);
                         double num6 = (IsWetClass((PlumeClass)i) ? WetHazeAuthoredR : DryHazeAuthoredR);
@@ -1041,7 +1041,7 @@ namespace GaldeRo.FX
                 // Modules are re-sent when their state is unknown or differs from the wanted one.
                 // If no FX accepted the call (for example, an empty FX list before Waterfall has
                 // started), the module stays unknown and is retried.
-                if (!(partModule == null) && (!_known[i] || _isOn[i] != _wantOn[i]))
+                if (partModule != null && (!_known[i] || _isOn[i] != _wantOn[i]))
                 {
                     if (ApplyEnabled(partModule, _wantOn[i]))
                     {
@@ -1097,7 +1097,7 @@ namespace GaldeRo.FX
                 _darkTick = Time.time;
                 for (int i = 0; i < ClassCount; i++)
                 {
-                    if (!_wantOn[i] && !(_mods[i] == null) && !_darkPushed[i] && PushLevel(_mods[i], (PlumeClass)i, 0.0))
+                    if (!_wantOn[i] && _mods[i] != null && !_darkPushed[i] && PushLevel(_mods[i], (PlumeClass)i, 0.0))
                     {
                         _darkPushed[i] = true;
                     }
@@ -1138,7 +1138,7 @@ namespace GaldeRo.FX
             if (flag && !_wetPushed)
             {
                 _noPush += Time.deltaTime;
-                if ((double)_noPush > 1.5 && !_noPushWarned)
+                if (_noPush > 1.5 && !_noPushWarned)
                 {
                     _noPushWarned = true;
                     Debug.LogWarning("[GaldeRo] 加力羽流 1.5 秒还没灌进控制器｜" + Diag() + "｜" + ConfControllerNames(_part, ModuleIdOf(WetClass)));
@@ -1229,7 +1229,7 @@ namespace GaldeRo.FX
             try
             {
                 FieldInfo field = fx.GetType().GetField("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (!(field != null))
+                if (field == null)
                 {
                     return null;
                 }
