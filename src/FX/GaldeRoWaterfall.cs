@@ -103,41 +103,41 @@ namespace GaldeRo.FX
             // The scale is proportional to the nozzle radius against the 0.35 m reference: a 0.35
             // m nozzle gives 0.84 and a 0.5 m nozzle gives 1.2. Results are held within 0.12–1.6,
             // so radii of about 0.667 m or more all give 1.6.
-            double num = nozzleRadius * PlumeRadiusFactor / RefNozzleRadius;
-            if (num < MinScale)
+            double scale = nozzleRadius * PlumeRadiusFactor / RefNozzleRadius;
+            if (scale < MinScale)
             {
-                num = MinScale;
+                scale = MinScale;
             }
 
-            if (num > MaxScale)
+            if (scale > MaxScale)
             {
-                num = MaxScale;
+                scale = MaxScale;
             }
 
-            return num;
+            return scale;
         }
 
         public static string ModuleIdOf(PlumeClass c)
         {
-            int num = (int)c;
-            if (num < 0 || num >= ClassCount)
+            int index = (int)c;
+            if (index < 0 || index >= ClassCount)
             {
                 // An out-of-range class falls back to entry 0, the low-bypass dry module.
                 return ModuleIds[0];
             }
 
-            return ModuleIds[num];
+            return ModuleIds[index];
         }
 
         public static string TemplateOf(PlumeClass c)
         {
-            int num = (int)c;
-            if (num < 0 || num >= ClassCount)
+            int index = (int)c;
+            if (index < 0 || index >= ClassCount)
             {
                 return TemplateNames[0];
             }
 
-            return TemplateNames[num];
+            return TemplateNames[index];
         }
 
         public void SetHotState(double t7)
@@ -203,46 +203,46 @@ namespace GaldeRo.FX
         public static PlumeClass Classify(EngineDesignData d, bool wantWet)
         {
             // A missing design is classed as a turbojet.
-            bool flag = d == null || d.Kind == EngineKind.Turbojet;
+            bool isJet = d == null || d.Kind == EngineKind.Turbojet;
             if (wantWet)
             {
                 // Without a readable afterburner, 1900 K is assumed. That lands in the Mid class
                 // for both jets (1850–2000) and fans (1900–2050).
-                double val = 1900.0;
+                double exitTemp = 1900.0;
                 try
                 {
                     if (d != null && d.Afterburner != null)
                     {
-                        val = d.Afterburner.ExitTemp;
+                        exitTemp = d.Afterburner.ExitTemp;
                     }
                 }
                 catch
                 {
                 }
 
-                if (flag)
+                if (isJet)
                 {
-                    if (val < JetWarmCut)
+                    if (exitTemp < JetWarmCut)
                     {
                         return PlumeClass.WetJetWarm;
                     }
-                    if (val < JetHotCut)
+                    if (exitTemp < JetHotCut)
                     {
                         return PlumeClass.WetJetMid;
                     }
                     return PlumeClass.WetJetHot;
                 }
-                if (val < FanWarmCut)
+                if (exitTemp < FanWarmCut)
                 {
                     return PlumeClass.WetFanWarm;
                 }
-                if (val < FanHotCut)
+                if (exitTemp < FanHotCut)
                 {
                     return PlumeClass.WetFanMid;
                 }
                 return PlumeClass.WetFanHot;
             }
-            if (flag)
+            if (isJet)
             {
                 if (EraYear(d) <= OldJetEraCut)
                 {
@@ -250,10 +250,10 @@ namespace GaldeRo.FX
                 }
                 return PlumeClass.DryLow;
             }
-            double num = 0.0;
+            double bpr = 0.0;
             try
             {
-                num = d.BypassRatio();
+                bpr = d.BypassRatio();
             }
             catch
             {
@@ -261,7 +261,7 @@ namespace GaldeRo.FX
 
             // The negated test sends a NaN bypass ratio, or a failed read left at 0, to DryLow.
             // Only a ratio strictly above 2.5 picks the high-bypass plume.
-            if (!(num > HighBypassCut))
+            if (!(bpr > HighBypassCut))
             {
                 return PlumeClass.DryLow;
             }
@@ -278,20 +278,20 @@ namespace GaldeRo.FX
                 }
 
                 string name = d.Tech.Name;
-                string text = "";
+                string digits = "";
                 int result;
                 // Digits are collected from anywhere in the tech name, not from one run, and
                 // collection stops at four. "Tech1955" gives 1955. A name with two digits in
                 // total, such as "Jet-62", gives 1962.
-                for (int i = 0; i < name.Length && text.Length < 4; i++)
+                for (int i = 0; i < name.Length && digits.Length < 4; i++)
                 {
                     if (name[i] >= '0' && name[i] <= '9')
                     {
-                        text += name[i];
+                        digits += name[i];
                     }
                 }
 
-                if (text.Length == 4 && int.TryParse(text, out result))
+                if (digits.Length == 4 && int.TryParse(digits, out result))
                 {
                     return result;
                 }
@@ -299,7 +299,7 @@ namespace GaldeRo.FX
                 // Exactly two digits are read as a 1900s year. One, three or no digits fall
                 // through to 1970, which is later than the 1958 cut, so such jets get the ordinary
                 // low-bypass dry plume.
-                if (text.Length == 2 && int.TryParse(text, out result))
+                if (digits.Length == 2 && int.TryParse(digits, out result))
                 {
                     return 1900 + result;
                 }
@@ -391,29 +391,29 @@ namespace GaldeRo.FX
                         Type type = current.GetType();
                         // FX named "refraction" (the heat haze) take the separate haze scale. All
                         // others take the plume scale.
-                        Vector3 vector = ((FxName(current) == "refraction") ? hazeS : s);
-                        Vector3 zero = Vector3.zero;
-                        Vector3 zero2 = Vector3.zero;
-                        PropertyInfo property = type.GetProperty("TemplatePositionOffset", BindingFlags.Instance | BindingFlags.Public);
-                        if (property != null)
+                        Vector3 fxScale = ((FxName(current) == "refraction") ? hazeS : s);
+                        Vector3 position = Vector3.zero;
+                        Vector3 rotation = Vector3.zero;
+                        PropertyInfo positionProperty = type.GetProperty("TemplatePositionOffset", BindingFlags.Instance | BindingFlags.Public);
+                        if (positionProperty != null)
                         {
-                            zero = (Vector3)property.GetValue(current, null);
+                            position = (Vector3)positionProperty.GetValue(current, null);
                         }
 
-                        PropertyInfo property2 = type.GetProperty("TemplateRotationOffset", BindingFlags.Instance | BindingFlags.Public);
-                        if (property2 != null)
+                        PropertyInfo rotationProperty = type.GetProperty("TemplateRotationOffset", BindingFlags.Instance | BindingFlags.Public);
+                        if (rotationProperty != null)
                         {
-                            zero2 = (Vector3)property2.GetValue(current, null);
+                            rotation = (Vector3)rotationProperty.GetValue(current, null);
                         }
 
                         // The template's authored position is kept unless zeroPosition is set. Its
                         // rotation is always kept.
                         if (zeroPosition)
                         {
-                            zero = Vector3.zero;
+                            position = Vector3.zero;
                         }
 
-                        MethodInfo method = type.GetMethod("ApplyTemplateOffsets", BindingFlags.Instance | BindingFlags.Public, null, new Type[3]
+                        MethodInfo applyOffsets = type.GetMethod("ApplyTemplateOffsets", BindingFlags.Instance | BindingFlags.Public, null, new Type[3]
                         {
                             typeof(Vector3),
                             typeof(Vector3),
@@ -422,17 +422,17 @@ namespace GaldeRo.FX
                         // The three-vector ApplyTemplateOffsets is preferred. Otherwise only
                         // TemplateScaleOffset is written, and position and rotation stay
                         // untouched.
-                        if (method != null)
+                        if (applyOffsets != null)
                         {
-                            method.Invoke(current, new object[3] { zero, zero2, vector });
+                            applyOffsets.Invoke(current, new object[3] { position, rotation, fxScale });
                             result = true;
                             continue;
                         }
 
-                        PropertyInfo property3 = type.GetProperty("TemplateScaleOffset", BindingFlags.Instance | BindingFlags.Public);
-                        if (property3 != null && property3.CanWrite)
+                        PropertyInfo scaleProperty = type.GetProperty("TemplateScaleOffset", BindingFlags.Instance | BindingFlags.Public);
+                        if (scaleProperty != null && scaleProperty.CanWrite)
                         {
-                            property3.SetValue(current, vector, null);
+                            scaleProperty.SetValue(current, fxScale, null);
                             result = true;
                         }
                     }
@@ -463,15 +463,15 @@ namespace GaldeRo.FX
 
             try
             {
-                object obj = list[0];
-                PropertyInfo property = obj.GetType().GetProperty("TemplateScaleOffset", BindingFlags.Instance | BindingFlags.Public);
-                if (property == null)
+                object fx = list[0];
+                PropertyInfo scaleProperty = fx.GetType().GetProperty("TemplateScaleOffset", BindingFlags.Instance | BindingFlags.Public);
+                if (scaleProperty == null)
                 {
                     return moduleId + "：没有 TemplateScaleOffset";
                 }
 
-                Vector3 vector = (Vector3)property.GetValue(obj, null);
-                return $"{moduleId}：缩放 {vector.x:F3}/{vector.y:F3}/{vector.z:F3}";
+                Vector3 scale = (Vector3)scaleProperty.GetValue(fx, null);
+                return $"{moduleId}：缩放 {scale.x:F3}/{scale.y:F3}/{scale.z:F3}";
             }
             catch (Exception ex)
             {
@@ -486,51 +486,51 @@ namespace GaldeRo.FX
                 return false;
             }
 
-            int num = (int)cls;
+            int index = (int)cls;
             // Controllers are cached per plume class. Callers null the slot when the class or
             // design changes so that a stale controller is not reused.
-            object obj = _throttleCtrl[num];
-            if (obj == null)
+            object ctrl = _throttleCtrl[index];
+            if (ctrl == null)
             {
-                obj = FindController(mod, "throttle");
-                _throttleCtrl[num] = obj;
+                ctrl = FindController(mod, "throttle");
+                _throttleCtrl[index] = ctrl;
             }
 
-            if (obj == null)
+            if (ctrl == null)
             {
                 return false;
             }
 
             try
             {
-                Type type = obj.GetType();
+                Type type = ctrl.GetType();
                 // The override is switched on before the value is set. The private fields are
                 // fallbacks when the method or property is absent.
-                MethodInfo method = type.GetMethod("SetOverride", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[1] { typeof(bool) }, null);
-                if (method != null)
+                MethodInfo setOverride = type.GetMethod("SetOverride", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[1] { typeof(bool) }, null);
+                if (setOverride != null)
                 {
-                    method.Invoke(obj, new object[1] { true });
+                    setOverride.Invoke(ctrl, new object[1] { true });
                 }
                 else
                 {
-                    SetField(type, obj, "_overridden", true);
+                    SetField(type, ctrl, "_overridden", true);
                 }
 
-                MethodInfo method2 = type.GetMethod("Set", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[1] { typeof(float) }, null);
-                if (method2 != null)
+                MethodInfo setValue = type.GetMethod("Set", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[1] { typeof(float) }, null);
+                if (setValue != null)
                 {
-                    method2.Invoke(obj, new object[1] { (float)level });
+                    setValue.Invoke(ctrl, new object[1] { (float)level });
                 }
                 else
                 {
-                    PropertyInfo property = type.GetProperty("overrideValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (property != null && property.CanWrite)
+                    PropertyInfo overrideProperty = type.GetProperty("overrideValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (overrideProperty != null && overrideProperty.CanWrite)
                     {
-                        property.SetValue(obj, (float)level, null);
+                        overrideProperty.SetValue(ctrl, (float)level, null);
                     }
                     else
                     {
-                        SetField(type, obj, "_overrideValue", (float)level);
+                        SetField(type, ctrl, "_overrideValue", (float)level);
                     }
                 }
             }
@@ -543,13 +543,13 @@ namespace GaldeRo.FX
             // The write is checked by reading values[0] back. An unreadable value counts as
             // success, and a readback more than 0.02 away counts as failure, so the caller pushes
             // again on its next call.
-            double num2 = ReadValues0(obj);
-            if (double.IsNaN(num2))
+            double readBack = ReadValues0(ctrl);
+            if (double.IsNaN(readBack))
             {
                 return true;
             }
 
-            return Math.Abs(num2 - level) <= 0.02;
+            return Math.Abs(readBack - level) <= 0.02;
         }
 
         private static double ReadValues0(object ctrl)
@@ -557,14 +557,14 @@ namespace GaldeRo.FX
             try
             {
                 FieldInfo field = ctrl.GetType().GetField("values", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                Array array = ((field != null) ? (field.GetValue(ctrl) as Array) : null);
-                if (array == null || array.Length < 1)
+                Array values = ((field != null) ? (field.GetValue(ctrl) as Array) : null);
+                if (values == null || values.Length < 1)
                 {
                     // NaN means "could not read", not a level.
                     return double.NaN;
                 }
 
-                return Convert.ToDouble(array.GetValue(0));
+                return Convert.ToDouble(values.GetValue(0));
             }
             catch
             {
@@ -639,16 +639,16 @@ namespace GaldeRo.FX
 
                     Type type = obj.GetType();
                     PropertyInfo property = type.GetProperty("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    string text = ((property != null) ? (property.GetValue(obj, null) as string) : null);
-                    if (text == null)
+                    string ctrlName = ((property != null) ? (property.GetValue(obj, null) as string) : null);
+                    if (ctrlName == null)
                     {
                         FieldInfo field = type.GetField("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        text = ((field != null) ? (field.GetValue(obj) as string) : null);
+                        ctrlName = ((field != null) ? (field.GetValue(obj) as string) : null);
                     }
 
                     // Names are compared exactly, and the first controller with a matching name is
                     // returned.
-                    if (text == name)
+                    if (ctrlName == name)
                     {
                         return obj;
                     }
@@ -800,27 +800,27 @@ namespace GaldeRo.FX
                 return moduleId + "：没有这个模块";
             }
 
-            object obj = FindController(partModule, controllerName);
-            if (obj == null)
+            object ctrl = FindController(partModule, controllerName);
+            if (ctrl == null)
             {
                 return moduleId + "：没有 " + controllerName + " 控制器";
             }
 
-            Type type = obj.GetType();
-            FieldInfo field = type.GetField("_overridden", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            PropertyInfo property = type.GetProperty("overrideValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            bool flag = field != null && field.GetValue(obj) is bool && (bool)field.GetValue(obj);
-            string text = ((property != null) ? Convert.ToString(property.GetValue(obj, null)) : "?");
-            string text2 = "?";
-            FieldInfo field2 = type.GetField("values", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            Array array = ((field2 != null) ? (field2.GetValue(obj) as Array) : null);
-            if (array != null && array.Length > 0)
+            Type type = ctrl.GetType();
+            FieldInfo overriddenField = type.GetField("_overridden", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            PropertyInfo overrideProperty = type.GetProperty("overrideValue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            bool overridden = overriddenField != null && overriddenField.GetValue(ctrl) is bool && (bool)overriddenField.GetValue(ctrl);
+            string overrideText = ((overrideProperty != null) ? Convert.ToString(overrideProperty.GetValue(ctrl, null)) : "?");
+            string firstValue = "?";
+            FieldInfo valuesField = type.GetField("values", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            Array values = ((valuesField != null) ? (valuesField.GetValue(ctrl) as Array) : null);
+            if (values != null && values.Length > 0)
             {
-                object value = array.GetValue(0);
-                text2 = ((value is float num) ? num.ToString("F3") : Convert.ToString(value));
+                object value = values.GetValue(0);
+                firstValue = ((value is float f) ? f.ToString("F3") : Convert.ToString(value));
             }
 
-            return $"{moduleId}/{controllerName}：override={flag} 值={text} values[0]={text2}";
+            return $"{moduleId}/{controllerName}：override={overridden} 值={overrideText} values[0]={firstValue}";
         }
 
         public void Sync(Part part, EngineDesignData d, bool wantWet)
@@ -841,17 +841,17 @@ namespace GaldeRo.FX
             // is marked attached and each later Sync searches again.
             if (!_routed)
             {
-                int num = 0;
+                int found = 0;
                 for (int i = 0; i < ClassCount; i++)
                 {
                     _mods[i] = FindModule(part, ModuleIds[i]);
                     if (_mods[i] != null)
                     {
-                        num++;
+                        found++;
                     }
                 }
 
-                if (num == 0)
+                if (found == 0)
                 {
                     Note = "cfg 里没有 ModuleWaterfallFX（补丁没生效或 Waterfall 版本不认 TEMPLATE？）";
                     return;
@@ -860,7 +860,7 @@ namespace GaldeRo.FX
                 Attached = true;
                 _routed = true;
                 _scaleApplied = false;
-                FoundModules = num;
+                FoundModules = found;
                 _part = part;
             }
 
@@ -871,36 +871,36 @@ namespace GaldeRo.FX
             _isTurbojet = d.Kind == EngineKind.Turbojet;
             _design = d;
             _hasAb = d.Afterburner != null && d.Afterburner.Enabled;
-            bool flag = wantWet && d.Afterburner != null && d.Afterburner.Enabled;
-            if (flag != _allowWet)
+            bool allowWet = wantWet && d.Afterburner != null && d.Afterburner.Enabled;
+            if (allowWet != _allowWet)
             {
                 // Changing whether afterburning is allowed clears the wet level and push flag, so
                 // the wet module gets a fresh push on the next SetLevel.
-                _allowWet = flag;
-                _wetOn = !flag;
+                _allowWet = allowWet;
+                _wetOn = !allowWet;
                 _wetLevel = -1.0;
                 _wetPushed = false;
             }
 
-            string text;
+            string sig;
             try
             {
-                text = DesignSignature.Of(d);
+                sig = DesignSignature.Of(d);
             }
             catch
             {
                 // If the signature cannot be computed it becomes empty. It still rescales on the
                 // first call because _scaleApplied starts false.
-                text = "";
+                sig = "";
             }
 
             // A new signature or an unapplied scale rescales, re-selects modules, forces both
             // levels to be re-pushed and drops both cached controllers.
-            if (!_scaleApplied || text != _sig)
+            if (!_scaleApplied || sig != _sig)
             {
                 ApplyScale(d);
                 EnableOnly(DryClass, WetClass);
-                _sig = text;
+                _sig = sig;
                 _wetLevel = -1.0;
                 _dryLevel = -1.0;
                 _wetPushed = false;
@@ -914,28 +914,28 @@ namespace GaldeRo.FX
         {
             try
             {
-                double num = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: false, _openFrac);
-                double num2 = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: true, _openFrac);
+                double dryR = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: false, _openFrac);
+                double wetR = GaldeRoMeshBuilder.PlumeRadiusLimited(d, ab: true, _openFrac);
                 // Dry and wet radii fall back to each other. Only when both are 0.001 m or less is
                 // nothing changed.
-                if (num <= 0.001)
+                if (dryR <= 0.001)
                 {
-                    num = num2;
+                    dryR = wetR;
                 }
 
-                if (num2 <= 0.001)
+                if (wetR <= 0.001)
                 {
-                    num2 = num;
+                    wetR = dryR;
                 }
 
-                if (num2 <= 0.001)
+                if (wetR <= 0.001)
                 {
                     return;
                 }
 
-                ScaleR = PlumeScale(num);
-                ScaleRWet = PlumeScale(num2);
-                ScaleL = num * 25 * ScaleR;
+                ScaleR = PlumeScale(dryR);
+                ScaleRWet = PlumeScale(wetR);
+                ScaleL = dryR * 25 * ScaleR;
                 if (ScaleR <= 0.0)
                 {
                     return;
@@ -944,33 +944,33 @@ namespace GaldeRo.FX
                 // Haze follows the core nozzle exit at 85 %, normalised by each template's
                 // authored haze radius. Example: a 0.5 m exit gives 0.425 m, so wet modules get
                 // 0.425 / 0.6 ≈ 0.71 and dry modules 0.425 / 0.7 ≈ 0.61.
-                double num3 = GaldeRoMeshBuilder.NozzleExitRadius(d) * HazeRadiusFactor;
-                HazeRadius = num3;
+                double hazeR = GaldeRoMeshBuilder.NozzleExitRadius(d) * HazeRadiusFactor;
+                HazeRadius = hazeR;
                 // HazeScale reports the wet-template normalisation only.
-                double num4 = ((num3 > 0.001) ? (num3 / WetHazeAuthoredR) : ScaleR);
-                HazeScale = num4;
-                bool flag = false;
+                double wetHazeScale = ((hazeR > 0.001) ? (hazeR / WetHazeAuthoredR) : ScaleR);
+                HazeScale = wetHazeScale;
+                bool applied = false;
                 for (int i = 0; i < ClassCount; i++)
                 {
                     if (_mods[i] != null)
                     {
-                        double num5 = (IsWetClass((PlumeClass)i) ? ScaleRWet : ScaleR);
-                        double num6 = (IsWetClass((PlumeClass)i) ? WetHazeAuthoredR : DryHazeAuthoredR);
-                        double num7 = ((num3 > 0.001) ? (num3 / num6) : num5);
-                        flag |= ApplyOffsets(_mods[i], new Vector3((float)num5, (float)num5, (float)num5), new Vector3((float)num7, (float)num7, (float)num7), zeroPosition: false);
+                        double scale = (IsWetClass((PlumeClass)i) ? ScaleRWet : ScaleR);
+                        double authoredR = (IsWetClass((PlumeClass)i) ? WetHazeAuthoredR : DryHazeAuthoredR);
+                        double hazeScale = ((hazeR > 0.001) ? (hazeR / authoredR) : scale);
+                        applied |= ApplyOffsets(_mods[i], new Vector3((float)scale, (float)scale, (float)scale), new Vector3((float)hazeScale, (float)hazeScale, (float)hazeScale), zeroPosition: false);
                     }
                 }
 
                 // The scale counts as applied only if some module accepted offsets. Otherwise
                 // SyncScale reapplies on every call.
-                _scaleApplied = flag;
+                _scaleApplied = applied;
                 _scaleTick = Time.time;
-                if (flag)
+                if (applied)
                 {
                     _scaleOpen = _openFrac;
                 }
 
-                Note = string.Format("干喷口 {0:F2} m / 加力出口 {1:F2} m｜模板缩放 {2:F2} / {3:F2}｜热浪半径 {4:F2} m（按核心喷口×{5:F2}，干/湿各按自己模板的 {6:F2}/{7:F2} 归一）", num, num2, ScaleR, ScaleRWet, num3, HazeRadiusFactor, DryHazeAuthoredR, WetHazeAuthoredR);
+                Note = string.Format("干喷口 {0:F2} m / 加力出口 {1:F2} m｜模板缩放 {2:F2} / {3:F2}｜热浪半径 {4:F2} m（按核心喷口×{5:F2}，干/湿各按自己模板的 {6:F2}/{7:F2} 归一）", dryR, wetR, ScaleR, ScaleRWet, hazeR, HazeRadiusFactor, DryHazeAuthoredR, WetHazeAuthoredR);
             }
             catch (Exception ex)
             {
@@ -986,31 +986,31 @@ namespace GaldeRo.FX
                 return;
             }
 
-            double throttle2 = throttle;
-            ModuleGaldeRoEngine moduleGaldeRoEngine = _engine;
-            if (moduleGaldeRoEngine == null && _part != null)
+            double throttleNow = throttle;
+            ModuleGaldeRoEngine engine = _engine;
+            if (engine == null && _part != null)
             {
-                moduleGaldeRoEngine = _part.FindModuleImplementing<ModuleGaldeRoEngine>();
-                _engine = moduleGaldeRoEngine;
+                engine = _part.FindModuleImplementing<ModuleGaldeRoEngine>();
+                _engine = engine;
             }
 
-            if (moduleGaldeRoEngine != null)
+            if (engine != null)
             {
                 // The engine module's ConvertedSpeedNow overrides the throttle argument whenever
                 // that module can be found on the part.
-                throttle2 = moduleGaldeRoEngine.ConvertedSpeedNow;
+                throttleNow = engine.ConvertedSpeedNow;
             }
 
-            float num = (float)NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(d), throttle2, abFrac, d.Nozzle == NozzleKind.ConvergingDiverging, d.Nozzle != NozzleKind.Converging, d.PetalLengthFrac);
+            float open = (float)NozzleVisual.OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(d), throttleNow, abFrac, d.Nozzle == NozzleKind.ConvergingDiverging, d.Nozzle != NozzleKind.Converging, d.PetalLengthFrac);
             // Rescaling happens when the opening moved 0.02 or more, when the last scale failed,
             // or at least once a second regardless.
-            bool flag = Time.time - _scaleTick > 1f;
-            if (!(Math.Abs(num - _scaleOpen) >= 0.02) && !flag && _scaleApplied)
+            bool due = Time.time - _scaleTick > 1f;
+            if (!(Math.Abs(open - _scaleOpen) >= 0.02) && !due && _scaleApplied)
             {
                 return;
             }
 
-            _openFrac = num;
+            _openFrac = open;
             ApplyScale(d);
         }
 
@@ -1069,19 +1069,19 @@ namespace GaldeRo.FX
 
             abFrac = Clamp01(abFrac);
             throttle = Clamp01(throttle);
-            double num = DryLevel(_design, throttle, abFrac);
+            double dryLevel = DryLevel(_design, throttle, abFrac);
             if (_design == null || _design.Afterburner == null || !_design.Afterburner.Enabled)
             {
                 // Without an enabled afterburner, DryLevel would be 0, so the dry plume is driven
                 // by the haze curve instead.
-                num = HazeLevel(throttle);
+                dryLevel = HazeLevel(throttle);
             }
 
             // The wet plume turns on only above 2 % afterburner, so small noise around zero does
             // not flicker it.
-            bool flag = _allowWet && abFrac > 0.02;
-            _wetOn = flag;
-            _wantOn[(int)WetClass] = flag;
+            bool wetOn = _allowWet && abFrac > 0.02;
+            _wetOn = wetOn;
+            _wantOn[(int)WetClass] = wetOn;
             _wantOn[(int)DryClass] = true;
             if (EnsureEnabled() && !_enableLogged)
             {
@@ -1118,24 +1118,24 @@ namespace GaldeRo.FX
                 _wetPushed = PushLevel(_mods[(int)WetClass], WetClass, abFrac);
             }
 
-            if (Math.Abs(num - _dryLevel) > 0.01 || !_dryPushed)
+            if (Math.Abs(dryLevel - _dryLevel) > 0.01 || !_dryPushed)
             {
-                _dryLevel = num;
-                _dryPushed = PushLevel(_mods[(int)DryClass], DryClass, num);
+                _dryLevel = dryLevel;
+                _dryPushed = PushLevel(_mods[(int)DryClass], DryClass, dryLevel);
             }
 
             // Bit 0 means wet confirmed and bit 1 means dry confirmed. The log fires only when
             // this combination changes, and the −1 start logs the first state.
-            int num2 = (_wetPushed ? 1 : 0) | (_dryPushed ? 2 : 0);
-            if (num2 != _pushState)
+            int pushState = (_wetPushed ? 1 : 0) | (_dryPushed ? 2 : 0);
+            if (pushState != _pushState)
             {
-                _pushState = num2;
+                _pushState = pushState;
                 Debug.Log("[GaldeRo] 羽流灌入 湿=" + (_wetPushed ? "OK" : "未生效") + " 干=" + (_dryPushed ? "OK" : "未生效") + "｜" + Diag());
             }
 
             // The time during which the wet plume is wanted but unconfirmed accumulates across
             // calls. One warning is logged after 1.5 s in total.
-            if (flag && !_wetPushed)
+            if (wetOn && !_wetPushed)
             {
                 _noPush += Time.deltaTime;
                 if (_noPush > 1.5 && !_noPushWarned)
@@ -1164,23 +1164,23 @@ namespace GaldeRo.FX
                 return true;
             }
 
-            bool flag = ApplyPlumeLayers(_mods[(int)DryClass], show, hazeOn);
+            bool applied = ApplyPlumeLayers(_mods[(int)DryClass], show, hazeOn);
             // The wet module is touched when afterburning is allowed, or when hiding, so a hide
             // also covers it.
             if (_allowWet || !show)
             {
-                flag = ApplyPlumeLayers(_mods[(int)WetClass], show, hazeOn) || flag;
+                applied = ApplyPlumeLayers(_mods[(int)WetClass], show, hazeOn) || applied;
             }
 
             // The new state is stored only if some FX accepted the call. Otherwise the same
             // request is retried next time.
-            if (flag)
+            if (applied)
             {
                 _plumeShown = show;
                 _hazeOn = hazeOn;
             }
 
-            return flag;
+            return applied;
         }
 
         private static bool ApplyPlumeLayers(PartModule mod, bool show)
@@ -1208,11 +1208,11 @@ namespace GaldeRo.FX
                 try
                 {
                     // When the plume is hidden, the refraction FX stays on if haze is requested.
-                    bool flag = show || (FxName(obj) == "refraction" && hazeOn);
+                    bool enable = show || (FxName(obj) == "refraction" && hazeOn);
                     MethodInfo method = obj.GetType().GetMethod("SetEnabled", BindingFlags.Instance | BindingFlags.Public);
                     if (method != null)
                     {
-                        method.Invoke(obj, new object[1] { flag });
+                        method.Invoke(obj, new object[1] { enable });
                         result = true;
                     }
                 }
@@ -1244,13 +1244,13 @@ namespace GaldeRo.FX
 
         public void SetSurge(bool active, double phase01, double strength)
         {
-            bool flag = active != _surgeOn;
+            bool changed = active != _surgeOn;
             _surgeOn = active;
             // Only the fractional part of the phase is kept, so 2.3 becomes 0.3 and −0.25 becomes
             // 0.75. Inactive surges store zero phase and zero strength.
             _surgePhase = (active ? ((float)(phase01 - Math.Floor(phase01))) : 0f);
             _surgeStrength = (active ? ((float)Clamp01(strength)) : 0f);
-            if (flag)
+            if (changed)
             {
                 // Starting or stopping a surge invalidates the cached T7, which forces the next
                 // SetVisualState to repaint even if the temperature has not moved.
@@ -1263,15 +1263,15 @@ namespace GaldeRo.FX
             // Phase is wrapped into [0, 1). The flicker ramps up over 0–0.45, falls over 0.45–0.7
             // and stays dark for the rest. Example: phase 0.2 at strength 0.5 gives 0.444 × 0.5 ≈
             // 0.22, and phase 0.55 gives 0.6 × strength.
-            float num = (float)(phase01 - Math.Floor(phase01));
+            float phase = (float)(phase01 - Math.Floor(phase01));
             float a;
-            if (num < 0.45f)
+            if (phase < 0.45f)
             {
-                a = num / 0.45f;
+                a = phase / 0.45f;
             }
-            else if (num < 0.7f)
+            else if (phase < 0.7f)
             {
-                a = 1f - (num - 0.45f) / 0.25f;
+                a = 1f - (phase - 0.45f) / 0.25f;
             }
             else
             {
@@ -1296,25 +1296,25 @@ namespace GaldeRo.FX
             if (Attached)
             {
                 Colors(t7, thrustN, refThrustN, out var start, out var end, out var glow, out var tNorm);
-                float num = SurgeFlicker();
-                if (num > 0.001f)
+                float flicker = SurgeFlicker();
+                if (flicker > 0.001f)
                 {
                     // A full-strength surge multiplies brightness by 2.35 and pulls the start and
                     // end tints 60 % of the way toward white-hot and orange.
-                    glow *= 1f + 1.35f * num;
-                    start = Color.Lerp(start, new Color(1f, 0.97f, 0.9f), 0.6f * num);
-                    end = Color.Lerp(end, new Color(1f, 0.52f, 0.18f), 0.6f * num);
+                    glow *= 1f + 1.35f * flicker;
+                    start = Color.Lerp(start, new Color(1f, 0.97f, 0.9f), 0.6f * flicker);
+                    end = Color.Lerp(end, new Color(1f, 0.52f, 0.18f), 0.6f * flicker);
                 }
 
                 // Materials are repainted only when T7 moves 8 K or more, glow moves 0.02 or more,
                 // or flicker moves 0.04 or more. The negated comparisons also repaint when a
                 // stored value is NaN, and the −1 starting values force the first paint.
-                if (!(Math.Abs(t7 - _visT7) < 8.0) || !(Math.Abs(glow - _visGlow) < 0.02) || !(Math.Abs(num - _visFlick) < 0.04))
+                if (!(Math.Abs(t7 - _visT7) < 8.0) || !(Math.Abs(glow - _visGlow) < 0.02) || !(Math.Abs(flicker - _visFlick) < 0.04))
                 {
                     _visT7 = t7;
                     _visGlow = glow;
-                    _visFlick = num;
-                    int num2 = 0;
+                    _visFlick = flicker;
+                    int painted = 0;
                     for (int i = 0; i < _mods.Length; i++)
                     {
                         // Only modules whose enabled state has been confirmed on are painted.
@@ -1322,12 +1322,12 @@ namespace GaldeRo.FX
                         // repaint.
                         if (_known[i] && _isOn[i])
                         {
-                            num2 += Paint(FxList(_mods[i]), start, end);
+                            painted += Paint(FxList(_mods[i]), start, end);
                         }
                     }
 
-                    _visWritten = num2;
-                    _visNote = $"T7 {t7:F0} K → 温度档 {tNorm:F2}｜亮 {glow:F2}×｜着色 {num2} 个渲染体";
+                    _visWritten = painted;
+                    _visNote = $"T7 {t7:F0} K → 温度档 {tNorm:F2}｜亮 {glow:F2}×｜着色 {painted} 个渲染体";
                 }
             }
         }
@@ -1337,21 +1337,21 @@ namespace GaldeRo.FX
             // Temperature is normalised over 750–2050 K, so tNorm = (t7 − 750) / 1300. For
             // example, 1200 K gives 0.35 and 1465 K gives 0.55. Up to 0.55 the tints blend from
             // deep orange toward pale yellow; above that they blend on toward blue-white.
-            float num = (float)Clamp01((t7 - 750.0) / 1300.0);
-            tNorm = num;
-            start = Color.Lerp(new Color(1f, 0.7f, 0.28f), new Color(1f, 0.88f, 0.62f), Mathf.Clamp01(num / 0.55f));
-            end = Color.Lerp(new Color(0.95f, 0.42f, 0.16f), new Color(0.78f, 0.62f, 0.86f), Mathf.Clamp01(num / 0.55f));
-            if (num > 0.55f)
+            float norm = (float)Clamp01((t7 - 750.0) / 1300.0);
+            tNorm = norm;
+            start = Color.Lerp(new Color(1f, 0.7f, 0.28f), new Color(1f, 0.88f, 0.62f), Mathf.Clamp01(norm / 0.55f));
+            end = Color.Lerp(new Color(0.95f, 0.42f, 0.16f), new Color(0.78f, 0.62f, 0.86f), Mathf.Clamp01(norm / 0.55f));
+            if (norm > 0.55f)
             {
-                float t = Mathf.Clamp01((num - 0.55f) / 0.45f);
+                float t = Mathf.Clamp01((norm - 0.55f) / 0.45f);
                 start = Color.Lerp(start, new Color(0.8f, 0.86f, 1f), t);
                 end = Color.Lerp(end, new Color(0.46f, 0.36f, 1f), t);
             }
 
-            double num2 = ((refThrustN > 1.0) ? refThrustN : 1.0);
+            double refThrust = ((refThrustN > 1.0) ? refThrustN : 1.0);
             // Glow runs from 0.75 at zero thrust to 1.6 at the reference thrust. A reference of 1
             // N or less is treated as 1 N, so a zero reference cannot divide by zero.
-            glow = 0.75f + 0.85f * (float)Clamp01(thrustN / num2);
+            glow = 0.75f + 0.85f * (float)Clamp01(thrustN / refThrust);
             // Unity's Color times float also scales alpha, so both tints, alpha included, can
             // exceed 1 (up to ×1.6, or ×2.35 during surges).
             start *= glow;
@@ -1362,8 +1362,8 @@ namespace GaldeRo.FX
         {
             Colors(t7, thrustN, refThrustN, out Color start, out Color end, out float glow, out _);
             // Blue-to-red ratio of the start tint; 0 when red is effectively zero.
-            double num = ((start.r > 0.0001) ? (start.b / start.r) : 0.0);
-            return $"T7 {t7:F0} K：起 {start.r:F2},{start.g:F2},{start.b:F2} 尾 {end.r:F2},{end.g:F2},{end.b:F2}｜亮 {glow:F2}×｜蓝红比 {num:F2}";
+            double blueRed = ((start.r > 0.0001) ? (start.b / start.r) : 0.0);
+            return $"T7 {t7:F0} K：起 {start.r:F2},{start.g:F2},{start.b:F2} 尾 {end.r:F2},{end.g:F2},{end.b:F2}｜亮 {glow:F2}×｜蓝红比 {blueRed:F2}";
         }
 
         public string VisualNote => _visNote;
@@ -1375,7 +1375,7 @@ namespace GaldeRo.FX
                 return 0;
             }
 
-            int num = 0;
+            int count = 0;
             foreach (object fx in fxList)
             {
                 if (fx == null)
@@ -1400,23 +1400,23 @@ namespace GaldeRo.FX
                             continue;
                         }
 
-                        bool flag = false;
+                        bool tinted = false;
                         if (material.HasProperty("_StartTint"))
                         {
                             material.SetColor("_StartTint", start);
-                            flag = true;
+                            tinted = true;
                         }
 
                         if (material.HasProperty("_EndTint"))
                         {
                             material.SetColor("_EndTint", end);
-                            flag = true;
+                            tinted = true;
                         }
 
                         // A material counts once even when it has both tint properties.
-                        if (flag)
+                        if (tinted)
                         {
-                            num++;
+                            count++;
                         }
                     }
                 }
@@ -1425,7 +1425,7 @@ namespace GaldeRo.FX
                 }
             }
 
-            return num;
+            return count;
         }
 
         private static double Clamp01(double v)
