@@ -543,7 +543,7 @@ namespace GaldeRo.FX
             // The write is checked by reading values[0] back. An unreadable value counts as
             // success, and a readback more than 0.02 away counts as failure, so the caller pushes
             // again on its next call.
-            double readBack = ReadValues0(ctrl);
+            double readBack = ReadFirstValue(ctrl);
             if (double.IsNaN(readBack))
             {
                 return true;
@@ -552,7 +552,7 @@ namespace GaldeRo.FX
             return Math.Abs(readBack - level) <= 0.02;
         }
 
-        private static double ReadValues0(object ctrl)
+        private static double ReadFirstValue(object ctrl)
         {
             try
             {
