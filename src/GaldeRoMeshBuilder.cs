@@ -174,7 +174,7 @@ namespace GaldeRo
                     float rCenter = row == 0 ? rMid + rHalf : rMid - rHalf * 0.6f;
                     for (int k = 0; k < points; k++)
                     {
-                        float ang = 6.2831855f * k / points;
+                        float ang = 2f * Mathf.PI * k / points;
                         // Angle 0 maps to the front edge. The axial semi-axis is half the burner
                         // length (3% of L) and the radial semi-axis is rHalf, with 16 samples per
                         // ellipse.
@@ -338,7 +338,7 @@ namespace GaldeRo
             Vector3[] nrm = new Vector3[3];
             for (int blade = 0; blade < count; blade++)
             {
-                float ang = (blade + phase) / count * 3.1415927f * 2f;
+                float ang = (blade + phase) / count * Mathf.PI * 2f;
                 for (int k = 0; k < 3; k++)
                 {
                     float s = spans[k];
@@ -597,8 +597,8 @@ namespace GaldeRo
             Vector3 v = Vector3.Cross(axis, u).normalized * radius;
             for (int k = 0; k < sides; k++)
             {
-                float a0 = (float)k / (float)sides * 3.1415927f * 2f;
-                float a1 = (float)(k + 1) / (float)sides * 3.1415927f * 2f;
+                float a0 = (float)k / (float)sides * Mathf.PI * 2f;
+                float a1 = (float)(k + 1) / (float)sides * Mathf.PI * 2f;
                 Vector3 o0 = u * Mathf.Cos(a0) + v * Mathf.Sin(a0);
                 Vector3 o1 = u * Mathf.Cos(a1) + v * Mathf.Sin(a1);
                 Vector3 n0 = o0.normalized;
@@ -636,7 +636,7 @@ namespace GaldeRo
             float thick = Mathf.Max(m.L * 0.0055f, 0.0035f);
             for (int k = 0; k < 6; k++)
             {
-                float ang = k / 6f * 3.1415927f * 2f;
+                float ang = k / 6f * Mathf.PI * 2f;
                 Vector3 from = new Vector3(Mathf.Cos(ang) * rStart, yStart, Mathf.Sin(ang) * rStart);
                 Vector3 to = new Vector3(Mathf.Cos(ang) * rEnd, yEnd, Mathf.Sin(ang) * rEnd);
                 AddPipe(acc, from, to, thick, 4, 1, flip);
@@ -724,7 +724,7 @@ namespace GaldeRo
             {
                 // The angles are offset half a step: three struts sit at 60°, 180° and 300°, and
                 // four at 45°, 135°, 225° and 315°.
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3 radial = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 Vector3 side = new Vector3(-Mathf.Sin(ang), 0f, Mathf.Cos(ang));
                 Vector3 At(float radius, float axial, float sign)
@@ -933,7 +933,7 @@ namespace GaldeRo
             }
             for (int i = 0; i < count; i++)
             {
-                double ang = 6.283185307179586 * i / count;
+                double ang = 2 * Math.PI * i / count;
                 double ox, oy;
                 outline.OutlinePoint(ang, out ox, out oy);
                 double shift = s.AxialShift(ox, oy);
@@ -1362,7 +1362,7 @@ namespace GaldeRo
             float half = m.L * 0.006f;
             for (int i = 0; i < count; i++)
             {
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3 radial = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 Vector3 side = new Vector3(-Mathf.Sin(ang), 0f, Mathf.Cos(ang));
                 Vector3 root = new Vector3(radial.x * r, y, radial.z * r);
@@ -1809,7 +1809,7 @@ namespace GaldeRo
             // The spacing never uses fewer than four petals. Worked example: 16 petals give a step
             // of 0.393 rad and a half-width of 0.169 rad. Each petal then covers 86% of its step
             // and leaves a 14% gap.
-            float step = 6.2831855f / Mathf.Max(4, count);
+            float step = 2f * Mathf.PI / Mathf.Max(4, count);
             float halfWidth = step * 0.43f;
             float thick = Mathf.Max(0.002f, rExit * 0.018f);
             for (int n = 0; n < count; n++)
@@ -1825,7 +1825,7 @@ namespace GaldeRo
                     float t = k / 2f;
                     // The outward bulge is up to 1.2% at mid-length and zero at the hinge and the
                     // tip.
-                    float bulge = 1f + 0.012f * Mathf.Sin(t * 3.1415927f);
+                    float bulge = 1f + 0.012f * Mathf.Sin(t * Mathf.PI);
                     float y = Mathf.Lerp(yHinge, yTip, t);
                     float r = Mathf.Lerp(rHinge, rTip, t) * bulge;
                     Vector3 p0 = RingPoint(y, r, a0);
@@ -2383,7 +2383,7 @@ namespace GaldeRo
             float[] spans = { 0f, 0.55f, 1f };
             for (int i = 0; i < count; i++)
             {
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3[] lead = new Vector3[3];
                 Vector3[] trail = new Vector3[3];
                 for (int k = 0; k < 3; k++)
@@ -2918,7 +2918,7 @@ namespace GaldeRo
                 // Worked example: a mean radius of 0.4 m gives a circumference of 2.513 m, so u
                 // runs from 0 to 5.03 at UvWorldSize 0.5. v is the arc length along the profile in
                 // the same units.
-                float circumference = 6.2831855f * Mathf.Max(sumR / count, 0.01f);
+                float circumference = 2f * Mathf.PI * Mathf.Max(sumR / count, 0.01f);
                 Vector2[] normals = new Vector2[count];
                 for (int i = 0; i < count; i++)
                 {
@@ -2942,7 +2942,7 @@ namespace GaldeRo
                     // = 48, each profile point adds 49 vertices.
                     for (int s = 0; s <= segments; s++)
                     {
-                        float ang = (float)s / (float)segments * 3.1415927f * 2f;
+                        float ang = (float)s / (float)segments * Mathf.PI * 2f;
                         float cos = Mathf.Cos(ang);
                         float sin = Mathf.Sin(ang);
                         V.Add(new Vector3(r * cos, pt.x, r * sin));
