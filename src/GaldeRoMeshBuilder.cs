@@ -400,7 +400,7 @@ namespace GaldeRo
                 float chord = Mathf.Clamp(Mathf.Abs(pitch) * 0.62f, 0.006f, 0.05f);
                 if (rotors > 0)
                 {
-                    AddBladeRow(acc, y, rHub, rTip, rotors, chord, 0.34f, 0, flip, 0f);
+                    AddBladeRow(acc, y, rHub, rTip, rotors, chord, 0.34f, SubCold, flip, 0f);
                     rows++;
                 }
                 // Vanes sit on the boundary after every stage except the last, giving stages − 1
@@ -410,7 +410,7 @@ namespace GaldeRo
                     float yVane = yFront + pitch * (j + 1f);
                     // Phase 0.5 turns the vanes half a blade pitch away from the rotors. The
                     // negative camber twists them the other way.
-                    AddBladeRow(acc, yVane, rHub, rTip * 1.02f, stators, chord * 0.8f, -0.22f, 0, flip, 0.5f);
+                    AddBladeRow(acc, yVane, rHub, rTip * 1.02f, stators, chord * 0.8f, -0.22f, SubCold, flip, 0.5f);
                     rows++;
                 }
             }
@@ -441,7 +441,7 @@ namespace GaldeRo
                     rTip = Mathf.Max((float)(spec.TipDiameter * 0.5), m.RCore * 0.45f) * Mathf.Clamp(ratio, 0.55f, 1.4f);
                     rHub = rTip * Mathf.Clamp((float)spec.HubTipRatio, 0.25f, 0.85f);
                 }
-                AddBladeRow(acc, y, rHub, rTip, blades, chord, 0.55f, 1, flip, 0f);
+                AddBladeRow(acc, y, rHub, rTip, blades, chord, 0.55f, SubHot, flip, 0f);
                 rows++;
             }
             return rows;
@@ -568,7 +568,7 @@ namespace GaldeRo
             float boxWidth = Mathf.Max(m.L * 0.045f, 0.018f);
             float boxDepth = Mathf.Max(r * 0.3f, 0.02f);
             Vector3 center = new Vector3(0f, y, -(r + boxDepth * 0.85f));
-            AddBox(acc, center, new Vector3(boxDepth, 0f, 0f), new Vector3(0f, boxLen * 0.5f, 0f), new Vector3(0f, 0f, boxWidth * 0.5f), 0, flip);
+            AddBox(acc, center, new Vector3(boxDepth, 0f, 0f), new Vector3(0f, boxLen * 0.5f, 0f), new Vector3(0f, 0f, boxWidth * 0.5f), SubCold, flip);
             for (int k = 0; k < 2; k++)
             {
                 float ang = k == 0 ? -0.55f : 3.69f;
@@ -578,7 +578,7 @@ namespace GaldeRo
                 float thick = Mathf.Max(r * 0.045f, 0.006f);
                 Vector3 top = new Vector3(rPipe * Mathf.Cos(ang), yTop, rPipe * Mathf.Sin(ang));
                 Vector3 bottom = new Vector3(rPipe * Mathf.Cos(ang), yBottom, rPipe * Mathf.Sin(ang));
-                AddPipe(acc, top, bottom, thick, 4, 0, flip);
+                AddPipe(acc, top, bottom, thick, 4, SubCold, flip);
             }
             return 3;
         }
@@ -619,7 +619,7 @@ namespace GaldeRo
             {
                 float ang = angles[k];
                 Vector3 c = new Vector3(Mathf.Cos(ang) * (r * 1.02f + size * 0.5f), y, Mathf.Sin(ang) * (r * 1.02f + size * 0.5f));
-                AddBox(acc, c, new Vector3(size * 0.5f, 0f, 0f), new Vector3(0f, size * 0.5f, 0f), new Vector3(0f, 0f, size * 0.5f), 1, flip);
+                AddBox(acc, c, new Vector3(size * 0.5f, 0f, 0f), new Vector3(0f, size * 0.5f, 0f), new Vector3(0f, 0f, size * 0.5f), SubHot, flip);
             }
             return angles.Length;
         }
@@ -639,7 +639,7 @@ namespace GaldeRo
                 float ang = k / 6f * Mathf.PI * 2f;
                 Vector3 from = new Vector3(Mathf.Cos(ang) * rStart, yStart, Mathf.Sin(ang) * rStart);
                 Vector3 to = new Vector3(Mathf.Cos(ang) * rEnd, yEnd, Mathf.Sin(ang) * rEnd);
-                AddPipe(acc, from, to, thick, 4, 1, flip);
+                AddPipe(acc, from, to, thick, 4, SubHot, flip);
             }
             return 6;
         }
@@ -1371,10 +1371,10 @@ namespace GaldeRo
                 // Each injector is two crossed quads, one facing radially and one facing along the
                 // axis.
                 acc.AddQuad(root - side * half, root + side * half, tip + side * half, tip - side * half, n, n, n, n,
-                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), 0, flip);
+                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), SubCold, flip);
                 Vector3 up = Vector3.up * half;
                 acc.AddQuad(root + up, root - up, tip - up, tip + up, Vector3.up, Vector3.up, Vector3.up, Vector3.up,
-                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), 0, flip);
+                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), SubCold, flip);
             }
         }
 
@@ -1858,11 +1858,11 @@ namespace GaldeRo
                     Vector2 uv2 = new Vector2(a1 * rHinge / UvWorldSize, Mathf.Lerp(yHinge, yTip, t1) / UvWorldSize);
                     Vector2 uv3 = new Vector2(a0 * rHinge / UvWorldSize, Mathf.Lerp(yHinge, yTip, t1) / UvWorldSize);
                     acc.AddQuad(outerPts[k * 2], outerPts[k * 2 + 1], outerPts[(k + 1) * 2 + 1], outerPts[(k + 1) * 2],
-                        nrm[k * 2], nrm[k * 2 + 1], nrm[(k + 1) * 2 + 1], nrm[(k + 1) * 2], uv0, uv1, uv2, uv3, 1, flip);
+                        nrm[k * 2], nrm[k * 2 + 1], nrm[(k + 1) * 2 + 1], nrm[(k + 1) * 2], uv0, uv1, uv2, uv3, SubHot, flip);
                     // The inner skin repeats the quad in reverse order with negated normals, so it
                     // faces into the nozzle. It sits thick inward along the outer normal.
                     acc.AddQuad(innerPts[(k + 1) * 2], innerPts[(k + 1) * 2 + 1], innerPts[k * 2 + 1], innerPts[k * 2],
-                        -nrm[(k + 1) * 2], -nrm[(k + 1) * 2 + 1], -nrm[k * 2 + 1], -nrm[k * 2], uv3, uv2, uv1, uv0, 1, flip);
+                        -nrm[(k + 1) * 2], -nrm[(k + 1) * 2 + 1], -nrm[k * 2 + 1], -nrm[k * 2], uv3, uv2, uv1, uv0, SubHot, flip);
                 }
                 for (int k = 0; k < 2; k++)
                 {
@@ -1874,7 +1874,7 @@ namespace GaldeRo
                             ? new Vector3(-Mathf.Sin(a0), 0f, Mathf.Cos(a0))
                             : new Vector3(Mathf.Sin(a1), 0f, -Mathf.Cos(a1));
                         acc.AddQuad(outerPts[i0], innerPts[i0], innerPts[i1], outerPts[i1], sn, sn, sn, sn,
-                            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), 1, flip);
+                            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), SubHot, flip);
                     }
                 }
                 // Index 4 is the first point of the last row (k = 2), so this quad closes the
@@ -1882,7 +1882,7 @@ namespace GaldeRo
                 int tipIndex = 4;
                 Vector3 tn = new Vector3(Mathf.Cos(mid) * Mathf.Cos(tilt), -Mathf.Sin(tilt), Mathf.Sin(mid) * Mathf.Cos(tilt)).normalized;
                 acc.AddQuad(outerPts[tipIndex], outerPts[tipIndex + 1], innerPts[tipIndex + 1], innerPts[tipIndex], tn, tn, tn, tn,
-                    new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), 1, flip);
+                    new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), SubHot, flip);
             }
         }
 
@@ -2048,63 +2048,63 @@ namespace GaldeRo
         {
             Dims m = Measure(d);
             List<Piece> pieces = new List<Piece>();
-            pieces.Add(Single(Loc.T("短舱", "nacelle"), NacelleProfile(m), 0, false, flip));
+            pieces.Add(Single(Loc.T("短舱", "nacelle"), NacelleProfile(m), SubCold, false, flip));
             if (m.HasFan)
-                pieces.Add(Single(Loc.T("整流罩", "cowling"), SpinnerProfile(m, d), 0, false, flip));
+                pieces.Add(Single(Loc.T("整流罩", "cowling"), SpinnerProfile(m, d), SubCold, false, flip));
             Profile coreFront, coreRear;
             SplitProfile(CoreProfile(m, d), CoreSplitY(m), out coreFront, out coreRear);
-            pieces.Add(Single(Loc.T("核心机", "core"), coreFront, 0, false, flip));
+            pieces.Add(Single(Loc.T("核心机", "core"), coreFront, SubCold, false, flip));
             if (coreRear != null)
-                pieces.Add(Single(Loc.T("核心机后段", "core aft section"), coreRear, 1, false, flip));
-            pieces.Add(Single(Loc.T("机匣对接箍", "casing joint ring"), CasingJointProfile(m, d), 3, false, flip));
-            pieces.Add(Single(Loc.T("机匣箍", "casing band"), NacelleBandProfile(m), 3, false, flip));
-            pieces.Add(Single(Loc.T("进气唇口", "intake lip"), IntakeLipProfile(m, d), 4, false, flip));
+                pieces.Add(Single(Loc.T("核心机后段", "core aft section"), coreRear, SubHot, false, flip));
+            pieces.Add(Single(Loc.T("机匣对接箍", "casing joint ring"), CasingJointProfile(m, d), SubCasing, false, flip));
+            pieces.Add(Single(Loc.T("机匣箍", "casing band"), NacelleBandProfile(m), SubCasing, false, flip));
+            pieces.Add(Single(Loc.T("进气唇口", "intake lip"), IntakeLipProfile(m, d), SubLip, false, flip));
             if (IntakeCenterBodyProfile(m, d).Points.Count >= 2)
-                pieces.Add(Single(Loc.T("进气中心锥", "intake centre cone"), IntakeCenterBodyProfile(m, d), 1, false, flip));
+                pieces.Add(Single(Loc.T("进气中心锥", "intake centre cone"), IntakeCenterBodyProfile(m, d), SubHot, false, flip));
             if (m.HasFan)
-                pieces.Add(SingleQuads(Loc.T("风扇叶片", "fan blades"), acc => AddFanBlades(acc, m, d, flip), 0));
-            pieces.Add(Single(Loc.T("燃油总管", "fuel manifold"), FuelManifoldProfile(m, d), 0, false, flip));
-            pieces.Add(SingleQuads(Loc.T("燃油喷嘴", "fuel injectors"), acc => AddFuelNozzles(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("风扇叶片", "fan blades"), acc => AddFanBlades(acc, m, d, flip), SubCold));
+            pieces.Add(Single(Loc.T("燃油总管", "fuel manifold"), FuelManifoldProfile(m, d), SubCold, false, flip));
+            pieces.Add(SingleQuads(Loc.T("燃油喷嘴", "fuel injectors"), acc => AddFuelNozzles(acc, m, d, flip), SubCold));
 
             List<Profile> disks = new List<Profile>();
             AddCompressorDisks(disks, m, d);
             foreach (Profile p in disks)
-                pieces.Add(Single(Loc.T("离心盘", "centrifugal impeller"), p, 0, false, flip));
+                pieces.Add(Single(Loc.T("离心盘", "centrifugal impeller"), p, SubCold, false, flip));
 
             List<Profile> turbines = new List<Profile>();
             AddTurbineRings(turbines, m, d);
             foreach (Profile p in turbines)
-                pieces.Add(Single(Loc.T("涡轮", "turbine"), p, 1, false, flip));
+                pieces.Add(Single(Loc.T("涡轮", "turbine"), p, SubHot, false, flip));
 
             if (m.HasAb && m.AbLen > 0f)
             {
-                pieces.Add(Single(Loc.T("加力筒体", "afterburner barrel"), AbDuctProfile(m, d), 1, false, flip));
+                pieces.Add(Single(Loc.T("加力筒体", "afterburner barrel"), AbDuctProfile(m, d), SubHot, false, flip));
                 List<Profile> holders = new List<Profile>();
                 AddAbFlameHolders(holders, m, d);
                 foreach (Profile p in holders)
-                    pieces.Add(Single(Loc.T("稳焰环", "flame holder ring"), p, 1, false, flip));
+                    pieces.Add(Single(Loc.T("稳焰环", "flame holder ring"), p, SubHot, false, flip));
             }
-            pieces.Add(Single(Loc.T("喷口外套", "nozzle shell"), NozzleShroudProfile(m, d), 1, false, flip));
-            pieces.Add(Single(Loc.T("尾喷管", "exhaust nozzle"), NozzleProfile(m, d), 1, false, flip));
-            pieces.Add(Single(Loc.T("喷管内壁", "nozzle inner wall"), NozzleInnerProfile(m, d), 2, true, flip));
-            pieces.Add(Single(Loc.T("排气锥", "exhaust cone"), TailConeProfile(m, d), 1, false, flip));
+            pieces.Add(Single(Loc.T("喷口外套", "nozzle shell"), NozzleShroudProfile(m, d), SubHot, false, flip));
+            pieces.Add(Single(Loc.T("尾喷管", "exhaust nozzle"), NozzleProfile(m, d), SubHot, false, flip));
+            pieces.Add(Single(Loc.T("喷管内壁", "nozzle inner wall"), NozzleInnerProfile(m, d), SubInner, true, flip));
+            pieces.Add(Single(Loc.T("排气锥", "exhaust cone"), TailConeProfile(m, d), SubHot, false, flip));
             if (m.HighBypass)
-                pieces.Add(Single(Loc.T("外涵出口", "bypass outlet"), BypassDuctRing(m), 0, false, flip));
+                pieces.Add(Single(Loc.T("外涵出口", "bypass outlet"), BypassDuctRing(m), SubCold, false, flip));
 
             List<Profile> flanges = DetailFlangeProfiles(m, d);
             if (flanges.Count > 0)
             {
                 foreach (Profile p in flanges)
-                    pieces.Add(Single(Loc.T("机匣法兰", "casing flange"), p, 3, false, flip));
+                    pieces.Add(Single(Loc.T("机匣法兰", "casing flange"), p, SubCasing, false, flip));
             }
             if (DetailSpec.RotorBlades(d.Detail) > 0 || DetailSpec.TurbineBlades(d.Detail) > 0)
-                pieces.Add(SingleQuads(Loc.T("叶片", "blades"), acc => AddBladeDetail(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("叶片", "blades"), acc => AddBladeDetail(acc, m, d, flip), SubCold));
             if (DetailSpec.Accessories(d.Detail))
-                pieces.Add(SingleQuads(Loc.T("附件", "accessories"), acc => AddAccessoryDetail(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("附件", "accessories"), acc => AddAccessoryDetail(acc, m, d, flip), SubCold));
             if (DetailSpec.Igniters(d.Detail))
-                pieces.Add(SingleQuads(Loc.T("点火器", "igniter"), acc => AddIgniterDetail(acc, m, d, flip), 1));
+                pieces.Add(SingleQuads(Loc.T("点火器", "igniter"), acc => AddIgniterDetail(acc, m, d, flip), SubHot));
             if (ActuatorCount(d) > 0)
-                pieces.Add(SingleQuads(Loc.T("喷口作动筒", "nozzle actuator"), acc => AddNozzleActuators(acc, m, d, flip), 1));
+                pieces.Add(SingleQuads(Loc.T("喷口作动筒", "nozzle actuator"), acc => AddNozzleActuators(acc, m, d, flip), SubHot));
             return pieces;
         }
 
@@ -2169,48 +2169,48 @@ namespace GaldeRo
             List<List<Profile>> groups = new List<List<Profile>>();
             List<string> names = new List<string>();
             List<int> subs = new List<int>();
-            AddGroup(groups, names, subs, Loc.T("短舱", "nacelle"), 0, NacelleProfile(m));
-            AddGroup(groups, names, subs, Loc.T("机匣箍", "casing band"), 3, NacelleBandProfile(m));
-            AddGroup(groups, names, subs, Loc.T("进气唇口", "intake lip"), 4, IntakeLipProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("短舱", "nacelle"), SubCold, NacelleProfile(m));
+            AddGroup(groups, names, subs, Loc.T("机匣箍", "casing band"), SubCasing, NacelleBandProfile(m));
+            AddGroup(groups, names, subs, Loc.T("进气唇口", "intake lip"), SubLip, IntakeLipProfile(m, d));
             if (IntakeCenterBodyProfile(m, d).Points.Count >= 2)
-                AddGroup(groups, names, subs, Loc.T("进气中心锥", "intake centre cone"), 1, IntakeCenterBodyProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("进气中心锥", "intake centre cone"), SubHot, IntakeCenterBodyProfile(m, d));
             if (m.HasFan)
-                AddGroup(groups, names, subs, Loc.T("整流罩", "cowling"), 0, SpinnerProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("整流罩", "cowling"), SubCold, SpinnerProfile(m, d));
             Profile coreFront, coreRear;
             // The core is split at CoreSplitY into a front on submesh 0 and an aft section on
             // submesh 1. The casing joint ring is built at the same station and sits over the
             // join.
             SplitProfile(CoreProfile(m, d), CoreSplitY(m), out coreFront, out coreRear);
-            AddGroup(groups, names, subs, Loc.T("核心机", "core"), 0, coreFront);
+            AddGroup(groups, names, subs, Loc.T("核心机", "core"), SubCold, coreFront);
             if (coreRear != null)
-                AddGroup(groups, names, subs, Loc.T("核心机后段", "core aft section"), 1, coreRear);
-            AddGroup(groups, names, subs, Loc.T("机匣对接箍", "casing joint ring"), 3, CasingJointProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("核心机后段", "core aft section"), SubHot, coreRear);
+            AddGroup(groups, names, subs, Loc.T("机匣对接箍", "casing joint ring"), SubCasing, CasingJointProfile(m, d));
             List<Profile> flanges = DetailFlangeProfiles(m, d);
             if (flanges.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("机匣法兰", "casing flange"), 3, flanges.ToArray());
-            AddGroup(groups, names, subs, Loc.T("燃油总管", "fuel manifold"), 0, FuelManifoldProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("机匣法兰", "casing flange"), SubCasing, flanges.ToArray());
+            AddGroup(groups, names, subs, Loc.T("燃油总管", "fuel manifold"), SubCold, FuelManifoldProfile(m, d));
             List<Profile> disks = new List<Profile>();
             AddCompressorDisks(disks, m, d);
             if (disks.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("离心盘", "centrifugal impeller"), 0, disks.ToArray());
+                AddGroup(groups, names, subs, Loc.T("离心盘", "centrifugal impeller"), SubCold, disks.ToArray());
             List<Profile> turbines = new List<Profile>();
             AddTurbineRings(turbines, m, d);
             if (turbines.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("涡轮", "turbine"), 1, turbines.ToArray());
+                AddGroup(groups, names, subs, Loc.T("涡轮", "turbine"), SubHot, turbines.ToArray());
             if (m.HasAb && m.AbLen > 0f)
             {
-                AddGroup(groups, names, subs, Loc.T("加力筒体", "afterburner barrel"), 1, AbDuctProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("加力筒体", "afterburner barrel"), SubHot, AbDuctProfile(m, d));
                 List<Profile> holders = new List<Profile>();
                 AddAbFlameHolders(holders, m, d);
                 if (holders.Count > 0)
-                    AddGroup(groups, names, subs, Loc.T("稳焰环", "flame holder ring"), 1, holders.ToArray());
+                    AddGroup(groups, names, subs, Loc.T("稳焰环", "flame holder ring"), SubHot, holders.ToArray());
             }
-            AddGroup(groups, names, subs, Loc.T("喷口外套", "nozzle shell"), 1, NozzleShroudProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("尾喷管", "exhaust nozzle"), 1, NozzleProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("喷管内壁", "nozzle inner wall"), 2, NozzleInnerProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("排气锥", "exhaust cone"), 1, TailConeProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("喷口外套", "nozzle shell"), SubHot, NozzleShroudProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("尾喷管", "exhaust nozzle"), SubHot, NozzleProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("喷管内壁", "nozzle inner wall"), SubInner, NozzleInnerProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("排气锥", "exhaust cone"), SubHot, TailConeProfile(m, d));
             if (m.HighBypass)
-                AddGroup(groups, names, subs, Loc.T("外涵出口", "bypass outlet"), 0, BypassDuctRing(m));
+                AddGroup(groups, names, subs, Loc.T("外涵出口", "bypass outlet"), SubCold, BypassDuctRing(m));
 
             MeshAcc acc = new MeshAcc();
             for (int i = 0; i < groups.Count; i++)
@@ -2405,7 +2405,7 @@ namespace GaldeRo
                     float u0 = ang * r0 / UvWorldSize;
                     float u1 = ang * r1 / UvWorldSize;
                     acc.AddQuad(lead[k], lead[k + 1], trail[k + 1], trail[k], n, n, n, n,
-                        new Vector2(u0, 0f), new Vector2(u1, 0f), new Vector2(u1, chord / UvWorldSize), new Vector2(u0, chord / UvWorldSize), 0, flip);
+                        new Vector2(u0, 0f), new Vector2(u1, 0f), new Vector2(u1, chord / UvWorldSize), new Vector2(u0, chord / UvWorldSize), SubCold, flip);
                 }
             }
         }
