@@ -303,13 +303,13 @@ namespace GaldeRo.Diagnostics
                         geom.L, meshL, geom.RIn, meshRmax, geom.MaxRadius,
                         geom.L / (2.0 * Mathf.Max(0.01f, (float)geom.MaxRadius)), ok,
                         cw != null ? cw.Count : 0));
-                    Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPng(design,
+                    Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPpm(design,
                         Path.Combine(KSPUtil.ApplicationRootPath, "GameData/GaldeRo/cutaway_dry.ppm")));
 
                     // 加力版另拍一张
                     var future = design.Clone();
                     future.Afterburner.Enabled = true;
-                    Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPng(future,
+                    Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPpm(future,
                         Path.Combine(KSPUtil.ApplicationRootPath, "GameData/GaldeRo/cutaway_ab.ppm")));
                     Log(string.Format("  断言：机长一致 {0}｜半径一致 {1}｜页号都合法 {2}｜没有退化形 {3}",
                         lenOk ? "对" : "不对", rmaxOk ? "对" : "不对",
@@ -341,7 +341,7 @@ namespace GaldeRo.Diagnostics
                         Log(string.Format("  进气道 {0}：捕获半径 {1:F3} m｜喉道半径 {2:F3} m｜发动机面半径 {3:F3} m｜弯 {4:F0}°｜中心锥 {5}（剖视 {6} 块／网格部件 {7}）",
                             names[si], geo.RCapture, geo.RThroat, geo.RFace, d.Intake.DuctBendDeg,
                             geo.HasCenterBody ? "有" : "无", mov, hasBod ? "有" : "无"));
-                        Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPng(d,
+                        Log("  " + GaldeRo.UI.GaldeRoCutaway.DumpPpm(d,
                             Path.Combine(KSPUtil.ApplicationRootPath,
                                 "GameData/GaldeRo/cutaway_intake_" + names[si] + ".ppm")));
                     }

@@ -34,7 +34,7 @@ namespace GaldeRo.UI
 
         // 导出剖视图给人眼检查。
         // 用 PPM：裸 RGB，写文件只要几行。
-        public static string DumpPng(EngineDesignData d, string path)
+        public static string DumpPpm(EngineDesignData d, string path)
         {
             if (d == null) return "没有设计";
             try
@@ -144,7 +144,7 @@ namespace GaldeRo.UI
             }
 
             _tex.SetPixels32(px);
-            // No mipmaps, and the pixel copy stays readable, which DumpPng needs for GetPixels32.
+            // No mipmaps, and the pixel copy stays readable, which DumpPpm needs for GetPixels32.
             _tex.Apply(false, false);
             // Set only after a complete build, so a build that throws leaves it null and
             // EnsureTexture rebuilds at the next check.
