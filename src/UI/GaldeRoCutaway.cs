@@ -133,14 +133,14 @@ namespace GaldeRo.UI
                 FillPolygon(px, s.Poly, rMax, s.Fill, mirror: false);
                 FillPolygon(px, s.Poly, rMax, s.Fill, mirror: true);
 
-                var h2 = new Hit { Name = s.Name, Info = s.Info, Tab = s.Tab };
-                h2.X0 = YToX(yFront, yBack, s.YFront);
-                h2.X1 = YToX(yFront, yBack, s.YBack);
+                var hit = new Hit { Name = s.Name, Info = s.Info, Tab = s.Tab };
+                hit.X0 = YToX(yFront, yBack, s.YFront);
+                hit.X1 = YToX(yFront, yBack, s.YBack);
                 // A shape's front and back can arrive in either order, and the hover test relies
                 // on X0 ≤ X1.
-                if (h2.X1 < h2.X0) (h2.X0, h2.X1) = (h2.X1, h2.X0);
-                h2.RMax = s.RMax;
-                _hits.Add(h2);
+                if (hit.X1 < hit.X0) (hit.X0, hit.X1) = (hit.X1, hit.X0);
+                hit.RMax = s.RMax;
+                _hits.Add(hit);
             }
 
             _tex.SetPixels32(px);
@@ -176,9 +176,9 @@ namespace GaldeRo.UI
         }
 
         /// <summary>
-        /// Despite the name, py walks texture columns: PolyX turns the axial coordinate into a
-        /// column, and each crossing is a radius. Each column gets vertical spans between its
-        /// sorted crossings, taken in pairs. That is why vMin and vMax are clamped to TexW.
+        /// col walks texture columns: PolyX turns the axial coordinate into a column, and each
+        /// crossing is a radius. Each column gets vertical spans between its sorted crossings,
+        /// taken in pairs. That is why colMin and colMax are clamped to TexW.
         /// </summary>
         private static void FillPolygon(Color32[] px, List<Vector2> poly, float rMax, Color32 color, bool mirror)
         {
@@ -192,24 +192,24 @@ namespace GaldeRo.UI
                 if (y < minY) minY = y;
                 if (y > maxY) maxY = y;
             }
-            int vMin = Mathf.Clamp((int)Mathf.Floor(minY), 0, TexW - 1);
-            int vMax = Mathf.Clamp((int)Mathf.Ceil(maxY), 0, TexW - 1);
+            int colMin = Mathf.Clamp((int)Mathf.Floor(minY), 0, TexW - 1);
+            int colMax = Mathf.Clamp((int)Mathf.Ceil(maxY), 0, TexW - 1);
 
             // Each edge adds at most one crossing per column, so n slots are enough.
             float[] xs = new float[n];
-            for (int py = vMin; py <= vMax; py++)
+            for (int col = colMin; col <= colMax; col++)
             {
                 int cnt = 0;
                 for (int i = 0; i < n; i++)
                 {
                     Vector2 a = poly[i], b = poly[(i + 1) % n];
                     float ya = PolyX(a.x), yb = PolyX(b.x);
-                    if ((ya <= py && yb >= py) || (yb <= py && ya >= py))
+                    if ((ya <= col && yb >= col) || (yb <= col && ya >= col))
                     {
                         // An edge whose ends fall in the same column would divide by zero, so it
                         // is skipped and the edges beside it supply the crossings.
                         if (Mathf.Abs(yb - ya) < 1e-5f) continue;
-                        float t = (py - ya) / (yb - ya);
+                        float t = (col - ya) / (yb - ya);
                         float x = a.y + (b.y - a.y) * t;   // .y 存的是半径
                         if (cnt < xs.Length) xs[cnt++] = x;
                     }
@@ -229,7 +229,7 @@ namespace GaldeRo.UI
                     int vB = Mathf.Clamp(Mathf.RoundToInt(RToV(xb, rMax)), 0, TexH - 1);
                     if (vB < vA) (vA, vB) = (vB, vA);
                     for (int v = vA; v <= vB; v++)
-                        px[v * TexW + py] = color;
+                        px[v * TexW + col] = color;
                 }
             }
         }
