@@ -122,23 +122,23 @@ namespace GaldeRo.UI
 
 			// Once every cell is sampled, nothing more is solved until Invalidate sets _done back
 			// to 0.
-			if (_done >= 72 * 56)
+			if (_done >= Nx * Ny)
 			{
 				return;
 			}
 			double[] altN = AltNodes();
 			double[] machN = MachNodes();
-			int end = Math.Min(_done + 400, 72 * 56);
+			int end = Math.Min(_done + BudgetPerFrame, Nx * Ny);
 			for (int k = _done; k < end; k++)
 			{
-				int i = k / 72;
+				int i = k / Nx;
 				// Cells fill row by row: k/72 is the altitude row and k%72 the Mach column. At 400
 				// cells per frame the 4032 cells take 11 frames (10 full, then 32).
-				int j = k % 72;
+				int j = k % Nx;
 				Sample(altN[i], machN[j], k);
 			}
 			_done = end;
-			if (_done >= 72 * 56)
+			if (_done >= Nx * Ny)
 			{
 				Finish();
 			}
@@ -148,11 +148,11 @@ namespace GaldeRo.UI
 		{
 			if (_thrust == null)
 			{
-				_thrust = new double[4032];
+				_thrust = new double[Nx * Ny];
 			}
 			if (_ok == null)
 			{
-				_ok = new bool[4032];
+				_ok = new bool[Nx * Ny];
 			}
 		}
 
@@ -180,13 +180,13 @@ namespace GaldeRo.UI
 		{
 			double lo = double.MaxValue;
 			double hi = double.MinValue;
-			int naValid = 0;
+			int validCount = 0;
 			int maxAt = -1;
-			for (int k = 0; k < 4032; k++)
+			for (int k = 0; k < Nx * Ny; k++)
 			{
 				if (_ok[k])
 				{
-					naValid++;
+					validCount++;
 					if (_thrust[k] < lo)
 					{
 						lo = _thrust[k];
@@ -200,25 +200,25 @@ namespace GaldeRo.UI
 					}
 				}
 			}
-			if (naValid == 0)
+			if (validCount == 0)
 			{
 				_note = Loc.T("这张图一个格都没算出来：设计点不成立或这个油门烧不出推力。", "Not a single cell came out: the design point does not hold, or this throttle makes no thrust.");
 				// With no valid cell the build is still marked complete, so Update stops retrying.
-				_done = 4032;
+				_done = Nx * Ny;
 				_lo = 0.0;
 				_hi = 0.0;
 				if (_tex != null)
 				{
-					for (int i = 0; i < 56; i++)
+					for (int i = 0; i < Ny; i++)
 					{
-						for (int j = 0; j < 72; j++)
+						for (int j = 0; j < Nx; j++)
 						{
 							_tex.SetPixel(j, i, new Color32(48, 30, 30, byte.MaxValue));
 						}
 					}
 					_tex.Apply();
 				}
-				_stats = string.Format(Loc.T("有效格 0/{0}：这台设计在这个油门下整片都烧不出推力。", "Valid cells 0/{0}: this design makes no thrust anywhere at this throttle."), 4032);
+				_stats = string.Format(Loc.T("有效格 0/{0}：这台设计在这个油门下整片都烧不出推力。", "Valid cells 0/{0}: this design makes no thrust anywhere at this throttle."), Nx * Ny);
 				Debug.Log("[GaldeRo] 热力图：" + _stats);
 				return;
 			}
@@ -231,16 +231,16 @@ namespace GaldeRo.UI
 			{
 				Destroy(_tex);
 			}
-			_tex = new Texture2D(72, 56, TextureFormat.RGBA32, false);
+			_tex = new Texture2D(Nx, Ny, TextureFormat.RGBA32, false);
 			// Point filtering draws each cell as a flat block instead of blending its colour into
 			// its neighbours.
 			_tex.filterMode = FilterMode.Point;
 			_tex.wrapMode = TextureWrapMode.Clamp;
-			for (int i = 0; i < 56; i++)
+			for (int i = 0; i < Ny; i++)
 			{
-				for (int j = 0; j < 72; j++)
+				for (int j = 0; j < Nx; j++)
 				{
-					int k = i * 72 + j;
+					int k = i * Nx + j;
 					Color32 c = (_ok[k] ? Heat((_thrust[k] - _lo) / (_hi - _lo)) : new Color32(48, 30, 30, byte.MaxValue));
 					// Pixel row i is altitude node i. The map's bottom edge is 0 km, which matches
 					// the labels and the hover maths measured up from yMax.
@@ -250,10 +250,10 @@ namespace GaldeRo.UI
 			_tex.Apply();
 			double[] altN = AltNodes();
 			double[] machN = MachNodes();
-			int mi = maxAt / 72;
-			int mj = maxAt % 72;
+			int mi = maxAt / Nx;
+			int mj = maxAt % Nx;
 			_buildMs = (DateTime.UtcNow - _buildStart).TotalMilliseconds;
-			_stats = string.Format(Loc.T("最大 {0:F2} kN（{1:F1} km / Ma {2:F2}）｜有效格 {3}/{4}\n算完用了 {5:F0} ms", "Max {0:F2} kN ({1:F1} km / Ma {2:F2}) | valid cells {3}/{4}\ncomputed in {5:F0} ms"), _thrust[maxAt] / 1000.0, altN[mi] / 1000.0, machN[mj], naValid, 72 * 56, _buildMs);
+			_stats = string.Format(Loc.T("最大 {0:F2} kN（{1:F1} km / Ma {2:F2}）｜有效格 {3}/{4}\n算完用了 {5:F0} ms", "Max {0:F2} kN ({1:F1} km / Ma {2:F2}) | valid cells {3}/{4}\ncomputed in {5:F0} ms"), _thrust[maxAt] / 1000.0, altN[mi] / 1000.0, machN[mj], validCount, Nx * Ny, _buildMs);
 			_builtThr = _throttle;
 			_builtAb = _ab;
 			_builtSig = Sig();
@@ -285,24 +285,24 @@ namespace GaldeRo.UI
 
 		private double[] AltNodes()
 		{
-			double[] a = new double[56];
-			for (int i = 0; i < 56; i++)
+			double[] a = new double[Ny];
+			for (int i = 0; i < Ny; i++)
 			{
 				// 56 nodes run from 0 to _altMax, both ends included. At 25 km each step is
 				// 25000/55 ≈ 454.5 m.
-				a[i] = (double)i / 55.0 * _altMax;
+				a[i] = (double)i / (Ny - 1) * _altMax;
 			}
 			return a;
 		}
 
 		private double[] MachNodes()
 		{
-			double[] a = new double[72];
-			for (int j = 0; j < 72; j++)
+			double[] a = new double[Nx];
+			for (int j = 0; j < Nx; j++)
 			{
 				// 72 nodes run from 0 to _machMax, both ends included. At Ma 2.5 each step is ≈
 				// 0.0352.
-				a[j] = (double)j / 71.0 * _machMax;
+				a[j] = (double)j / (Nx - 1) * _machMax;
 			}
 			return a;
 		}
@@ -322,8 +322,8 @@ namespace GaldeRo.UI
 			}
 			GUI.skin = HighLogic.Skin;
 			// Keeps at least 300×200 px of the window's top-left corner on screen after a resize.
-			_rect.x = Mathf.Clamp(_rect.x, 0f, Mathf.Max(0f, (float)Screen.width - 300f));
-			_rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, (float)Screen.height - 200f));
+			_rect.x = Mathf.Clamp(_rect.x, 0f, Mathf.Max(0f, Screen.width - 300f));
+			_rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, Screen.height - 200f));
 			_rect = GUILayout.Window(19015, _rect, DrawWindow, Loc.T("GaldeRo · 推力热力图", "GaldeRo - Thrust heatmap"));
 		}
 
@@ -375,9 +375,9 @@ namespace GaldeRo.UI
 				_visible = false;
 			}
 			GUILayout.EndHorizontal();
-			if (_thrust == null || _done < 4032)
+			if (_thrust == null || _done < Nx * Ny)
 			{
-				GUILayout.Label(string.Format(Loc.T("正在算：{0}/{1} 格（每格一次真实解算）", "Computing {0}/{1} cells (one real solve per cell)"), _done, 4032));
+				GUILayout.Label(string.Format(Loc.T("正在算：{0}/{1} 格（每格一次真实解算）", "Computing {0}/{1} cells (one real solve per cell)"), _done, Nx * Ny));
 				if (GUILayout.Button(Loc.T("开始算", "Start")))
 				{
 					Invalidate();
@@ -410,14 +410,14 @@ namespace GaldeRo.UI
 				{
 					_altSlider = value;
 				}
-				_altSlider = (double)GUILayout.HorizontalSlider((float)_altSlider, (float)lo, (float)hi, GUILayout.Width(90f));
+				_altSlider = GUILayout.HorizontalSlider((float)_altSlider, (float)lo, (float)hi, GUILayout.Width(90f));
 				return _altSlider;
 			}
 			if (_machSlider < 0.0)
 			{
 				_machSlider = value;
 			}
-			_machSlider = (double)GUILayout.HorizontalSlider((float)_machSlider, (float)lo, (float)hi, GUILayout.Width(90f));
+			_machSlider = GUILayout.HorizontalSlider((float)_machSlider, (float)lo, (float)hi, GUILayout.Width(90f));
 			return _machSlider;
 		}
 
@@ -440,33 +440,33 @@ namespace GaldeRo.UI
 			GUI.color = Color.white;
 			for (int i = 0; i <= 5; i++)
 			{
-				float t = (float)i / 5f;
+				float t = i / 5f;
 				float y = left.yMax - t * left.height;
 				GUI.Label(new Rect(arena.x, y - 8f, 40f, 18f), string.Format("{0:F0}k", t * _altMax / 1000.0));
 			}
 			for (int j = 0; j <= 5; j++)
 			{
-				float t2 = (float)j / 5f;
-				float x = left.x + t2 * left.width;
-				GUI.Label(new Rect(x - 12f, left.yMax + 2f, 44f, 18f), string.Format("{0:F1}", t2 * _machMax));
+				float t = j / 5f;
+				float x = left.x + t * left.width;
+				GUI.Label(new Rect(x - 12f, left.yMax + 2f, 44f, 18f), string.Format("{0:F1}", t * _machMax));
 			}
 			Event e = Event.current;
 			if (e != null && left.Contains(e.mousePosition) && _thrust != null)
 			{
 				// The column comes from x (Mach) and the row from y measured upward (altitude).
 				// The clamp covers the right and top edges, where the fraction reaches exactly 1.
-				int i2 = Mathf.Clamp((int)((e.mousePosition.x - left.x) / left.width * 72f), 0, 71);
-				int j2 = Mathf.Clamp((int)((left.yMax - e.mousePosition.y) / left.height * 56f), 0, 55);
-				int k = j2 * 72 + i2;
+				int col = Mathf.Clamp((int)((e.mousePosition.x - left.x) / left.width * Nx), 0, Nx - 1);
+				int row = Mathf.Clamp((int)((left.yMax - e.mousePosition.y) / left.height * Ny), 0, Ny - 1);
+				int k = row * Nx + col;
 				double[] altN = AltNodes();
 				double[] machN = MachNodes();
-				float cx = left.x + ((float)i2 + 0.5f) / 72f * left.width;
-				float cy = left.yMax - ((float)j2 + 0.5f) / 56f * left.height;
+				float cx = left.x + (col + 0.5f) / Nx * left.width;
+				float cy = left.yMax - (row + 0.5f) / Ny * left.height;
 				GUI.color = new Color(1f, 1f, 1f, 0.55f);
 				GUI.DrawTexture(new Rect(cx, left.y, 1f, left.height), _tex);
 				GUI.DrawTexture(new Rect(left.x, cy, left.width, 1f), _tex);
 				GUI.color = Color.white;
-				string tip = (_ok[k] ? string.Format(Loc.T("推力 {0:F2} kN\n{1:F1} km / Ma {2:F2}", "Thrust {0:F2} kN\n{1:F1} km / Ma {2:F2}"), _thrust[k] / 1000.0, altN[j2] / 1000.0, machN[i2]) : string.Format(Loc.T("这一格烧不出推力\n{0:F1} km / Ma {1:F2}", "No thrust in this cell\n{0:F1} km / Ma {1:F2}"), altN[j2] / 1000.0, machN[i2]));
+				string tip = (_ok[k] ? string.Format(Loc.T("推力 {0:F2} kN\n{1:F1} km / Ma {2:F2}", "Thrust {0:F2} kN\n{1:F1} km / Ma {2:F2}"), _thrust[k] / 1000.0, altN[row] / 1000.0, machN[col]) : string.Format(Loc.T("这一格烧不出推力\n{0:F1} km / Ma {1:F2}", "No thrust in this cell\n{0:F1} km / Ma {1:F2}"), altN[row] / 1000.0, machN[col]));
 				float bw = 190f;
 				float bh = 40f;
 				float bx = e.mousePosition.x + 14f;
