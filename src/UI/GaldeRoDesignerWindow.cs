@@ -45,7 +45,7 @@ namespace GaldeRo.UI
         private double _idleFrac;
         private double _idleFar;
         private double _idleT4;
-        private Vector2 _scroll, _scroll2;
+        private Vector2 _scroll, _checksScroll;
         private int _tab;
         private int _gridTab;
         private bool _useSimple;
@@ -65,7 +65,7 @@ namespace GaldeRo.UI
         /// Must equal the cutaway's position in DesignTabs.Names. DrawWindow switches to the wide
         /// layout on this index.
         /// </summary>
-        private const int TabCutaway = 8;
+        private const int TabCutaway = DesignTabs.Cutaway;
         private static string[] TabNames { get { return DesignTabs.Names; } }
 
         private static string[] _tabNamesSimple;
@@ -288,7 +288,7 @@ namespace GaldeRo.UI
             _rect.x = Mathf.Clamp(_rect.x, 0f, Mathf.Max(0f, Screen.width - _rect.width));
             _rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, Screen.height - _rect.height));
             _rect = GUILayout.Window(WindowId, _rect, DrawWindow,
-                Loc.T("GaldeRo · 发动机设计器 ", "GaldeRo · Engine designer") + "v1.0.1");
+                Loc.T("GaldeRo · 发动机设计器 ", "GaldeRo · Engine designer") + GaldeRoVersion.Display);
             var et = Event.current.type;
             // Undo binding runs only when a mouse or key is released. A slider drag therefore
             // reaches it once when the drag ends, not on every repaint in between.
@@ -311,9 +311,9 @@ namespace GaldeRo.UI
                 Recompute();
                 return;
             }
-            EngineDesignData back2 = _undo.Pop();
-            if (back2 == null) { _userMessage = Loc.T("没有可以撤销的改动", "Nothing to undo"); return; }
-            _edit = back2;
+            EngineDesignData previousDesign = _undo.Pop();
+            if (previousDesign == null) { _userMessage = Loc.T("没有可以撤销的改动", "Nothing to undo"); return; }
+            _edit = previousDesign;
             _presetNote = "";
             _userMessage = Loc.T("已退回上一步", "Undid one step");
             Recompute();
@@ -401,17 +401,17 @@ namespace GaldeRo.UI
             }
             else switch (_tab)
             {
-                case 0: DrawGeneral(); break;
-                case 1: DrawFan(); break;
-                case 2: DrawCompressors(); break;
-                case 3: DrawTurbines(); break;
-                case 4: DrawBurner(); break;
-                case 5: DrawAfterburner(); break;
-                case 6: DrawReadout(); break;
-                case 7: DrawGrid(); break;
+                case DesignTabs.General: DrawGeneral(); break;
+                case DesignTabs.Fan: DrawFan(); break;
+                case DesignTabs.Compressor: DrawCompressors(); break;
+                case DesignTabs.Turbine: DrawTurbines(); break;
+                case DesignTabs.Burner: DrawBurner(); break;
+                case DesignTabs.Afterburner: DrawAfterburner(); break;
+                case DesignTabs.Readout: DrawReadout(); break;
+                case DesignTabs.Grid: DrawGrid(); break;
                 // Never reached in practice. Tab 8 takes the wide branch above and returns before
                 // this switch.
-                case 8: break;
+                case DesignTabs.Cutaway: break;
             }
             GUILayout.EndScrollView();
             GUILayout.EndVertical();
@@ -1562,7 +1562,7 @@ namespace GaldeRo.UI
             GUILayout.Label(string.Format(Loc.T("总体：<color={0}>{1}</color>（{2} 条警告 / {3} 条不合格）",
                 "Overall: <color={0}>{1}</color> ({2} warnings / {3} failures)"),
                 ColorOf(worst), worst, _report.Warns.Count, _report.Fails.Count));
-            _scroll2 = GUILayout.BeginScrollView(_scroll2, GUILayout.Height(400f));
+            _checksScroll = GUILayout.BeginScrollView(_checksScroll, GUILayout.Height(400f));
             // When any warning or failure exists, only problem rows are listed and the passing
             // ones are reduced to a count.
             bool problems = (_report.Fails.Count + _report.Warns.Count) > 0;
