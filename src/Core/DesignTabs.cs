@@ -40,14 +40,14 @@ namespace GaldeRo.Core
         /// Index 0 is the newest step.
         /// </summary>
         readonly List<T> _stack = new List<T>();
-        readonly Func<T, string> _fp;
+        readonly Func<T, string> _fingerprint;
         readonly Func<T, T> _clone;
 
         public UndoStack(Func<T, string> fingerprint, Func<T, T> clone)
         {
             if (fingerprint == null) throw new ArgumentNullException("fingerprint");
             if (clone == null) throw new ArgumentNullException("clone");
-            _fp = fingerprint; _clone = clone;
+            _fingerprint = fingerprint; _clone = clone;
         }
 
         public int Count { get { return _stack.Count; } }
@@ -60,7 +60,7 @@ namespace GaldeRo.Core
             _known = now == null ? default(T) : _clone(now);
             // The fingerprint is taken even for a null state. With DesignUndo that is "", which
             // counts as a baseline.
-            _sig = _fp(now);
+            _sig = _fingerprint(now);
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace GaldeRo.Core
         public bool Bind(T now)
         {
             if (now == null) return false;
-            string sig = _fp(now);
+            string sig = _fingerprint(now);
             // If the fingerprint itself is null, as DesignUndo returns when Save throws, _sig
             // stays null. The following Bind then only re-baselines and records no step.
             if (_sig == null) { _known = _clone(now); _sig = sig; return false; }
@@ -101,7 +101,7 @@ namespace GaldeRo.Core
             // stack returns null.
             T t = _stack[0]; _stack.RemoveAt(0);
             var b = t == null ? default(T) : _clone(t);
-            _known = b == null ? default(T) : _clone(b); _sig = _fp(b);
+            _known = b == null ? default(T) : _clone(b); _sig = _fingerprint(b);
             return b;
         }
 
