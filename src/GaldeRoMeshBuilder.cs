@@ -102,7 +102,7 @@ namespace GaldeRo
             // Without an intake spec, a default one is resolved so the label still has a kind to
             // name.
             IntakeSpec intake = d.Intake != null ? d.Intake.Resolved() : new IntakeSpec().Resolved();
-            list.Add(Shape(Loc.T("机匣外壳", "Nacelle shell"), 0, new Color32(158, 161, 166, 255),
+            list.Add(Shape(Loc.T("机匣外壳", "Nacelle shell"), DesignTabs.General, new Color32(158, 161, 166, 255),
                 string.Format(Loc.T("长 {0:F2} m｜外径 {1:F2} m", "length {0:F2} m | OD {1:F2} m"), m.L, m.RNac * 2f),
                 Band(NacelleProfile(m), wall)));
 
@@ -110,7 +110,7 @@ namespace GaldeRo
             Profile duct = new Profile();
             for (int i = 0; i < shape.Duct.Count; i++)
                 duct.Add((float)shape.Duct[i].Y, Mathf.Max((float)shape.Duct[i].R, 0.004f));
-            list.Add(Shape(Loc.T("进气道（兜底外形）", "Intake (fallback shape)"), 0, new Color32(122, 128, 136, 255),
+            list.Add(Shape(Loc.T("进气道（兜底外形）", "Intake (fallback shape)"), DesignTabs.General, new Color32(122, 128, 136, 255),
                 string.Format(Loc.T("{0}｜捕获半径 {1:F3} m｜喉道半径 {2:F3} m｜发动机面半径 {3:F3} m｜装了进气道零件时以零件为准",
                     "{0} | capture R {1:F3} m | throat R {2:F3} m | engine face R {3:F3} m | an intake part overrides this"),
                     IntakeSpec.KindName(intake.Kind), shape.RCapture, shape.RThroat, shape.RFace),
@@ -124,21 +124,21 @@ namespace GaldeRo
                 // The centre body is closed down to the axis at its last station so it fills as a
                 // solid shape.
                 body.Add(new Vector2(body[body.Count - 1].x, 0.004f));
-                list.Add(Shape(shape.Kind == IntakeKind.Ramp ? Loc.T("进气斜板", "Intake ramp") : Loc.T("进气中心锥", "Intake cone"), 0,
+                list.Add(Shape(shape.Kind == IntakeKind.Ramp ? Loc.T("进气斜板", "Intake ramp") : Loc.T("进气中心锥", "Intake cone"), DesignTabs.General,
                     new Color32(150, 132, 116, 255),
                     string.Format(Loc.T("{0:F1}° 压缩角｜长 {1:F2} m", "{0:F1} deg ramp | length {1:F2} m"),
                         shape.RampAngleDeg, Math.Abs(shape.CenterBody[0].Y - shape.CenterBody[shape.CenterBody.Count - 1].Y)),
                     body));
             }
 
-            list.Add(Shape(Loc.T("核心机匣", "Core casing"), 2, new Color32(132, 136, 142, 255),
+            list.Add(Shape(Loc.T("核心机匣", "Core casing"), DesignTabs.Compressor, new Color32(132, 136, 142, 255),
                 string.Format(Loc.T("核心半径 {0:F3} m｜燃烧室处 ×{1:F2}", "core radius {0:F3} m | x{1:F2} at the combustor"), m.RCore, BurnerShellFactor(d)),
                 Band(CoreProfile(m, d), wall * 0.9f)));
 
             if (m.HasFan)
             {
                 float fanLen = Mathf.Clamp(m.L * 0.07f, 0.05f, 0.2f);
-                list.Add(Shape(Loc.T("风扇", "Fan"), 1, new Color32(92, 122, 152, 255),
+                list.Add(Shape(Loc.T("风扇", "Fan"), DesignTabs.Fan, new Color32(92, 122, 152, 255),
                     string.Format(Loc.T("直径 {0:F2} m｜{1} 片｜压比 {2:F2}", "diameter {0:F2} m | {1} blades | pressure ratio {2:F2}"),
                         m.RFan * 2f, BladesOf(d), d.Fan.PressureRatio),
                     Box(m.YFan + fanLen * 0.5f, m.YFan - fanLen * 0.5f,
@@ -180,7 +180,7 @@ namespace GaldeRo
                         // ellipse.
                         circle.Add(new Vector2(Mathf.Lerp(yBurnFront, yBurnBack, 0.5f + 0.5f * Mathf.Cos(ang)), rCenter + rHalf * Mathf.Sin(ang)));
                     }
-                    list.Add(Shape(string.Format(Loc.T("燃烧室（{0} 罐）", "Combustor ({0} cans)"), cans), 4, new Color32(178, 110, 66, 255),
+                    list.Add(Shape(string.Format(Loc.T("燃烧室（{0} 罐）", "Combustor ({0} cans)"), cans), DesignTabs.Burner, new Color32(178, 110, 66, 255),
                         string.Format(Loc.T("{0}｜{1} 罐｜L/H {2:F2}", "{0} | {1} cans | L/H {2:F2}"),
                             Loc.T("罐式", "can"), cans, d.Burner.LinerLd > 0d ? d.Burner.LinerLd : 3d),
                         circle));
@@ -188,7 +188,7 @@ namespace GaldeRo
             }
             else
             {
-                list.Add(Shape(string.Format(Loc.T("燃烧室（{0}）", "Combustor ({0})"), BurnerTypeName(d)), 4, new Color32(178, 110, 66, 255),
+                list.Add(Shape(string.Format(Loc.T("燃烧室（{0}）", "Combustor ({0})"), BurnerTypeName(d)), DesignTabs.Burner, new Color32(178, 110, 66, 255),
                     burnerInfo, Box(yBurnFront, yBurnBack, m.RCore * 0.42f, rBurner)));
             }
 
@@ -199,7 +199,7 @@ namespace GaldeRo
 
             if (m.HasAb)
             {
-                list.Add(Shape(Loc.T("加力燃烧室", "Afterburner"), 5, new Color32(136, 112, 96, 255),
+                list.Add(Shape(Loc.T("加力燃烧室", "Afterburner"), DesignTabs.Afterburner, new Color32(136, 112, 96, 255),
                     string.Format(Loc.T("长 {0:F2} m｜{1}｜限温 {2:F0} K", "length {0:F2} m | {1} | temp limit {2:F0} K"),
                         m.AbLen, AfterburnerTypeName(d), d.Afterburner.ExitTemp),
                     Band(AbDuctProfile(m, d), wall * 0.9f)));
@@ -209,13 +209,13 @@ namespace GaldeRo
                     // The three holders sit at 26%, 42% and 58% of the afterburner length behind
                     // YAb, the same as AddAbFlameHolders.
                     float y = m.YAb - m.AbLen * (0.26f + 0.16f * i);
-                    list.Add(Shape(Loc.T("火焰稳定器", "Flame holder"), 5, new Color32(190, 158, 122, 255),
+                    list.Add(Shape(Loc.T("火焰稳定器", "Flame holder"), DesignTabs.Afterburner, new Color32(190, 158, 122, 255),
                         Loc.T("加力段的 V 形环：燃气在这里二次燃烧", "V-shaped ring in the afterburner where the gas burns again"),
                         Box(y + m.AbLen * 0.015f, y - m.AbLen * 0.015f, rHolder * 0.94f, rHolder)));
                 }
             }
 
-            list.Add(Shape(Loc.T("尾喷管", "Exhaust nozzle"), 0, new Color32(120, 106, 100, 255),
+            list.Add(Shape(Loc.T("尾喷管", "Exhaust nozzle"), DesignTabs.General, new Color32(120, 106, 100, 255),
                 string.Format(Loc.T("{0}｜出口 R{1:F3} m", "{0} | exit R{1:F3} m"), NozzleTypeName(d), NozzleExitR(m, d)),
                 Band(NozzleProfile(m, d), wall * 0.85f)));
 
@@ -224,7 +224,7 @@ namespace GaldeRo
             for (int i = 0; i < cone.Points.Count; i++)
                 conePoly.Add(cone.Points[i]);
             conePoly.Add(new Vector2(cone.Points[cone.Points.Count - 1].x, 0.004f));
-            list.Add(Shape(Loc.T("排气锥", "Tail cone"), 0, new Color32(104, 96, 92, 255),
+            list.Add(Shape(Loc.T("排气锥", "Tail cone"), DesignTabs.General, new Color32(104, 96, 92, 255),
                 Loc.T("把内通道封底，燃气只能从外圈走", "Closes off the inner duct so the gas can only leave through the outer ring"),
                 conePoly));
             return list;
@@ -236,7 +236,7 @@ namespace GaldeRo
             if (yFront - yBack < 0.0001f) return;
             float rTip = Mathf.Max((float)c.TipDiameter * 0.5f, m.RCore * 0.3f);
             float rHub = rTip * Mathf.Clamp((float)c.HubTipRatio, 0.25f, 0.85f);
-            list.Add(Shape(name, 2, fill,
+            list.Add(Shape(name, DesignTabs.Compressor, fill,
                 string.Format(Loc.T("{0} 级｜叶尖 R{1:F3}｜轮毂比 {2:F2}｜{3}", "{0} stages | tip R{1:F3} | hub/tip {2:F2} | {3}"),
                     c.Stages, rTip, c.HubTipRatio, CompressorName(c)),
                 Box(yFront, yBack, rHub, rTip)));
@@ -253,7 +253,7 @@ namespace GaldeRo
             for (int k = 0; k < stages; k++)
             {
                 float y = yCenter + (stages - 1) * pitch * 0.5f - k * pitch;
-                list.Add(Shape(name, 3, fill,
+                list.Add(Shape(name, DesignTabs.Turbine, fill,
                     string.Format(Loc.T("{0} 级｜叶尖 R{1:F3}｜ψ {2:F2}", "{0} stages | tip R{1:F3} | psi {2:F2}"), t.Stages, rTip, t.PsiScale),
                     Box(y + pitch * 0.32f, y - pitch * 0.32f, rHub, rTip)));
             }
