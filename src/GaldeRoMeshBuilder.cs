@@ -102,7 +102,7 @@ namespace GaldeRo
             // Without an intake spec, a default one is resolved so the label still has a kind to
             // name.
             IntakeSpec intake = d.Intake != null ? d.Intake.Resolved() : new IntakeSpec().Resolved();
-            list.Add(Shape(Loc.T("机匣外壳", "Nacelle shell"), 0, new Color32(158, 161, 166, 255),
+            list.Add(Shape(Loc.T("机匣外壳", "Nacelle shell"), DesignTabs.General, new Color32(158, 161, 166, 255),
                 string.Format(Loc.T("长 {0:F2} m｜外径 {1:F2} m", "length {0:F2} m | OD {1:F2} m"), m.L, m.RNac * 2f),
                 Band(NacelleProfile(m), wall)));
 
@@ -110,7 +110,7 @@ namespace GaldeRo
             Profile duct = new Profile();
             for (int i = 0; i < shape.Duct.Count; i++)
                 duct.Add((float)shape.Duct[i].Y, Mathf.Max((float)shape.Duct[i].R, 0.004f));
-            list.Add(Shape(Loc.T("进气道（兜底外形）", "Intake (fallback shape)"), 0, new Color32(122, 128, 136, 255),
+            list.Add(Shape(Loc.T("进气道（兜底外形）", "Intake (fallback shape)"), DesignTabs.General, new Color32(122, 128, 136, 255),
                 string.Format(Loc.T("{0}｜捕获半径 {1:F3} m｜喉道半径 {2:F3} m｜发动机面半径 {3:F3} m｜装了进气道零件时以零件为准",
                     "{0} | capture R {1:F3} m | throat R {2:F3} m | engine face R {3:F3} m | an intake part overrides this"),
                     IntakeSpec.KindName(intake.Kind), shape.RCapture, shape.RThroat, shape.RFace),
@@ -124,21 +124,21 @@ namespace GaldeRo
                 // The centre body is closed down to the axis at its last station so it fills as a
                 // solid shape.
                 body.Add(new Vector2(body[body.Count - 1].x, 0.004f));
-                list.Add(Shape(shape.Kind == IntakeKind.Ramp ? Loc.T("进气斜板", "Intake ramp") : Loc.T("进气中心锥", "Intake cone"), 0,
+                list.Add(Shape(shape.Kind == IntakeKind.Ramp ? Loc.T("进气斜板", "Intake ramp") : Loc.T("进气中心锥", "Intake cone"), DesignTabs.General,
                     new Color32(150, 132, 116, 255),
                     string.Format(Loc.T("{0:F1}° 压缩角｜长 {1:F2} m", "{0:F1} deg ramp | length {1:F2} m"),
                         shape.RampAngleDeg, Math.Abs(shape.CenterBody[0].Y - shape.CenterBody[shape.CenterBody.Count - 1].Y)),
                     body));
             }
 
-            list.Add(Shape(Loc.T("核心机匣", "Core casing"), 2, new Color32(132, 136, 142, 255),
+            list.Add(Shape(Loc.T("核心机匣", "Core casing"), DesignTabs.Compressor, new Color32(132, 136, 142, 255),
                 string.Format(Loc.T("核心半径 {0:F3} m｜燃烧室处 ×{1:F2}", "core radius {0:F3} m | x{1:F2} at the combustor"), m.RCore, BurnerShellFactor(d)),
                 Band(CoreProfile(m, d), wall * 0.9f)));
 
             if (m.HasFan)
             {
                 float fanLen = Mathf.Clamp(m.L * 0.07f, 0.05f, 0.2f);
-                list.Add(Shape(Loc.T("风扇", "Fan"), 1, new Color32(92, 122, 152, 255),
+                list.Add(Shape(Loc.T("风扇", "Fan"), DesignTabs.Fan, new Color32(92, 122, 152, 255),
                     string.Format(Loc.T("直径 {0:F2} m｜{1} 片｜压比 {2:F2}", "diameter {0:F2} m | {1} blades | pressure ratio {2:F2}"),
                         m.RFan * 2f, BladesOf(d), d.Fan.PressureRatio),
                     Box(m.YFan + fanLen * 0.5f, m.YFan - fanLen * 0.5f,
@@ -174,13 +174,13 @@ namespace GaldeRo
                     float rCenter = row == 0 ? rMid + rHalf : rMid - rHalf * 0.6f;
                     for (int k = 0; k < points; k++)
                     {
-                        float ang = 6.2831855f * k / points;
+                        float ang = 2f * Mathf.PI * k / points;
                         // Angle 0 maps to the front edge. The axial semi-axis is half the burner
                         // length (3% of L) and the radial semi-axis is rHalf, with 16 samples per
                         // ellipse.
                         circle.Add(new Vector2(Mathf.Lerp(yBurnFront, yBurnBack, 0.5f + 0.5f * Mathf.Cos(ang)), rCenter + rHalf * Mathf.Sin(ang)));
                     }
-                    list.Add(Shape(string.Format(Loc.T("燃烧室（{0} 罐）", "Combustor ({0} cans)"), cans), 4, new Color32(178, 110, 66, 255),
+                    list.Add(Shape(string.Format(Loc.T("燃烧室（{0} 罐）", "Combustor ({0} cans)"), cans), DesignTabs.Burner, new Color32(178, 110, 66, 255),
                         string.Format(Loc.T("{0}｜{1} 罐｜L/H {2:F2}", "{0} | {1} cans | L/H {2:F2}"),
                             Loc.T("罐式", "can"), cans, d.Burner.LinerLd > 0d ? d.Burner.LinerLd : 3d),
                         circle));
@@ -188,7 +188,7 @@ namespace GaldeRo
             }
             else
             {
-                list.Add(Shape(string.Format(Loc.T("燃烧室（{0}）", "Combustor ({0})"), BurnerTypeName(d)), 4, new Color32(178, 110, 66, 255),
+                list.Add(Shape(string.Format(Loc.T("燃烧室（{0}）", "Combustor ({0})"), BurnerTypeName(d)), DesignTabs.Burner, new Color32(178, 110, 66, 255),
                     burnerInfo, Box(yBurnFront, yBurnBack, m.RCore * 0.42f, rBurner)));
             }
 
@@ -199,7 +199,7 @@ namespace GaldeRo
 
             if (m.HasAb)
             {
-                list.Add(Shape(Loc.T("加力燃烧室", "Afterburner"), 5, new Color32(136, 112, 96, 255),
+                list.Add(Shape(Loc.T("加力燃烧室", "Afterburner"), DesignTabs.Afterburner, new Color32(136, 112, 96, 255),
                     string.Format(Loc.T("长 {0:F2} m｜{1}｜限温 {2:F0} K", "length {0:F2} m | {1} | temp limit {2:F0} K"),
                         m.AbLen, AfterburnerTypeName(d), d.Afterburner.ExitTemp),
                     Band(AbDuctProfile(m, d), wall * 0.9f)));
@@ -209,13 +209,13 @@ namespace GaldeRo
                     // The three holders sit at 26%, 42% and 58% of the afterburner length behind
                     // YAb, the same as AddAbFlameHolders.
                     float y = m.YAb - m.AbLen * (0.26f + 0.16f * i);
-                    list.Add(Shape(Loc.T("火焰稳定器", "Flame holder"), 5, new Color32(190, 158, 122, 255),
+                    list.Add(Shape(Loc.T("火焰稳定器", "Flame holder"), DesignTabs.Afterburner, new Color32(190, 158, 122, 255),
                         Loc.T("加力段的 V 形环：燃气在这里二次燃烧", "V-shaped ring in the afterburner where the gas burns again"),
                         Box(y + m.AbLen * 0.015f, y - m.AbLen * 0.015f, rHolder * 0.94f, rHolder)));
                 }
             }
 
-            list.Add(Shape(Loc.T("尾喷管", "Exhaust nozzle"), 0, new Color32(120, 106, 100, 255),
+            list.Add(Shape(Loc.T("尾喷管", "Exhaust nozzle"), DesignTabs.General, new Color32(120, 106, 100, 255),
                 string.Format(Loc.T("{0}｜出口 R{1:F3} m", "{0} | exit R{1:F3} m"), NozzleTypeName(d), NozzleExitR(m, d)),
                 Band(NozzleProfile(m, d), wall * 0.85f)));
 
@@ -224,7 +224,7 @@ namespace GaldeRo
             for (int i = 0; i < cone.Points.Count; i++)
                 conePoly.Add(cone.Points[i]);
             conePoly.Add(new Vector2(cone.Points[cone.Points.Count - 1].x, 0.004f));
-            list.Add(Shape(Loc.T("排气锥", "Tail cone"), 0, new Color32(104, 96, 92, 255),
+            list.Add(Shape(Loc.T("排气锥", "Tail cone"), DesignTabs.General, new Color32(104, 96, 92, 255),
                 Loc.T("把内通道封底，燃气只能从外圈走", "Closes off the inner duct so the gas can only leave through the outer ring"),
                 conePoly));
             return list;
@@ -236,7 +236,7 @@ namespace GaldeRo
             if (yFront - yBack < 0.0001f) return;
             float rTip = Mathf.Max((float)c.TipDiameter * 0.5f, m.RCore * 0.3f);
             float rHub = rTip * Mathf.Clamp((float)c.HubTipRatio, 0.25f, 0.85f);
-            list.Add(Shape(name, 2, fill,
+            list.Add(Shape(name, DesignTabs.Compressor, fill,
                 string.Format(Loc.T("{0} 级｜叶尖 R{1:F3}｜轮毂比 {2:F2}｜{3}", "{0} stages | tip R{1:F3} | hub/tip {2:F2} | {3}"),
                     c.Stages, rTip, c.HubTipRatio, CompressorName(c)),
                 Box(yFront, yBack, rHub, rTip)));
@@ -253,7 +253,7 @@ namespace GaldeRo
             for (int k = 0; k < stages; k++)
             {
                 float y = yCenter + (stages - 1) * pitch * 0.5f - k * pitch;
-                list.Add(Shape(name, 3, fill,
+                list.Add(Shape(name, DesignTabs.Turbine, fill,
                     string.Format(Loc.T("{0} 级｜叶尖 R{1:F3}｜ψ {2:F2}", "{0} stages | tip R{1:F3} | psi {2:F2}"), t.Stages, rTip, t.PsiScale),
                     Box(y + pitch * 0.32f, y - pitch * 0.32f, rHub, rTip)));
             }
@@ -338,7 +338,7 @@ namespace GaldeRo
             Vector3[] nrm = new Vector3[3];
             for (int blade = 0; blade < count; blade++)
             {
-                float ang = (blade + phase) / count * 3.1415927f * 2f;
+                float ang = (blade + phase) / count * Mathf.PI * 2f;
                 for (int k = 0; k < 3; k++)
                 {
                     float s = spans[k];
@@ -400,7 +400,7 @@ namespace GaldeRo
                 float chord = Mathf.Clamp(Mathf.Abs(pitch) * 0.62f, 0.006f, 0.05f);
                 if (rotors > 0)
                 {
-                    AddBladeRow(acc, y, rHub, rTip, rotors, chord, 0.34f, 0, flip, 0f);
+                    AddBladeRow(acc, y, rHub, rTip, rotors, chord, 0.34f, SubCold, flip, 0f);
                     rows++;
                 }
                 // Vanes sit on the boundary after every stage except the last, giving stages − 1
@@ -410,7 +410,7 @@ namespace GaldeRo
                     float yVane = yFront + pitch * (j + 1f);
                     // Phase 0.5 turns the vanes half a blade pitch away from the rotors. The
                     // negative camber twists them the other way.
-                    AddBladeRow(acc, yVane, rHub, rTip * 1.02f, stators, chord * 0.8f, -0.22f, 0, flip, 0.5f);
+                    AddBladeRow(acc, yVane, rHub, rTip * 1.02f, stators, chord * 0.8f, -0.22f, SubCold, flip, 0.5f);
                     rows++;
                 }
             }
@@ -441,7 +441,7 @@ namespace GaldeRo
                     rTip = Mathf.Max((float)(spec.TipDiameter * 0.5), m.RCore * 0.45f) * Mathf.Clamp(ratio, 0.55f, 1.4f);
                     rHub = rTip * Mathf.Clamp((float)spec.HubTipRatio, 0.25f, 0.85f);
                 }
-                AddBladeRow(acc, y, rHub, rTip, blades, chord, 0.55f, 1, flip, 0f);
+                AddBladeRow(acc, y, rHub, rTip, blades, chord, 0.55f, SubHot, flip, 0f);
                 rows++;
             }
             return rows;
@@ -568,7 +568,7 @@ namespace GaldeRo
             float boxWidth = Mathf.Max(m.L * 0.045f, 0.018f);
             float boxDepth = Mathf.Max(r * 0.3f, 0.02f);
             Vector3 center = new Vector3(0f, y, -(r + boxDepth * 0.85f));
-            AddBox(acc, center, new Vector3(boxDepth, 0f, 0f), new Vector3(0f, boxLen * 0.5f, 0f), new Vector3(0f, 0f, boxWidth * 0.5f), 0, flip);
+            AddBox(acc, center, new Vector3(boxDepth, 0f, 0f), new Vector3(0f, boxLen * 0.5f, 0f), new Vector3(0f, 0f, boxWidth * 0.5f), SubCold, flip);
             for (int k = 0; k < 2; k++)
             {
                 float ang = k == 0 ? -0.55f : 3.69f;
@@ -578,7 +578,7 @@ namespace GaldeRo
                 float thick = Mathf.Max(r * 0.045f, 0.006f);
                 Vector3 top = new Vector3(rPipe * Mathf.Cos(ang), yTop, rPipe * Mathf.Sin(ang));
                 Vector3 bottom = new Vector3(rPipe * Mathf.Cos(ang), yBottom, rPipe * Mathf.Sin(ang));
-                AddPipe(acc, top, bottom, thick, 4, 0, flip);
+                AddPipe(acc, top, bottom, thick, 4, SubCold, flip);
             }
             return 3;
         }
@@ -597,8 +597,8 @@ namespace GaldeRo
             Vector3 v = Vector3.Cross(axis, u).normalized * radius;
             for (int k = 0; k < sides; k++)
             {
-                float a0 = (float)k / (float)sides * 3.1415927f * 2f;
-                float a1 = (float)(k + 1) / (float)sides * 3.1415927f * 2f;
+                float a0 = (float)k / (float)sides * Mathf.PI * 2f;
+                float a1 = (float)(k + 1) / (float)sides * Mathf.PI * 2f;
                 Vector3 o0 = u * Mathf.Cos(a0) + v * Mathf.Sin(a0);
                 Vector3 o1 = u * Mathf.Cos(a1) + v * Mathf.Sin(a1);
                 Vector3 n0 = o0.normalized;
@@ -619,7 +619,7 @@ namespace GaldeRo
             {
                 float ang = angles[k];
                 Vector3 c = new Vector3(Mathf.Cos(ang) * (r * 1.02f + size * 0.5f), y, Mathf.Sin(ang) * (r * 1.02f + size * 0.5f));
-                AddBox(acc, c, new Vector3(size * 0.5f, 0f, 0f), new Vector3(0f, size * 0.5f, 0f), new Vector3(0f, 0f, size * 0.5f), 1, flip);
+                AddBox(acc, c, new Vector3(size * 0.5f, 0f, 0f), new Vector3(0f, size * 0.5f, 0f), new Vector3(0f, 0f, size * 0.5f), SubHot, flip);
             }
             return angles.Length;
         }
@@ -636,10 +636,10 @@ namespace GaldeRo
             float thick = Mathf.Max(m.L * 0.0055f, 0.0035f);
             for (int k = 0; k < 6; k++)
             {
-                float ang = k / 6f * 3.1415927f * 2f;
+                float ang = k / 6f * Mathf.PI * 2f;
                 Vector3 from = new Vector3(Mathf.Cos(ang) * rStart, yStart, Mathf.Sin(ang) * rStart);
                 Vector3 to = new Vector3(Mathf.Cos(ang) * rEnd, yEnd, Mathf.Sin(ang) * rEnd);
-                AddPipe(acc, from, to, thick, 4, 1, flip);
+                AddPipe(acc, from, to, thick, 4, SubHot, flip);
             }
             return 6;
         }
@@ -724,7 +724,7 @@ namespace GaldeRo
             {
                 // The angles are offset half a step: three struts sit at 60°, 180° and 300°, and
                 // four at 45°, 135°, 225° and 315°.
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3 radial = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 Vector3 side = new Vector3(-Mathf.Sin(ang), 0f, Mathf.Cos(ang));
                 Vector3 At(float radius, float axial, float sign)
@@ -933,7 +933,7 @@ namespace GaldeRo
             }
             for (int i = 0; i < count; i++)
             {
-                double ang = 6.283185307179586 * i / count;
+                double ang = 2 * Math.PI * i / count;
                 double ox, oy;
                 outline.OutlinePoint(ang, out ox, out oy);
                 double shift = s.AxialShift(ox, oy);
@@ -1362,7 +1362,7 @@ namespace GaldeRo
             float half = m.L * 0.006f;
             for (int i = 0; i < count; i++)
             {
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3 radial = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
                 Vector3 side = new Vector3(-Mathf.Sin(ang), 0f, Mathf.Cos(ang));
                 Vector3 root = new Vector3(radial.x * r, y, radial.z * r);
@@ -1371,10 +1371,10 @@ namespace GaldeRo
                 // Each injector is two crossed quads, one facing radially and one facing along the
                 // axis.
                 acc.AddQuad(root - side * half, root + side * half, tip + side * half, tip - side * half, n, n, n, n,
-                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), 0, flip);
+                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), SubCold, flip);
                 Vector3 up = Vector3.up * half;
                 acc.AddQuad(root + up, root - up, tip - up, tip + up, Vector3.up, Vector3.up, Vector3.up, Vector3.up,
-                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), 0, flip);
+                    Vector2.zero, new Vector2(half * 2f / UvWorldSize, 0f), new Vector2(half * 2f / UvWorldSize, len / UvWorldSize), new Vector2(0f, len / UvWorldSize), SubCold, flip);
             }
         }
 
@@ -1809,7 +1809,7 @@ namespace GaldeRo
             // The spacing never uses fewer than four petals. Worked example: 16 petals give a step
             // of 0.393 rad and a half-width of 0.169 rad. Each petal then covers 86% of its step
             // and leaves a 14% gap.
-            float step = 6.2831855f / Mathf.Max(4, count);
+            float step = 2f * Mathf.PI / Mathf.Max(4, count);
             float halfWidth = step * 0.43f;
             float thick = Mathf.Max(0.002f, rExit * 0.018f);
             for (int n = 0; n < count; n++)
@@ -1825,7 +1825,7 @@ namespace GaldeRo
                     float t = k / 2f;
                     // The outward bulge is up to 1.2% at mid-length and zero at the hinge and the
                     // tip.
-                    float bulge = 1f + 0.012f * Mathf.Sin(t * 3.1415927f);
+                    float bulge = 1f + 0.012f * Mathf.Sin(t * Mathf.PI);
                     float y = Mathf.Lerp(yHinge, yTip, t);
                     float r = Mathf.Lerp(rHinge, rTip, t) * bulge;
                     Vector3 p0 = RingPoint(y, r, a0);
@@ -1858,11 +1858,11 @@ namespace GaldeRo
                     Vector2 uv2 = new Vector2(a1 * rHinge / UvWorldSize, Mathf.Lerp(yHinge, yTip, t1) / UvWorldSize);
                     Vector2 uv3 = new Vector2(a0 * rHinge / UvWorldSize, Mathf.Lerp(yHinge, yTip, t1) / UvWorldSize);
                     acc.AddQuad(outerPts[k * 2], outerPts[k * 2 + 1], outerPts[(k + 1) * 2 + 1], outerPts[(k + 1) * 2],
-                        nrm[k * 2], nrm[k * 2 + 1], nrm[(k + 1) * 2 + 1], nrm[(k + 1) * 2], uv0, uv1, uv2, uv3, 1, flip);
+                        nrm[k * 2], nrm[k * 2 + 1], nrm[(k + 1) * 2 + 1], nrm[(k + 1) * 2], uv0, uv1, uv2, uv3, SubHot, flip);
                     // The inner skin repeats the quad in reverse order with negated normals, so it
                     // faces into the nozzle. It sits thick inward along the outer normal.
                     acc.AddQuad(innerPts[(k + 1) * 2], innerPts[(k + 1) * 2 + 1], innerPts[k * 2 + 1], innerPts[k * 2],
-                        -nrm[(k + 1) * 2], -nrm[(k + 1) * 2 + 1], -nrm[k * 2 + 1], -nrm[k * 2], uv3, uv2, uv1, uv0, 1, flip);
+                        -nrm[(k + 1) * 2], -nrm[(k + 1) * 2 + 1], -nrm[k * 2 + 1], -nrm[k * 2], uv3, uv2, uv1, uv0, SubHot, flip);
                 }
                 for (int k = 0; k < 2; k++)
                 {
@@ -1874,7 +1874,7 @@ namespace GaldeRo
                             ? new Vector3(-Mathf.Sin(a0), 0f, Mathf.Cos(a0))
                             : new Vector3(Mathf.Sin(a1), 0f, -Mathf.Cos(a1));
                         acc.AddQuad(outerPts[i0], innerPts[i0], innerPts[i1], outerPts[i1], sn, sn, sn, sn,
-                            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), 1, flip);
+                            new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), SubHot, flip);
                     }
                 }
                 // Index 4 is the first point of the last row (k = 2), so this quad closes the
@@ -1882,7 +1882,7 @@ namespace GaldeRo
                 int tipIndex = 4;
                 Vector3 tn = new Vector3(Mathf.Cos(mid) * Mathf.Cos(tilt), -Mathf.Sin(tilt), Mathf.Sin(mid) * Mathf.Cos(tilt)).normalized;
                 acc.AddQuad(outerPts[tipIndex], outerPts[tipIndex + 1], innerPts[tipIndex + 1], innerPts[tipIndex], tn, tn, tn, tn,
-                    new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), 1, flip);
+                    new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f), SubHot, flip);
             }
         }
 
@@ -2048,63 +2048,63 @@ namespace GaldeRo
         {
             Dims m = Measure(d);
             List<Piece> pieces = new List<Piece>();
-            pieces.Add(Single(Loc.T("短舱", "nacelle"), NacelleProfile(m), 0, false, flip));
+            pieces.Add(Single(Loc.T("短舱", "nacelle"), NacelleProfile(m), SubCold, false, flip));
             if (m.HasFan)
-                pieces.Add(Single(Loc.T("整流罩", "cowling"), SpinnerProfile(m, d), 0, false, flip));
+                pieces.Add(Single(Loc.T("整流罩", "cowling"), SpinnerProfile(m, d), SubCold, false, flip));
             Profile coreFront, coreRear;
             SplitProfile(CoreProfile(m, d), CoreSplitY(m), out coreFront, out coreRear);
-            pieces.Add(Single(Loc.T("核心机", "core"), coreFront, 0, false, flip));
+            pieces.Add(Single(Loc.T("核心机", "core"), coreFront, SubCold, false, flip));
             if (coreRear != null)
-                pieces.Add(Single(Loc.T("核心机后段", "core aft section"), coreRear, 1, false, flip));
-            pieces.Add(Single(Loc.T("机匣对接箍", "casing joint ring"), CasingJointProfile(m, d), 3, false, flip));
-            pieces.Add(Single(Loc.T("机匣箍", "casing band"), NacelleBandProfile(m), 3, false, flip));
-            pieces.Add(Single(Loc.T("进气唇口", "intake lip"), IntakeLipProfile(m, d), 4, false, flip));
+                pieces.Add(Single(Loc.T("核心机后段", "core aft section"), coreRear, SubHot, false, flip));
+            pieces.Add(Single(Loc.T("机匣对接箍", "casing joint ring"), CasingJointProfile(m, d), SubCasing, false, flip));
+            pieces.Add(Single(Loc.T("机匣箍", "casing band"), NacelleBandProfile(m), SubCasing, false, flip));
+            pieces.Add(Single(Loc.T("进气唇口", "intake lip"), IntakeLipProfile(m, d), SubLip, false, flip));
             if (IntakeCenterBodyProfile(m, d).Points.Count >= 2)
-                pieces.Add(Single(Loc.T("进气中心锥", "intake centre cone"), IntakeCenterBodyProfile(m, d), 1, false, flip));
+                pieces.Add(Single(Loc.T("进气中心锥", "intake centre cone"), IntakeCenterBodyProfile(m, d), SubHot, false, flip));
             if (m.HasFan)
-                pieces.Add(SingleQuads(Loc.T("风扇叶片", "fan blades"), acc => AddFanBlades(acc, m, d, flip), 0));
-            pieces.Add(Single(Loc.T("燃油总管", "fuel manifold"), FuelManifoldProfile(m, d), 0, false, flip));
-            pieces.Add(SingleQuads(Loc.T("燃油喷嘴", "fuel injectors"), acc => AddFuelNozzles(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("风扇叶片", "fan blades"), acc => AddFanBlades(acc, m, d, flip), SubCold));
+            pieces.Add(Single(Loc.T("燃油总管", "fuel manifold"), FuelManifoldProfile(m, d), SubCold, false, flip));
+            pieces.Add(SingleQuads(Loc.T("燃油喷嘴", "fuel injectors"), acc => AddFuelNozzles(acc, m, d, flip), SubCold));
 
             List<Profile> disks = new List<Profile>();
             AddCompressorDisks(disks, m, d);
             foreach (Profile p in disks)
-                pieces.Add(Single(Loc.T("离心盘", "centrifugal impeller"), p, 0, false, flip));
+                pieces.Add(Single(Loc.T("离心盘", "centrifugal impeller"), p, SubCold, false, flip));
 
             List<Profile> turbines = new List<Profile>();
             AddTurbineRings(turbines, m, d);
             foreach (Profile p in turbines)
-                pieces.Add(Single(Loc.T("涡轮", "turbine"), p, 1, false, flip));
+                pieces.Add(Single(Loc.T("涡轮", "turbine"), p, SubHot, false, flip));
 
             if (m.HasAb && m.AbLen > 0f)
             {
-                pieces.Add(Single(Loc.T("加力筒体", "afterburner barrel"), AbDuctProfile(m, d), 1, false, flip));
+                pieces.Add(Single(Loc.T("加力筒体", "afterburner barrel"), AbDuctProfile(m, d), SubHot, false, flip));
                 List<Profile> holders = new List<Profile>();
                 AddAbFlameHolders(holders, m, d);
                 foreach (Profile p in holders)
-                    pieces.Add(Single(Loc.T("稳焰环", "flame holder ring"), p, 1, false, flip));
+                    pieces.Add(Single(Loc.T("稳焰环", "flame holder ring"), p, SubHot, false, flip));
             }
-            pieces.Add(Single(Loc.T("喷口外套", "nozzle shell"), NozzleShroudProfile(m, d), 1, false, flip));
-            pieces.Add(Single(Loc.T("尾喷管", "exhaust nozzle"), NozzleProfile(m, d), 1, false, flip));
-            pieces.Add(Single(Loc.T("喷管内壁", "nozzle inner wall"), NozzleInnerProfile(m, d), 2, true, flip));
-            pieces.Add(Single(Loc.T("排气锥", "exhaust cone"), TailConeProfile(m, d), 1, false, flip));
+            pieces.Add(Single(Loc.T("喷口外套", "nozzle shell"), NozzleShroudProfile(m, d), SubHot, false, flip));
+            pieces.Add(Single(Loc.T("尾喷管", "exhaust nozzle"), NozzleProfile(m, d), SubHot, false, flip));
+            pieces.Add(Single(Loc.T("喷管内壁", "nozzle inner wall"), NozzleInnerProfile(m, d), SubInner, true, flip));
+            pieces.Add(Single(Loc.T("排气锥", "exhaust cone"), TailConeProfile(m, d), SubHot, false, flip));
             if (m.HighBypass)
-                pieces.Add(Single(Loc.T("外涵出口", "bypass outlet"), BypassDuctRing(m), 0, false, flip));
+                pieces.Add(Single(Loc.T("外涵出口", "bypass outlet"), BypassDuctRing(m), SubCold, false, flip));
 
             List<Profile> flanges = DetailFlangeProfiles(m, d);
             if (flanges.Count > 0)
             {
                 foreach (Profile p in flanges)
-                    pieces.Add(Single(Loc.T("机匣法兰", "casing flange"), p, 3, false, flip));
+                    pieces.Add(Single(Loc.T("机匣法兰", "casing flange"), p, SubCasing, false, flip));
             }
             if (DetailSpec.RotorBlades(d.Detail) > 0 || DetailSpec.TurbineBlades(d.Detail) > 0)
-                pieces.Add(SingleQuads(Loc.T("叶片", "blades"), acc => AddBladeDetail(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("叶片", "blades"), acc => AddBladeDetail(acc, m, d, flip), SubCold));
             if (DetailSpec.Accessories(d.Detail))
-                pieces.Add(SingleQuads(Loc.T("附件", "accessories"), acc => AddAccessoryDetail(acc, m, d, flip), 0));
+                pieces.Add(SingleQuads(Loc.T("附件", "accessories"), acc => AddAccessoryDetail(acc, m, d, flip), SubCold));
             if (DetailSpec.Igniters(d.Detail))
-                pieces.Add(SingleQuads(Loc.T("点火器", "igniter"), acc => AddIgniterDetail(acc, m, d, flip), 1));
+                pieces.Add(SingleQuads(Loc.T("点火器", "igniter"), acc => AddIgniterDetail(acc, m, d, flip), SubHot));
             if (ActuatorCount(d) > 0)
-                pieces.Add(SingleQuads(Loc.T("喷口作动筒", "nozzle actuator"), acc => AddNozzleActuators(acc, m, d, flip), 1));
+                pieces.Add(SingleQuads(Loc.T("喷口作动筒", "nozzle actuator"), acc => AddNozzleActuators(acc, m, d, flip), SubHot));
             return pieces;
         }
 
@@ -2169,48 +2169,48 @@ namespace GaldeRo
             List<List<Profile>> groups = new List<List<Profile>>();
             List<string> names = new List<string>();
             List<int> subs = new List<int>();
-            AddGroup(groups, names, subs, Loc.T("短舱", "nacelle"), 0, NacelleProfile(m));
-            AddGroup(groups, names, subs, Loc.T("机匣箍", "casing band"), 3, NacelleBandProfile(m));
-            AddGroup(groups, names, subs, Loc.T("进气唇口", "intake lip"), 4, IntakeLipProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("短舱", "nacelle"), SubCold, NacelleProfile(m));
+            AddGroup(groups, names, subs, Loc.T("机匣箍", "casing band"), SubCasing, NacelleBandProfile(m));
+            AddGroup(groups, names, subs, Loc.T("进气唇口", "intake lip"), SubLip, IntakeLipProfile(m, d));
             if (IntakeCenterBodyProfile(m, d).Points.Count >= 2)
-                AddGroup(groups, names, subs, Loc.T("进气中心锥", "intake centre cone"), 1, IntakeCenterBodyProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("进气中心锥", "intake centre cone"), SubHot, IntakeCenterBodyProfile(m, d));
             if (m.HasFan)
-                AddGroup(groups, names, subs, Loc.T("整流罩", "cowling"), 0, SpinnerProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("整流罩", "cowling"), SubCold, SpinnerProfile(m, d));
             Profile coreFront, coreRear;
             // The core is split at CoreSplitY into a front on submesh 0 and an aft section on
             // submesh 1. The casing joint ring is built at the same station and sits over the
             // join.
             SplitProfile(CoreProfile(m, d), CoreSplitY(m), out coreFront, out coreRear);
-            AddGroup(groups, names, subs, Loc.T("核心机", "core"), 0, coreFront);
+            AddGroup(groups, names, subs, Loc.T("核心机", "core"), SubCold, coreFront);
             if (coreRear != null)
-                AddGroup(groups, names, subs, Loc.T("核心机后段", "core aft section"), 1, coreRear);
-            AddGroup(groups, names, subs, Loc.T("机匣对接箍", "casing joint ring"), 3, CasingJointProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("核心机后段", "core aft section"), SubHot, coreRear);
+            AddGroup(groups, names, subs, Loc.T("机匣对接箍", "casing joint ring"), SubCasing, CasingJointProfile(m, d));
             List<Profile> flanges = DetailFlangeProfiles(m, d);
             if (flanges.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("机匣法兰", "casing flange"), 3, flanges.ToArray());
-            AddGroup(groups, names, subs, Loc.T("燃油总管", "fuel manifold"), 0, FuelManifoldProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("机匣法兰", "casing flange"), SubCasing, flanges.ToArray());
+            AddGroup(groups, names, subs, Loc.T("燃油总管", "fuel manifold"), SubCold, FuelManifoldProfile(m, d));
             List<Profile> disks = new List<Profile>();
             AddCompressorDisks(disks, m, d);
             if (disks.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("离心盘", "centrifugal impeller"), 0, disks.ToArray());
+                AddGroup(groups, names, subs, Loc.T("离心盘", "centrifugal impeller"), SubCold, disks.ToArray());
             List<Profile> turbines = new List<Profile>();
             AddTurbineRings(turbines, m, d);
             if (turbines.Count > 0)
-                AddGroup(groups, names, subs, Loc.T("涡轮", "turbine"), 1, turbines.ToArray());
+                AddGroup(groups, names, subs, Loc.T("涡轮", "turbine"), SubHot, turbines.ToArray());
             if (m.HasAb && m.AbLen > 0f)
             {
-                AddGroup(groups, names, subs, Loc.T("加力筒体", "afterburner barrel"), 1, AbDuctProfile(m, d));
+                AddGroup(groups, names, subs, Loc.T("加力筒体", "afterburner barrel"), SubHot, AbDuctProfile(m, d));
                 List<Profile> holders = new List<Profile>();
                 AddAbFlameHolders(holders, m, d);
                 if (holders.Count > 0)
-                    AddGroup(groups, names, subs, Loc.T("稳焰环", "flame holder ring"), 1, holders.ToArray());
+                    AddGroup(groups, names, subs, Loc.T("稳焰环", "flame holder ring"), SubHot, holders.ToArray());
             }
-            AddGroup(groups, names, subs, Loc.T("喷口外套", "nozzle shell"), 1, NozzleShroudProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("尾喷管", "exhaust nozzle"), 1, NozzleProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("喷管内壁", "nozzle inner wall"), 2, NozzleInnerProfile(m, d));
-            AddGroup(groups, names, subs, Loc.T("排气锥", "exhaust cone"), 1, TailConeProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("喷口外套", "nozzle shell"), SubHot, NozzleShroudProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("尾喷管", "exhaust nozzle"), SubHot, NozzleProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("喷管内壁", "nozzle inner wall"), SubInner, NozzleInnerProfile(m, d));
+            AddGroup(groups, names, subs, Loc.T("排气锥", "exhaust cone"), SubHot, TailConeProfile(m, d));
             if (m.HighBypass)
-                AddGroup(groups, names, subs, Loc.T("外涵出口", "bypass outlet"), 0, BypassDuctRing(m));
+                AddGroup(groups, names, subs, Loc.T("外涵出口", "bypass outlet"), SubCold, BypassDuctRing(m));
 
             MeshAcc acc = new MeshAcc();
             for (int i = 0; i < groups.Count; i++)
@@ -2383,7 +2383,7 @@ namespace GaldeRo
             float[] spans = { 0f, 0.55f, 1f };
             for (int i = 0; i < count; i++)
             {
-                float ang = (i + 0.5f) / count * 3.1415927f * 2f;
+                float ang = (i + 0.5f) / count * Mathf.PI * 2f;
                 Vector3[] lead = new Vector3[3];
                 Vector3[] trail = new Vector3[3];
                 for (int k = 0; k < 3; k++)
@@ -2405,7 +2405,7 @@ namespace GaldeRo
                     float u0 = ang * r0 / UvWorldSize;
                     float u1 = ang * r1 / UvWorldSize;
                     acc.AddQuad(lead[k], lead[k + 1], trail[k + 1], trail[k], n, n, n, n,
-                        new Vector2(u0, 0f), new Vector2(u1, 0f), new Vector2(u1, chord / UvWorldSize), new Vector2(u0, chord / UvWorldSize), 0, flip);
+                        new Vector2(u0, 0f), new Vector2(u1, 0f), new Vector2(u1, chord / UvWorldSize), new Vector2(u0, chord / UvWorldSize), SubCold, flip);
                 }
             }
         }
@@ -2918,7 +2918,7 @@ namespace GaldeRo
                 // Worked example: a mean radius of 0.4 m gives a circumference of 2.513 m, so u
                 // runs from 0 to 5.03 at UvWorldSize 0.5. v is the arc length along the profile in
                 // the same units.
-                float circumference = 6.2831855f * Mathf.Max(sumR / count, 0.01f);
+                float circumference = 2f * Mathf.PI * Mathf.Max(sumR / count, 0.01f);
                 Vector2[] normals = new Vector2[count];
                 for (int i = 0; i < count; i++)
                 {
@@ -2942,7 +2942,7 @@ namespace GaldeRo
                     // = 48, each profile point adds 49 vertices.
                     for (int s = 0; s <= segments; s++)
                     {
-                        float ang = (float)s / (float)segments * 3.1415927f * 2f;
+                        float ang = (float)s / (float)segments * Mathf.PI * 2f;
                         float cos = Mathf.Cos(ang);
                         float sin = Mathf.Sin(ang);
                         V.Add(new Vector3(r * cos, pt.x, r * sin));
