@@ -502,10 +502,8 @@ namespace GaldeRo.Diagnostics
                     {
                         var pEng = PartLoader.getPartInfoByName("GaldeRoEngine");
                         var pInt = PartLoader.getPartInfoByName("GaldeRoIntake");
-                        // AvailablePart is not a UnityEngine.Object, so casting to object gives a
-                        // plain reference test.
-                        string tE = (object)pEng != null ? pEng.title : "";
-                        string tI = (object)pInt != null ? pInt.title : "";
+                        string tE = pEng != null ? pEng.title : "";
+                        string tI = pInt != null ? pInt.title : "";
                         string fE = global::KSP.Localization.Localizer.Format(tE);
                         string fI = global::KSP.Localization.Localizer.Format(tI);
                         // A formatted title that still contains the raw key prefix means the
@@ -534,16 +532,14 @@ namespace GaldeRo.Diagnostics
                         // ── 右键菜单：数预制件上各字段的 guiName ──
                         int ffBracket = 0, ffAutoLoc = 0, ffOk = 0, ffWithSuffix = 0;
                         string popB = "";
-                        // Casting to UnityEngine.Object selects Unity's overloaded null test,
-                        // which also reports destroyed objects as null.
-                        if ((object)pEng != null && (UnityEngine.Object)pEng.partPrefab != null && (object)pEng.partPrefab.Modules != null)
+                        if (pEng != null && pEng.partPrefab != null && pEng.partPrefab.Modules != null)
                         {
                             foreach (var pm in pEng.partPrefab.Modules)
                             {
-                                if ((UnityEngine.Object)pm == null || (object)pm.Fields == null) continue;
+                                if (pm == null || pm.Fields == null) continue;
                                 foreach (BaseField fld in pm.Fields)
                                 {
-                                    if ((object)fld == null) continue;
+                                    if (fld == null) continue;
                                     // Every non-null field counts toward the total, including
                                     // those with an empty guiName, which are then skipped.
                                     ffBracket++;
@@ -571,12 +567,12 @@ namespace GaldeRo.Diagnostics
                         int ffAb = 0;
                         string ffAbLabel = "（预制件上没有这台发动机，没验到）";
                         GaldeRo.KSP.ModuleGaldeRoEngine prefabEng = null;
-                        if ((object)pEng != null && (UnityEngine.Object)pEng.partPrefab != null && (object)pEng.partPrefab.Modules != null)
+                        if (pEng != null && pEng.partPrefab != null && pEng.partPrefab.Modules != null)
                         {
                             foreach (PartModule pm in pEng.partPrefab.Modules)
                                 if (pm is GaldeRo.KSP.ModuleGaldeRoEngine) { prefabEng = (GaldeRo.KSP.ModuleGaldeRoEngine)pm; break; }
                         }
-                        if ((UnityEngine.Object)prefabEng != null && (object)prefabEng.Events != null
+                        if (prefabEng != null && prefabEng.Events != null
                             && prefabEng.Events.Contains("ToggleAfterburnerEvent"))
                         {
                             // The prefab's afterburner flag is changed only for the label probe.
@@ -871,7 +867,7 @@ namespace GaldeRo.Diagnostics
                         try
                         {
                             rseProbeInfo = PartLoader.getPartInfoByName("GaldeRoEngine");
-                            if ((object)rseProbeInfo != null)
+                            if (rseProbeInfo != null)
                             {
                                 // hasComp can only be true when the other add-on is installed at
                                 // all.
@@ -888,7 +884,7 @@ namespace GaldeRo.Diagnostics
                                   ? "它真在放声，我们退到 0.35" : "它没声，我们满音量（不让位）")
                               + "｜声音组：" + rseGroups))
                             : "不在 → 九层都我们放") + "｜借的是它的分层结构与音源，不是它的模块");
-                        if (hasComp && (object)rseProbeInfo != null && (UnityEngine.Object)rseProbeInfo.partPrefab != null)
+                        if (hasComp && rseProbeInfo != null && rseProbeInfo.partPrefab != null)
                         {
                             Log("  RSE 接管判据：" + GaldeRo.FX.GaldeRoSound.RseGroupMatch(rseProbeInfo.partPrefab));
                             var abD = design.Clone(); abD.Afterburner.Enabled = true;
@@ -971,13 +967,13 @@ namespace GaldeRo.Diagnostics
                     try
                     {
                         var mirMesh = GaldeRoMeshBuilder.Build(design, true);
-                        if ((UnityEngine.Object)mirMesh != null)
+                        if (mirMesh != null)
                         {
                             Log(string.Format("  镜像外形（翻绕过的那份）：{0} 顶点 / {1} 三角｜{2}｜双面：每一面都有反向副本，镜像件不会再透底",
                                 mirMesh.vertexCount, mirMesh.triangles.Length / 3,
                                 GaldeRoMeshBuilder.DescribeWinding(mirMesh)));
                             var mirPart = PartLoader.getPartInfoByName("GaldeRoEngine");
-                            if ((object)mirPart != null && (UnityEngine.Object)mirPart.partPrefab != null)
+                            if (mirPart != null && mirPart.partPrefab != null)
                                 Log("  " + GaldeRoMeshBuilder.DescribeSymmetry(mirPart.partPrefab));
                         }
                     }
@@ -995,7 +991,7 @@ namespace GaldeRo.Diagnostics
                             var d = design.Clone();
                             d.Nozzle = t;
                             var nm = GaldeRoMeshBuilder.Build(d, false);
-                            if ((UnityEngine.Object)nm != null)
+                            if (nm != null)
                                 Log(string.Format(" 喷口型式 {0}：{1} 顶点 / {2} 三角｜出口半径 {3:F3} m｜{4}",
                                     t, nm.vertexCount, nm.triangles.Length / 3,
                                     GaldeRoMeshBuilder.NozzleExitRadius(d),
@@ -2036,21 +2032,21 @@ namespace GaldeRo.Diagnostics
             try
             {
                 AvailablePart engInfo = PartLoader.getPartInfoByName("GaldeRoEngine");
-                if ((object)engInfo == null)
+                if (engInfo == null)
                     Log("警告：PartLoader 里找不到 GaldeRoEngine 零件");
                 else
                     Log(string.Format("零件已在数据库：{0}（{1}），质量 {2:F3} t，关键字 {3}",
                         engInfo.name, engInfo.title,
-                        (UnityEngine.Object)engInfo.partPrefab != null ? engInfo.partPrefab.mass : -1f, engInfo.tags));
-                if ((object)engInfo != null && (UnityEngine.Object)engInfo.partPrefab != null)
+                        engInfo.partPrefab != null ? engInfo.partPrefab.mass : -1f, engInfo.tags));
+                if (engInfo != null && engInfo.partPrefab != null)
                 {
                     GaldeRo.KSP.ModuleGaldeRoEngine engMod = null;
                     for (int i = 0; i < engInfo.partPrefab.Modules.Count; i++)
                     {
                         var m = engInfo.partPrefab.Modules[i] as GaldeRo.KSP.ModuleGaldeRoEngine;
-                        if ((UnityEngine.Object)m != null) { engMod = m; break; }
+                        if (m != null) { engMod = m; break; }
                     }
-                    if ((UnityEngine.Object)engMod == null)
+                    if (engMod == null)
                     {
                         Log("预置零件上找不到 ModuleGaldeRoEngine");
                     }
@@ -2061,7 +2057,7 @@ namespace GaldeRo.Diagnostics
                         float cfgMass = engInfo.partPrefab.mass;
                         // Cost is −1 when partInfo is missing, and that −1 passes through the
                         // module-cost call.
-                        float cfgCost = (object)engInfo.partPrefab.partInfo != null ? engInfo.partPrefab.partInfo.cost : -1f;
+                        float cfgCost = engInfo.partPrefab.partInfo != null ? engInfo.partPrefab.partInfo.cost : -1f;
                         // Stock GetModuleMass returns the module's delta added on top of the cfg
                         // mass, not the total.
                         float modMass = engInfo.partPrefab.GetModuleMass(cfgMass, ModifierStagingSituation.CURRENT);
@@ -2079,7 +2075,7 @@ namespace GaldeRo.Diagnostics
             try
             {
                 AvailablePart intakeInfo = PartLoader.getPartInfoByName("GaldeRoIntake");
-                if ((object)intakeInfo == null || (UnityEngine.Object)intakeInfo.partPrefab == null)
+                if (intakeInfo == null || intakeInfo.partPrefab == null)
                 {
                     Log("警告：PartLoader 里找不到 GaldeRoIntake 零件");
                 }
@@ -2089,9 +2085,9 @@ namespace GaldeRo.Diagnostics
                     for (int i = 0; i < intakeInfo.partPrefab.Modules.Count; i++)
                     {
                         var m = intakeInfo.partPrefab.Modules[i] as GaldeRo.KSP.ModuleGaldeRoIntake;
-                        if ((UnityEngine.Object)m != null) { intakeMod = m; break; }
+                        if (m != null) { intakeMod = m; break; }
                     }
-                    if ((UnityEngine.Object)intakeMod == null)
+                    if (intakeMod == null)
                     {
                         Log("预置零件上找不到 ModuleGaldeRoIntake");
                     }
@@ -2100,7 +2096,7 @@ namespace GaldeRo.Diagnostics
                         float cfgMass = intakeInfo.partPrefab.mass;
                         float modMass = intakeInfo.partPrefab.GetModuleMass(cfgMass, ModifierStagingSituation.CURRENT);
                         float modCost = intakeInfo.partPrefab.GetModuleCosts(
-                            (object)intakeInfo.partPrefab.partInfo != null ? intakeInfo.partPrefab.partInfo.cost : 0f,
+                            intakeInfo.partPrefab.partInfo != null ? intakeInfo.partPrefab.partInfo.cost : 0f,
                             ModifierStagingSituation.CURRENT);
                         intakeInfo.partPrefab.UpdateMass();
                         Log(string.Format("进气道零件质量：cfg {0:F3} t + 模块增量 {1:+0.000;-0.000} t → {2:F3} t（几何算出 {3:F1} kg，捕获 Ø{4:F2} m｜长 {5:F2} m｜造价 {6:N0}，增量造价 {7:+0;-0}）",
@@ -2117,15 +2113,15 @@ namespace GaldeRo.Diagnostics
             {
                 AvailablePart engInfo = PartLoader.getPartInfoByName("GaldeRoEngine");
                 GaldeRo.KSP.ModuleGaldeRoEngine engMod = null;
-                if ((object)engInfo != null && (UnityEngine.Object)engInfo.partPrefab != null)
+                if (engInfo != null && engInfo.partPrefab != null)
                 {
                     for (int i = 0; i < engInfo.partPrefab.Modules.Count; i++)
                     {
                         var m = engInfo.partPrefab.Modules[i] as GaldeRo.KSP.ModuleGaldeRoEngine;
-                        if ((UnityEngine.Object)m != null) { engMod = m; break; }
+                        if (m != null) { engMod = m; break; }
                     }
                 }
-                if ((UnityEngine.Object)engMod == null)
+                if (engMod == null)
                 {
                     Log("警告：原版链路验证拿不到模块");
                 }
@@ -2160,15 +2156,15 @@ namespace GaldeRo.Diagnostics
             {
                 AvailablePart engInfo = PartLoader.getPartInfoByName("GaldeRoEngine");
                 GaldeRo.KSP.ModuleGaldeRoEngine engMod = null;
-                if ((object)engInfo != null && (UnityEngine.Object)engInfo.partPrefab != null)
+                if (engInfo != null && engInfo.partPrefab != null)
                 {
                     for (int i = 0; i < engInfo.partPrefab.Modules.Count; i++)
                     {
                         var m = engInfo.partPrefab.Modules[i] as GaldeRo.KSP.ModuleGaldeRoEngine;
-                        if ((UnityEngine.Object)m != null) { engMod = m; break; }
+                        if (m != null) { engMod = m; break; }
                     }
                 }
-                if ((UnityEngine.Object)engMod == null)
+                if (engMod == null)
                 {
                     Log("警告：任务剖面仿真拿不到模块");
                 }
@@ -2417,7 +2413,7 @@ namespace GaldeRo.Diagnostics
                 if (blocker.Length > 0) Log("    拦住它的判据：" + blocker);
 
                 var wfInfo = PartLoader.getPartInfoByName("GaldeRoEngine");
-                if ((object)wfInfo != null && (UnityEngine.Object)wfInfo.partPrefab != null)
+                if (wfInfo != null && wfInfo.partPrefab != null)
                 {
                     Part prefab = wfInfo.partPrefab;
                     int fxCount = 0;
@@ -2425,11 +2421,11 @@ namespace GaldeRo.Diagnostics
                     for (int i = 0; i < prefab.Modules.Count; i++)
                     {
                         PartModule pm = prefab.Modules[i];
-                        if ((UnityEngine.Object)pm == null || pm.moduleName != "ModuleWaterfallFX") continue;
+                        if (pm == null || pm.moduleName != "ModuleWaterfallFX") continue;
                         fxCount++;
                         BaseField idField = pm.Fields["moduleID"];
                         if (fxIds.Length > 0) fxIds.Append("/");
-                        fxIds.Append((object)idField != null ? idField.GetValue(pm).ToString() : "?");
+                        fxIds.Append(idField != null ? idField.GetValue(pm).ToString() : "?");
                     }
                     Log(string.Format("  cfg 补丁：ModuleWaterfallFX {0} 个（{1}）", fxCount, fxIds.ToString()));
 
@@ -2538,13 +2534,13 @@ namespace GaldeRo.Diagnostics
                     }
 
                     // 层级：刷两次不能叠模型，测完清场
-                    bool hasModel = (UnityEngine.Object)prefab.transform.Find("model") != null;
+                    bool hasModel = prefab.transform.Find("model") != null;
                     Transform host = GaldeRoMeshBuilder.HostFor(prefab);
                     Log(string.Format("  层级：model 节点 {0}｜host={1}", hasModel ? "在" : "没有（退回 part.transform）",
-                        (UnityEngine.Object)host != null ? host.name : "null"));
+                        host != null ? host.name : "null"));
                     Log(string.Format("  层级：刷新前 GaldeRoBody {0} 个｜FindModelTransform 找得到={1}",
                         CountByName(prefab, GaldeRoMeshBuilder.VisualObjectName),
-                        YN((UnityEngine.Object)prefab.FindModelTransform(GaldeRoMeshBuilder.VisualObjectName) != null)));
+                        YN(prefab.FindModelTransform(GaldeRoMeshBuilder.VisualObjectName) != null)));
                     // Refreshing twice must leave exactly one visual object. A count of 2 means
                     // the refresh adds without replacing.
                     GaldeRoMeshBuilder.RefreshPartMesh(prefab, big);
@@ -2554,8 +2550,8 @@ namespace GaldeRo.Diagnostics
                     Log(string.Format("  层级：连刷两次 GaldeRoBody {0} → {1} 个（必须是 1，多了就是叠模型）", afterOne, afterTwo));
                     Log(string.Format("  层级：施力节点 FindModelTransform(\"{0}\")={1}｜FindModelTransform(\"thrustTransform\")={2}",
                         "GaldeRoThrust",
-                        YN((UnityEngine.Object)prefab.FindModelTransform("GaldeRoThrust") != null),
-                        YN((UnityEngine.Object)prefab.FindModelTransform("thrustTransform") != null)));
+                        YN(prefab.FindModelTransform("GaldeRoThrust") != null),
+                        YN(prefab.FindModelTransform("thrustTransform") != null)));
                     // The visual and thrust objects are removed from the prefab so the probe
                     // leaves nothing behind on it.
                     DestroyByName(prefab, GaldeRoMeshBuilder.VisualObjectName);
@@ -2574,7 +2570,7 @@ namespace GaldeRo.Diagnostics
                 foreach (AvailablePart ap in PartLoader.LoadedPartsList)
                 {
                     ConfigNode cfg = ap.partConfig;
-                    if ((object)cfg == null) continue;
+                    if (cfg == null) continue;
                     foreach (ConfigNode mn in cfg.GetNodes("MODULE"))
                     {
                         string mName = mn.GetValue("name");
@@ -2606,20 +2602,20 @@ namespace GaldeRo.Diagnostics
                     AvailablePart ap = PartLoader.LoadedPartsList[i];
                     if (ap.name != "turboJet" && ap.name != "turboFanSize2" && ap.name != "JetEngine"
                         && ap.name != "GaldeRoEngine" && ap.name != "liquidEngine2" && ap.name != "liquidEngineMainsail_v2") continue;
-                    if ((UnityEngine.Object)ap.partPrefab == null)
+                    if (ap.partPrefab == null)
                     {
                         Log(string.Format("  {0}：prefab 为空", ap.name));
                         continue;
                     }
                     ModuleEngines me = ap.partPrefab.GetComponent<ModuleEngines>();
-                    if ((UnityEngine.Object)me == null)
+                    if (me == null)
                     {
                         Log(string.Format("  {0}：没有 ModuleEngines", ap.name));
                         continue;
                     }
                     Log(string.Format("  [运行时] {0}：maxThrust={1:F1} kN maxFuelFlow={2:F5} g={3:F5} Isp@0={4:F0} s minThrust={5:F1}",
                         ap.name, me.maxThrust, me.maxFuelFlow, me.g,
-                        (object)me.atmosphereCurve != null ? me.atmosphereCurve.Evaluate(0f) : -1f, me.minThrust));
+                        me.atmosphereCurve != null ? me.atmosphereCurve.Evaluate(0f) : -1f, me.minThrust));
                     // This part's thrust transform is named GaldeRoThrust. Other parts use the
                     // name set on their engine module.
                     string thrustName = ap.name == "GaldeRoEngine" ? "GaldeRoThrust" : me.thrustVectorTransformName;
@@ -2755,7 +2751,7 @@ namespace GaldeRo.Diagnostics
                         for (int si = 0; si < stockNames.Length; si++)
                         {
                             AvailablePart sp = PartLoader.getPartInfoByName(stockNames[si]);
-                            if ((object)sp == null || (UnityEngine.Object)sp.partPrefab == null)
+                            if (sp == null || sp.partPrefab == null)
                             {
                                 Log("  原版件 " + stockNames[si] + "：库里没有");
                                 continue;
@@ -2770,7 +2766,7 @@ namespace GaldeRo.Diagnostics
                             for (int mi = 0; mi < sp.partPrefab.Modules.Count; mi++)
                             {
                                 var mri = sp.partPrefab.Modules[mi] as ModuleResourceIntake;
-                                if ((UnityEngine.Object)mri == null) continue;
+                                if (mri == null) continue;
                                 List<double> xs, ys;
                                 bool read = GaldeRo.KSP.IntakeLink.ReadCurve(mri, "machCurve", out xs, out ys);
                                 object curve = null;
@@ -2793,7 +2789,7 @@ namespace GaldeRo.Diagnostics
                                 for (int mi = 0; mi < sp.partPrefab.Modules.Count; mi++)
                                 {
                                     var mri = sp.partPrefab.Modules[mi] as ModuleResourceIntake;
-                                    if ((UnityEngine.Object)mri != null) { cfgArea = mri.area; break; }
+                                    if (mri != null) { cfgArea = mri.area; break; }
                                 }
                                 if (cfgArea > 0)
                                     Log(string.Format("    ↳ 对照：cfg area = {0:F4}（×64 折算 Ø{1:F2} m）｜量外形 Ø{2:F2} m｜面积比值 {3:F1}×",
