@@ -921,27 +921,27 @@ namespace GaldeRo.Diagnostics
                             (abOffV <= 0.001f && abOnV > 0.05f) ? "对" : "不对"));
 
                         // ── 嗓音：三台预设机对照 ──
-                        var rollsNii = GaldeRo.Core.Presets.Build("RD-33");
-                        var noiseF = GaldeRo.Core.Presets.Build("J79");
-                        var noiseSmall = GaldeRo.Core.Presets.Build("J85");
-                        if (rollsNii != null) Log("  RD-33：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(rollsNii));
-                        if (noiseF != null) Log("  J79  ：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(noiseF));
-                        if (noiseSmall != null) Log("  J85  ：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(noiseSmall));
-                        var vNii = GaldeRo.FX.GaldeRoSound.VoiceOf(rollsNii);
-                        var vF = GaldeRo.FX.GaldeRoSound.VoiceOf(noiseF);
-                        var vS = GaldeRo.FX.GaldeRoSound.VoiceOf(noiseSmall);
+                        var rd33 = GaldeRo.Core.Presets.Build("RD-33");
+                        var j79 = GaldeRo.Core.Presets.Build("J79");
+                        var j85 = GaldeRo.Core.Presets.Build("J85");
+                        if (rd33 != null) Log("  RD-33：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(rd33));
+                        if (j79 != null) Log("  J79  ：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(j79));
+                        if (j85 != null) Log("  J85  ：" + GaldeRo.FX.GaldeRoSound.DescribeVoice(j85));
+                        var vRd33 = GaldeRo.FX.GaldeRoSound.VoiceOf(rd33);
+                        var vJ79 = GaldeRo.FX.GaldeRoSound.VoiceOf(j79);
+                        var vJ85 = GaldeRo.FX.GaldeRoSound.VoiceOf(j85);
                         Log(string.Format("  嗓音差异：出口 RD-33 {0:F2} / J79 {1:F2} / J85 {2:F2} m｜音高 {3:F2} / {4:F2} / {5:F2}（越小越尖）",
-                            vNii.NozzleR, vF.NozzleR, vS.NozzleR, vNii.Pitch, vF.Pitch, vS.Pitch));
+                            vRd33.NozzleR, vJ79.NozzleR, vJ85.NozzleR, vRd33.Pitch, vJ79.Pitch, vJ85.Pitch));
                         Log(string.Format("  断言：大机比小机沉 {0}｜三台音高互不相同 {1}｜涡喷宽带比涵道机重 {2}",
-                            vNii.Pitch < vS.Pitch ? "对" : "不对",
-                            Mathf.Abs(vNii.Pitch - vS.Pitch) > 0.02f && Mathf.Abs(vF.Pitch - vS.Pitch) > 0.02f && Mathf.Abs(vNii.Pitch - vF.Pitch) > 0.02f ? "对" : "不对",
-                            vF.Roar > vNii.Roar ? "对" : "不对"));
+                            vRd33.Pitch < vJ85.Pitch ? "对" : "不对",
+                            Mathf.Abs(vRd33.Pitch - vJ85.Pitch) > 0.02f && Mathf.Abs(vJ79.Pitch - vJ85.Pitch) > 0.02f && Mathf.Abs(vRd33.Pitch - vJ79.Pitch) > 0.02f ? "对" : "不对",
+                            vJ79.Roar > vRd33.Roar ? "对" : "不对"));
                         Log(string.Format("  风扇层：RD-33 {0:F2}｜J79 {1:F2}｜J85 {2:F2}｜高频 {3:F2} / {4:F2} / {5:F2}",
-                            vNii.Fan, vF.Fan, vS.Fan, vNii.Whine, vF.Whine, vS.Whine));
+                            vRd33.Fan, vJ79.Fan, vJ85.Fan, vRd33.Whine, vJ79.Whine, vJ85.Whine));
                         Log(string.Format("  断言：涡喷风扇层为 0 {0}｜大涵道风扇层最高 {1}｜涡喷窄带只来自核心 {2}",
-                            vF.Fan <= 0.001f ? "对" : "不对",
-                            (vNii.Fan > vS.Fan && vNii.Fan > vF.Fan) ? "对" : "不对",
-                            (vF.Whine < 1f && vS.Whine < vF.Whine) ? "对" : "不对"));
+                            vJ79.Fan <= 0.001f ? "对" : "不对",
+                            (vRd33.Fan > vJ85.Fan && vRd33.Fan > vJ79.Fan) ? "对" : "不对",
+                            (vJ79.Whine < 1f && vJ85.Whine < vJ79.Whine) ? "对" : "不对"));
 
                         // ── 叶尖激波：超速啸叫 ──
                         Log(string.Format("  叶尖激波（设计 M{0:F2}）：100% {1:F2}×｜110% {2:F2}×｜115% {3:F2}×｜125% {4:F2}×",
