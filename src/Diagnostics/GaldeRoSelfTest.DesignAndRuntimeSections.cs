@@ -216,13 +216,13 @@ namespace GaldeRo.Diagnostics
                 ab.Afterburner.FuelRatio = 0.035;
                 ab.Afterburner.ExitTemp = 0;
                 // 地面、11km、20km 亚声速与 20km 超声速四个测点
-                var zz = AfterburnerLight.Check(ab, 0, 0, true);
+                var seaLevel = AfterburnerLight.Check(ab, 0, 0, true);
                 var hi = AfterburnerLight.Check(ab, 11000, 0.9, true);
                 var lo = AfterburnerLight.Check(ab, 20000, 0.9, true);
                 var fa = AfterburnerLight.Check(ab, 20000, 2.0, true);
                 Log(string.Format(CultureInfo.InvariantCulture,
                     "加力点火：SL {0}/{1:F0}kPa｜11km {2}/{3:F0}｜20km M0.9 {4}/{5:F0}｜20km M2 {6}/{7:F0}",
-                    zz.Status, zz.DuctKPa, hi.Status, hi.DuctKPa, lo.Status, lo.DuctKPa, fa.Status, fa.DuctKPa));
+                    seaLevel.Status, seaLevel.DuctKPa, hi.Status, hi.DuctKPa, lo.Status, lo.DuctKPa, fa.Status, fa.DuctKPa));
                 // The reason is taken from the 20 km M0.9 point, which is expected not to light.
                 Log("  点不着的原因：" + lo.Note);
                 Log(string.Format(CultureInfo.InvariantCulture,
