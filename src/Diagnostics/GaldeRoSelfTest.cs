@@ -28,7 +28,7 @@ namespace GaldeRo.Diagnostics
 
         private static string TracePath => Path.Combine(KSPUtil.ApplicationRootPath, "GameData/GaldeRo/selftest.log");
 
-        /// <summary>v0.1.55：有自动台架任务要跑，SpaceCenter 场景起来后由它去发射。</summary>
+        /// <summary>有自动台架任务要跑，SpaceCenter 场景起来后由它去发射。</summary>
         internal static bool AutoFlightPending;
 
         void Start()
@@ -108,7 +108,7 @@ namespace GaldeRo.Diagnostics
                 Log("自动台架：craft 载入成功，零件 " + ship.parts.Count + " 个");
                 if (HighLogic.CurrentGame == null)
                 {
-                    // v0.1.56：没有存档的时候自己建一个。
+                    // 没有存档的时候自己建一个。
                     HighLogic.SaveFolder = "default";
                     var g = GamePersistence.LoadGame("persistent", "default", true, false);
                     if (g == null) { Log("自动台架：借默认存档建游戏失败（LoadGame 返回 null）"); return; }
