@@ -300,14 +300,14 @@ namespace GaldeRo.KSP
         public override void OnLoad(ConfigNode node)
         {
             base.OnLoad(node);
-            ConfigNode dn = node.GetNode("GALDERO_DESIGN");
+            ConfigNode dn = node.GetNode(EngineDesignData.NodeName);
             if (dn != null)
             {
                 Design = EngineDesignData.Load(dn);
                 // A loaded design needs new constants and a new grid, so EnsureReady re-solves it.
                 GridDirty = true;
             }
-            ConfigNode sn = node.GetNode("GALDERO_SIMPLE");
+            ConfigNode sn = node.GetNode(SimpleDesign.NodeName);
             if (sn != null) { SimpleCfg = GaldeRo.Core.SimpleDesignPersistence.Load(sn); GridDirty = true; }
             string us = node.GetValue("useSimple");
             // Only the exact text "True" turns simple mode on. A missing value keeps the current
@@ -331,10 +331,10 @@ namespace GaldeRo.KSP
             node.SetValue("useSimple", UseSimple ? "True" : "False", true);
             // Old nodes are removed before adding, so repeated saves never stack duplicate design
             // nodes.
-            node.RemoveNodes("GALDERO_DESIGN");
-            node.RemoveNodes("GALDERO_SIMPLE");
-            if (Design != null) { ConfigNode dn = node.AddNode("GALDERO_DESIGN"); Design.Save(dn); }
-            if (SimpleCfg != null) { ConfigNode sn = node.AddNode("GALDERO_SIMPLE"); GaldeRo.Core.SimpleDesignPersistence.Save(SimpleCfg, sn); }
+            node.RemoveNodes(EngineDesignData.NodeName);
+            node.RemoveNodes(SimpleDesign.NodeName);
+            if (Design != null) { ConfigNode dn = node.AddNode(EngineDesignData.NodeName); Design.Save(dn); }
+            if (SimpleCfg != null) { ConfigNode sn = node.AddNode(SimpleDesign.NodeName); GaldeRo.Core.SimpleDesignPersistence.Save(SimpleCfg, sn); }
         }
         public IntakeInstall Install { get { return _install; } }
         IntakeInstall _install;
