@@ -569,16 +569,16 @@ namespace GaldeRo.KSP
             double th = step.Throttle;
 
             // 超温：T4 超过设计极限累计损伤
-            var dt4 = Design != null && Design.Tech != null ? Design.Tech.T4Limit : 1200.0;
+            var t4Limit = Design != null && Design.Tech != null ? Design.Tech.T4Limit : 1200.0;
             // Fuel-air ratio. FuelTps is in t/s, so ×1000 gives kg/s, then divide by core air kg/s.
             // Example: 0.0015 t/s into 75 kg/s of air gives 0.02. No airflow gives 0, which never
             // trips the lean check.
             var fuelRate = s.MdotCore > 1e-6 ? (step.FuelTps * 1000) / s.MdotCore : 0; // kg/kg
-            double dVTd4 = 0;
+            double gLoad = 0;
             // geeForce is read inside a guard so a missing vessel state cannot stop the frame.
-            try { dVTd4 = vessel != null ? vessel.geeForce : 0; }
+            try { gLoad = vessel != null ? vessel.geeForce : 0; }
             catch (Exception) { }
-            Defects.Step(CurrentRisk(), _defect, dt, th, s.Egt, dt4, fuelRate, alt, dVTd4, _surge.Active);
+            Defects.Step(CurrentRisk(), _defect, dt, th, s.Egt, t4Limit, fuelRate, alt, gLoad, _surge.Active);
             if (_defect.Book != null)
             {
                 _defect.Book.BookFindings(LastReport, null);
@@ -1429,19 +1429,18 @@ namespace GaldeRo.KSP
             GaldeRo.Core.Vec3 com = vessel != null ? ToVec(thrustXform.position - vessel.CoM) : GaldeRo.Core.Vec3.Zero;
             GaldeRo.Core.Vec3 armR = vessel != null ? ToVec(vessel.ReferenceTransform.right) : new GaldeRo.Core.Vec3(1, 0, 0);
             GaldeRo.Core.Vec3 armU = vessel != null ? ToVec(vessel.ReferenceTransform.up) : new GaldeRo.Core.Vec3(0, 1, 0);
-            double geomFrac;
-            GaldeRo.Core.Vec3 worldThrust = GaldeRo.Core.ThrustVector.Direction(partUp, com, armR, armU, _vecCmd.Pitch, _vecCmd.Yaw, _vecCmd.Roll, true, true, true, (double)maxDeg, out geomFrac);
-            _vecAngleDeg = geomFrac;
+            double angleDeg;
+            GaldeRo.Core.Vec3 worldThrust = GaldeRo.Core.ThrustVector.Direction(partUp, com, armR, armU, _vecCmd.Pitch, _vecCmd.Yaw, _vecCmd.Roll, true, true, true, maxDeg, out angleDeg);
+            _vecAngleDeg = angleDeg;
             GaldeRo.Core.Vec3 ctrlDir = (armR * (-_vecCmd.Pitch) + armU * (-_vecCmd.Yaw) + partUp * _vecCmd.Roll).Normalized;
             double torqueAlign = GaldeRo.Core.ThrustVector.TorqueAlign(com, partUp, worldThrust, ctrlDir);
             Vector3 tv = ToV3(worldThrust);
             GaldeRoMeshBuilder.SetThrustDirection(thrustXform, tv);
             Vector3 local = part.transform.InverseTransformDirection(tv);
-            // pitchDeg holds the clamped local x component, not degrees. Both Asin inputs are
-            // clamped to [-1, 1] against float overshoot. 57.2957… converts radians to degrees.
-            double pitchDeg = Math.Max(-1, Math.Min(1, local.x));
+            // Both Asin inputs are clamped to [-1, 1] against float overshoot. 57.2957… converts radians to degrees.
+            double yawSin = Math.Max(-1, Math.Min(1, local.x));
             float pvNow = (float)(-Math.Asin(Math.Max(-1, Math.Min(1, local.z))) * 57.29577951308232);
-            float yvNow = (float)(Math.Asin(pitchDeg) * 57.29577951308232);
+            float yvNow = (float)(Math.Asin(yawSin) * 57.29577951308232);
             _vecPitch = (float)_lagVecP.Step(pvNow, dt, VectorTau);
             _vecYaw = (float)_lagVecY.Step(yvNow, dt, VectorTau);
             GaldeRoMeshBuilder.UpdatePetals(part, vd, _petalOpen, _vecPitch, _vecYaw);
