@@ -374,14 +374,14 @@ namespace GaldeRo.Core
             }
             // Accessory drag is 3 % of the HP turbine power, carried by the
             // shaft that holds the HP turbine.
-            double gearboardLoss = 0.0;
+            double accessoryLoss = 0.0;
             // E.g. 20 MW of HP turbine power gives 600 kW of drag.
-            if (r.WTurbHpt > 0.0) gearboardLoss = 0.03 * r.WTurbHpt;
+            if (r.WTurbHpt > 0.0) accessoryLoss = 0.03 * r.WTurbHpt;
             foreach (ShaftDefinition def in Defs)
                 if (def.Turbines.Contains("高压涡轮"))
                 {
                     ShaftState st = this[def.Id];
-                    if (st != null) st.AccessoryPower = gearboardLoss;
+                    if (st != null) st.AccessoryPower = accessoryLoss;
                 }
         }
 
