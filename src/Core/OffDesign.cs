@@ -456,7 +456,7 @@ namespace GaldeRo.Core
                 return Math.Pow(1.0 + dtFan / tt1, g * etaF / (g - 1.0));
             }
 
-            Sol Solve2(double t4In, double prat3Guess, int iters)
+            Sol SolveAtT4(double t4In, double prat3Guess, int iters)
             {
                 double prat3Shaft = Math.Max(prat3Guess, 1.001);
                 var sol = new Sol { T3 = tt1, T4 = t4In, WT = 0.0, PiT = 1.0 };
@@ -484,7 +484,7 @@ namespace GaldeRo.Core
                         double cpNew = Gas.Cp(t4In);
                         // Burner energy balance with a fuel heating value of 4.3e7 J/kg: f =
                         // cp·ΔT/(LHV·eta − cp4·ΔT). For example, ΔT 800 K, cp 1150 and eta 0.99
-                        // give about 0.022. A non-positive denominator makes Solve2 return null,
+                        // give about 0.022. A non-positive denominator makes SolveAtT4 return null,
                         // which the caller reports as an energy imbalance.
                         double denom = 4.3e7 * consts.BurnerEta - cpNew * fret;
                         if (denom <= 0) return null;
@@ -534,7 +534,7 @@ namespace GaldeRo.Core
                 return sol;
             }
 
-            Sol p = Solve2(t4, consts.Cpr, maxIter);
+            Sol p = SolveAtT4(t4, consts.Cpr, maxIter);
             if (p == null)
             {
                 res.Ok = false;
@@ -568,8 +568,8 @@ namespace GaldeRo.Core
 
             Func<Sol, double> NcOf = s => InvertSpeed(d, corePrOf(s), T0Sl, consts.RpmDesign);
 
-            // Solve2 captures etaC and etaF by closure, so changing them here changes every later
-            // Solve2 call. Each sweep moves etaC 60% of the way toward the off-design efficiency
+            // SolveAtT4 captures etaC and etaF by closure, so changing them here changes every later
+            // SolveAtT4 call. Each sweep moves etaC 60% of the way toward the off-design efficiency
             // at the current corrected speed. That target is scaled so that NcDesign reproduces
             // the design efficiency, and clamped to 60–102% of it. The loop stops after 5 sweeps
             // or once the step is under 0.0003.
@@ -586,7 +586,7 @@ namespace GaldeRo.Core
                 double dEta = tgtEtaC - etaC;
                 if (Math.Abs(dEta) < 0.0003) break;
                 etaC += 0.6 * dEta;
-                Sol p2 = Solve2(t4, p.Prat3, maxIter);
+                Sol p2 = SolveAtT4(t4, p.Prat3, maxIter);
                 if (p2 == null) break;
                 p = p2;
             }
@@ -595,7 +595,7 @@ namespace GaldeRo.Core
             // speed → rpm. ut holds rpm, and nRatio compares it with the design fan rpm.
             if (bpr > 0 && fc > 0 && d.Fan.Diameter > 0)
             {
-                double denom = 3.141592653589793 * d.Fan.Diameter;
+                double denom = Math.PI * d.Fan.Diameter;
                 double nDesign;
                 consts.RpmDesign.TryGetValue(d.Fan.Shaft, out nDesign);
                 for (int pass = 0; pass < 5; pass++)
@@ -611,7 +611,7 @@ namespace GaldeRo.Core
                     double dEta = impFan - etaF;
                     if (Math.Abs(dEta) < 0.0003) break;
                     etaF += 0.6 * dEta;
-                    Sol p2 = Solve2(t4, p.Prat3, maxIter);
+                    Sol p2 = SolveAtT4(t4, p.Prat3, maxIter);
                     if (p2 == null) break;
                     p = p2;
                 }
@@ -640,9 +640,9 @@ namespace GaldeRo.Core
                 for (int i = 0; i < iters; i++)
                 {
                     double tMid = 0.5 * (tLo + tHi);
-                    Sol probe = Solve2(tMid, target, maxIter);
+                    Sol probe = SolveAtT4(tMid, target, maxIter);
                     // A failed probe counts as too hot. Each good probe seeds the next guess with
-                    // its own prat3, which keeps Solve2 near the current branch.
+                    // its own prat3, which keeps SolveAtT4 near the current branch.
                     if (probe == null) { tHi = tMid; continue; }
                     capped = probe;
                     target = probe.Prat3;
@@ -994,7 +994,7 @@ namespace GaldeRo.Core
                 double g2 = Gas.Gamma(tt1);
                 double dtFanPr = (Math.Pow(fprReal, (g2 - 1.0) / (g2 * etaF)) - 1.0)
                                * Gas.Cp(tt1) * tt1 / (tech.FanPsi * Math.Max(d.Fan.Stages, 1));
-                double denom = 3.141592653589793 * d.Fan.Diameter;
+                double denom = Math.PI * d.Fan.Diameter;
                 double utFan = Math.Sqrt(Math.Max(dtFanPr, 0)) * 60.0 / denom;
                 res.Rpm[d.Fan.Shaft] = utFan;
             }
