@@ -121,7 +121,7 @@ namespace GaldeRo.Core
                 return e;
             }
 
-            e.L = Math.Max((double)d.EffectiveLength, 0.4);
+            e.L = Math.Max(d.EffectiveLength, 0.4);
             e.YIn = e.L * 0.5;
             e.YOut = -e.L * 0.5;
             e.HasFan = d.HasFan;
@@ -129,11 +129,11 @@ namespace GaldeRo.Core
             e.HasIpt = d.Ipt != null && d.Ipt.Stages > 0;
             // The core radius is at least 0.06. The fan is at least 5% wider than the core, and
             // the inlet at least 2% wider than whatever it feeds.
-            e.RCore = Math.Max((double)d.CoreInletD * 0.5, 0.06);
-            e.RFan = e.HasFan ? Math.Max((double)d.Fan.Diameter * 0.5, e.RCore * 1.05) : e.RCore;
+            e.RCore = Math.Max(d.CoreInletD * 0.5, 0.06);
+            e.RFan = e.HasFan ? Math.Max(d.Fan.Diameter * 0.5, e.RCore * 1.05) : e.RCore;
             e.RIn = e.HasFan
-                ? Math.Max((double)d.InletDiameter * 0.5, e.RFan * 1.02)
-                : Math.Max((double)d.InletDiameter * 0.5, e.RCore * 1.02);
+                ? Math.Max(d.InletDiameter * 0.5, e.RFan * 1.02)
+                : Math.Max(d.InletDiameter * 0.5, e.RCore * 1.02);
             // The intake capture area can only enlarge the inlet radius, using r = √(A/π).
             if (d.Intake != null && d.Intake.CaptureDiameter > 0)
             {
@@ -142,7 +142,7 @@ namespace GaldeRo.Core
             double rNacMin = e.HasFan
                 ? Math.Max(e.RIn * 1.02, e.RFan * 1.045)
                 : Math.Max(e.RIn * 1.02, e.RCore * 1.10);
-            e.RNac = d.NacelleDiameter > 0 ? Math.Max((double)d.NacelleDiameter * 0.5, rNacMin) : rNacMin;
+            e.RNac = d.NacelleDiameter > 0 ? Math.Max(d.NacelleDiameter * 0.5, rNacMin) : rNacMin;
 
             e.YFan = e.YIn - e.L * 0.10;
             e.YCoreStart = e.YFan - e.L * (e.HasFan ? 0.14 : 0.05);
@@ -162,7 +162,7 @@ namespace GaldeRo.Core
                 // The afterburner takes its requested length, or 3.4 core radii. It is limited to
                 // 32% of the gap from core start to nozzle and to 45% of L, and never goes below
                 // 0.06.
-                double wantAb = d.Afterburner.Length > 0 ? (double)d.Afterburner.Length : e.RCore * 3.4;
+                double wantAb = d.Afterburner.Length > 0 ? d.Afterburner.Length : e.RCore * 3.4;
                 double roomAb = Math.Max(0.06, (e.YCoreStart - e.YNoz) * 0.32);
                 e.AbLen = Math.Max(0.06, Math.Min(wantAb, Math.Min(roomAb, e.L * 0.45)));
             }
