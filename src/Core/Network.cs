@@ -120,8 +120,8 @@ namespace GaldeRo.Core
             ValidateSpecs(d, res);
 
             // Station 0 is the freestream at zero mass flow; the intake part sets the flow.
-            GasState gas = GasState.FromTotal(0, pt0, tt0, 0.0, FlowRole.Core, 0.0);
-            sol.StationTable[0] = gas;
+            GasState gas = GasState.FromTotal(Stations.Ambient, pt0, tt0, 0.0, FlowRole.Core, 0.0);
+            sol.StationTable[Stations.Ambient] = gas;
             GasState bypass = null;
             double mdotAir = 0.0, mdotCore = 0.0, mdotBypass = 0.0;
             double fuelCore = 0.0, fuelAb = 0.0;
@@ -471,8 +471,8 @@ namespace GaldeRo.Core
                         gas = tr.Outlet;
                         // OPR is refreshed after each turbine from stations 3 and 1. After the
                         // loop it is overwritten again when those stations exist.
-                        res.Opr = sol.Station(3) != null && sol.Station(1) != null
-                            ? sol.Station(3).TotalPressure / sol.Station(1).TotalPressure
+                        res.Opr = sol.Station(Stations.HpcExit) != null && sol.Station(Stations.IntakeExit) != null
+                            ? sol.Station(Stations.HpcExit).TotalPressure / sol.Station(Stations.IntakeExit).TotalPressure
                             : res.Opr;
                         if (node.Part == "HPT")
                         {
@@ -549,9 +549,9 @@ namespace GaldeRo.Core
 
             if (!shaftChecked) CheckShaftDemand(d, ctx, res);
 
-            GasState compInlet = sol.Station(1);
+            GasState compInlet = sol.Station(Stations.IntakeExit);
             // Station 25 stands in for the compressor exit when there is no HPC exit at station 3.
-            GasState compExit = sol.Station(3) ?? sol.Station(25);
+            GasState compExit = sol.Station(Stations.HpcExit) ?? sol.Station(Stations.LpcExit);
             if (compInlet != null && compExit != null)
             {
                 res.Opr = compExit.TotalPressure / compInlet.TotalPressure;
@@ -573,7 +573,7 @@ namespace GaldeRo.Core
                 // The bypass nozzle inlet is rebuilt from freestream total pressure times fan pressure
                 // ratio times intake recovery, at fan exit temperature T2. Only the mass flow
                 // comes from the splitter's bypass stream.
-                GasState bypassIn = GasState.FromTotal(61, pt0 * res.Fpr * Intake.Recovery(d.Intake, tech, flightMach), res.T2, bypass.MassFlow, FlowRole.Bypass, 0.0);
+                GasState bypassIn = GasState.FromTotal(Stations.BypassExit, pt0 * res.Fpr * Intake.Recovery(d.Intake, tech, flightMach), res.T2, bypass.MassFlow, FlowRole.Bypass, 0.0);
                 double bpA, bpB;
                 DuctLoss.Bypass(d, out bpA, out bpB);
                 res.DuctBypassLoss = DuctLoss.Apply(bypassIn, bpA, bpB);
@@ -581,7 +581,7 @@ namespace GaldeRo.Core
                 // The return value is ignored, so station 62 may be stored as null if the bypass
                 // nozzle fails.
                 Absorb(sol, sol.Path.Find("BYPASS_NOZZLE"), bnr, ref res);
-                sol.StationTable[62] = bnr.Outlet;
+                sol.StationTable[Stations.BypassNozzleExit] = bnr.Outlet;
                 grossBypass = bnr.Get("gross", 0.0);
                 vJetBypass = bnr.Get("ve", 0.0);
             }
