@@ -42,7 +42,7 @@ namespace GaldeRo.Core
             double mdot = sol.LegacyMassFlow;
             // The inlet's own mass flow is not used here. The intake solution sets the flow for
             // everything downstream.
-            GasState f = GasState.FromTotal(1, sol.Pt2, sol.Tt2, mdot, FlowRole.Core);
+            GasState f = GasState.FromTotal(Stations.IntakeExit, sol.Pt2, sol.Tt2, mdot, FlowRole.Core);
             // Face Mach and face area set the static state of the station.
             f.Mach = sol.FaceMach;
             f.SolveStaticFromArea(sol.FaceArea);
@@ -130,7 +130,7 @@ namespace GaldeRo.Core
             // ttOut ≈ 288 + 288 × 0.162 / 0.9 ≈ 340 K.
             double ttOut = ttIn + (Math.Pow(pi, (gamma - 1.0) / gamma) - 1.0) * ttIn / etaP;
             double ptOut = ptIn * pi;
-            GasState o = GasState.FromTotal(2, ptOut, ttOut, inlet.MassFlow, FlowRole.Core);
+            GasState o = GasState.FromTotal(Stations.FanExit, ptOut, ttOut, inlet.MassFlow, FlowRole.Core);
             r.Outlets.Add(o);
             r.PressureRatio = pi;
             r.TemperatureRise = ttOut - ttIn;
@@ -294,8 +294,8 @@ namespace GaldeRo.Core
             // the inlet total pressure and temperature.
             double mCore = inlet.MassFlow / (1.0 + bpr);
             double mBy = inlet.MassFlow - mCore;
-            GasState core = GasState.FromTotal(2, inlet.TotalPressure, inlet.TotalTemperature, mCore, FlowRole.Core);
-            GasState by = GasState.FromTotal(61, inlet.TotalPressure, inlet.TotalTemperature, mBy, FlowRole.Bypass);
+            GasState core = GasState.FromTotal(Stations.FanExit, inlet.TotalPressure, inlet.TotalTemperature, mCore, FlowRole.Core);
+            GasState by = GasState.FromTotal(Stations.BypassExit, inlet.TotalPressure, inlet.TotalTemperature, mBy, FlowRole.Bypass);
             r.Outlets.Add(core); r.Outlets.Add(by);
             r.Put("bpr", bpr); r.Put("mdot_core", mCore); r.Put("mdot_bypass", mBy);
             // With bpr clamped at 0 or above, a positive flow reaches zero core flow only for an
@@ -343,7 +343,7 @@ namespace GaldeRo.Core
                 ComponentResult fail = ComponentResult.Failed("T4_BELOW_COMPRESSOR", string.Format(Loc.T("T4={0:F0}K 不高于压气机出口 {1:F0}K：无法加热", "T4={0:F0} K is not above the compressor exit {1:F0} K: nothing to heat"), t4, inlet.TotalTemperature));
                 foreach (string w in r.Warnings) fail.Warn(w);
                 fail.Put("t4", t4); fail.Put("far", 0.0);
-                fail.Outlets.Add(GasState.FromTotal(4, ptAfter, t4, inlet.MassFlow, FlowRole.Core, inlet.FuelAirRatio));
+                fail.Outlets.Add(GasState.FromTotal(Stations.BurnerExit, ptAfter, t4, inlet.MassFlow, FlowRole.Core, inlet.FuelAirRatio));
                 return fail;
             }
 
@@ -361,7 +361,7 @@ namespace GaldeRo.Core
                 ComponentResult fail = ComponentResult.Failed("BURNER_ENERGY", Loc.T("燃烧室温升过高，能量不守恒（检查 T4 与 LHV 模型）", "Burner temperature rise is too high and the energy does not balance (check T4 and the LHV model)"));
                 foreach (string w in r.Warnings) fail.Warn(w);
                 fail.Put("t4", t4); fail.Put("far", 0.0);
-                fail.Outlets.Add(GasState.FromTotal(4, ptAfter, t4, inlet.MassFlow, FlowRole.Core, inlet.FuelAirRatio));
+                fail.Outlets.Add(GasState.FromTotal(Stations.BurnerExit, ptAfter, t4, inlet.MassFlow, FlowRole.Core, inlet.FuelAirRatio));
                 return fail;
             }
 
@@ -371,7 +371,7 @@ namespace GaldeRo.Core
             double fuelF = inlet.MassFlow * far;
             // The outlet flow includes the fuel. Its fuel-air ratio is this burner's far alone,
             // not added to the inlet's.
-            GasState o = GasState.FromTotal(4, ptAfter, t4, inlet.MassFlow + fuelF, FlowRole.Core, far);
+            GasState o = GasState.FromTotal(Stations.BurnerExit, ptAfter, t4, inlet.MassFlow + fuelF, FlowRole.Core, far);
             r.Outlets.Add(o);
             r.PressureRatio = bp.Sigma;
             r.TemperatureRise = dT4;

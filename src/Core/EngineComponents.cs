@@ -30,7 +30,7 @@ namespace GaldeRo.Core
             {
                 // When disabled, the inlet state passes through unchanged as station 7. far_ab is
                 // still written as 0, so readers always find the key.
-                r.Outlets.Add(GasState.FromTotal(7, inlet.TotalPressure, inlet.TotalTemperature, inlet.MassFlow, inlet.Role, inlet.FuelAirRatio));
+                r.Outlets.Add(GasState.FromTotal(Stations.AfterburnerExit, inlet.TotalPressure, inlet.TotalTemperature, inlet.MassFlow, inlet.Role, inlet.FuelAirRatio));
                 r.PressureRatio = 1.0;
                 r.Put("far_ab", 0);
                 return r;
@@ -78,7 +78,7 @@ namespace GaldeRo.Core
             if (burning) { fuel = inlet.MassFlow * far; ma7 = inlet.MassFlow + fuel; p6 *= 1.0 - dpfrac; }
 
             // The outlet fuel-air ratio accumulates the upstream value plus the afterburner's.
-            var out7 = GasState.FromTotal(7, p6, t7, ma7, inlet.Role, inlet.FuelAirRatio + far);
+            var out7 = GasState.FromTotal(Stations.AfterburnerExit, p6, t7, ma7, inlet.Role, inlet.FuelAirRatio + far);
             r.Outlets.Add(out7);
             r.PressureRatio = 1.0 - dpfrac;
             r.TemperatureRise = t7 - t6;
