@@ -545,19 +545,19 @@ namespace GaldeRo.Core
                 if (dsn == null) return null;
                 if (low)
                 {
-                    if (!dsn.StationTable.TryGetValue(1, out var f1)) return null;
-                    if (!dsn.StationTable.TryGetValue(25, out var f25)) return null;
+                    if (!dsn.StationTable.TryGetValue(Stations.IntakeExit, out var f1)) return null;
+                    if (!dsn.StationTable.TryGetValue(Stations.LpcExit, out var f25)) return null;
                     h.Lpc = ForLowPressureCompressor(d, f1, f25, tech);
                     return h.Lpc;
                 }
                 else
                 {
-                    if (!dsn.StationTable.TryGetValue(3, out var f3)) return null;
+                    if (!dsn.StationTable.TryGetValue(Stations.HpcExit, out var f3)) return null;
                     // The inlet station is tried as 25, then 2, then 1. If none exists, f25 stays
                     // null and BuildFor returns null.
-                    if (!dsn.StationTable.TryGetValue(25, out var f25) &&
-                        !dsn.StationTable.TryGetValue(2, out f25) &&
-                        !dsn.StationTable.TryGetValue(1, out f25)) { }
+                    if (!dsn.StationTable.TryGetValue(Stations.LpcExit, out var f25) &&
+                        !dsn.StationTable.TryGetValue(Stations.FanExit, out f25) &&
+                        !dsn.StationTable.TryGetValue(Stations.IntakeExit, out f25)) { }
                     h.Hpc = ForHighPressureCompressor(d, f25, f3, tech);
                     return h.Hpc;
                 }
