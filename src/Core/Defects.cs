@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace GaldeRo.Core
 {
     /// <summary>
-    /// 缺陷：把损伤/边界做成可涌现的真实故障，不是随机事件（DESIGN 5.3）。
+    /// 缺陷：把损伤/边界做成可涌现的真实故障，不是随机事件。
     ///
     /// 设计相对巡航判据不合格 -> 喘振条件从一开始就带着。喘振不立刻炸机，但每一次喘振 = 一次疲劳循环；
     /// 超温会烧蚀热端部件；叶尖超速带来降额；高空小油量是真实的燃气轮机贫油熄火。
@@ -315,7 +315,7 @@ namespace GaldeRo.Core
                 }
             }
 
-            // ---- 疲劳/失效累计（DESIGN 5.3：会慢慢坏光）----
+            // ---- 疲劳/失效累计（会慢慢坏光）----
             // 外部 surging 的每个上升沿 = 一次疲劳事件
             double dtp = Math.Max(dt, 0.0);
             // Fatigue counts rising edges of the caller's surging flag, not rt.Surging set above.

@@ -4,7 +4,7 @@ using System.Text;
 namespace GaldeRo.Core
 {
     /// <summary>
-    /// 硬依赖探测（r5_readiness.md §8 / 发行运行手册 §2.3）：Waterfall 与
+    /// 硬依赖探测：Waterfall 与
     /// RocketSoundEnhancement 两颗生产 mod。它们的自定义类/字段在别的程序集里，
     /// 我们绝不在编译期引用——命名 Assembly 名随 KSP 安装位置变，只能运行时探。
     /// 所有调用点须降级（真机未装不影响编译，Satisfied=false 时出错提示）。

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace GaldeRo.Core
 {
-    /// <summary>一行对比（步骤 3.8：项目手册 4.3 的对比图）。</summary>
+    /// <summary>对比图里的一行对比。</summary>
     public sealed class CompareRow
     {
         public string Label = "";

@@ -3,7 +3,7 @@ using System;
 namespace GaldeRo.Core
 {
     /// <summary>
-    /// 表单行的类型化规格（PRD 第 11 节：每一项标出范围、单位、对运转的影响）。
+    /// 表单行的类型化规格：每一项标出范围、单位、对运转的影响。
     /// </summary>
     public sealed class FieldSpec
     {

@@ -443,7 +443,7 @@ namespace GaldeRo.Core
         public const int BypassExit = 61;
         public const int BypassNozzleExit = 62;
 
-        /// <summary>测站号 → 计划书用的写法（"2"、"4"、"61"）。未知号返回数字本身。</summary>
+        /// <summary>测站号 → 文字写法（"2"、"4"、"61"）。未知号返回数字本身。</summary>
         public static string Name(int id)
         {
             // Every listed id maps to its own decimal text, the same as the default branch gives.
@@ -499,7 +499,7 @@ namespace GaldeRo.Core
         public double OuterDiameter;
         /// <summary>过流内径 m（环的内径/轮毂直径）。圆管为 0。</summary>
         public double InnerDiameter;
-        /// <summary>这一个口是哪一个剖面（给计划书用的人话）。</summary>
+        /// <summary>这一个口是哪一个剖面（给人读的说明）。</summary>
         public string Label;
 
         /// <summary>圆管口。</summary>
