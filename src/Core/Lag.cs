@@ -8,12 +8,12 @@ namespace GaldeRo.Core
     /// </summary>
     public sealed class Lag
     {
-        private double _v;
+        private double _value;
         private bool _init;
 
         public double Value
         {
-            get { return _v; }
+            get { return _value; }
         }
 
         public bool Primed
@@ -23,7 +23,7 @@ namespace GaldeRo.Core
         public void Reset()
         {
             _init = false;
-            _v = 0.0;
+            _value = 0.0;
         }
         /// <summary>
         /// The blend factor is 1 − e^(−dt/τ): a step with dt = τ covers 63.2% of the gap. NaN or
@@ -34,26 +34,26 @@ namespace GaldeRo.Core
         {
             if (double.IsNaN(target) || double.IsInfinity(target))
             {
-                return _v;
+                return _value;
             }
             if (!_init)
             {
                 _init = true;
-                _v = target;
-                return _v;
+                _value = target;
+                return _value;
             }
             if (dt <= 0)
             {
-                return _v;
+                return _value;
             }
             if (tau <= 1e-5)
             {
-                _v = target;
-                return _v;
+                _value = target;
+                return _value;
             }
             double a = 1.0 - Math.Exp(-dt / tau);
-            _v += (target - _v) * a;
-            return _v;
+            _value += (target - _value) * a;
+            return _value;
         }
     }
 }
