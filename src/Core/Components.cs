@@ -233,14 +233,14 @@ namespace GaldeRo.Core
                 // on tip speed and loading. Efficiency therefore changes pressure, not
                 // temperature.
                 double stagePi = Cycle.StagePi(vtip, tt, etaP, psi);
-                double ttIn2 = tt;
-                tt = ttIn2 + Cycle.StageDTComp(vtip, ttIn2, psi);
+                double ttStageIn = tt;
+                tt = ttStageIn + Cycle.StageDTComp(vtip, ttStageIn, psi);
                 // Work uses the mean Cp across the stage and the mass flow currently in it, so
                 // stages after the bleed do less work.
-                work += mdot * 0.5 * (Gas.Cp(ttIn2) + Gas.Cp(tt)) * (tt - ttIn2) / t.MechEfficiency;
+                work += mdot * 0.5 * (Gas.Cp(ttStageIn) + Gas.Cp(tt)) * (tt - ttStageIn) / t.MechEfficiency;
                 // The row is added before ptIn advances, so PIn is the stage inlet pressure. At
                 // the bleed stage, MassFlow is the flow before bleed.
-                r.Stages.Add(new StageRow { Part = _name, Index = i + 1, Pi = stagePi, TIn = ttIn2, TOut = tt, PIn = ptIn, MassFlow = mdot });
+                r.Stages.Add(new StageRow { Part = _name, Index = i + 1, Pi = stagePi, TIn = ttStageIn, TOut = tt, PIn = ptIn, MassFlow = mdot });
                 ptIn *= stagePi;
                 if (bStage > 0 && (i + 1) == bStage)
                 {
