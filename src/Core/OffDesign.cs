@@ -170,9 +170,9 @@ namespace GaldeRo.Core
             c.IdleThrustFrac = idleThrustFrac;
             c.IdleClamped = false;
 
-            double d0 = dp.MdotCore > 1e-6 ? dp.FuelFlow / dp.MdotCore : 0.0;
+            double farDesign = dp.MdotCore > 1e-6 ? dp.FuelFlow / dp.MdotCore : 0.0;
             // For example, a design FAR of 0.025 gives 0.0475; never below 0.04.
-            c.RichFar = Math.Max(0.04, d0 * 1.9);
+            c.RichFar = Math.Max(0.04, farDesign * 1.9);
 
             if (d.ShaftCount >= 3 || d.Ipt.Stages > 0)
                 c.Warnings.Add(Loc.T(
