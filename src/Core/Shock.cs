@@ -56,6 +56,13 @@ namespace GaldeRo.Core
         /// <summary>θmax：沿激波角 β 二分搜索 θ-β-M 的最大折转角（°）。</summary>
         public static double MaxDeflectionDeg(double m1, double gamma = Gamma)
         {
+            return MaxDeflectionDeg(m1, gamma, out _);
+        }
+
+        /// <summary>θmax（°），并给出达到它的激波角 peakRad（弧度）。</summary>
+        private static double MaxDeflectionDeg(double m1, double gamma, out double peakRad)
+        {
+            peakRad = Math.PI * 0.5 - 1e-6;
             if (!GasState.IsFinite(m1) || m1 <= 1.0) return 0.0;
             // The search starts just above the Mach angle, where deflection is zero, and follows
             // the slope: if deflection still rises 1e-4 rad further on, the peak lies higher. For
@@ -70,6 +77,7 @@ namespace GaldeRo.Core
                 double d2 = DeflectionForWaveAngle(m1, mid + 1e-4, gamma);
                 if (d2 >= d1) { best = d2; lo = mid; } else { hi = mid; }
             }
+            peakRad = hi;
             if (!GasState.IsFinite(best)) return 0.0;
             return Math.Max(best, 0.0);
         }
@@ -88,19 +96,14 @@ namespace GaldeRo.Core
             // Subsonic flow or a negligible deflection counts as no shock: the call succeeds with
             // β = 90°, M₂ = M₁ and no loss.
             if (!GasState.IsFinite(m1) || m1 <= 1.0 || !GasState.IsFinite(deflectionDeg) || deflectionDeg <= 1e-6) return true;
-            double thetaMax = MaxDeflectionDeg(m1, gamma);
+            double peak;
+            double thetaMax = MaxDeflectionDeg(m1, gamma, out peak);
             // Deflection is capped at 89° before the θmax check.
             double deflMax = Math.Min(deflectionDeg, 89.0);
             if (deflMax > thetaMax) return false;
             double lo = Math.Asin(1.0 / m1) + 1e-6;
             // The upper bound is the wave angle of maximum deflection, keeping the search on the weak branch.
-            double pLo = lo, pHi = Math.PI * 0.5 - 1e-6;
-            for (int i = 0; i < 200; i++)
-            {
-                double pm = 0.5 * (pLo + pHi);
-                if (DeflectionForWaveAngle(m1, pm + 1e-4, gamma) >= DeflectionForWaveAngle(m1, pm, gamma)) pLo = pm; else pHi = pm;
-            }
-            double hi = Math.Min(pHi + 1e-4, Math.PI * 0.5 - 1e-6);
+            double hi = Math.Min(peak + 1e-4, Math.PI * 0.5 - 1e-6);
             double target = deflMax;
             for (int i = 0; i < 120; i++)
             {
