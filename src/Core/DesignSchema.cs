@@ -10,7 +10,7 @@ namespace GaldeRo.Core
     //   • 自检（Report）从 All() 读  
     //   • 设计量的读写走 Read / Write，按路径，不认字段名硬编码
     //
-    // 只收「调用方直接改的」浮点与枚举与开关。  
+    // 只收「调用方直接改的」浮点与枚举与开关，外加备注名这一个文本框（Read / Write 不管它）。  
     // Name / TechName / Tech 不进表：那是文本框，不是滑杆  
     // 组件块（Intake / Fan / Lpc …）本身不进表：它们是**嵌套对象**，表里只收其中的标量字段（如 Fan.Diameter）
     public static class DesignSchema
@@ -67,7 +67,7 @@ namespace GaldeRo.Core
                     Loc.T("缺省开。关掉之后长度改用存档里的手填值（Length）：那是给「真机多长我清楚」的老手留的口子。一般别关——手填的数字跟部件对不上，就会出现凭空多出来的管道，推力莫名其妙地掉一截","On by default. Off means you supply the length by hand, kept for people who know the real engine to the centimetre. Normally leave it on: a hand-typed length that disagrees with the parts leaves phantom ducting and quietly costs thrust.")),
                 T("ForceOwnBaseSound", Loc.T("外形","External"), Loc.T("强制自带基础声","Force own base sound"),
                     Loc.T("RSE 在场时默认把基础声让给 RSE；打开它则两边都响（调试用，正常别开）","With RSE present the base sound is normally handed over to it. Turn this on and both play (debug only; normally leave it off).")),
-                T("DesignName", Loc.T("整机","Whole engine"), Loc.T("备注名","Label"),
+                new FieldSpec("DesignName", Loc.T("整机","Whole engine"), Loc.T("备注名","Label"), FieldKind.Text, 0, 0, 0, "",
                     Loc.T("只是名字，出现在存档与预设列表里","A name only; it shows up in saves and the preset list.")),
 
                 // ——风扇 ——
