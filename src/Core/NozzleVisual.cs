@@ -168,7 +168,9 @@ namespace GaldeRo.Core
 
         public static double OpenFor(EngineDesignData d, double throttle, double abFrac)
         {
-            return OpenFor(1.0, throttle, abFrac, false);
+            if (d == null) return OpenFor(1.0, throttle, abFrac, false);
+            return OpenFor(GaldeRoMeshBuilder.NozzleExitRadius(d), throttle, abFrac, d.Nozzle == NozzleKind.ConvergingDiverging,
+                NozzleSchedule.CanVary(d.Nozzle), d.PetalLengthFrac);
         }
 
         public static double OpenFor(double rExit, double throttle, double abFrac, bool cd)

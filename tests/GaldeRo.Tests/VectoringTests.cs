@@ -46,5 +46,13 @@ namespace GaldeRo.Tests
             c.Step(0, 0, 0, 0.02, true, true, true);
             Assert.Equal(1.0 - VectorCommand.SlewPerSec * 0.02, c.Pitch, 9);
         }
+
+        [Fact]
+        public void DesignOverloadOpensPetalsByTheDesignsNozzle()
+        {
+            var cd = new EngineDesignData { Nozzle = NozzleKind.ConvergingDiverging };
+            var fixedNozzle = new EngineDesignData { Nozzle = NozzleKind.Converging };
+            Assert.True(NozzleVisual.OpenFor(cd, 1, 0) > NozzleVisual.OpenFor(fixedNozzle, 1, 0));
+        }
     }
 }
