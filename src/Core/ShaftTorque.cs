@@ -190,13 +190,22 @@ namespace GaldeRo.Core
             if (d.Lpt != null && d.Lpt.Stages > 0 && d.Lpt.Shaft == def.Id) turbine += r.CapLpt;
 
             // Load: fan power on the fan shaft, compressor power on the HPC
-            // shaft (or on every non-fan shaft when there is no HPC).
+            // shaft (or on every non-fan shaft when there is no HPC). An LPC on
+            // another shaft takes its design-point share of WComp, which the
+            // off-design solve keeps as one lump.
             if (d.HasFan && d.Fan.Shaft == def.Id) load += r.WFan;
             // Without an HPC, WComp is added in full to each non-fan shaft, not split between
             // them.
             if (d.Hpc != null && d.Hpc.Stages > 0)
             {
-                if (d.Hpc.Shaft == def.Id) load += r.WComp;
+                double lpcShare = 0.0;
+                if (d.Lpc != null && d.Lpc.Stages > 0 && d.Lpc.Shaft != d.Hpc.Shaft)
+                {
+                    CycleResult c = Cycle.SolveDesignPoint(d);
+                    if (c != null && c.WComp > 0) lpcShare = c.WLpc / c.WComp;
+                }
+                if (d.Hpc.Shaft == def.Id) load += r.WComp * (1.0 - lpcShare);
+                if (lpcShare > 0 && d.Lpc.Shaft == def.Id) load += r.WComp * lpcShare;
             }
             else if (!d.HasFan || d.Fan.Shaft != def.Id)
                 load += r.WComp;

@@ -16,5 +16,14 @@ namespace GaldeRo.Tests
         }
 
         static double Inertia(EngineDesignData d, int id) => ShaftSet.Build(d).Defs.Find(x => x.Id == id).Inertia;
+
+        [Fact]
+        public void OffDesignChargesTheLowPressureCompressorToItsOwnShaft()
+        {
+            var j57 = Presets.Build("J57");
+            var r = OffDesign.Solve(j57, j57.DesignAlt, j57.DesignMach, 1.0, 0.0, null);
+            var lp = TorqueBalance.Build(j57, r, null).Find(t => t.Id == j57.Lpc.Shaft);
+            Assert.True(lp.LoadPower > 0.2 * lp.TurbinePower, lp.Describe());
+        }
     }
 }
