@@ -864,10 +864,10 @@ namespace GaldeRo.FX
                 _part = part;
             }
 
-            // Classes are recomputed on every call, but modules are re-enabled only when the
-            // design signature changes or no scale has been applied yet.
+            // The dry class is recomputed on every call. The wet class, which SetHotState moves
+            // with the live exit temperature, is reset with the modules only when the design
+            // signature changes or no scale has been applied yet.
             DryClass = Classify(d, wantWet: false);
-            WetClass = Classify(d, wantWet: true);
             _isTurbojet = d.Kind == EngineKind.Turbojet;
             _design = d;
             _hasAb = d.Afterburner != null && d.Afterburner.Enabled;
@@ -898,6 +898,7 @@ namespace GaldeRo.FX
             // levels to be re-pushed and drops both cached controllers.
             if (!_scaleApplied || sig != _sig)
             {
+                WetClass = Classify(d, wantWet: true);
                 ApplyScale(d);
                 EnableOnly(DryClass, WetClass);
                 _sig = sig;

@@ -138,5 +138,19 @@ namespace GaldeRo.Tests
         {
             Assert.Contains("N1 100%　N2 100%", Engine(GameScenes.EDITOR).GetInfo());
         }
+
+        [Fact]
+        public void ResyncKeepsTheWetPlumeClassTheExitTemperatureChose()
+        {
+            var e = Engine(GameScenes.FLIGHT);
+            EngineDesignData d = e.Design.Clone();
+            d.Afterburner.Enabled = true;
+            var plume = new GaldeRo.FX.GaldeRoWaterfall();
+            plume.Sync(e.part, d, true);
+            plume.SetHotState(700);
+            var hot = plume.WetClass;
+            plume.Sync(e.part, d, true);
+            Assert.Equal(hot, plume.WetClass);
+        }
     }
 }
