@@ -680,6 +680,7 @@ namespace GaldeRo.UI
                             + Loc.T("（可以在上面列表里载入它）", " (load it from the list above)");
                         RefreshUserList();
                     }
+                    GUILayout.EndHorizontal();
                     break;
                 }
                 GUILayout.EndHorizontal();
@@ -730,6 +731,7 @@ namespace GaldeRo.UI
                     // successful or not. The loop then stops because both lists may have changed.
                     _history = UserLibrary.History(UserDesignDir, _historyName);
                     RefreshUserList();
+                    GUILayout.EndHorizontal();
                     break;
                 }
                 GUILayout.EndHorizontal();
@@ -1022,7 +1024,8 @@ namespace GaldeRo.UI
             // toggle. The toggle stays available even when the option cannot be used, and only the
             // label explains why.
             bool vigvUsable = c.Vigv && c.Stages >= VigvMinStages && c.Kind == CompressorKind.Axial;
-            c.Vigv = GUILayout.Toggle(c.Vigv, Loc.T("  可调静子", "  Variable IGVs"), GUILayout.Width(300f));
+            bool vigv = GUILayout.Toggle(c.Vigv, Loc.T("  可调静子", "  Variable IGVs"), GUILayout.Width(300f));
+            if (vigv != c.Vigv) { c.Vigv = vigv; Recompute(); }
             if (!c.Vigv)
                 GUILayout.Label(Loc.T("    没有静子：低转速会诚实地报「已越过喘振线」，这是模型在说真话。", "    No IGVs: at low speed it honestly reports 'past the surge line' — the model is telling the truth."));
             else if (!vigvUsable)
@@ -1030,7 +1033,8 @@ namespace GaldeRo.UI
                     "    This engine cannot use it: centrifugal stages, or fewer than 4 stages — real engines have no such actuator."));
             const int BleedMinStages = 4;
             bool bleedUsable = c.Bleed && c.Stages >= BleedMinStages && c.Kind == CompressorKind.Axial;
-            c.Bleed = GUILayout.Toggle(c.Bleed, Loc.T("  中间级放气", "  Mid-stage bleed"), GUILayout.Width(300f));
+            bool bleed = GUILayout.Toggle(c.Bleed, Loc.T("  中间级放气", "  Mid-stage bleed"), GUILayout.Width(300f));
+            if (bleed != c.Bleed) { c.Bleed = bleed; Recompute(); }
             if (!c.Bleed)
                 GUILayout.Label(Loc.T("    不放气：核心流量多一点、推力大一点。", "    No bleed: a little more core flow, a little more thrust."));
             else if (!bleedUsable)
@@ -1038,7 +1042,7 @@ namespace GaldeRo.UI
                     "    This engine cannot use it: centrifugal stages, or fewer than 4 stages — nothing in the middle to tap."));
             else if (c.BleedFrac > 1e-6)
             {
-                Slider(Loc.T("  放气比例", "  Bleed fraction"), ref c.BleedFrac, 0.01f, 0.25f, "F3", "", false);
+                Slider(Loc.T("  放气比例", "  Bleed fraction"), ref c.BleedFrac, 0.01f, 0.25f, "F3", "");
             }
             else
             {
@@ -1194,7 +1198,8 @@ namespace GaldeRo.UI
         private void DrawAfterburner()
         {
             GUILayout.Label(Loc.T("<b>加力燃烧室</b>", "<b>Afterburner</b>"));
-            _edit.Afterburner.Enabled = GUILayout.Toggle(_edit.Afterburner.Enabled, Loc.T("配备加力", "Fitted with afterburner"));
+            bool ab = GUILayout.Toggle(_edit.Afterburner.Enabled, Loc.T("配备加力", "Fitted with afterburner"));
+            if (ab != _edit.Afterburner.Enabled) { _edit.Afterburner.Enabled = ab; Recompute(); }
             if (!_edit.Afterburner.Enabled)
             {
                 GUILayout.Label(Loc.T("没有加力时，喷油量输入无效。", "Without an afterburner the fuel-ratio input does nothing."));
@@ -1209,7 +1214,8 @@ namespace GaldeRo.UI
             Slider(Loc.T("加力出口温度 T7", "AB exit temperature T7"), ref _edit.Afterburner.ExitTemp, 1200f, 2200f, "F0", " K");
 
             GUILayout.Space(3f);
-            _edit.Afterburner.AutoLight = GUILayout.Toggle(_edit.Afterburner.AutoLight, Loc.T("油门过线自动点亮", "Light above throttle line"));
+            bool autoLight = GUILayout.Toggle(_edit.Afterburner.AutoLight, Loc.T("油门过线自动点亮", "Light above throttle line"));
+            if (autoLight != _edit.Afterburner.AutoLight) { _edit.Afterburner.AutoLight = autoLight; Recompute(); }
             if (_edit.Afterburner.AutoLight)
             {
                 double gate = _edit.Afterburner.LightThrottle;
@@ -1296,7 +1302,7 @@ namespace GaldeRo.UI
             Selector(Loc.T("喷管", "Nozzle"), ref _edit.Nozzle, NozzleNames);
             GUILayout.BeginHorizontal();
             bool tv = GUILayout.Toggle(_edit.ThrustVectoring, Loc.T(" 矢量喷口", " Vector nozzle"), GUILayout.Width(110f));
-            if (tv != _edit.ThrustVectoring) _edit.ThrustVectoring = tv;
+            if (tv != _edit.ThrustVectoring) { _edit.ThrustVectoring = tv; Recompute(); }
             GUILayout.Label(_edit.Nozzle == NozzleKind.Converging
                 ? Loc.T("<color=#ffcc44>收敛喷管没有可动段，偏不了</color>", "<color=#ffcc44>A convergent nozzle has no moving section — it cannot vector</color>")
                 : Loc.T("跟着飞控的俯仰/偏航指令偏", "Follows the flight computer's pitch/yaw commands"), GUILayout.ExpandWidth(false));

@@ -94,5 +94,31 @@ namespace GaldeRo.Tests
             Ui.Click("Readout");
             Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Overall pressure ratio")));
         }
+
+        [Fact]
+        public void AfterburnerAndBleedInputsRecomputeTheReadout()
+        {
+            var engine = Ui.Editor<ModuleGaldeRoEngine>();
+            engine.Design.Hpc.BleedFrac = 0.05;
+            engine.Events["OpenDesigner"].Invoke();
+            Ui.Click("Afterburner", "Fitted with afterburner");
+            Ui.Click("Readout");
+            Assert.Contains(ScreenTrace.Lines, l => l.Contains("Nozzle is choking"));
+            Ui.Click("Afterburner", "Fitted with afterburner");
+            Ui.Click("Readout");
+            Assert.DoesNotContain(ScreenTrace.Lines, l => l.Contains("Nozzle is choking"));
+            string before = ScreenTrace.Lines.Find(l => l.StartsWith("Thrust"));
+            Ui.Click("Compressor");
+            ScreenTrace.QueueSlide("Bleed fraction", 0.2f);
+            EngineLoop.Frame();
+            Ui.Click("Readout");
+            Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Thrust")));
+        }
+
+        [Fact]
+        public void DesignLabelIsSpeccedAsText()
+        {
+            Assert.Equal(GaldeRo.Core.FieldKind.Text, GaldeRo.Core.DesignSchema.Find("DesignName").Kind);
+        }
     }
 }
