@@ -111,9 +111,18 @@ namespace GaldeRo.Core
             // power.
             if (r == null || !r.Ok) return list;
 
+            // The off-design solve keeps LPC and HPC work as one lump, WComp. An LPC on a shaft of
+            // its own takes its design-point share of it; the design point is solved once here.
+            double lpcShare = 0.0;
+            if (d.Hpc != null && d.Hpc.Stages > 0 && d.Lpc != null && d.Lpc.Stages > 0 && d.Lpc.Shaft != d.Hpc.Shaft)
+            {
+                CycleResult c = Cycle.SolveDesignPoint(d);
+                if (c != null && c.WComp > 0) lpcShare = c.WLpc / c.WComp;
+            }
+
             // Index pairing relies on Rows filling list and defs in the same order.
             for (int i = 0; i < list.Count && i < defs.Count; i++)
-                Assign(d, defs[i], r, list[i]);
+                Assign(d, defs[i], r, lpcShare, list[i]);
             return list;
         }
 
@@ -180,7 +189,7 @@ namespace GaldeRo.Core
         }
 
         private static void Assign(EngineDesignData d, ShaftDefinition def,
-                                   OffDesignResult r, ShaftTorque t)
+                                   OffDesignResult r, double lpcShare, ShaftTorque t)
         {
             double turbine = 0.0, load = 0.0;
 
@@ -190,20 +199,13 @@ namespace GaldeRo.Core
             if (d.Lpt != null && d.Lpt.Stages > 0 && d.Lpt.Shaft == def.Id) turbine += r.CapLpt;
 
             // Load: fan power on the fan shaft, compressor power on the HPC
-            // shaft (or on every non-fan shaft when there is no HPC). An LPC on
-            // another shaft takes its design-point share of WComp, which the
-            // off-design solve keeps as one lump.
+            // shaft (or on every non-fan shaft when there is no HPC), less the
+            // share of an LPC on another shaft, which goes to that shaft.
             if (d.HasFan && d.Fan.Shaft == def.Id) load += r.WFan;
             // Without an HPC, WComp is added in full to each non-fan shaft, not split between
             // them.
             if (d.Hpc != null && d.Hpc.Stages > 0)
             {
-                double lpcShare = 0.0;
-                if (d.Lpc != null && d.Lpc.Stages > 0 && d.Lpc.Shaft != d.Hpc.Shaft)
-                {
-                    CycleResult c = Cycle.SolveDesignPoint(d);
-                    if (c != null && c.WComp > 0) lpcShare = c.WLpc / c.WComp;
-                }
                 if (d.Hpc.Shaft == def.Id) load += r.WComp * (1.0 - lpcShare);
                 if (lpcShare > 0 && d.Lpc.Shaft == def.Id) load += r.WComp * lpcShare;
             }
