@@ -1024,8 +1024,7 @@ namespace GaldeRo.UI
             // toggle. The toggle stays available even when the option cannot be used, and only the
             // label explains why.
             bool vigvUsable = c.Vigv && c.Stages >= VigvMinStages && c.Kind == CompressorKind.Axial;
-            bool vigv = GUILayout.Toggle(c.Vigv, Loc.T("  可调静子", "  Variable IGVs"), GUILayout.Width(300f));
-            if (vigv != c.Vigv) { c.Vigv = vigv; Recompute(); }
+            Toggle(ref c.Vigv, Loc.T("  可调静子", "  Variable IGVs"), GUILayout.Width(300f));
             if (!c.Vigv)
                 GUILayout.Label(Loc.T("    没有静子：低转速会诚实地报「已越过喘振线」，这是模型在说真话。", "    No IGVs: at low speed it honestly reports 'past the surge line' — the model is telling the truth."));
             else if (!vigvUsable)
@@ -1033,8 +1032,7 @@ namespace GaldeRo.UI
                     "    This engine cannot use it: centrifugal stages, or fewer than 4 stages — real engines have no such actuator."));
             const int BleedMinStages = 4;
             bool bleedUsable = c.Bleed && c.Stages >= BleedMinStages && c.Kind == CompressorKind.Axial;
-            bool bleed = GUILayout.Toggle(c.Bleed, Loc.T("  中间级放气", "  Mid-stage bleed"), GUILayout.Width(300f));
-            if (bleed != c.Bleed) { c.Bleed = bleed; Recompute(); }
+            Toggle(ref c.Bleed, Loc.T("  中间级放气", "  Mid-stage bleed"), GUILayout.Width(300f));
             if (!c.Bleed)
                 GUILayout.Label(Loc.T("    不放气：核心流量多一点、推力大一点。", "    No bleed: a little more core flow, a little more thrust."));
             else if (!bleedUsable)
@@ -1198,8 +1196,7 @@ namespace GaldeRo.UI
         private void DrawAfterburner()
         {
             GUILayout.Label(Loc.T("<b>加力燃烧室</b>", "<b>Afterburner</b>"));
-            bool ab = GUILayout.Toggle(_edit.Afterburner.Enabled, Loc.T("配备加力", "Fitted with afterburner"));
-            if (ab != _edit.Afterburner.Enabled) { _edit.Afterburner.Enabled = ab; Recompute(); }
+            Toggle(ref _edit.Afterburner.Enabled, Loc.T("配备加力", "Fitted with afterburner"));
             if (!_edit.Afterburner.Enabled)
             {
                 GUILayout.Label(Loc.T("没有加力时，喷油量输入无效。", "Without an afterburner the fuel-ratio input does nothing."));
@@ -1214,8 +1211,7 @@ namespace GaldeRo.UI
             Slider(Loc.T("加力出口温度 T7", "AB exit temperature T7"), ref _edit.Afterburner.ExitTemp, 1200f, 2200f, "F0", " K");
 
             GUILayout.Space(3f);
-            bool autoLight = GUILayout.Toggle(_edit.Afterburner.AutoLight, Loc.T("油门过线自动点亮", "Light above throttle line"));
-            if (autoLight != _edit.Afterburner.AutoLight) { _edit.Afterburner.AutoLight = autoLight; Recompute(); }
+            Toggle(ref _edit.Afterburner.AutoLight, Loc.T("油门过线自动点亮", "Light above throttle line"));
             if (_edit.Afterburner.AutoLight)
             {
                 double gate = _edit.Afterburner.LightThrottle;
@@ -1301,8 +1297,7 @@ namespace GaldeRo.UI
                 Loc.T("（A 守恒解／B 经验式／C 真机标定／D 游戏近似）", "(A conservation-based / B empirical / C calibrated to real engines / D game approximation)"));
             Selector(Loc.T("喷管", "Nozzle"), ref _edit.Nozzle, NozzleNames);
             GUILayout.BeginHorizontal();
-            bool tv = GUILayout.Toggle(_edit.ThrustVectoring, Loc.T(" 矢量喷口", " Vector nozzle"), GUILayout.Width(110f));
-            if (tv != _edit.ThrustVectoring) { _edit.ThrustVectoring = tv; Recompute(); }
+            Toggle(ref _edit.ThrustVectoring, Loc.T(" 矢量喷口", " Vector nozzle"), GUILayout.Width(110f));
             GUILayout.Label(_edit.Nozzle == NozzleKind.Converging
                 ? Loc.T("<color=#ffcc44>收敛喷管没有可动段，偏不了</color>", "<color=#ffcc44>A convergent nozzle has no moving section — it cannot vector</color>")
                 : Loc.T("跟着飞控的俯仰/偏航指令偏", "Follows the flight computer's pitch/yaw commands"), GUILayout.ExpandWidth(false));
@@ -1845,6 +1840,13 @@ namespace GaldeRo.UI
             int v = Mathf.RoundToInt(GUILayout.HorizontalSlider(value, min, max, GUILayout.Width(140f)));
             GUILayout.Label(v.ToString(), GUILayout.Width(48f));
             GUILayout.EndHorizontal();
+            if (v != value) { value = v; Recompute(); return true; }
+            return false;
+        }
+
+        private bool Toggle(ref bool value, string label, params GUILayoutOption[] options)
+        {
+            bool v = GUILayout.Toggle(value, label, options);
             if (v != value) { value = v; Recompute(); return true; }
             return false;
         }
