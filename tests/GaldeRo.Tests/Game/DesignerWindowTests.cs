@@ -9,6 +9,13 @@ namespace GaldeRo.Tests
     [Collection("Game")]
     public class DesignerWindowTests
     {
+        // The Readout page's line that starts with START.
+        static string ReadoutLine(string start)
+        {
+            Ui.Click("Readout");
+            return ScreenTrace.Lines.Find(l => l.StartsWith(start));
+        }
+
         [Fact]
         public void SlideAppliesToPartAndCtrlZUndoesDraft()
         {
@@ -86,13 +93,11 @@ namespace GaldeRo.Tests
         public void StageCountMovesPreview()
         {
             Ui.Editor<ModuleGaldeRoEngine>().Events["OpenDesigner"].Invoke();
-            Ui.Click("Readout");
-            string before = ScreenTrace.Lines.Find(l => l.StartsWith("Overall pressure ratio"));
+            string before = ReadoutLine("Overall pressure ratio");
             Ui.Click("Compressor");
             ScreenTrace.QueueSlide("Stages", 6f);
             EngineLoop.Frame();
-            Ui.Click("Readout");
-            Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Overall pressure ratio")));
+            Assert.NotEqual(before, ReadoutLine("Overall pressure ratio"));
         }
 
         [Fact]
@@ -111,8 +116,7 @@ namespace GaldeRo.Tests
             Ui.Click("Compressor");
             ScreenTrace.QueueSlide("Bleed fraction", 0.2f);
             EngineLoop.Frame();
-            Ui.Click("Readout");
-            Assert.NotEqual(before, ScreenTrace.Lines.Find(l => l.StartsWith("Thrust")));
+            Assert.NotEqual(before, ReadoutLine("Thrust"));
         }
 
         [Fact]
